@@ -299,6 +299,44 @@ namespace Pelleren.SqlServer
             return value == null ? null : value.Replace("'", "''");
         }
 
+        /// <summary>
+        ///     参照的业务数据: that of the business entity the reference names (RsBizEntityID), else the primary
+        ///     BizData of RsEntity when one business entity alone has it; null otherwise.
+        /// </summary>
+        private BizData GetBizDataFromDataEntity(DataColumn dc)
+        {
+            if (!string.IsNullOrEmpty(dc.RsBizEntityID))
+            {
+                foreach (var bd in new BizDataManager().GetAll(dc.RsBizEntityID))
+                    if (bd.DataEntityID == dc.RsEntity) return bd;
+                return null;
+            }
+            var list = GetPrimaryBizDatasOfDataEntity(dc.RsEntity);
+            return list.Count == 1 ? list[0] : null;
+        }
+
+        /// <summary>
+        ///     Any one business entity's primary BizData over RsEntity (the first by business entity ID), or null.
+        /// </summary>
+        private BizData GetOneBizDataFromDataEntity(DataColumn dc)
+        {
+            var list = GetPrimaryBizDatasOfDataEntity(dc.RsEntity);
+            return list.Count > 0 ? list[0] : null;
+        }
+
+        private IList<BizData> GetPrimaryBizDatasOfDataEntity(string dataEntityID)
+        {
+            var manager = new BizDataManager();
+            var sql = "SELECT a.id,bizentityid,a.dataentityid,isprimary,isapprove,relatedcolumnid,relatedmaincolumnid,dataentityname,a.readonly,dataentitycode,notneedsecurity,a.orderno,cardinput,batchupdate,pagesize,a.refbizentityid,a.notallownull,DisplayInList,NotCascadeDelete,rowfilter,NotAllowAdd,NotAllowDelete " +
+                      " FROM Base_BizData a left join Base_DataEntity b on a.dataentityid=b.id where a.dataentityid=@dataEntityID and a.isprimary=1 order by a.bizentityid";
+            var ps = new ArrayList();
+            ps.Add(SqlCommon.CreateDataParameter("dataEntityID", dataEntityID ?? ""));
+            var list = new List<BizData>();
+            foreach (System.Data.DataRow dr in DbAccess.Query(sql, ps).Tables[0].Rows)
+                list.Add(manager.CreateBizData(dr));
+            return list;
+        }
+
         //非树形
         public DataTable GetRowSource(string dcid, string filter, string condition)
         {
@@ -590,6 +628,20 @@ namespace Pelleren.SqlServer
         }
 
         /// <summary>
+        ///     分页只取ID时排序列也要选出: adds to result the select items (... AS [列名]) that orderBy ([列名] ASC,...) names.
+        /// </summary>
+        private void GetOrderField(string[] selectColumns, string orderBy, ArrayList result)
+        {
+            foreach (var order in orderBy.Split(','))
+            {
+                var name = order.Trim().Split(' ')[0];
+                foreach (var column in selectColumns)
+                    if (column.Trim().EndsWith(" AS " + name, StringComparison.OrdinalIgnoreCase) && !result.Contains(column))
+                        result.Add(column);
+            }
+        }
+
+        /// <summary>
         ///     得到明细表
         /// </summary>
         /// <param name="bizDataID"></param>
@@ -644,6 +696,33 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(orderBy)) sql = sql + " order by " + orderBy;
             else sql = sql + " order by [" + bd.Name + "].ID";
             return DbAccess.Query(sql);
+        }
+
+        /// <summary>
+        ///     明细表的全部列, named by DataColumn ID with "_text" for a reference's display text (as GetDataAllColumn).
+        /// </summary>
+        public DataSet GetSubDataAllColumn(string bizEntityID, BizData bd, string keyValue)
+        {
+            Dictionary<string, DataColumn> dcs;
+            return DbAccess.Query(makeSelectSQLForValue(bd, out dcs) + GetSubDataWhere(bizEntityID, bd, keyValue));
+        }
+
+        /// <summary>
+        ///     明细表的全部列, named by column name, for a {{[明细].[列]}} display template.
+        /// </summary>
+        private DataSet GetSubDataForDisplay(string bizEntityID, BizData bd, string keyValue)
+        {
+            return DbAccess.Query(makeSelectSQLAllColumn(bd) + GetSubDataWhere(bizEntityID, bd, keyValue));
+        }
+
+        private string GetSubDataWhere(string bizEntityID, BizData bd, string keyValue)
+        {
+            var manager = new BizDataManager();
+            var bdPrimary = manager.GetPrimaryEntity(bizEntityID);
+            var obj = GetRow(bdPrimary.DataEntityCode, GetDataColumnCode(bd.RelatedMainColumnID), "ID", keyValue);
+            var strWhere = GetBdFilter(bd, bd.Name + ".[" + GetDataColumnCode(bd.RelatedColumnID) + "]='" + SqlCommon.GetString(obj).Replace("'", "''") + "'");
+            var orderBy = manager.GetOrderByForSubData(bd);
+            return " WHERE " + strWhere + " order by " + (string.IsNullOrEmpty(orderBy) ? "[" + bd.Name + "].ID" : orderBy);
         }
 
         private static string GetBdFilter(BizData bd, string subWHERE)

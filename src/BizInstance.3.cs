@@ -10,9 +10,9 @@ using System.Data;
 using Pelleren.DatabaseProvider;
 
 using DataColumn = Pelleren.DataAccess.DataColumn;
-using DataRow = Pelleren.DataAccess.DataRow;
 
 namespace Pelleren.SqlServer {
+    using DataRow = Pelleren.DataAccess.DataRow;
     public partial class BizInstance : IBizInstance {
 
         #region 保存图片
@@ -187,6 +187,10 @@ namespace Pelleren.SqlServer {
             dc.Text = GetFormatValue(value);
             list.Add(dc);
             return list;
+        }
+
+        private string GetFormatValue(object value) {
+            return SqlCommon.GetString(value);
         }
 
 
@@ -423,6 +427,68 @@ namespace Pelleren.SqlServer {
             return "insert into " + dataEntityName + fieldNameBuilder.ToString() + " values " + paramNameBuilder.ToString();
         }
 
+        private string makeUpdateSQL(string dataEntityID, IList<DataColumn> list, string keyValue, out ArrayList paraList, bool allColumns) {
+            return makeUpdateSQL(dataEntityID, list, keyValue, out paraList, allColumns, false);
+        }
+
+        private string makeUpdateSQLForAdding(string dataEntityID, IList<DataColumn> list, string keyValue, out ArrayList paraList) {
+            return makeUpdateSQL(dataEntityID, list, keyValue, out paraList, false, true);
+        }
+
+        // allColumns: every column of the list is written (Update); otherwise only those given a value (batch, adding).
+        // adding: a number is added to the stored one. Of the system columns only updateby/updateon are set again, and
+        // updateversion goes up by one, which CheckUpdate compares.
+        private string makeUpdateSQL(string dataEntityID, IList<DataColumn> list, string keyValue, out ArrayList paraList, bool allColumns, bool adding) {
+            DataColumnManager dcManager = new DataColumnManager();
+            StringBuilder setBuilder = new StringBuilder();
+            ArrayList paraTable = new ArrayList();
+            foreach (DataColumn dc in dcManager.GetAll(dataEntityID)) {
+                if (!dc.SysColumn) continue;
+                string code = dc.Code.ToLower();
+                if (code == "updateby" || code == "updateon")
+                    setBuilder.Append(",[" + dc.Code + "]=" + GetColumnFormatValue(dc, sysColumn.GetValue(dc)));
+                else if (code == "updateversion")
+                    setBuilder.Append(",[" + dc.Code + "]=" + dc.Code + "+1");
+            }
+            for (int i = 0; i < list.Count; i++) {
+                if (list[i].SysColumn || (!allColumns && SqlCommon.GetString(list[i].Value) == "")) continue;
+                string value = GetColumnFormatValue(list[i], list[i].Value);
+                if (adding && list[i].DataType == DataTypes.Decimal)
+                    value = "isnull([" + list[i].Code + "],0)+" + value;
+                setBuilder.Append(",[" + list[i].Code + "]=" + value);
+                if (list[i].DataType == DataTypes.Image) {
+                    byte[] bt = null;
+                    if (SqlCommon.GetString(list[i].Value) != "")
+                        bt = Bitmap2Byte(GetImageFromBase64(SqlCommon.GetString(list[i].Value)));
+                    if (bt == null) bt = new byte[0];
+                    paraTable.Add(SqlCommon.CreateDataParameter("@" + list[i].Code, bt, SqlDbType.VarBinary));
+                }
+                if (list[i].DataType == DataTypes.Binary) {
+                    byte[] bt = list[i].Value as byte[];
+                    if (bt == null) bt = System.Text.Encoding.UTF8.GetBytes(SqlCommon.GetString(list[i].Value));
+                    paraTable.Add(SqlCommon.CreateDataParameter("@" + list[i].Code, bt, SqlDbType.VarBinary));
+                }
+            }
+            paraTable.Add(SqlCommon.CreateDataParameter("@KeyValueOfSavedRow", keyValue, SqlDbType.NVarChar));
+            paraList = paraTable;
+            return "update " + GetDataEntityCode(dataEntityID) + " set " + setBuilder.ToString(1, setBuilder.Length - 1) + " where ID=@KeyValueOfSavedRow";
+        }
+
+        // A changed master column that sub tables relate to (Base_BizData.relatedmaincolumnid): their rows follow it.
+        private ArrayList makeUpdateSQLForSubData(IList<DataColumn> list) {
+            ArrayList sqlList = new ArrayList();
+            foreach (DataColumn dc in list) {
+                string oldValue = SqlCommon.GetString(dc.OldValue);
+                if (oldValue == "" || oldValue == SqlCommon.GetString(dc.Value)) continue;
+                string sql = "SELECT DISTINCT b.dataentitycode,c.datacolumncode FROM Base_BizData a left join Base_DataEntity b on a.dataentityid=b.id left join Base_DataColumn c on a.relatedcolumnid=c.id where a.relatedmaincolumnid=@id";
+                ArrayList ps = new ArrayList();
+                ps.Add(SqlCommon.CreateDataParameter("id", dc.ID));
+                foreach (System.Data.DataRow dr in DbAccess.Query(sql, ps).Tables[0].Rows)
+                    sqlList.Add("update " + dr[0] + " set [" + dr[1] + "]=" + GetColumnFormatValue(dc, dc.Value) + " where [" + dr[1] + "]=" + GetColumnFormatValue(dc, oldValue));
+            }
+            return sqlList;
+        }
+
         private object ComputeExpress(string formula) {
             formula = formula.Trim();
             try {
@@ -542,6 +608,85 @@ namespace Pelleren.SqlServer {
         public bool UpdateMultiTable(string bizEntityID, IList<DataColumn> list, string keyValue, List<List<List<DataColumn>>> listMultiTable, IList<DataRow> listDeleted, ArrayList arrayList, ArrayList paraList) {
             List<List<DataRow>> newKeys = new List<List<DataRow>>();
             return UpdateMultiTable(bizEntityID, list, keyValue, listMultiTable, listDeleted, arrayList, paraList, out newKeys);
+        }
+
+        /// <summary>
+        /// 修改主子细: the master row, then the deleted detail rows, then each detail row (a row with an ID is
+        /// updated, one without is inserted as in InsertMultiTable), then arrayList; all in one batch.
+        /// </summary>
+        /// <param name="newKeys">the keys given to the inserted detail rows, one list per detail table</param>
+        public bool UpdateMultiTable(string bizEntityID, IList<DataColumn> list, string keyValue, List<List<List<DataColumn>>> listMultiTable, IList<DataRow> listDeleted, ArrayList arrayList, ArrayList paraList, out List<List<DataRow>> newKeys) {
+            newKeys = new List<List<DataRow>>();
+            string keyTmp = "";
+            string currentValue = "";
+            BizDataManager manager = new BizDataManager();
+            BizData bd = GetPrimaryBizData(bizEntityID);
+            ArrayList sqlList = makeUpdateSQLForSubData(list);
+            ArrayList paraAllList = new ArrayList();
+            ArrayList paraSubList = new ArrayList();
+            for (int j = 0; j < sqlList.Count; j++) {
+                paraAllList.Add(paraSubList);
+            }
+            sqlList.Add(makeUpdateSQL(bd.DataEntityID, list, keyValue, out paraSubList, true));
+            paraAllList.Add(paraSubList);
+            for (int i = 0; i < listDeleted.Count; i++) {
+                sqlList.Add("delete from " + GetDataEntityCode(listDeleted[i].DataEntityID) + " where ID=@KeyValueOfDeletedRow");
+                paraSubList = new ArrayList();
+                paraSubList.Add(SqlCommon.CreateDataParameter("@KeyValueOfDeletedRow", listDeleted[i].KeyValue, SqlDbType.NVarChar));
+                paraAllList.Add(paraSubList);
+            }
+            for (int j = 0; j < listMultiTable.Count; j++) {
+                List<DataRow> keysList = new List<DataRow>();
+                List<DataColumn> lastAdded = null;
+                currentValue = "";
+                BizData bizData = null;
+                if (listMultiTable[j].Count > 0)
+                    bizData = manager.Get(bizEntityID, listMultiTable[j][0][0].DataEntityID);
+                for (int i = 0; i < listMultiTable[j].Count; i++) {
+                    DataColumn keyColumn = FindDataColumnFromListByCode(listMultiTable[j][i], "ID");
+                    if (keyColumn != null && SqlCommon.GetString(keyColumn.Value) != "") {
+                        sqlList.Add(makeUpdateSQL(bizData.DataEntityID, listMultiTable[j][i], keyColumn.Value.ToString(), out paraSubList, true));
+                        paraAllList.Add(paraSubList);
+                        continue;
+                    }
+                    if (currentValue.Length == 0)
+                        currentValue = sqlCommon.NewID(bizData.DataEntityCode);
+                    keysList.Add(new DataRow(bizData.DataEntityID, currentValue));
+                    DataColumn mainColumn = FindDataColumnFromList(list, bizData.RelatedMainColumnID);
+                    object RelatedColumnID = mainColumn != null ? mainColumn.Value : GetColumnValue(bd.DataEntityID, bizData.RelatedMainColumnID, "ID", keyValue);
+                    listMultiTable[j][i] = (List<DataColumn>)SetColumnDataToList(listMultiTable[j][i], bizData.RelatedColumnID, RelatedColumnID);
+                    if (RelatedColumnID != null)
+                        UpdateColumnByFormula(list, listMultiTable[j][i], bizData.RelatedColumnID, bizData.RelatedMainColumnID, RelatedColumnID.ToString(), bizData.Name);
+                    if (lastAdded != null) {
+                        for (int k = 0; k < listMultiTable[j][i].Count; k++) {
+                            if (listMultiTable[j][i][k].AutoIncrease && (listMultiTable[j][i][k].IncreaseRule != DataAccess.IncreaseRules.业务事件规则)) {
+                                listMultiTable[j][i][k].Value = sqlCommon.NextID(lastAdded[k].Value.ToString(), listMultiTable[j][i][k].IncreaseRule);
+                                sqlList.Add("delete from Base_DocCodeRule where tablename=@tableName and columnname=@columnName");
+                                paraSubList = new ArrayList();
+                                paraSubList.Add(SqlCommon.CreateDataParameter("@tableName", bizData.DataEntityCode));
+                                paraSubList.Add(SqlCommon.CreateDataParameter("@columnName", listMultiTable[j][i][k].Code));
+                                paraAllList.Add(paraSubList);
+                            }
+                        }
+                    }
+                    sqlList.Add(makeInsertSQL(bizData.DataEntityID, listMultiTable[j][i], out keyTmp, "", currentValue, out paraSubList, lastAdded != null));
+                    paraAllList.Add(paraSubList);
+                    lastAdded = listMultiTable[j][i];
+                    currentValue = sqlCommon.NextID(currentValue);
+                }
+                newKeys.Add(keysList);
+            }
+            for (int i = 0; i < arrayList.Count; i++) {
+                sqlList.Add(arrayList[i]);
+                paraAllList.Add(paraList[i]);
+            }
+            try {
+                DbAccess.Execute(SqlCommon.GetArray(sqlList), paraAllList);
+                return true;
+            }
+            catch {
+                return false;
+            }
         }
         #endregion
     }

@@ -360,6 +360,27 @@ namespace Pelleren.SqlServer
             return null;
         }
 
+        /// <summary>
+        /// 按数据实体和列的ID取值 (the key column may also be the literal "ID"); "" when no row has the key.
+        /// </summary>
+        public object GetColumnValue(string dataEntityID, string valueColumnID, string keyColumnID, string keyValue)
+        {
+            return GetRow(GetDataEntityCode(dataEntityID), GetDataColumnCode(valueColumnID), GetDataColumnCode(keyColumnID), keyValue) ?? "";
+        }
+
+        /// <summary>
+        /// 按表和列的编码取值; null when no row has the key.
+        /// </summary>
+        public object GetColumnValueByCode(string dataEntityCode, string valueColumnCode, string keyColumnCode, string keyValue)
+        {
+            return GetRow(dataEntityCode, valueColumnCode, keyColumnCode, keyValue);
+        }
+
+        private bool RecordHasExist(string bizDataID, string columnCode, string value)
+        {
+            return SqlCommon.RecordHasExist(GetDataEntityCodeByBizDataID(bizDataID), columnCode, value);
+        }
+
         public string GetDataEntityCode(string id)
         {
             if (Pelleren.DataAccess.Context.DeCode == null) Pelleren.DataAccess.Context.DeCode = new Dictionary<string, string>();
@@ -418,6 +439,16 @@ namespace Pelleren.SqlServer
             DataSet ds = DbAccess.Query(strsql, prams);
             return ds.Tables[0].Rows[0][0].ToString();
 
+        }
+
+        public string GetDocCode(string bizDataID, string columnCode, IncreaseRules rule, IList<DataColumn> list)
+        {
+            return sqlCommon.GetDocCode(GetDataEntityCodeByBizDataID(bizDataID), columnCode, rule, list);
+        }
+
+        public string NextID(string id)
+        {
+            return sqlCommon.NextID(id);
         }
 
         public string GetPrimaryBizDataID(string bizEntityID)

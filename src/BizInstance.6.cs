@@ -681,6 +681,16 @@ namespace Pelleren.SqlServer
             return returnImage;
         }
 
+        private Bitmap GetImageFromBase64(string base64)
+        {
+            return (Bitmap)byteArrayToImage(Convert.FromBase64String(base64));
+        }
+
+        private byte[] Bitmap2Byte(Bitmap bitmap)
+        {
+            return imageToByteArray(bitmap);
+        }
+
         public string GetCreator(string bizEntityID, string keyValue)
         {
             BizDataManager bdm = new BizDataManager();

@@ -5,6 +5,7 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using Pelleren.DataAccess;
+using DataColumn = Pelleren.DataAccess.DataColumn;
 using Pelleren.DatabaseProvider;
 
 namespace Pelleren.SqlServer

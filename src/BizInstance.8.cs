@@ -259,6 +259,31 @@ namespace Pelleren.SqlServer
 		}
 
 		/// <summary>
+		/// 执行查询
+		/// </summary>
+		public DataSet Query(string sql)
+		{
+			return DbAccess.Query(sql);
+		}
+
+		/// <summary>
+		/// 执行SQL语句
+		/// </summary>
+		/// <returns>成功为true</returns>
+		public bool Execute(string sql)
+		{
+			try
+			{
+				DbAccess.Execute(sql);
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
 		/// 检查表达式
 		/// </summary>
 		/// <param name="condition">表达式</param>

@@ -6,6 +6,7 @@ using Pelleren.DatabaseProvider;
 using System.Data;
 using System.Data.SqlClient;
 using Pelleren.DataAccess;
+using DataColumn = Pelleren.DataAccess.DataColumn;
 
 namespace Pelleren.SqlServer
 {

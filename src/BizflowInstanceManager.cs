@@ -977,7 +977,7 @@ namespace Pelleren.SqlServer
                     if (!pw.TimeLimitMessageSent)
                     {
                         BizflowAction wa = bwam.GetSimple(pw.BizflowActionID);
-                        if (DateTime.Parse(pw.StartDate).AddHours(wa.ActionTimeLimit - wa.AlertTimeLimit).CompareTo(DateTime.Now) < 0)
+                        if (DateTime.Parse(pw.StartDate).AddHours((double)(wa.ActionTimeLimit - wa.AlertTimeLimit)).CompareTo(DateTime.Now) < 0)
                         {
                             if (wa.TimeLimitSendIM)
                             {

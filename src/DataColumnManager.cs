@@ -9,6 +9,7 @@ namespace Pelleren.SqlServer
     using Pelleren.DataAccess;
     using Pelleren.DatabaseProvider;
     using DataColumn = Pelleren.DataAccess.DataColumn;
+    using DataRow = System.Data.DataRow;
     
     public class DataColumnManager : IDataColumnManager
     {

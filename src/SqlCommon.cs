@@ -277,6 +277,14 @@ namespace Pelleren.SqlServer
 		}
 
 		/// <summary>
+		/// 从数据序列中取新编码: the next six-digit number of the column (Number6), so order by id follows insertion
+		/// </summary>
+		public string NewIDByRule(string tableName,string columnCode)
+		{
+			return NewIDByRule(tableName,columnCode,IncreaseRules.Number6,null);
+		}
+
+		/// <summary>
 		/// 根据编码规则生成新编码
 		/// </summary>
 		/// <param name="tableName"></param>

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Pelleren.DataAccess;
+using DataColumn = Pelleren.DataAccess.DataColumn;
 using Pelleren.DatabaseProvider;
 using System.Data.SqlClient;
 
