@@ -367,6 +367,10 @@ namespace Pelleren.SqlServer
 					DateTime dt3=DateTime.Now ;
 					string yymm3= dt3.Year.ToString();
 					return yymm3 + genID(tableName,columnCode,columnCode+">='" + yymm3 +  "0000' and " + columnCode + "<='" + yymm3  +  "9999'");
+				case IncreaseRules.GUID:
+					return GenGUID();
+				case IncreaseRules.New:
+					return NewID(tableName);
 				case IncreaseRules.ManualCode:
 					 
 					DataColumnManager dcm=new DataColumnManager();

@@ -16,11 +16,14 @@ public enum DataTypes {
 
 public enum DataType { Varchar = (int)DataTypes.Text, DateTime = (int)DataTypes.Date }
 
-// 0 is "no rule": the value comes from a business event, so inserts generate none.
+// 0 is "no rule": the value comes from a business event, so inserts generate none. The names after the
+// first two lines are the other names callers give the same rules (a date-and-serial, a serial, a new ID).
 public enum IncreaseRules {
-    业务事件规则 = 0, BLANK_IN_LINE, Date17_Mask123, Day, FixedID, GUID, Increase, ManualCode, Max, New, Number3, Number4,
-    Number6, NumberTokyo, NumericOnly, TableNameSerial, Time17String, YyMmDDSortNo, YyMmSortNo, YyMmSortNoX12F,
-    YyMmSortNoXDDD, 前缀_plus_6位, 日期6位_plus_3位
+    业务事件规则 = 0, BLANK_IN_LINE, GUID, ManualCode, New, Number3, Number4, Number6, NumericOnly,
+    YyMmDDSortNo, YyMmSortNo, YyMmSortNoX12F, YyMmSortNoXDDD,
+    FixedID = New, Day = YyMmSortNo, 日期6位_plus_3位 = YyMmSortNoXDDD, 前缀_plus_6位 = Number6,
+    TableNameSerial = Number6, NumberTokyo = Number6, Increase = NumericOnly, Max = NumericOnly,
+    Time17String = YyMmDDSortNo, Date17_Mask123 = YyMmDDSortNo
 }
 
 public enum RSDisplayTypes { InputByDlg = 0, InputByXzb = 1, List_Box = 2 }

@@ -73,14 +73,20 @@ CREATE TEMP VIEW master_sysprocesses AS SELECT value->>0 AS spid, value->>1 AS d
         static bool N(object v) => v == null || v is DBNull;
         static string Str(object v) => v is byte[] b ? Encoding.UTF8.GetString(b) : Convert.ToString(v, Inv);
 
-        // '+': concatenates when either side is text, adds otherwise.
+        // '+': concatenates two texts and adds otherwise; a text beside a number is converted to a number, as
+        // SQL Server does (and fails as it does when the text is not one).
         static object Add(object a, object b)
         {
             if (N(a) || N(b)) return null;
-            if (a is string || b is string) return Str(a) + Str(b);
+            if (a is string s && b is string t) return s + t;
+            a = Num(a); b = Num(b);
             if (a is long x && b is long y) return x + y;
-            return Convert.ToDouble(a) + Convert.ToDouble(b);
+            return Convert.ToDouble(a, Inv) + Convert.ToDouble(b, Inv);
         }
+
+        static object Num(object v) => v is string t
+            ? long.TryParse(t.Trim(), NumberStyles.Integer, Inv, out long l) ? l : double.Parse(t, NumberStyles.Float, Inv)
+            : v;
 
         static char Initial(char ch)
         {
