@@ -735,7 +735,7 @@ namespace Pelleren.SqlServer
             for (int i = 0; i < bizColumnList.Count; i++)
             {
                 DataColumn dc = dicColumn[bizColumnList[i].Name];
-                if(dc.DataType == DataTypes.Text || dc.DataType == DataTypes.相关文件)
+                if(dc.DataType == DataTypes.LongString || dc.DataType == DataTypes.相关文件)
                 {
                     continue;
                 }

@@ -53,7 +53,7 @@ namespace Pelleren.SqlServer
                 // throws KeyNotFoundException from the indexer.
                 DataColumn dc = dcDic[bcs[i].Name];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
 
                 // A single-select lookup column is read from its joined table, aliased as
                 // "<Name>_<RsEntityName>" so two columns that point at the same table get separate
@@ -106,7 +106,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = bcs[i];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;                
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;                
 
                 // cols is keyed by data column ID, not by name; only columns in it are selected.
                 if (!cols.ContainsKey(dc.ID)) continue;
@@ -172,7 +172,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = dcDic[bcs[i].Name];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
 
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
@@ -244,7 +244,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = dcDic[bcs[i].Name];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
 
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
@@ -293,7 +293,7 @@ namespace Pelleren.SqlServer
 
                 // Image columns are not skipped here, unlike the other builders, so visible or
                 // card image columns are selected.
-                if (dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.LongString) continue;
 
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
@@ -378,7 +378,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = dcDic[bcs[i].Name];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
                     if (bcs[i].VisibleInList || bcs[i].OrderColumn)
@@ -432,7 +432,7 @@ namespace Pelleren.SqlServer
                         bizColumnsInList = bcm.GetAll(bdObj.ID);
                     foreach (BizColumn bcObj in bizColumnsInList)
                     {
-                        if (bcObj.DC.DataType == DataTypes.Image || bcObj.DC.DataType == DataTypes.Text) continue;
+                        if (bcObj.DC.DataType == DataTypes.Image || bcObj.DC.DataType == DataTypes.LongString) continue;
                         // Only columns of secondary tables with a positive OrderNoInList join the
                         // main list; zero or negative means the column is not shown.
                         if (bcObj.OrderNoInList <= 0) continue;
@@ -518,7 +518,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = dcDic[bcs[i].Name];
 
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
 
                 // The access check runs before the lookup join is added, so a column the user
                 // cannot see adds no join either.
@@ -568,7 +568,7 @@ namespace Pelleren.SqlServer
             {
                 DataColumn dc = columns[i];
                 if (dc == null) continue;
-                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Text) continue;
+                if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
 
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
