@@ -88,7 +88,7 @@ CREATE TABLE Base_DataEntityMark (DataEntityID nvarchar(50) NULL, KeyValue nvarc
 CREATE TABLE Base_Org (ID nvarchar(50) NOT NULL PRIMARY KEY, OrgID nvarchar(50) NULL, OrgName nvarchar(100) NULL);
 CREATE TABLE Base_User (UserID nvarchar(50) NOT NULL PRIMARY KEY, ID nvarchar(50) NOT NULL DEFAULT '', UserName nvarchar(50) NULL,
   OrgID nvarchar(50) NULL, Password nvarchar(200) NULL, IsDirector bit NULL, Email nvarchar(100) NULL, Mobile nvarchar(50) NULL,
-  WeixinUserID nvarchar(100) NULL, IsDisabled bit NULL, LastPCIP nvarchar(100) NULL, PwdUpdateOn nvarchar(50) NULL, PwdErrorCount int NULL,
+  WeixinUserID nvarchar(100) NULL, IsDisabled bit NULL DEFAULT 0, LastPCIP nvarchar(100) NULL, PwdUpdateOn nvarchar(50) NULL, PwdErrorCount int NULL,
   PwdErrorTime nvarchar(50) NULL, NoteBook nvarchar(max) NULL);
 CREATE TABLE Base_Role (ID nvarchar(50) NOT NULL PRIMARY KEY, RoleID nvarchar(50) NULL, RoleName nvarchar(100) NULL);
 CREATE TABLE Base_UserRole (UserID nvarchar(50) NULL, RoleID nvarchar(50) NULL);

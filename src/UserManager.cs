@@ -288,7 +288,7 @@ namespace Pelleren.SqlServer
 
         public string NewID()
         {
-            return sqlCommon.NewIDByRule("Base_User", "ID", IncreaseRules.Date17_Mask123, null);
+            return sqlCommon.NewIDByRule("Base_User", "UserID", IncreaseRules.Date17_Mask123, null);
         }
 
         public IList<User> GetAllOnline()
