@@ -1,5 +1,5 @@
 // Stands in for SQL Server's database-level commands (BACKUP, RESTORE [FILELISTONLY], CREATE/DROP DATABASE, KILL)
-// as file operations on <folder>/<database>.db, and for ALTER TABLE ... ALTER COLUMN (SQLite rebuilds the table).
+// as file operations on <folder>/<database>.db (KILL ends a session), and for ALTER TABLE ... ALTER COLUMN (SQLite rebuilds the table).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,9 +25,21 @@ namespace Stubs.SqlServer
                 throw SqlServerConnection.Fail("Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
             if (cmd.StartsWith("$restore") && !File.Exists(disk))
                 throw SqlServerConnection.Fail("Cannot open backup device '" + disk + "'. Operating system error 2(The system cannot find the file specified.).");
+            if (cmd == "$restore" || cmd == "$drop_database")
+                lock (SqlServerConnection.Live)
+                    if (SqlServerConnection.Live.Any(x => x.Folder == c.Folder && db.Equals(x.Database, StringComparison.OrdinalIgnoreCase)))
+                        throw SqlServerConnection.Fail(cmd == "$restore" ? "Exclusive access could not be obtained because the database is in use."
+                            : "Cannot drop database \"" + db + "\" because it is currently in use.");
             switch (cmd)
             {
-                case "$skip": case "$kill": break;
+                case "$skip": break;
+                case "$kill":
+                    SqlServerConnection k;
+                    lock (SqlServerConnection.Live) k = SqlServerConnection.Live.FirstOrDefault(x => x.Folder == c.Folder && x.Spid == Convert.ToInt32(a["spid"]));
+                    if (k == null) throw SqlServerConnection.Fail("Process ID " + a["spid"] + " is not an active process ID.");
+                    if (k == c) throw SqlServerConnection.Fail("Cannot use KILL to kill your own process.");
+                    k.Close();
+                    break;
                 case "$backup":
                     File.Delete(disk);
                     using (var from = Open(file)) using (var to = Open(disk)) from.BackupDatabase(to);

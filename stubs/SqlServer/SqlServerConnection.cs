@@ -234,6 +234,7 @@ namespace Stubs.SqlServer
 
         public override void Commit()
         {
+            if (conn.Sqlite == null) throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
             done = true;
             conn.Run("COMMIT", null, null);
         }
