@@ -358,7 +358,7 @@ namespace Pelleren.SqlServer
                 case IncreaseRules.YyMmDDSortNo:
 					DateTime dt1=DateTime.Now; 
 					string ddd= dt1.Year.ToString()+dt1.Month.ToString("00")+dt1.Day.ToString("00") ;
-					return  ddd + genID(tableName,columnCode,columnCode+">='" + ddd +  "000000' and " + columnCode + "<='" + ddd  +  "999999'");
+					return  ddd + genID(tableName,columnCode,columnCode+">='" + ddd +  "000000' and " + columnCode + "<='" + ddd  +  "999999'").PadLeft(6,'0');
 				case IncreaseRules.YyMmSortNoXDDD:
 					DateTime dt2=DateTime.Now ;
 					string yymm2= dt2.Year.ToString()+dt2.Month.ToString("00");
@@ -1041,7 +1041,7 @@ namespace Pelleren.SqlServer
                 case IncreaseRules.YyMmDDSortNo:
 					DateTime dt1=DateTime.Now; 
 					string ddd= dt1.Year.ToString()+dt1.Month.ToString("00")+dt1.Day.ToString("00") ;
-                    return ddd + genID(tableName, columnCode, columnCode + ">='" + ddd + "000000' and " + columnCode + "<='" + ddd + "999999'", connectString);
+                    return ddd + genID(tableName, columnCode, columnCode + ">='" + ddd + "000000' and " + columnCode + "<='" + ddd + "999999'", connectString).PadLeft(6, '0');
                 
 
                 case IncreaseRules.YyMmSortNoXDDD:
@@ -1183,7 +1183,7 @@ namespace Pelleren.SqlServer
                 catch
                 {
                     string value = dr[0].ToString();
-                    id = int.Parse(value.Substring(0, value.Length - 1).Substring(value.Length - 4)) + 1;
+                    id = int.Parse(value.Substring(0, value.Length - 1).Substring(value.Length - 5)) + 1;
                 }
 				return id.ToString("0000");
 			}
