@@ -992,7 +992,7 @@ namespace Pelleren.SqlServer
                                 m.SystemMessage = true;
                                 m.MessageSendDetail = new List<MessageSendDetail>();
                                 MessageSendDetail r = new MessageSendDetail();
-                                r.ReceiveBy = user.ID;
+                                r.ReceiveBy = user.Name;
                                 m.MessageSendDetail.Add(r);
                                 message.Add(m);
 

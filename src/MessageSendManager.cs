@@ -201,11 +201,11 @@ namespace Pelleren.SqlServer
                 foreach (MessageSend ms in successSendList)
                 {
                     string realSendDate = ms.RealSendDate;
-                    queryString.Add("insert into MSG_MessageSent (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,RealSendDate,messagecode)  select " + sendmessageid + ",MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,@realSendDate,messagecode from MSG_MessageSend where id=@id");
+                    queryString.Add("insert into MSG_MessageSent (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,RealSendDate,messagecode)  select '" + sendmessageid + "',MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,@realSendDate,messagecode from MSG_MessageSend where id=@id");
                     ArrayList sentParameters = CreateIdParameters(ms.ID);
                     sentParameters.Add(SqlCommon.CreateDataParameter("realSendDate", realSendDate ?? ""));
                     queryStringList.Add(sentParameters);
-                    queryString.Add("insert into MSG_MessageSentdetail (ID,messagesentid,receiveby)  select top 1 " + sendmessagedetailid + "," + sendmessageid + ",receiveby from MSG_MessageSenddetail where messagesendid=@id");
+                    queryString.Add("insert into MSG_MessageSentdetail (ID,messagesentid,receiveby)  select top 1 '" + sendmessagedetailid + "','" + sendmessageid + "',receiveby from MSG_MessageSenddetail where messagesendid=@id");
                     queryStringList.Add(CreateIdParameters(ms.ID));
                     queryString.Add("delete from MSG_MessageSend where id=@id");
                     queryStringList.Add(CreateIdParameters(ms.ID));
@@ -222,11 +222,11 @@ namespace Pelleren.SqlServer
                 foreach (MessageSend ms in errorSendList)
                 {
                     string realSendDate = ms.SendErrorDate;
-                    queryString.Add("insert into MSG_MessageSendError (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,senderrordate,messagecode)  select " + sendmessageid + ",MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,@sendErrorDate,messagecode from MSG_MessageSend where id=@id");
+                    queryString.Add("insert into MSG_MessageSendError (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,senderrordate,messagecode)  select '" + sendmessageid + "',MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,@sendErrorDate,messagecode from MSG_MessageSend where id=@id");
                     ArrayList errorParameters = CreateIdParameters(ms.ID);
                     errorParameters.Add(SqlCommon.CreateDataParameter("sendErrorDate", realSendDate ?? ""));
                     queryStringList.Add(errorParameters);
-                    queryString.Add("insert into MSG_MessageSendErrordetail (ID,MessageSendErrorID,receiveby)  select top 1 " + sendmessagedetailid + "," + sendmessageid + ",receiveby from MSG_MessageSenddetail where messagesendid=@id");
+                    queryString.Add("insert into MSG_MessageSendErrordetail (ID,MessageSendErrorID,receiveby)  select top 1 '" + sendmessagedetailid + "','" + sendmessageid + "',receiveby from MSG_MessageSenddetail where messagesendid=@id");
                     queryStringList.Add(CreateIdParameters(ms.ID));
                     queryString.Add("delete from MSG_MessageSend where id=@id");
                     queryStringList.Add(CreateIdParameters(ms.ID));
@@ -545,9 +545,9 @@ namespace Pelleren.SqlServer
             foreach (MessageSend ms in list)
             {
                 string realSendDate = ms.RealSendDate;
-                queryString.Add("insert into MSG_MessageSend (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,messagecode)  select " + sendmessageid + ",MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,messagecode from MSG_MessageSenderror where id=@id");
+                queryString.Add("insert into MSG_MessageSend (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,messagecode)  select '" + sendmessageid + "',MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,messagecode from MSG_MessageSenderror where id=@id");
                 queryStringList.Add(CreateIdParameters(ms.ID));
-                queryString.Add("insert into MSG_MessageSenddetail (ID,messagesendid,receiveby)  select top 1 " + sendmessagedetailid + "," + sendmessageid + ",receiveby from MSG_MessageSenderrordetail where messagesenderrorid=@id");
+                queryString.Add("insert into MSG_MessageSenddetail (ID,messagesendid,receiveby)  select top 1 '" + sendmessagedetailid + "','" + sendmessageid + "',receiveby from MSG_MessageSenderrordetail where messagesenderrorid=@id");
                 queryStringList.Add(CreateIdParameters(ms.ID));
                 queryString.Add("delete from MSG_MessageSenderror where id=@id");
                 queryStringList.Add(CreateIdParameters(ms.ID));

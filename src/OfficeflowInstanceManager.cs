@@ -1334,7 +1334,7 @@ namespace Pelleren.SqlServer
                                 ms.SystemMessage=true;
                                 ms.MessageSendDetail=new List<MessageSendDetail>();
                                 MessageSendDetail msd=new MessageSendDetail();
-                                msd.ReceiveBy=u.ID;
+                                msd.ReceiveBy=u.Name;
                                 
                                 ms.MessageSendDetail.Add(msd);
                                 mess.Add(ms);

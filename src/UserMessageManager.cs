@@ -379,7 +379,7 @@ namespace Pelleren.SqlServer
                     if (s1.Tables[0].Rows.Count == 0) continue;
                 }
 
-                UserMessageSet ums = GetUserMessageSet(toUserID, MessageCode.流程消息);
+                UserMessageSet ums = GetUserMessageSet(toUserID, MessageCode.待办消息);
                 if (ums != null && ums.IsEmail)
                 {
                     UserMessageInstance uii = new UserMessageInstance();

@@ -627,7 +627,7 @@ namespace Pelleren.SqlServer
                                 messageSend.SystemMessage = true;
                                 messageSend.MessageSendDetail = new List<MessageSendDetail>();
                                 MessageSendDetail messageDetail = new MessageSendDetail();
-                                messageDetail.ReceiveBy = u.ID;
+                                messageDetail.ReceiveBy = u.Name;
                                 messageSend.MessageSendDetail.Add(messageDetail);
                                 messageSends.Add(messageSend);
 

@@ -35,12 +35,13 @@ public enum CodeFillType { Left = 0, Right = 1 }
 public enum CodeSegType { Context = 0, FormValue = 1 }
 public enum EditModes { Append = 0, Edit = 1 }
 public enum EntityClasses { Base = 0, Client = 1, BizEntity = 2, DataEntity = 3, BizflowModel = 4, BizflowInstance = 5 }
-public enum EnumMessageCode { 一般消息 = 0, 即将超期的消息 = 3 }
+public enum EnumMessageCode { 一般消息 = (int)MessageCode.系统消息, 即将超期的消息 = (int)MessageCode.待办消息 }
 public enum EnumOfficeflowActionState { 默认 = 0, 正常 = 1, 拒绝 = 2, 加签 = 3, 挂起 = 4 }
 public enum EnumOfficeflowState { 默认 = 0, 处理中 = 2, 完成 = 3, 中止 = 4 }
 public enum EnumWorkflowActionState { 默认 = 0 }
 public enum ListDrillOption { }
-public enum MessageCode { 任务反馈 = 0, 协同待办 = 1, 协同消息 = 2, 工作任务 = 3, 待办消息 = 4, 流程消息 = 5, 系统消息 = 6 }
+// base_message.messagecode is read as MessageCode; the flows write 3 for overdue and hurry notices on a waiting task.
+public enum MessageCode { 任务反馈 = 0, 协同待办 = 1, 协同消息 = 2, 待办消息 = 3, 工作任务 = 4, 流程消息 = 5, 系统消息 = 6 }
 
 // 工作提醒 is the in-app message of the message centre, read back with the instant messages.
 public enum MessageType {
@@ -48,7 +49,7 @@ public enum MessageType {
     即时消息 = 2, IM = 即时消息, SysMessage = 即时消息, 内部消息 = 即时消息, 工作提醒 = 即时消息, 微信 = 3, Weixin = 微信
 }
 
-public enum MessageTypeCode { ImmediatelyOperation = 3 }
+public enum MessageTypeCode { ImmediatelyOperation = (int)MessageCode.待办消息 }
 public enum OfficeflowType { 并发 = 1 }
 public enum ProcessTypes { PreOperator = 0, PostOperator = 1, Inform = 2 }
 public enum WorkflowActionClass { Normal = 0, 会签 = 1, Review = 2, Send = 3, SignOpinion = 4, 子流程 = 5 }
