@@ -1000,12 +1000,11 @@ namespace Pelleren.SqlServer
             totalRecord=0;
             realRecord=0;
             orderby=EscapeSql(orderby);
-            string fields="select distinct b.id as [~ID~],workflowname as 审批流,WorkflowMessage as 摘要, b.StartDate as 开始时间,b.OperateDate as 处理时间,b.result as 处理结果 "
-                +" from wf_workflowinstance a inner join wf_workflowinstancedetail b on a.id=b.workflowinstanceid " 
-                +" inner join wf_workflow c on a.workflowid=c.id "
+            string fields="select distinct b.id as [~ID~],title as 主题,content as 摘要, b.StartDate as 开始时间,b.OperateDate as 处理时间,b.result as 处理结果 "
+                +" from wf_officeflow a inner join wf_officeflowdetail b on a.id=b.officeflowid " 
                 +" left join base_user f on b.accredituser=f.userid " 
                 +" where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "') "
-                +" and workflowactionstate<>" + (int)EnumWorkflowActionState.默认 + " order by b.id desc";
+                +" and officeflowactionstate<>" + (int)EnumOfficeflowActionState.默认;
 
             string commandText;
             if(!string.IsNullOrEmpty(orderby))
