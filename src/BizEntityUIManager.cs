@@ -37,8 +37,8 @@ namespace Pelleren.SqlServer
             public bool Insert(BizEntityUI bizEntityUI)
             {
 
-                string strSQL = "INSERT INTO Base_BizEntityUI (ID,controlname,controlid,controlleft,controltop,controlheight,controlwidth,fromdataentity,controltype,bizentityid,backcolor,forecolor,bizdataid,parentcontrol,fontfamily,fontsize,fontstyle)"
-                    + " values (@ID,@controlname,@controlid,@controlleft,@controltop,@controlheight,@controlwidth,@fromdataentity,@controltype,@bizentityid,@backcolor,@forecolor,@bizdataid,@parentcontrol,@fontfamily,@fontsize,@fontstyle)";
+                string strSQL = "INSERT INTO Base_BizEntityUI (ID,controlname,controlid,controlleft,controltop,controlheight,controlwidth,fromdataentity,controltype,bizentityid,backcolor,forecolor,bizdataid,parentcontrol,fontfamily,fontsize,fontstyle,controlformat)"
+                    + " values (@ID,@controlname,@controlid,@controlleft,@controltop,@controlheight,@controlwidth,@fromdataentity,@controltype,@bizentityid,@backcolor,@forecolor,@bizdataid,@parentcontrol,@fontfamily,@fontsize,@fontstyle,@controlformat)";
                 // The ID is allocated before the try block, so an exception from NewID propagates
                 // to the caller instead of returning false.
                 string id = this.NewID();
@@ -65,6 +65,7 @@ namespace Pelleren.SqlServer
                     parameters.Add(SqlCommon.CreateDataParameter("fontfamily", SqlCommon.GetString(bizEntityUI.FontFamily)));
                     parameters.Add(SqlCommon.CreateDataParameter("fontsize", (object)bizEntityUI.FontSize ?? DBNull.Value));
                     parameters.Add(SqlCommon.CreateDataParameter("fontstyle", SqlCommon.GetString(bizEntityUI.FontStyle)));
+                    parameters.Add(SqlCommon.CreateDataParameter("controlformat", (object)bizEntityUI.ControlFormat ?? DBNull.Value, SqlDbType.Image));
                     DbAccess.Execute(strSQL, parameters);
                     return true;
                 }

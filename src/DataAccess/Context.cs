@@ -21,7 +21,7 @@ public static class Context {
     public static Dictionary<string, DataColumn> AllDataColumn { get; set; } = new Dictionary<string, DataColumn>();
     public static Dictionary<string, List<BizColumn>> Bcs { get; set; } = new Dictionary<string, List<BizColumn>>();
     public static Dictionary<string, IList<BizData>> Bds { get; set; } = new Dictionary<string, IList<BizData>>();
-    public static Dictionary<string, string> BizDefaultValue { get; set; } = new Dictionary<string, string>();
+    public static Dictionary<string, string> BizDefaultValue { get; set; }   // null until GetBizDefaultValue loads it
     public static Dictionary<string, string> DcCode { get; set; } = new Dictionary<string, string>();
     public static Dictionary<string, string> DeCode { get; set; } = new Dictionary<string, string>();
     public static Dictionary<string, IList<DataColumn>> ColsByFilter { get; set; } = new Dictionary<string, IList<DataColumn>>();

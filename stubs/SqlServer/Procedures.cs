@@ -36,7 +36,7 @@ namespace Stubs.SqlServer
         // The query's rows as a derived table ordered by a T-SQL order list (none: the query's own order), as the T-SQL bodies compose it.
         static Result Ordered(SqlServerConnection c, string query, string order)
         {
-            List<SqlStep> steps = TsqlRewriter.Rewrite("SELECT * FROM (" + query + ") AS p_show_q" + (order.Trim() == "" ? "" : " ORDER BY " + order));
+            List<SqlStep> steps = TsqlRewriter.Rewrite("SELECT * FROM (" + query + ") AS p_show_q" + (order.Trim() == "" ? "" : " ORDER BY " + order), c.ColumnsOf);
             if (steps.Count != 1 || steps[0].Sql == null) throw SqlServerConnection.Fail("A query is expected: " + query);
             var res = new List<Result>();
             c.Run(steps[0].Sql, null, res);

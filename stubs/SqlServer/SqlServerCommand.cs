@@ -44,7 +44,7 @@ namespace Stubs.SqlServer
                 foreach (var kv in prm.Where(kv => kv.Value.Direction != ParameterDirection.Input)) kv.Value.Value = args[kv.Key];
             }
             else
-                foreach (SqlStep s in TsqlRewriter.Rewrite(CommandText))
+                foreach (SqlStep s in TsqlRewriter.Rewrite(CommandText, c.ColumnsOf))
                     if (s.Proc == null) changes += c.Run(s.Sql, Arg, results);
                     else Procedures.Run(c, s.Proc, (s.Args ?? new Dictionary<string, object>()).ToDictionary(kv => kv.Key,
                         kv => kv.Value is SqlStepParam sp ? Arg(sp.Name) : kv.Value, StringComparer.OrdinalIgnoreCase), results);

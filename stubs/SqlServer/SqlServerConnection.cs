@@ -126,6 +126,14 @@ namespace Stubs.SqlServer
             return changes;
         }
 
+        // The column names of a table or view; none when there is no such object.
+        internal ICollection<string> ColumnsOf(string table)
+        {
+            var res = new List<Result>();
+            Run("SELECT name FROM pragma_table_info(@0)", n => table, res);
+            return new HashSet<string>(res[0].Rows.Select(r => r[0].ToString()), StringComparer.OrdinalIgnoreCase);
+        }
+
         internal object Scalar(string sql, params object[] args)
         {
             var res = new List<Result>();

@@ -13,6 +13,9 @@ namespace Stubs.SqlServer
         sealed class Writer
         {
             public string s;
+            public Func<string, ICollection<string>> columns;
+            public bool schema;
+            List<NamedTableReference> scope;
             readonly List<(int Start, int End, string Text)> cuts = new List<(int, int, string)>();
 
             string Src(TSqlFragment f) => s.Substring(f.StartOffset, f.FragmentLength);
@@ -59,6 +62,15 @@ namespace Stubs.SqlServer
                     case TryCastCall x: return Cast(x.DataType, x.Parameter);
                     case ConvertCall x: return Cast(x.DataType, x.Parameter);
                     case TryConvertCall x: return Cast(x.DataType, x.Parameter);
+                    case QualifiedJoin x when columns != null: return Emit(x, c => c == x.SearchCondition ? On(x) : null);
+                    case QuerySpecification x when scope != null:
+                        var outer = scope;
+                        scope = null;
+                        try { return R(x); } finally { scope = outer; }
+                    case ColumnReferenceExpression x when scope != null && x.ColumnType == ColumnType.Regular && x.MultiPartIdentifier?.Count == 1:
+                        schema = true;
+                        var owners = scope.Where(t => columns(t.SchemaObject.BaseIdentifier.Value).Contains(x.MultiPartIdentifier[0].Value)).ToList();
+                        return owners.Count == 1 ? (owners[0].Alias != null ? R(owners[0].Alias) : Obj(owners[0].SchemaObject)) + "." + R(x.MultiPartIdentifier[0]) : null;
                     case ColumnReferenceExpression x when x.MultiPartIdentifier?.Count > 2:
                         return string.Join(".", x.MultiPartIdentifier.Identifiers.Skip(x.MultiPartIdentifier.Count - 2).Select(R));
                     case SelectScalarExpression x when x.ColumnName != null && x.ColumnName.StartOffset < x.Expression.StartOffset:
@@ -73,6 +85,14 @@ namespace Stubs.SqlServer
                     case DeleteSpecification x when x.FromClause == null: return "DELETE FROM " + Emit(x, null, x.Target.StartOffset);
                 }
                 return null;
+            }
+
+            // SQL Server binds an unqualified column of an ON clause among that join's own tables; SQLite among all the FROM's.
+            string On(QualifiedJoin j)
+            {
+                var outer = scope;
+                scope = Tables(j.FirstTableReference).Concat(Tables(j.SecondTableReference)).ToList();
+                try { return R(j.SearchCondition); } finally { scope = outer; }
             }
 
             // Table names: #temp in the temp schema, catalogue names to the stand-in's views, db/schema prefixes dropped.
@@ -315,7 +335,7 @@ namespace Stubs.SqlServer
                 ExecutableEntity e = x.ExecuteSpecification.ExecutableEntity;
                 if (e is ExecutableStringList l && l.Strings.All(v => v is StringLiteral))
                 {
-                    steps.AddRange(Rewrite(string.Concat(l.Strings.Cast<StringLiteral>().Select(v => v.Value))));
+                    steps.AddRange(Rewrite(string.Concat(l.Strings.Cast<StringLiteral>().Select(v => v.Value)), columns));
                     return;
                 }
                 var p = (ExecutableProcedureReference)e;

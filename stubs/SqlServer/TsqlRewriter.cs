@@ -31,16 +31,17 @@ namespace Stubs.SqlServer
             ["GetDocCode"] = docCode,
         };
 
-        public static List<SqlStep> Rewrite(string tsql)
+        // columns: a table's column names (binding ON clauses needs them; a text so rewritten is not cached).
+        public static List<SqlStep> Rewrite(string tsql, Func<string, ICollection<string>> columns = null)
         {
             lock (cache) if (cache.TryGetValue(tsql, out List<SqlStep> hit)) return hit;
             var script = (TSqlScript)new TSql160Parser(false).Parse(new StringReader(tsql), out IList<ParseError> errors);
             if (errors.Count > 0) throw SqlServerConnection.Fail(string.Join(" ", errors.Select(e => e.Message)));
             var steps = new List<SqlStep>();
-            var w = new Writer { s = tsql };
+            var w = new Writer { s = tsql, columns = columns };
             foreach (TSqlBatch b in script.Batches)
                 foreach (TSqlStatement st in b.Statements) w.Statement(st, steps);
-            lock (cache) { if (cache.Count >= 1000) cache.Clear(); cache[tsql] = steps; }
+            if (!w.schema) lock (cache) { if (cache.Count >= 1000) cache.Clear(); cache[tsql] = steps; }
             return steps;
         }
 
