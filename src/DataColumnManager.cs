@@ -486,11 +486,11 @@ namespace Pelleren.SqlServer
                 return "列描述不可为空！";
             }
             else if (dataColumn.DataType < 0) return "数据类型不可空!";
-            else if (SqlCommon.RecordHasExist("Base_dataColumn", "dataColumncode", EscapeLiteral(dataColumn.Code) + "' and dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + ""))
+            else if (SqlCommon.RecordHasExist("(select * from Base_dataColumn where dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + "') c", "dataColumncode", dataColumn.Code))
                 return dataColumn.Code + " 列编码不能重复!";
-            else if (SqlCommon.RecordHasExist("Base_dataColumn", "dataColumnname", EscapeLiteral(dataColumn.Name) + "' and dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + ""))
+            else if (SqlCommon.RecordHasExist("(select * from Base_dataColumn where dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + "') c", "dataColumnname", dataColumn.Name))
                 return dataColumn.Name + " 列名称不能重复!";
-            else if (("Context,Table,Column,Field,Varchar,CreateBy,CreateOn,UpdateBy,UpdateOn,UpdateVersion").IndexOf(dataColumn.Code,StringComparison.OrdinalIgnoreCase) > 0)
+            else if (("Context,Table,Column,Field,Varchar,CreateBy,CreateOn,UpdateBy,UpdateOn,UpdateVersion").IndexOf(dataColumn.Code,StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return "不可使用系统保留字做列编码!";
             }
@@ -537,14 +537,14 @@ namespace Pelleren.SqlServer
                 if (dataColumn.Code != dcOriginal.Code)
                 {
                     {
-                        if (SqlCommon.RecordHasExist("base_dataColumn", "dataColumncode", EscapeLiteral(dataColumn.Code) + "' and dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + ""))
+                        if (SqlCommon.RecordHasExist("(select * from base_dataColumn where dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + "') c", "dataColumncode", dataColumn.Code))
                             return "实体编码不能重复!";
 
                     }
                 }
                 if (dataColumn.Name != dcOriginal.Name)
                 {
-                    if (SqlCommon.RecordHasExist("base_dataColumn", "dataColumnname", EscapeLiteral(dataColumn.Name) + "' and dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + ""))
+                    if (SqlCommon.RecordHasExist("(select * from base_dataColumn where dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + "') c", "dataColumnname", dataColumn.Name))
                         return "实体名称不能重复!";
                 }
                 if (dataColumn.DataType == DataTypes.Text && dataColumn.MaxLength < 1)

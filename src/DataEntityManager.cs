@@ -469,7 +469,7 @@ namespace Pelleren.SqlServer
 				return "实体编码不能重复!";
 			if (SqlCommon.RecordHasExist("Base_dataentity","dataentityname",dataEntity.Name))
 				return "实体名称不能重复!";
-			if (("Context,Table,Column,Field,Varchar,Announce,BizData,BizEntity,BizColumn,DataEntity,DataColumn,").IndexOf(dataEntity.Code+",",StringComparison.OrdinalIgnoreCase)>0)
+			if (("Context,Table,Column,Field,Varchar,Announce,BizData,BizEntity,BizColumn,DataEntity,DataColumn,").IndexOf(dataEntity.Code+",",StringComparison.OrdinalIgnoreCase)>=0)
 				return "不可使用系统保留字做实体编码!";
 			if (dataEntity.Code.Contains(" ") || (dataEntity.Code.Contains("+") || dataEntity.Code.Contains("-") || dataEntity.Code.Contains("*")) || dataEntity.Code.Contains("/"))
 				return "实体编码中不能有特殊字符,如空格或+-*/！";
@@ -521,7 +521,7 @@ namespace Pelleren.SqlServer
 				if (SqlCommon.RecordHasExist("Base_dataentity","dataentityname",dataEntity.Name))
 					return "实体名称不能重复!";
 			}
-			if (("Context,Table,Column,Field,Varchar,Announce,BizData,BizEntity,BizColumn,DataEntity,DataColumn,").IndexOf(dataEntity.Code+",",StringComparison.OrdinalIgnoreCase)>0)
+			if (("Context,Table,Column,Field,Varchar,Announce,BizData,BizEntity,BizColumn,DataEntity,DataColumn,").IndexOf(dataEntity.Code+",",StringComparison.OrdinalIgnoreCase)>=0)
 				return "不可使用系统保留字做实体编码!";
 			if (dataEntity.Code.Contains(" ") || (dataEntity.Code.Contains("+") || dataEntity.Code.Contains("-") || dataEntity.Code.Contains("*")) || dataEntity.Code.Contains("/"))
 				return "实体编码中不能有特殊字符,如空格或+-*/！";

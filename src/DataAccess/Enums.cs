@@ -4,13 +4,14 @@ namespace Pelleren.DataAccess;
 
 // One member per kind of column; the other names are aliases. Text is the ordinary character column
 // (nvarchar, formatted as String); LongString, BlobBinary, String2 and String3 are the kinds the lists
-// and query reports leave out; Int and Double are numbers.
+// and query reports leave out; Int and Double are numbers. Text 0, Number 1, YesOrNo 2: the values
+// DataEntityManager.InsertViewColumn writes.
 public enum DataTypes {
     Text = 0, String = Text, STRING = Text,
-    String2 = 1, String3 = 2, LongString = 3,
-    YesOrNo = 4, Bool = YesOrNo, Boolean = YesOrNo, BOOLEAN = YesOrNo,
+    String2 = 4, String3 = 6, LongString = 3,
+    YesOrNo = 2, Bool = YesOrNo, Boolean = YesOrNo, BOOLEAN = YesOrNo,
     Date = 5, DateTime = Date, DateTimeType = Date,
-    Number = 6, Numeric = Number, Decimal = Number, Double = Number, Int = Number, Int32 = Number, INTEGER = Number,
+    Number = 1, Numeric = Number, Decimal = Number, Double = Number, Int = Number, Int32 = Number, INTEGER = Number,
     Image = 7, Binary = 8, BlobBinary = 9, ENUM = 10, 相关文件 = 11
 }
 

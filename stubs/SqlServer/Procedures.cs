@@ -113,7 +113,7 @@ namespace Stubs.SqlServer
         static void HelpIndex(SqlServerConnection c, string table, List<Result> results)
         {
             table = table.Replace("[", "").Replace("]", "");
-            if (c.Scalar("SELECT 1 FROM sqlite_master WHERE type='table' AND name=@0 COLLATE TSQL", table) == null)
+            if (c.Scalar("SELECT 1 FROM sqlite_master WHERE type IN ('table','view') AND name=@0 COLLATE TSQL", table) == null)
                 throw SqlServerConnection.Fail("The object '" + table + "' does not exist in database '" + c.Database + "' or is invalid for this operation.");
             var res = new List<Result>();
             c.Run("SELECT l.name, l.\"unique\", l.origin, (SELECT group_concat(name, ', ') FROM (SELECT name FROM pragma_index_info(l.name) ORDER BY seqno))"

@@ -65,7 +65,7 @@ namespace Stubs.SqlServer
             var defs = cols.Select(r =>
             {
                 bool target = column.Equals((string)r[0], StringComparison.OrdinalIgnoreCase);
-                string t = target ? type : (string)r[1], name = t.Split('(', ' ')[0].ToLowerInvariant();
+                string d = (string)r[1], t = target ? type : d.Contains("(max)") ? Procedures.Quote(d) : d, name = d.Split('(', ' ')[0].ToLowerInvariant();
                 return Procedures.Quote((string)r[0]) + " " + t + (!target && new[] { "char", "varchar", "nchar", "nvarchar", "text", "ntext" }.Contains(name) ? " COLLATE TSQL" : "")
                     + (!target && (int)r[2] == 1 ? " NOT NULL" : "") + (r[3] is DBNull ? "" : " DEFAULT " + r[3]);
             }).ToList();
