@@ -191,7 +191,7 @@ namespace Pelleren.SqlServer
                         // visible plain column still counts toward the limit.
                         if (dc.DataType == DataTypes.String || dc.DataType == DataTypes.Int)
                         {
-                            selectString.Append("+' '+ " + tabname + ".[" + bcs[i].Code + "] ");
+                            selectString.Append("+' '+ cast(" + tabname + ".[" + bcs[i].Code + "] as nvarchar(max)) ");
                         }
                         columnsNum++;
                     }                    
