@@ -734,7 +734,7 @@ namespace Pelleren.SqlServer
             DataSet ds = DbAccess.Query(sql);
             if (ds.Tables[0].Rows.Count > 0)
             {
-                string fileName = path + "\\" + ds.Tables[0].Rows[0]["filename"].ToString();
+                string fileName = Path.Combine(path, ds.Tables[0].Rows[0]["filename"].ToString());
                 byte[] bFile = ds.Tables[0].Rows[0]["attachfile"] as byte[];
                 if (bFile != null)
                 {

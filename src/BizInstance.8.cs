@@ -124,7 +124,7 @@ namespace Pelleren.SqlServer
 								dc.Value = ds.Tables[0].Rows[0][refColumn.ID].ToString();
 						}
 					}
-					newToid = this.Insert(bizEntityID, dataColumns, parentID, new ArrayList(), new ArrayList());
+					newToid = this.Insert(BD.DataEntityID, dataColumns, parentID, new ArrayList(), new ArrayList());
 				}
 				else
 				{
@@ -179,7 +179,7 @@ namespace Pelleren.SqlServer
 								}
 							}
 
-							dd.Add((List<DataColumn>)subDataColumn);
+							dd.Add(((List<DataColumn>)subDataColumn).ConvertAll(c => (DataColumn)c.Clone()));
 						}
 						dataColumnss.Add(dd);
 					}

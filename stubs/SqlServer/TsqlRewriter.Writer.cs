@@ -50,6 +50,9 @@ namespace Stubs.SqlServer
                     case NamedTableReference x: return Obj(x.SchemaObject) + (x.Alias == null ? "" : " " + R(x.Alias));
                     case BinaryExpression x when x.BinaryExpressionType == BinaryExpressionType.Add && !(IsNum(x.FirstExpression) && IsNum(x.SecondExpression)):
                         return "tsql_add(" + R(x.FirstExpression) + ", " + R(x.SecondExpression) + ")";
+                    // A text literal compared with a number literal is converted to a number, as SQL Server does.
+                    case BooleanComparisonExpression x when x.FirstExpression is StringLiteral && IsNum(x.SecondExpression) || IsNum(x.FirstExpression) && x.SecondExpression is StringLiteral:
+                        return Emit(x, c => c is StringLiteral ? "CAST(" + R(c) + " AS NUMERIC)" : null);
                     case FunctionCall x: return Call(x);
                     case LeftFunctionCall x: return "substr(" + R(x.Parameters[0]) + ", 1, " + R(x.Parameters[1]) + ")";
                     case RightFunctionCall x:
