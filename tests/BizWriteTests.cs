@@ -34,8 +34,8 @@ namespace Backend.Tests
             DbAccess.Execute(sql, ps);
         }
 
-        // A table made as the designer makes it (columns "code:name:type[:auto-code rule or formula]") and its row in Base_BizData of entity beid;
-        // a detail (master given) relates its column "mid" to the master's ID.
+        // A table made as the designer makes it (columns "code:name:type[:auto-code rule or formula]") and its
+        // Base_BizData row in entity beid; a detail (master given) relates its column "mid" to the master's ID.
         BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
         {
             DataEntityManager dem = new DataEntityManager();
@@ -189,7 +189,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ChecksRejectStaleVersionDeletedRecordDuplicateAndLinkedDetails()
+        public void ChecksRejectStaleVersionMissingRecordDuplicateOtherOwnerAndLinkedDetails()
         {
             // J52
             BizData m = Entity("BE54", "T54M", "客户", null, "Name:名称:Text");
@@ -214,6 +214,11 @@ namespace Backend.Tests
             name.Value = "甲厂";
             name.OldValue = "乙厂";
             Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
+            Sql("update Base_BizEntity set OnlyOwnerChange=1,OnlyOwnerDelete=1 where ID='BE54'");
+            BizInstance clerk = new BizInstance();
+            clerk.SetContext(new CurrentContext { UserID = "u2", LoginName = "u2" });
+            Assert.Equal("只能由记录创建者 admin 修改！", clerk.CheckUpdate("BE54", key, 1));
+            Assert.Equal("只能由记录创建者 admin 删除！", clerk.CheckDelete("BE54", key));
             db.Context.SysPara["CheckSubOnDelete"] = "是";
             Assert.Equal("子表 联系人 中已经存在数据,不可删除,请先删除子表数据!", bi.CheckDelete("BE54", key));
             Assert.Equal("", bi.CheckDelete("BE54", single));
@@ -247,8 +252,8 @@ namespace Backend.Tests
             to = bi.InsertMultiTable("BE47", Row(m, ("名称", "总部")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
             bi.CopyNode("BE47", root, to);
             Assert.Equal("财务", Read(m, to + "001")["名称"]);
-            var posts = DbAccess.Query("select Post from T47D where mid='" + to + "001' order by id").Tables[0].Rows;
-            Assert.Equal(new object[] { "经理", "文员" }, posts.Cast<System.Data.DataRow>().Select(r => r[0]));
+            var posts = bi.GetSubData("BE47", d, to + "001").Tables[0].Rows.Cast<System.Data.DataRow>();
+            Assert.Equal(new object[] { "经理", "文员" }, posts.Select(r => r["岗位"]));
         }
 
         [Fact]
