@@ -69,6 +69,7 @@ namespace Pelleren.SqlServer
         public IList<RefDoc> GetRefDocTo(string frombeid, string id)
         {
             BizInstance instance=new BizInstance();
+            instance.SetContext(Context);
             BizData primaryData = instance.GetPrimaryBizData(frombeid);
             List<RefDoc> refDocs = new List<RefDoc>();
             if (!SqlCommon.TableExist("Base_RefDoc"))
@@ -108,6 +109,7 @@ namespace Pelleren.SqlServer
             BizDataManager manager = new BizDataManager();
             DataColumnManager manager2 = new DataColumnManager();
             BizInstance instance = new BizInstance();
+            instance.SetContext(Context);
             IList<BizData> allData = manager.GetAll(frombeid);
             IList<BizData> toAllData = manager.GetAll(tobeid);
             string deIDPrimaryTo = "";
@@ -436,11 +438,11 @@ namespace Pelleren.SqlServer
                                             tmpformula = tmpformula.Replace("{" + data4.Name + "}.[" + nv1.Name + "]", nv1.Value);
                                         }
                                         // When no reference was replaced the value stays empty.
-                                        // Integer and string columns get the substituted text
-                                        // without evaluation; other types are evaluated and
-                                        // rounded.
+                                        // String columns get the substituted text without
+                                        // evaluation; numbers (INTEGER is Number) are evaluated
+                                        // and rounded.
                                         if (column4.DC.Formula != tmpformula)
-                                            if (column4.DC.DataType == DataTypes.INTEGER || column4.DC.DataType == DataTypes.STRING)
+                                            if (column4.DC.DataType == DataTypes.STRING)
                                                 tmpvalue = tmpformula;
                                             else
                                                 tmpvalue = SqlCommon.GetString(ComputeExpress(tmpformula, column4.DC));
