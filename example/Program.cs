@@ -43,7 +43,11 @@ class Program
         Console.WriteLine("check before insert: '" + users.CheckAdd(user) + "'");
         Console.WriteLine("insert user: " + users.Insert(user));
         User back = users.GetByName("张三");
-        Console.WriteLine("read back: " + (back == null ? "(none)" : back.ID + " " + back.Name + " " + back.Email + " " + back.Mobile));
+        back.Email = user.Email;
+        back.Mobile = user.Mobile;
+        Console.WriteLine("update e-mail and mobile: " + users.Update(back));
+        back = users.GetByEmail("zhangsan@example.com");
+        Console.WriteLine("read back by e-mail: " + (back == null ? "(none)" : back.ID + " " + back.Name + " " + back.Mobile));
         Console.WriteLine("users: " + users.GetUserQty());
         Console.WriteLine("pinyin of 张三: " + SqlCommon.GetPinyin("张三") + ", wubi: " + SqlCommon.GetWBCode("张三", 0).ToUpper());
     }
