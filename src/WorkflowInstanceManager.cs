@@ -670,6 +670,7 @@ namespace Pelleren.SqlServer
                                 messageSends.Add(messageSend);
                             }
                             mManager.InsertMessage(messageSends);
+                            messageSends = new List<MessageSend>();
                         }
                         sqls.Add("update WF_WorkflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.WorkflowInstanceDetailID + "'");
                     }
@@ -1570,7 +1571,7 @@ namespace Pelleren.SqlServer
             totalRecord = 0;
             realRecord = 0;
             string sql = "";
-            string queryString = "select distinct b.id as [~ID~],workflowname as 审批流,WorkflowMessage as 摘要, b.StartDate as 开始时间,b.OperateDate as 处理时间,b.result as 处理结果  from wf_workflowinstance a inner join wf_workflowinstancedetail b on a.id=b.workflowinstanceid  inner join wf_workflow c on a.workflowid=c.id  left join base_user f on b.accredituser=f.userid  where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "')  and workflowactionstate<>" + (int)WorkflowActionState.Unprocessed + " order by b.id desc";
+            string queryString = "select distinct b.id as [~ID~],workflowname as 审批流,WorkflowMessage as 摘要, b.StartDate as 开始时间,b.OperateDate as 处理时间,b.result as 处理结果  from wf_workflowinstance a inner join wf_workflowinstancedetail b on a.id=b.workflowinstanceid  inner join wf_workflow c on a.workflowid=c.id  left join base_user f on b.accredituser=f.userid  where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "')  and workflowactionstate<>" + (int)WorkflowActionState.Unprocessed + "";
             if (!string.IsNullOrEmpty(orderby))
                 orderby = orderby.Replace("'", "''");
                 
@@ -1581,7 +1582,7 @@ namespace Pelleren.SqlServer
             }
             else
             {
-                sql = "EXEC dbo.p_show @QueryStr = N' " + queryString.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = ''";
+                sql = "EXEC dbo.p_show @QueryStr = N' " + queryString.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = '[~ID~] desc'";
             }
             try
             {
