@@ -757,7 +757,7 @@ namespace Pelleren.SqlServer
                     if (!detailIDHasExist(pws, pw.WorkflowInstanceDetailID))
                     {
                         User accreditUser=GetAccreditUser(userID);
-                        
+                        if (accreditUser == null) continue;
                         pw.AccreditUser = accreditUser.ID;
                         pw.AccreditUserName = accreditUser.Name;
                         if (pw.OrgSecurity)

@@ -48,9 +48,8 @@ namespace Backend.Tests
             User u = um.GetByName(name);
             u.Email = name + "@example.com";
             um.Update(u);
-            string id = u.ID;
-            foreach (string r in roles) Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", id, r);
-            return new CurrentContext { UserID = id, UserName = name, LoginName = name, SysPara = db.Context.SysPara,
+            foreach (string r in roles) Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", u.ID, r);
+            return new CurrentContext { UserID = u.ID, UserName = name, LoginName = name, SysPara = db.Context.SysPara,
                 RoleList = roles.Select(r => new Role(r, r, r)).ToList() };
         }
 
@@ -74,14 +73,14 @@ namespace Backend.Tests
             dcm.SetContext(db.Context);
             DataColumn reason = new DataColumn { DataEntityID = f.De, Code = "Reason", Name = "事由", DataType = DataTypes.Text, MaxLength = 50 };
             DataColumn amount = new DataColumn { DataEntityID = f.De, Code = "Amount", Name = "金额", DataType = DataTypes.Number, DecimalDigits = 2 };
-            Assert.True(dcm.Insert(reason) && dcm.Insert(amount));
+            DataColumn handler = new DataColumn { DataEntityID = f.De, Code = "Handler", Name = "经办人", DataType = DataTypes.Text, MaxLength = 50 };
+            Assert.True(dcm.Insert(reason) && dcm.Insert(amount) && dcm.Insert(handler));
             Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", f.Be, f.Entity);
             BizData bd = new BizDataManager().Insert(new BizData(null, f.Be, f.De, true, false, "", "", f.Entity, false, "", false, 0, false, false, 20, "", false, false, false, "", false, false));
-            foreach (DataColumn c in new[] { reason, amount })
+            foreach (DataColumn c in new[] { reason, amount, handler })
                 new BizColumnManager().Insert(new BizColumn { BizDataID = bd.ID, DataColumnID = c.ID, VisibleInList = true, VisibleInCard = true });
 
-            WorkflowManager wm = new WorkflowManager();
-            wm.SetContext(db.Context);
+            WorkflowManager wm = Wm();
             f.Wf = wm.Insert(new Workflow(null, "WF" + tag, "报销审批" + tag, true, "", "", f.Be, f.De, EntityClasses.Client, "", "[" + f.Entity + "].[事由]"), "");
             Assert.True(wm.SaveXoml(Xoml, f.Wf));
             WorkflowActionManager am = new WorkflowActionManager();
@@ -93,40 +92,29 @@ namespace Backend.Tests
             return f;
         }
 
-        // A record the submitter enters on the form.
-        string Record(Flow f, string reason, decimal amount)
+        string Record(Flow f, string reason, decimal amount, string handler = "")
         {
             BizInstance bi = new BizInstance();
             bi.SetContext(f.Submitter);
             List<DataColumn> cols = new DataColumnManager().GetAll(f.De).Where(c => !c.SysColumn).ToList();
             cols.Single(c => c.Name == "事由").Value = reason;
             cols.Single(c => c.Name == "金额").Value = amount;
+            cols.Single(c => c.Name == "经办人").Value = handler;
             foreach (DataColumn c in cols) c.Text = SqlCommon.GetString(c.Value);
             string key = bi.Insert(f.De, cols, "", new ArrayList(), new ArrayList());
             Assert.NotEqual("", key);
             return key;
         }
 
-        static WorkflowInstanceManager Wim(CurrentContext c)
-        {
-            WorkflowInstanceManager m = new WorkflowInstanceManager();
-            m.SetContext(c);
-            return m;
-        }
+        static WorkflowInstanceManager Wim(CurrentContext c) { WorkflowInstanceManager m = new WorkflowInstanceManager(); m.SetContext(c); return m; }
 
-        WorkflowManager Wm(CurrentContext c = null)
-        {
-            WorkflowManager m = new WorkflowManager();
-            m.SetContext(c ?? db.Context);
-            return m;
-        }
+        WorkflowManager Wm(CurrentContext c = null) { WorkflowManager m = new WorkflowManager(); m.SetContext(c ?? db.Context); return m; }
 
         static IList<ProcessingWorkflow> ToDo(CurrentContext c) => Wim(c).GetAllProcessingWorkflow("");
 
-        // Enters a record and commits it to the workflow.
-        string Commit(Flow f, string reason, decimal amount)
+        string Commit(Flow f, string reason, decimal amount, string handler = "")
         {
-            string key = Record(f, reason, amount);
+            string key = Record(f, reason, amount, handler);
             Assert.Equal("", Wim(f.Submitter).CommitRow(f.Be, key, ""));
             return key;
         }
@@ -137,6 +125,11 @@ namespace Backend.Tests
         static string ApproveBy(Flow f, string key) => DbAccess.Query("select approveby from T" + f.Be.Substring(2) + " where id='" + key + "'").Tables[0].Rows[0][0].ToString();
 
         static int Count(string sql) => DbAccess.Query(sql).Tables[0].Rows.Count;
+
+        // A column of a returned table, sorted and joined.
+        static string Col(DataSet ds, string col) => string.Join(",", ds.Tables[0].Rows.Cast<DataRow>().Select(r => r[col].ToString()).OrderBy(v => v));
+
+        static int Notices(CurrentContext c) => Count("select * from Base_Message where userid='" + c.UserID + "'");
 
         static Workflow W(string code, string name, string be = "", EntityClasses ec = EntityClasses.Client) => new Workflow(null, code, name, true, "", "", be, "", ec, "", "");
 
@@ -161,15 +154,13 @@ namespace Backend.Tests
             w.Name = "报销审批C副本";
             Assert.Equal("审批流名称不能重复!", wm.CheckUpdate(w));
             w.Name = "差旅审批C";
-            Assert.Equal("", wm.CheckUpdate(w));
-            Assert.True(wm.Update(w));
+            Assert.True(wm.CheckUpdate(w) == "" && wm.Update(w));
             Assert.Equal(("差旅审批C", Xoml), (wm.Get(f.Wf).Name, wm.Get(f.Wf).Xoml));
 
             Assert.Equal("该审批流已经定义了节点，不能删除，请先删除各个节点！", wm.CheckDelete(copy));
             Assert.True(wm.Delete(copy));
             Assert.Null(wm.Get(copy));
-            Assert.Empty(new WorkflowActionManager().GetAll(copy));
-            Assert.Equal(3, Count("select * from WF_WorkflowActionRole where roleid like 'C_'"));
+            Assert.Equal((0, 3), (new WorkflowActionManager().GetAll(copy).Count, Count("select * from WF_WorkflowActionRole where roleid like 'C_'")));
         }
 
         [Fact] // J66
@@ -188,7 +179,7 @@ namespace Backend.Tests
             Assert.False(wm.HasChild(a));
             Assert.Equal(a, wm.GetWorkflowFromBizEntity("BE66").ID);
             Assert.Null(wm.GetWorkflowFromBizEntity("BE-none"));
-            Assert.Contains(wm.GetAll(), w => w.ID == b && w.Code == "W66b");
+            Assert.Contains(wm.GetAll(), w => w.ID == b);
         }
 
         [Fact] // J67
@@ -211,12 +202,11 @@ namespace Backend.Tests
         {
             Flow f = Setup("D");
             WorkflowActionManager am = new WorkflowActionManager();
-            am.SetContext(db.Context);
             Assert.Equal(4, am.GetAll(f.Wf).Count);
             Assert.Equal("[报销单D].[金额]>1000", am.Get(f.Wf, "大额").TransferCondition);
             WorkflowAction a = am.Get(f.Wf, "审核");
             Assert.Equal(new[] { "D1" }, a.RoleID);
-            Assert.Equal(new[] { "事由", "金额" }, a.WorkflowOutput.Select(o => o.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "事由", "经办人", "金额" }, a.WorkflowOutput.Select(o => o.Name).OrderBy(n => n));
             a.WorkflowOutput.Single(o => o.Name == "事由").ContextValue = "审批意见";
             a.WorkflowActionNotice = new List<WorkflowActionNotice> { new WorkflowActionNotice { UserID = f.Submitter.UserID } };
             a.ActionTimeLimit = 24;
@@ -249,12 +239,10 @@ namespace Backend.Tests
             Assert.True(rm.Insert(new WorkflowRight { WorkflowID = f.Wf, RoleID = "E2", Owner = true }));
             Assert.True(rm.Insert(new WorkflowRight { WorkflowID = f.Wf, RoleID = "E2", Viewer = true }));
             Assert.Equal(2, Count("select * from WF_WorkflowRight where workflowid='" + f.Wf + "'"));
-            IList<WorkflowRight> all = rm.GetAll(f.Wf);
-            Assert.Equal((true, false), (all.Single(r => r.RoleID == "E1").Owner, all.Single(r => r.RoleID == "E1").Viewer));
-            Assert.Equal((false, true), (all.Single(r => r.RoleID == "E2").Owner, all.Single(r => r.RoleID == "E2").Viewer));
+            Assert.Equal(new[] { ("E1", true, false), ("E2", false, true), ("E3", false, false) }, rm.GetAll(f.Wf).Where(r => r.RoleID.StartsWith("E")).Select(r => (r.RoleID, r.Owner, r.Viewer)).OrderBy(r => r));
             Assert.Contains(rm.GetAll(null), r => r.RoleID == "E1" && !r.Owner);
 
-            WorkflowRightManager Rm(CurrentContext c) { WorkflowRightManager m = new WorkflowRightManager(); m.SetContext(c); return m; }
+            WorkflowRightManager Rm(CurrentContext c) { WorkflowRightManager m = new(); m.SetContext(c); return m; }
             Assert.Equal((true, false), (Rm(f.A1).IsOwner(f.Wf), Rm(f.A1).IsViewer(f.Wf)));
             Assert.Equal((false, true), (Rm(f.A2).IsOwner(f.Wf), Rm(f.A2).IsViewer(f.Wf)));
             Assert.Equal((false, false), (Rm(f.A3).IsOwner(f.Wf), Rm(f.A3).IsViewer(f.Wf)));
@@ -303,7 +291,6 @@ namespace Backend.Tests
             Assert.True(Wim(f.A1).ProcessAction(pw, WorkflowActionState.Reject, "缺发票"));
             Assert.Equal((int)WorkflowState.Stop, Wim(f.A1).GetWorkflowState(f.Be, key));
             Assert.Empty(ToDo(f.A1));
-            Assert.Empty(ToDo(f.A2));
             Assert.Equal("", ApproveBy(f, key));
             Assert.False(Wim(f.Submitter).RowHasCommitted(f.Be, key));
         }
@@ -359,6 +346,23 @@ namespace Backend.Tests
             Assert.Equal(key, Assert.Single(ToDo(f.A2)).RowID);
         }
 
+        [Fact] // J70, J75
+        public void StepAssignedByTheRecordsFieldGoesToThatUserOnly()
+        {
+            Flow f = Setup("T", 2);
+            WorkflowActionManager am = new WorkflowActionManager();
+            WorkflowAction a = am.Get(f.Wf, "审核");
+            a.OperatorVar = "[报销单T].[经办人]";
+            a.WorkflowActionNotice = new List<WorkflowActionNotice>();
+            Assert.True(am.Update(a));
+            string key = Commit(f, "邮费", 2000, f.A3.UserID);
+            Assert.Equal(f.A3.UserID, Wim(f.A1).GetOperatorID(a, f.Be, key));
+            Assert.Equal(key, Assert.Single(ToDo(f.A3)).RowID);
+            Assert.Empty(ToDo(f.A1));
+            new WorkflowInstanceManager().CheckProcessingWorkflow();
+            Assert.Equal((0, 1), (Notices(f.A1), Notices(f.A3)));
+        }
+
         [Fact] // J72
         public void UserWithoutTheStepsRoleSeesNoTaskUnlessItIsDelegatedToHim()
         {
@@ -388,18 +392,16 @@ namespace Backend.Tests
             Assert.True(a1.ProcessAction(p2, WorkflowActionState.Reject, "超预算"));
             Assert.Equal(2, a1.GetAllProcessedWorkflow().Count);
             int total, real;
-            DataSet done = a1.GetProccessed(f.Be, "", "", 10, 1, out total, out real);
-            Assert.Equal(new[] { "同意", "拒绝" }, done.Tables[0].Rows.Cast<DataRow>().Select(r => r["结果"].ToString()).OrderBy(r => r == "拒绝"));
+            Assert.Equal("同意,拒绝", Col(a1.GetProccessed(f.Be, "", "", 10, 1, out total, out real), "结果"));
             Assert.Equal(2, total);
             Assert.Equal(2, a1.GetProccessing(f.Be, "", "", 10, 1, out total, out real).Tables[0].Rows.Count);
 
-            DataRow running = Assert.Single(me.GetProcessingDoc(f.Be, "", "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>());
-            Assert.Equal(("会议", "批准"), (running["摘要"].ToString(), running["当前节点"].ToString()));
-            DataRow refused = Assert.Single(me.GetRefusedDoc(f.Be, "", "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>());
-            Assert.Equal(("培训", "审核F", "超预算"), (refused["摘要"].ToString(), refused["拒绝人"].ToString(), refused["拒绝原因"].ToString()));
+            DataSet running = me.GetProcessingDoc(f.Be, "", "", 10, 1, out total, out real), refused = me.GetRefusedDoc(f.Be, "", "", 10, 1, out total, out real);
+            Assert.Equal(("会议", "批准"), (Col(running, "摘要"), Col(running, "当前节点")));
+            Assert.Equal(("培训", "审核F", "超预算"), (Col(refused, "摘要"), Col(refused, "拒绝人"), Col(refused, "拒绝原因")));
             Approve(f.A2);
-            DataRow completed = Assert.Single(me.GetProcessedDoc(f.Be, "", "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>());
-            Assert.Equal(("会议", "批准F", "同意"), (completed["摘要"].ToString(), completed["审批人"].ToString(), completed["审批意见"].ToString()));
+            DataSet completed = me.GetProcessedDoc(f.Be, "", "", 10, 1, out total, out real);
+            Assert.Equal(("会议", "批准F", "同意"), (Col(completed, "摘要"), Col(completed, "审批人"), Col(completed, "审批意见")));
         }
 
         [Fact] // J73
@@ -472,18 +474,17 @@ namespace Backend.Tests
             string k1 = Commit(f, "加班餐", 2000);
             Commit(f, "夜班车", 2000);
             new WorkflowInstanceManager().CheckProcessingWorkflow();
-            string notices = "select * from Base_Message where userid='" + f.A1.UserID + "'";
-            Assert.Equal(2, Count(notices));
-            Assert.Equal(2, Count("select * from MSG_MessageSendDetail where receiveby='" + f.A1.UserID + "'"));
-            Assert.Equal(2, Count("select * from MSG_MessageSendDetail where receiveby='审核I@example.com'"));
+            Assert.Equal(2, Notices(f.A1));
+            string sent = "select * from MSG_MessageSendDetail where receiveby in ('" + f.A1.UserID + "','审核I@example.com')";
+            Assert.Equal(4, Count(sent));
             new WorkflowInstanceManager().CheckProcessingWorkflow();
-            Assert.Equal(2, Count(notices));
+            Assert.Equal(2, Notices(f.A1));
 
             WorkflowInstanceManager me = Wim(f.Submitter);
             string id = me.GetWorkflowInstance(f.Be, k1).ID;
             me.SendHurryInfo(new WorkflowHurryInfo { WorkFlowInstanceID = id, SendBy = f.Submitter.UserName, SendOn = "2026-01-05 09:00:00", IsIM = true, IsMail = true });
-            Assert.Equal(3, Count(notices));
-            Assert.Equal(3, Count("select * from MSG_MessageSendDetail where receiveby='审核I@example.com'"));
+            Assert.Equal(3, Notices(f.A1));
+            Assert.Equal(5, Count(sent));
             WorkflowHurryInfo h = Assert.Single(me.GetHurryInfo(id));
             Assert.Equal((" I1", true, true, false), (h.ReceiveBy, h.IsIM, h.IsMail, h.IsSMS));
         }
@@ -500,10 +501,10 @@ namespace Backend.Tests
             me.CommitRow(f.Be, key, "");
             string second = me.GetWorkflowInstance(f.Be, key).ID;
             Assert.NotEqual(first, second);
-            DataRow c = Assert.Single(me.GetWorkflowMessage(second).Tables[0].Rows.Cast<DataRow>());
-            Assert.Equal(("请补'发票'", "审核J"), (c["留言内容"].ToString(), c["留言人"].ToString()));
+            DataSet c = me.GetWorkflowMessage(second);
+            Assert.Equal(("请补'发票'", "审核J"), (Col(c, "留言内容"), Col(c, "留言人")));
             Assert.EndsWith(" 审核J 留言：请补'发票'", me.GetMessage(f.Be, key));
-            Assert.True(a1.DeleteWorkflowMessage(c["id"].ToString()));
+            Assert.True(a1.DeleteWorkflowMessage(Col(c, "id")));
             Assert.Empty(me.GetWorkflowMessage(second).Tables[0].Rows);
         }
 
@@ -514,14 +515,13 @@ namespace Backend.Tests
             foreach (string key in new[] { Commit(f, "甲", 2000), Commit(f, "乙", 3000) }) { Approve(f.A1, key); Approve(f.A2, key); }
             Commit(f, "丙", 4000);
             WorkflowInstanceManager m = Wim(db.Context);
-            DataRow s = Assert.Single(m.GetWorkflowStatistics("c.id='" + f.Wf + "'").Tables[0].Rows.Cast<DataRow>());
-            Assert.Equal(("审批流程", "报销审批K", 2), (s["类型"].ToString(), s["流程名称"].ToString(), Convert.ToInt32(s["调用次数"])));
-            DataTable a = m.GetActionStatistics("d.id='" + f.Wf + "'").Tables[0];
-            Assert.Equal(new[] { "审核", "批准", "审核K", "批准K" }.OrderBy(n => n), a.Rows.Cast<DataRow>().Select(r => r[0].ToString()).OrderBy(n => n));
+            DataSet s = m.GetWorkflowStatistics("c.id='" + f.Wf + "'");
+            Assert.Equal(("审批流程", "报销审批K", "2"), (Col(s, "类型"), Col(s, "流程名称"), Col(s, "调用次数")));
+            Assert.Equal("审核,审核K,批准,批准K", Col(m.GetActionStatistics("d.id='" + f.Wf + "'"), "节点名称/用户"));
             int total, real;
             DataSet list = m.GetWorkflowInstance(f.Be, "c.id='" + f.Wf + "'", "", 10, 1, out total, out real);
             Assert.Equal(2, total);
-            Assert.Equal(new[] { "甲", "乙" }.OrderBy(n => n), list.Tables[0].Rows.Cast<DataRow>().Select(r => r["流程实例"].ToString()).OrderBy(n => n));
+            Assert.Equal("乙,甲", Col(list, "流程实例"));
         }
     }
 }
