@@ -475,7 +475,7 @@ namespace Backend.Tests
             Commit(f, "夜班车", 2000);
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(2, Notices(f.A1));
-            string sent = "select * from MSG_MessageSendDetail where receiveby in ('" + f.A1.UserID + "','审核I@example.com')";
+            string sent = "select * from MSG_MessageSendDetail where receiveby in ('" + f.A1.UserName + "','审核I@example.com')";
             Assert.Equal(4, Count(sent));
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(2, Notices(f.A1));
@@ -484,7 +484,7 @@ namespace Backend.Tests
             string id = me.GetWorkflowInstance(f.Be, k1).ID;
             me.SendHurryInfo(new WorkflowHurryInfo { WorkFlowInstanceID = id, SendBy = f.Submitter.UserName, SendOn = "2026-01-05 09:00:00", IsIM = true, IsMail = true });
             Assert.Equal(3, Notices(f.A1));
-            Assert.Equal(5, Count(sent));
+            Assert.Equal(6, Count(sent));
             WorkflowHurryInfo h = Assert.Single(me.GetHurryInfo(id));
             Assert.Equal((" I1", true, true, false), (h.ReceiveBy, h.IsIM, h.IsMail, h.IsSMS));
         }
