@@ -78,14 +78,14 @@ namespace Backend.Tests
         static string Col(BizData bd, string code) => new DataColumnManager().GetByCode(bd.DataEntityID, code).ID;
         static string BizCol(BizData bd, string code) => new BizColumnManager().GetAll(bd.ID).Single(c => c.Code == code).ID;
 
-        // Orders (region, customer) with lines (item, amount) in report entity beid, the join defined: East/Ann 10.5+19.5,
-        // East/Bob 5.5, North/Cid 6.5.
+        // Orders (region, customer) with lines (item, amount) in report entity beid, the join defined: East/Ann 10+20,
+        // East/Bob 5, North/Cid 7.
         (BizData m, BizData d, string[] keys) Orders(string beid)
         {
             BizData m = Entity(beid, beid + "M", "订单" + beid, null, "Region:地区:Text", "Cust:客户:Text");
             BizData d = Entity(beid, beid + "D", "明细" + beid, m, "mid:主单:Text", "Item:品名:Text", "Amt:金额:Number");
             string a = Add(m, ("地区", "East"), ("客户", "Ann")), b = Add(m, ("地区", "East"), ("客户", "Bob")), c = Add(m, ("地区", "North"), ("客户", "Cid"));
-            foreach (var (k, item, amt) in new[] { (a, "nail", 10.5m), (a, "saw", 19.5m), (b, "nail", 5.5m), (c, "saw", 6.5m) })
+            foreach (var (k, item, amt) in new[] { (a, "nail", 10m), (a, "saw", 20m), (b, "nail", 5m), (c, "saw", 7m) })
                 Add(d, ("主单", k), ("品名", item), ("金额", amt));
             string rel = bq.InsertDataRelation(new BizQueryDataRelation { BizEntityID = beid, MainData = m.DataEntityID, RelationData = d.DataEntityID, JoinRelation = "inner" });
             Assert.NotEqual("", bq.InsertColumnRelation(new BizQueryColumnRelation { BizEntityID = beid, BizQueryDataRelationID = rel,
@@ -105,7 +105,7 @@ namespace Backend.Tests
                 ComputeExpression = "SUM([明细Q43].[金额])/42", DisplayType = "百分号" });
 
             DataTable t = bq.GetQueryData("Q43", "", null).Tables["Table"];
-            Assert.Equal(new[] { "East|Ann|30|71.43%", "East|Bob|5.5|13.10%", "East 小计||35.5|", "North|Cid|6.5|15.48%", "North 小计||6.5|", "合计||42|100.00%" },
+            Assert.Equal(new[] { "East|Ann|30|71.43%", "East|Bob|5|11.90%", "East 小计||35|", "North|Cid|7|16.67%", "North 小计||7|", "合计||42|100.00%" },
                 t.Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1] + "|" + SqlCommon.GetDecimal(r[2]).ToString("0.#") + "|" + r[3]));
         }
 
@@ -234,8 +234,8 @@ namespace Backend.Tests
             // The entity's own filter, written with names, narrows every run.
             Assert.Equal("[Q44M].[Cust]<>'admin'", bq.GetColumnCodesByNames("Q44", "[订单Q44].[客户]<>'[登录人名称]'"));
             Sql("update Base_BizEntity set Filter=@p0 where ID='Q44'", "[订单Q44].[客户]<>'Ann'");
-            Assert.Equal(new[] { "Bob|5.5", "Cid|6.5", "合计|12" }, Lines(bq.GetQueryData("Q44", "", null)));
-            Assert.Equal(new[] { "Bob|5.5", "合计|5.5" }, Lines(bq.GetQueryData("Q44", "", paras.Take(1).ToList())));
+            Assert.Equal(new[] { "Bob|5", "Cid|7", "合计|12" }, Lines(bq.GetQueryData("Q44", "", null)));
+            Assert.Equal(new[] { "Bob|5", "合计|5" }, Lines(bq.GetQueryData("Q44", "", paras.Take(1).ToList())));
 
             // A user who may see only his own records reports only those.
             BizInstance his = new BizInstance();

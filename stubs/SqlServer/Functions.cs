@@ -34,6 +34,8 @@ namespace Stubs.SqlServer
             var s = c.Sqlite;
             s.CreateCollation("TSQL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
             s.CreateFunction("tsql_add", (object a, object b) => Add(a, b), true);
+            s.CreateFunction("tsql_dec", (object a, long scale) => a is long || a is double
+                ? Math.Round(Convert.ToDecimal(a, Inv), (int)scale, MidpointRounding.AwayFromZero).ToString("F" + scale, Inv) : N(a) ? null : Str(a), true);
             s.CreateFunction("len", (object a) => N(a) ? null : (object)(long)Str(a).TrimEnd(' ').Length, true);
             s.CreateFunction("isnumeric", (object a) => a is long || a is double
                 || a is string t && double.TryParse(t.Replace("$", ""), NumberStyles.Any, Inv, out _) ? 1L : 0L, true);
@@ -169,7 +171,7 @@ CREATE TEMP VIEW master_sysprocesses AS SELECT value->>0 AS spid, value->>1 AS d
         static object ColType(string decl, string what)
         {
             string[] parts = (decl ?? "").Split('(', ',', ')');
-            if (!Types.TryGetValue(parts[0].Trim(), out var t)) return null;
+            if (!Types.TryGetValue(parts[0].Trim().Split(' ')[0], out var t)) return null;   // "decimal real(18,2)" is a decimal
             string arg = parts.Length > 1 ? parts[1].Trim() : "";
             int n = arg.Equals("max", StringComparison.OrdinalIgnoreCase) ? -1 : arg == "" ? (t.id == 106 || t.id == 108 ? 18 : 1) : int.Parse(arg);
             switch (what)

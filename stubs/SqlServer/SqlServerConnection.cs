@@ -126,12 +126,12 @@ namespace Stubs.SqlServer
             return changes;
         }
 
-        // The column names of a table or view; none when there is no such object.
-        internal ICollection<string> ColumnsOf(string table)
+        // The columns of a table or view with their declared types; none when there is no such object.
+        internal IDictionary<string, string> ColumnsOf(string table)
         {
             var res = new List<Result>();
-            Run("SELECT name FROM pragma_table_info(@0)", n => table, res);
-            return new HashSet<string>(res[0].Rows.Select(r => r[0].ToString()), StringComparer.OrdinalIgnoreCase);
+            Run("SELECT name, type FROM pragma_table_info(@0)", n => table, res);
+            return res[0].Rows.ToDictionary(r => r[0].ToString(), r => r[1].ToString(), StringComparer.OrdinalIgnoreCase);
         }
 
         internal object Scalar(string sql, params object[] args)
@@ -163,26 +163,29 @@ namespace Stubs.SqlServer
             }
         }
 
-        // Column types as SQL Server gives them: from the declared type, else from the first non-null value.
+        // Column types as SQL Server gives them: from the declared type (its first word: "decimal real(18,2)" is a
+        // decimal), else from the values: reals are decimals (sums and averages of decimal columns), whole numbers int.
         static Result Settle(Result r)
         {
             for (int c = 0; c < r.Types.Length; c++)
             {
-                string decl = (r.Decl[c] ?? "").ToLowerInvariant(), name = decl.Split('(')[0].Trim();
+                string decl = (r.Decl[c] ?? "").ToLowerInvariant(), name = decl.Split('(')[0].Trim().Split(' ')[0];
                 int scale = name == "money" || name == "smallmoney" ? 4 : 0, comma = decl.IndexOf(',');
                 if (comma > 0) scale = int.Parse(decl.Substring(comma + 1).TrimEnd(')', ' '));
                 Type t = Declared(name);
                 if (t == null)
                 {
                     object v = r.Rows.Select(row => row[c]).FirstOrDefault(x => !(x is DBNull));
-                    t = v is long ? (r.Rows.All(row => !(row[c] is long l) || l == (int)l) ? typeof(int) : typeof(long))
-                        : v is double ? typeof(double) : v is byte[] ? typeof(byte[]) : typeof(string);
+                    t = r.Rows.Any(row => row[c] is double) && (v is long || v is double) ? typeof(decimal)
+                        : v is long ? (r.Rows.All(row => !(row[c] is long l) || l == (int)l) ? typeof(int) : typeof(long))
+                        : v is byte[] ? typeof(byte[]) : typeof(string);
+                    decl = null;
                 }
                 r.Types[c] = t;
                 foreach (var row in r.Rows)
                 {
                     row[c] = Conv(row[c], t);
-                    if (t == typeof(decimal) && row[c] is decimal d) row[c] = Math.Round(d, scale, MidpointRounding.AwayFromZero) + new decimal(0, 0, 0, false, (byte)scale);
+                    if (t == typeof(decimal) && decl != null && row[c] is decimal d) row[c] = Math.Round(d, scale, MidpointRounding.AwayFromZero) + new decimal(0, 0, 0, false, (byte)scale);
                 }
             }
             return r;

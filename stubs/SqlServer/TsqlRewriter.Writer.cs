@@ -13,9 +13,10 @@ namespace Stubs.SqlServer
         sealed class Writer
         {
             public string s;
-            public Func<string, ICollection<string>> columns;
+            public Func<string, IDictionary<string, string>> columns;
             public bool schema;
             List<NamedTableReference> scope;
+            QuerySpecification query;
             readonly List<(int Start, int End, string Text)> cuts = new List<(int, int, string)>();
 
             string Src(TSqlFragment f) => s.Substring(f.StartOffset, f.FragmentLength);
@@ -66,13 +67,17 @@ namespace Stubs.SqlServer
                     case ConvertCall x: return Cast(x.DataType, x.Parameter);
                     case TryConvertCall x: return Cast(x.DataType, x.Parameter);
                     case QualifiedJoin x when columns != null: return Emit(x, c => c == x.SearchCondition ? On(x) : null);
+                    case QuerySpecification x when x != query:
+                        var q = query;
+                        query = x;
+                        try { return R(x); } finally { query = q; }
                     case QuerySpecification x when scope != null:
                         var outer = scope;
                         scope = null;
                         try { return R(x); } finally { scope = outer; }
                     case ColumnReferenceExpression x when scope != null && x.ColumnType == ColumnType.Regular && x.MultiPartIdentifier?.Count == 1:
                         schema = true;
-                        var owners = scope.Where(t => columns(t.SchemaObject.BaseIdentifier.Value).Contains(x.MultiPartIdentifier[0].Value)).ToList();
+                        var owners = scope.Where(t => columns(t.SchemaObject.BaseIdentifier.Value).ContainsKey(x.MultiPartIdentifier[0].Value)).ToList();
                         return owners.Count == 1 ? (owners[0].Alias != null ? R(owners[0].Alias) : Obj(owners[0].SchemaObject)) + "." + R(x.MultiPartIdentifier[0]) : null;
                     case ColumnReferenceExpression x when x.MultiPartIdentifier?.Count > 2:
                         return string.Join(".", x.MultiPartIdentifier.Identifiers.Skip(x.MultiPartIdentifier.Count - 2).Select(R));
@@ -143,7 +148,8 @@ namespace Stubs.SqlServer
                 return Emit(x, c => c == x.FunctionName ? name ?? R(c) : part && c == ps[0] ? Quote(Src(c).ToLowerInvariant()) : null, x.FunctionName.StartOffset);
             }
 
-            // CAST/CONVERT by target type; decimal rounds to its scale, and cast(cast(x as decimal(p,s)) as varchar) prints s decimals.
+            // CAST/CONVERT by target type; decimal rounds to its scale, and a decimal (cast(x as decimal(p,s)) or a decimal(p,s)
+            // column) cast to text prints s decimals.
             string Cast(DataTypeReference t, ScalarExpression p)
             {
                 var o = (t as SqlDataTypeReference)?.SqlDataTypeOption ?? SqlDataTypeOption.None;
@@ -152,6 +158,8 @@ namespace Stubs.SqlServer
                 while (inner is ParenthesisExpression pe) inner = pe.Expression;
                 if (IsText(t) && inner is CastCall ic && Scale(ic.DataType) is int sc && sc > 0)
                     return "printf('%." + sc + "f', " + R(ic.Parameter) + ")";
+                if (IsText(t) && inner is ColumnReferenceExpression cr && ColumnScale(cr) is int cs)
+                    return "tsql_dec(" + R(inner) + ", " + cs + ")";
                 string x = R(p);
                 if (IsText(t))
                     return ps.Count == 1 && ps[0] is IntegerLiteral ? "substr(CAST(" + x + " AS TEXT), 1, " + ps[0].Value + ")" : "CAST(" + x + " AS TEXT)";
@@ -178,10 +186,26 @@ namespace Stubs.SqlServer
                 return ps.Count > 1 ? int.Parse(ps[1].Value, CultureInfo.InvariantCulture) : 0;
             }
 
+            // The decimals SQL Server prints for a decimal/money column (declared "decimal real(p,s)", see Type) of a table in
+            // the query's FROM, else null.
+            int? ColumnScale(ColumnReferenceExpression c)
+            {
+                IList<Identifier> ids = c.MultiPartIdentifier?.Identifiers;
+                if (query?.FromClause == null || columns == null || ids == null) return null;
+                schema = true;
+                string qual = ids.Count > 1 ? ids[ids.Count - 2].Value : null, decl = query.FromClause.TableReferences.SelectMany(Tables)
+                    .Where(r => qual == null || Eq(qual, r.Alias?.Value ?? r.SchemaObject.BaseIdentifier.Value))
+                    .Select(r => columns(r.SchemaObject.BaseIdentifier.Value).TryGetValue(ids.Last().Value, out string d) ? d : null).FirstOrDefault(d => d != null);
+                if (decl == null || !decl.Split('(')[0].EndsWith(" real")) return null;
+                return decl.Contains(',') ? int.Parse(decl.Split(',')[1].TrimEnd(')', ' ')) : decl.Contains("money") ? 2 : 0;
+            }
+
             // A declared type as written; (max) is kept by quoting the whole type name, which SQLite reports back as is.
+            // decimal/numeric/money get the word "real" (e.g. "decimal real(18,2)"): SQLite's REAL affinity keeps whole
+            // values as reals, so they divide as SQL Server's decimals do, and the stand-in still reads the type as decimal.
             static string Type(DataTypeReference t)
             {
-                string n = t.Name.BaseIdentifier.Value;
+                string n = t.Name.BaseIdentifier.Value + (Scale(t) != null ? " real" : "");
                 IList<Literal> ps = (t as ParameterizedDataTypeReference)?.Parameters;
                 if (ps == null || ps.Count == 0) return n;
                 n += "(" + string.Join(",", ps.Select(p => p is MaxLiteral ? "max" : p.Value)) + ")";

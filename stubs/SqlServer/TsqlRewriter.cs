@@ -31,8 +31,8 @@ namespace Stubs.SqlServer
             ["GetDocCode"] = docCode,
         };
 
-        // columns: a table's column names (binding ON clauses needs them; a text so rewritten is not cached).
-        public static List<SqlStep> Rewrite(string tsql, Func<string, ICollection<string>> columns = null)
+        // columns: a table's columns and declared types (binding ON clauses and printing decimals need them; a text so rewritten is not cached).
+        public static List<SqlStep> Rewrite(string tsql, Func<string, IDictionary<string, string>> columns = null)
         {
             lock (cache) if (cache.TryGetValue(tsql, out List<SqlStep> hit)) return hit;
             var script = (TSqlScript)new TSql160Parser(false).Parse(new StringReader(tsql), out IList<ParseError> errors);
