@@ -309,7 +309,7 @@ namespace Pelleren.SqlServer
                 "  and (b.operatorid is null or b.operatorid='' or b.operatorid='" + Context.UserID + "') and " +
                 " b.Bizflowinstanceid+b.Bizflowactionid not in " +
                 " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK) where operatorid='" + Context.UserID +
-                "' and (Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + "))";
+                "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + " and (b.operatorid is null or b.operatorid=''))";
             sql += " order by b.startdate desc ";
             DataTable dt = DbAccess.Query(sql).Tables[0];
             BizInstance bi = new BizInstance();
@@ -483,7 +483,7 @@ namespace Pelleren.SqlServer
                 "  and (b.operatorid is null or b.operatorid='' or b.operatorid='" + Context.UserID + "') and " +
                 " b.Bizflowinstanceid+b.Bizflowactionid not in " +
                 " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK) where operatorid='" + Context.UserID +
-                "' and (Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + ")) and RoleFromBizEntity=''";
+                "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + " and (b.operatorid is null or b.operatorid='')) and RoleFromBizEntity=''";
             sql += " order by b.startdate desc";
             DataTable dt = DbAccess.Query(sql).Tables[0];
             for (int i = 0; i < dt.Rows.Count; i++)
@@ -518,7 +518,7 @@ namespace Pelleren.SqlServer
                 " b.Bizflowinstanceid+b.Bizflowactionid not in " +
                 " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK) " +
                 " where operatorid='" + Context.UserID +
-                "' and (Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + "))";
+                "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + " and (b.operatorid is null or b.operatorid=''))";
             sql += " order by b.startdate desc ";
             DataTable dt = DbAccess.Query(sql).Tables[0];
             for (int i = 0; i < dt.Rows.Count; i++)
@@ -669,7 +669,7 @@ namespace Pelleren.SqlServer
                 " b.Bizflowinstanceid+b.Bizflowactionid not in " +
                 " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK)" +
                 " where operatorid='" + Context.UserID +
-                "' and (Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + ")) and RoleFromBizEntity=''";
+                "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + " and (b.operatorid is null or b.operatorid='')) and RoleFromBizEntity=''";
             if (!string.IsNullOrEmpty(condition))
                 sql += " and " + condition;
             sql += " order by b.startdate desc";
@@ -736,7 +736,7 @@ namespace Pelleren.SqlServer
                  " where (e.roleid in (" + roleString + ") or b.operatorid='" + userid + "') and Bizflowstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)BizflowActionState.Undefined +
                  "  and (b.operatorid is null or b.operatorid='' or b.operatorid='" + userid + "') " +
                  " and b.Bizflowinstanceid+b.Bizflowactionid not in" + " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK) where operatorid='" + userid +
-                 "' and Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + ") and RoleFromBizEntity=''";
+                 "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + " and (b.operatorid is null or b.operatorid='')) and RoleFromBizEntity=''";
 
                 if (!string.IsNullOrEmpty(condition))
                     sql += " and " + condition;
@@ -1056,6 +1056,7 @@ namespace Pelleren.SqlServer
                                 message.Add(m);
                             }
                             mm.InsertMessage(message);
+                            message = new List<MessageSend>();
                         }
 
                         listSql.Add("update WF_BizflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.BizflowInstanceDetailID + "'");
@@ -1088,7 +1089,7 @@ namespace Pelleren.SqlServer
             DataSet ds = DbAccess.Query(sql, parameters);
             string orgParent = ds.Tables[0].Rows[0][0].ToString();
 
-            sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  ,h.status" +
+            sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,a.rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  ,h.status" +
                 " from wf_Bizflowinstance a WITH(NOLOCK) inner join wf_Bizflowinstancedetail b WITH(NOLOCK) on a.id=b.Bizflowinstanceid" +
                 " inner join wf_Bizflow c on a.Bizflowid=c.id" +
                 " inner join wf_Bizflowaction d on b.Bizflowactionid=d.id" +
@@ -1100,7 +1101,7 @@ namespace Pelleren.SqlServer
                 "  and (b.operatorid is null or b.operatorid='') and " +
                 " b.Bizflowinstanceid+b.Bizflowactionid not in " +
                 " (select Bizflowinstanceid+Bizflowactionid from wf_Bizflowinstancedetail WITH(NOLOCK) where operatorid='" + userID +
-                "' and (Bizflowactionstate=" + (int)(BizflowState.Running) + " and Bizflowactionstate=" + (int)(BizflowState.Complete) + "))";
+                "' and Bizflowactionstate=" + (int)BizflowActionState.Successful + ")";
             DataTable dt = DbAccess.Query(sql).Tables[0];
             for (int i = 0; i < dt.Rows.Count; i++)
             {
@@ -1126,7 +1127,7 @@ namespace Pelleren.SqlServer
 
             if (roleString != "")
             {
-                sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage    ,h.status" +
+                sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,a.rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage    ,h.status" +
                 " from wf_Bizflowinstance a WITH(NOLOCK) inner join wf_Bizflowinstancedetail b WITH(NOLOCK) on a.id=b.Bizflowinstanceid" +
                 " inner join wf_Bizflow c on a.Bizflowid=c.id" +
                 " inner join wf_Bizflowaction d on b.Bizflowactionid=d.id" +
@@ -1155,7 +1156,7 @@ namespace Pelleren.SqlServer
             }
 
             string toUserid = "'" + userID + "'";
-            sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  " +
+            sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,a.rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  " +
                 ",h.status from wf_Bizflowinstance a WITH(NOLOCK) " +
                 " inner join wf_Bizflowinstancedetail b WITH(NOLOCK) on a.id=b.Bizflowinstanceid" +
                 " inner join wf_Bizflow c on a.Bizflowid=c.id" +
@@ -2762,8 +2763,8 @@ namespace Pelleren.SqlServer
                 if (!string.IsNullOrEmpty(sql)) sql += " and " + bizData.Name + ".id='" + rowID + "' ";
                 else sql = " " + bizData.Name + ".id='" + rowID + "'";
 
-                ds = bizInstance.GetDataIDByConditionIgnoreFilter(bizEntityID, sql, "", bcs, select);
-                if (ds.Tables[0].Rows.Count > 0)
+                DataSet dsData = bizInstance.GetDataIDByConditionIgnoreFilter(bizEntityID, sql, "", bcs, select);
+                if (dsData.Tables[0].Rows.Count > 0)
                 {
                     return ProcessAction(GetProcessingBizflow(ds.Tables[0].Rows[0][0].ToString()),
                     BizflowActionState.Successful, "业务自动流转", bizEntityID, rowID);
