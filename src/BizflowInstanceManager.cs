@@ -1187,7 +1187,7 @@ namespace Pelleren.SqlServer
             {
 
                 toUserid = "'" + FromUserID + "'";
-                sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  " +
+                sql = "select distinct a.Bizflowid,Bizflowname,messagedesc,a.bizentityid,a.id as Bizflowinstanceid,b.id as Bizflowinstancedetailid,a.rowid,b.Bizflowactionid,actionname,accredituser,f.username as accreditusername ,g.orgsecurity,e.roleid,b.deliverby,b.operatorid,b.StartDate,b.TimeLimitMessageSent,BizflowMessage  " +
                     ",h.status from wf_Bizflowinstance a WITH(NOLOCK) inner join wf_Bizflowinstancedetail b WITH(NOLOCK) on a.id=b.Bizflowinstanceid" +
                     " inner join wf_Bizflow c on a.Bizflowid=c.id" +
                     " inner join wf_Bizflowaction d on b.Bizflowactionid=d.id" +
