@@ -396,6 +396,7 @@ namespace Backend.Tests
             Do("李四", "审批", r);
             Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID=@p1 and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), r.Inst);
             int Queued(string title) => Query("select * from MSG_MessageSend where Title=@p0", title).Rows.Count;
+            // 赵六 also stands in for 张三, so the reminders read delegated tasks too.
             Sql("insert into Base_RoleAccredit (ID,FromUserID,ToUserID,StartDate,IsActivity) values ('A87',@p0,@p1,'2000-01-01',1)", users["张三"], users["赵六"]);
 
             Bim().CheckProcessingBizflow();
