@@ -77,8 +77,7 @@ namespace Backend.Tests
             Col(deDept, "部门", "Name", "名称", DataTypes.Text);
 
             foreach (var (id, name) in new[] { (Order, "订单"), (Dept, "部门"), (Customer, "客户") })
-                DbAccess.Execute("insert into Base_BizEntity (ID,BizEntityName,IgnoreSecurity,ListWithSubData,BizClass,Filter) values (@id,@name,0,0,0,'')",
-                    new ArrayList { SqlCommon.CreateDataParameter("id", id), SqlCommon.CreateDataParameter("name", name) });
+                db.Sql("insert into Base_BizEntity (ID,BizEntityName,IgnoreSecurity,ListWithSubData,BizClass,Filter) values (@p0,@p1,0,0,0,'')", id, name);
             var bdm = new BizDataManager();
             var bcm = new BizColumnManager();
             string Data(string be, string de, string name, bool primary, string table, params string[] shown)
@@ -96,8 +95,7 @@ namespace Backend.Tests
             Data(Customer, deCustomer, "客户", true, "客户", "编码", "名称");
 
             foreach (var (id, org, name) in new[] { ("001", "HQ", "总部"), ("001001", "S", "销售部"), ("001002", "F", "财务部") })
-                DbAccess.Execute("insert into Base_Org (ID,OrgID,OrgName) values (@id,@org,@name)", new ArrayList {
-                    SqlCommon.CreateDataParameter("id", id), SqlCommon.CreateDataParameter("org", org), SqlCommon.CreateDataParameter("name", name) });
+                db.AddOrg(id, org, name);
             DbAccess.Execute(new[] { "insert into Base_User (UserID,UserName,OrgID) values ('u1','张三','S')",
                 "insert into Base_User (UserID,UserName,OrgID) values ('admin','admin','HQ')",
                 "insert into Base_UserRole (UserID,RoleID) values ('u1','R1')", "insert into Base_UserRole (UserID,RoleID) values ('admin','R2')" });
@@ -160,16 +158,15 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A002", "A004" }, Nos(b.GetDataByCondition(Order, "[订单_客户].[名称] = '乙公司'", "[订单].[单号]")));
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight())).GetDataByCondition(Order, "[订单].[组织] = [组织机构]", "")));
             Assert.Equal(new[] { "A001", "A003", "A005" }, Nos(b.GetDataByCondition(Order, "[订单].createby = [登录人名称]", "")));
-            var ps = new ArrayList { SqlCommon.CreateDataParameter("id", Order), SqlCommon.CreateDataParameter("filter", "[订单].[金额] < 400") };
             try
             {
-                DbAccess.Execute("update Base_BizEntity set Filter=@filter where ID=@id", ps);
+                db.Sql("update Base_BizEntity set Filter=@p1 where ID=@p0", Order, "[订单].[金额] < 400");
                 Assert.Equal(new[] { "A001", "A002", "A003" }, Nos(b.GetData(Order)));
                 Assert.Equal(new[] { "A002", "A003" }, Nos(b.GetDataByCondition(Order, "[订单].[金额] > 100", "")));
             }
             finally
             {
-                DbAccess.Execute("update Base_BizEntity set Filter='' where ID=@id", ps);
+                db.Sql("update Base_BizEntity set Filter='' where ID=@p0", Order);
             }
         }
 
@@ -185,8 +182,7 @@ namespace Backend.Tests
 
             var li = User(new RoleRight { UserSecurity = true });
             li.UserID = "u2";
-            DbAccess.Execute("insert into Base_PersonalFilter (ID,BizEntityID,UserID,Condition) values ('P1',@be,'u2',@cond)",
-                new ArrayList { SqlCommon.CreateDataParameter("be", Order), SqlCommon.CreateDataParameter("cond", "[订单].[Org] = 'F'") });
+            db.Sql("insert into Base_PersonalFilter (ID,BizEntityID,UserID,Condition) values ('P1',@p0,'u2',@p1)", Order, "[订单].[Org] = 'F'");
             Assert.Equal(new[] { "A003", "A005" }, Nos(Biz(li).GetData(Order)));
         }
 

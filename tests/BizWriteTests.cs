@@ -27,13 +27,6 @@ namespace Backend.Tests
             tm.SetContext(db.Context);
         }
 
-        static void Sql(string sql, params object[] values)
-        {
-            ArrayList ps = new ArrayList();
-            for (int i = 0; i < values.Length; i++) ps.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
-            DbAccess.Execute(sql, ps);
-        }
-
         // A table made as the designer makes it (columns "code:name:type[:auto-code rule or formula]") and its
         // Base_BizData row in entity beid; a detail (master given) relates its column "mid" to the master's ID.
         BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
@@ -52,9 +45,9 @@ namespace Backend.Tests
                     Formula = c.Length > 3 && !auto ? c[3] : "" }));
             }
             if (master == null)
-                Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", beid, name);
+                db.AddBizEntity(beid, name);
             string bdid = beid + code;
-            Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID) values (@p0,@p1,@p2,@p3,@p4,@p5)",
+            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID) values (@p0,@p1,@p2,@p3,@p4,@p5)",
                 bdid, beid, deid, master == null, master == null ? "" : dcm.GetByCode(deid, "mid").ID,
                 master == null ? "" : dcm.GetByCode(master.DataEntityID, "ID").ID);
             return new BizDataManager().Get(bdid);
@@ -197,8 +190,8 @@ namespace Backend.Tests
             var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { Row(d, ("姓名", "王")) } };
             string key = bi.InsertMultiTable("BE54", Row(m, ("名称", "甲厂")), details, "", new ArrayList(), new ArrayList());
             string single = bi.InsertMultiTable("BE54", Row(m, ("名称", "乙厂")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
-            Sql("insert into Base_BizRule (ID,BizEntityID,DataEntityID,RuleName) values ('R54','BE54',@p0,'客户名称不能重复')", m.DataEntityID);
-            Sql("insert into Base_BizRuleDetail (RuleID,DataColumnID,DataEntityID) values ('R54',@p0,@p1)",
+            db.Sql("insert into Base_BizRule (ID,BizEntityID,DataEntityID,RuleName) values ('R54','BE54',@p0,'客户名称不能重复')", m.DataEntityID);
+            db.Sql("insert into Base_BizRuleDetail (RuleID,DataColumnID,DataEntityID) values ('R54',@p0,@p1)",
                 new DataColumnManager().GetByCode(m.DataEntityID, "Name").ID, m.DataEntityID);
             bi.Update(m, Row(m, ("名称", "甲厂")), key, new ArrayList(), new ArrayList());
 
@@ -214,7 +207,7 @@ namespace Backend.Tests
             name.Value = "甲厂";
             name.OldValue = "乙厂";
             Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
-            Sql("update Base_BizEntity set OnlyOwnerChange=1,OnlyOwnerDelete=1 where ID='BE54'");
+            db.Sql("update Base_BizEntity set OnlyOwnerChange=1,OnlyOwnerDelete=1 where ID='BE54'");
             BizInstance clerk = new BizInstance();
             clerk.SetContext(new CurrentContext { UserID = "u2", LoginName = "u2" });
             Assert.Equal("只能由记录创建者 admin 修改！", clerk.CheckUpdate("BE54", key, 1));
@@ -227,8 +220,8 @@ namespace Backend.Tests
         // The entity's columns shown in its forms (Base_BizColumn), as CopyNode reads them back; a tree if asked.
         BizData Shown(BizData bd, bool tree, int bizClass)
         {
-            Sql("update Base_DataEntity set IsTree=@p0 where ID=@p1", tree, bd.DataEntityID);
-            Sql("update Base_BizEntity set BizClass=@p0 where ID=@p1", bizClass, bd.BizEntityID);
+            db.Sql("update Base_DataEntity set IsTree=@p0 where ID=@p1", tree, bd.DataEntityID);
+            db.Sql("update Base_BizEntity set BizClass=@p0 where ID=@p1", bizClass, bd.BizEntityID);
             foreach (DataColumn dc in new DataColumnManager().GetAll(bd.DataEntityID))
                 new BizColumnManager().Insert(new BizColumn { BizDataID = bd.ID, DataColumnID = dc.ID, VisibleInList = true, VisibleInCard = true });
             return bd;
@@ -293,7 +286,7 @@ namespace Backend.Tests
         public void AttachmentIsExportedIntoTheFolder()
         {
             // J57
-            Sql("insert into Base_BizAttach (ID,FileName,AttachFile) values ('A57','合同.txt',@p0)", new byte[] { 7, 8, 9 });
+            db.Sql("insert into Base_BizAttach (ID,FileName,AttachFile) values ('A57','合同.txt',@p0)", new byte[] { 7, 8, 9 });
             string path = bi.OutputAttachFile("A57", db.Folder);
 
             Assert.Equal(Path.Combine(db.Folder, "合同.txt"), path);
@@ -317,9 +310,9 @@ namespace Backend.Tests
 
         void Trigger(string id, string beid, string timing, string sql, string rule, string message, bool inUse = true)
         {
-            Sql("insert into Base_Trigger (ID,BizEntityID,TriggerName,TriggerTiming,SQLExpression,NeedConfirm,CheckRuleName,InUse,CloseCard) values (@p0,@p1,@p0,@p2,@p3,0,@p4,@p5,0)",
+            db.Sql("insert into Base_Trigger (ID,BizEntityID,TriggerName,TriggerTiming,SQLExpression,NeedConfirm,CheckRuleName,InUse,CloseCard) values (@p0,@p1,@p0,@p2,@p3,0,@p4,@p5,0)",
                 id, beid, timing, sql, rule == null ? "" : "C" + id, inUse);
-            if (rule != null) Sql("insert into Base_CheckRules (ID,Condition,CheckRuleExpression,Message,DataEntityID) values (@p0,'',@p1,@p2,'')", "C" + id, rule, message);
+            if (rule != null) db.Sql("insert into Base_CheckRules (ID,Condition,CheckRuleExpression,Message,DataEntityID) values (@p0,'',@p1,@p2,'')", "C" + id, rule, message);
         }
 
         [Fact]
@@ -329,7 +322,7 @@ namespace Backend.Tests
             Trigger("T59a", "BE59", "BeforeSave", "", "1=1", "总是通过");
             Trigger("T59b", "BE59", "AfterSave", "select 1", null, null, false);
             Trigger("T59c", "BE59", "ButtonOnCard", "select 1", null, null);
-            Sql("insert into Base_TriggerRight (TriggerName,RoleID) values ('T59c','R1')");
+            db.Sql("insert into Base_TriggerRight (TriggerName,RoleID) values ('T59c','R1')");
 
             Assert.Equal(new[] { "T59a", "T59c" }, tm.GetTriggers("BE59").Select(t => t.ID).OrderBy(x => x));
             Trigger t59 = tm.Get("T59a");

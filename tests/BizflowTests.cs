@@ -28,28 +28,21 @@ namespace Backend.Tests
             this.db = db;
             if (built == db) return;
             built = db;
-            Sql("insert into Base_Org (ID,OrgID,OrgName) values ('001','O1','总部')");
+            db.AddOrg("001", "O1", "总部");
             foreach (var (role, name) in new[] { ("R1", "申请人"), ("R2", "经理"), ("R3", "财务") })
-                Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p0,@p1)", role, name);
+                db.AddRole(role, role, name);
             foreach (string name in roleOf.Keys)
             {
                 Assert.True(new UserManager().Insert(new User { Name = name, ORG = "O1", Password = "pw" }));
                 users[name] = new UserManager().GetByName(name).ID;
-                Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", users[name], roleOf[name]);
+                db.AddUserRole(users[name], roleOf[name]);
             }
         }
 
-        static void Sql(string sql, params object[] values) => DbAccess.Execute(sql, Params(values));
         static DataTable Query(string sql, params object[] values) => DbAccess.Query(sql, Params(values)).Tables[0];
         static ArrayList Params(object[] values) => new ArrayList(values.Select((v, i) => SqlCommon.CreateDataParameter("p" + i, v)).ToArray());
 
-        CurrentContext User(string name)
-        {
-            if (name == null) return db.Context;
-            var c = new CurrentContext { UserID = users[name], UserName = name, LoginName = name, ORGID = "O1", SysPara = db.Context.SysPara };
-            c.RoleList.Add(new Role(roleOf[name], roleOf[name], roleOf[name]));
-            return c;
-        }
+        CurrentContext User(string name) => name == null ? db.Context : db.Login(users[name], name, "O1", roleOf[name]);
 
         BizflowInstanceManager Bim(string user = null) { var m = new BizflowInstanceManager(); m.SetContext(User(user)); return m; }
 
@@ -69,8 +62,8 @@ namespace Backend.Tests
             string de = dem.Insert(new DataEntity(null, "T_" + be, "请购单" + be, true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");
             foreach (var (code, name, type) in new[] { ("Title", "标题", DataTypes.Text), ("Amount", "金额", DataTypes.Number), ("State", "状态", DataTypes.Text) })
                 Assert.True(new DataColumnManager().Insert(new DataColumn { DataEntityID = de, Code = code, Name = name, DataType = type, MaxLength = 50, DisplayName = name }));
-            Sql("insert into Base_BizEntity (ID,BizEntityName,IgnoreSecurity,BizClass) values (@p0,@p1,1,0)", be, "请购单" + be);
-            Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary) values (@p0,@p1,@p2,1)", be + "D", be, de);
+            db.Sql("insert into Base_BizEntity (ID,BizEntityName,IgnoreSecurity,BizClass) values (@p0,@p1,1,0)", be, "请购单" + be);
+            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary) values (@p0,@p1,@p2,1)", be + "D", be, de);
             foreach (DataColumn c in new DataColumnManager().GetAll(de))
                 Assert.NotEqual("", new BizColumnManager().Insert(new BizColumn { BizDataID = be + "D", DataColumnID = c.ID, VisibleInCard = true, VisibleInList = true }));
             var flow = new Bizflow(null, "F" + be, "请购流程" + be, true, "", "", be, de, EntityClasses.BizflowModel, "", "[请购单" + be + "].[标题]");
@@ -394,10 +387,10 @@ namespace Backend.Tests
             Standard("B87", a => { a.ActionTimeLimit = 8; a.AlertTimeLimit = 2; a.TimeLimitSendIM = true; a.TimeLimitSendMail = true; });
             Run r = Start("B87");
             Do("李四", "审批", r);
-            Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID=@p1 and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), r.Inst);
+            db.Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID=@p1 and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), r.Inst);
             int Queued(string title) => Query("select * from MSG_MessageSend where Title=@p0", title).Rows.Count;
             // 赵六 also stands in for 张三, so the reminders read delegated tasks too.
-            Sql("insert into Base_RoleAccredit (ID,FromUserID,ToUserID,StartDate,IsActivity) values ('A87',@p0,@p1,'2000-01-01',1)", users["张三"], users["赵六"]);
+            db.Sql("insert into Base_RoleAccredit (ID,FromUserID,ToUserID,StartDate,IsActivity) values ('A87',@p0,@p1,'2000-01-01',1)", users["张三"], users["赵六"]);
 
             Bim().CheckProcessingBizflow();
             Bim().CheckProcessingBizflow();

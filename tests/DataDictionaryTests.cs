@@ -283,9 +283,8 @@ namespace Backend.Tests
         [Fact] // J31
         public void ColumnEventsOfABizEntityInUseOnly()
         {
-            var p = new ArrayList { SqlCommon.CreateDataParameter("be", "BE01") };
-            DbAccess.Execute("insert into Base_ColumnEvent (ID, ColumnEventID, BizEntityID, DataColumnID, EventClass, Condition, InUse) values ('1', 'E1', @be, 'C1', '值改变', '[数量]>10', 1)", p);
-            DbAccess.Execute("insert into Base_ColumnEvent (ID, ColumnEventID, BizEntityID, DataColumnID, EventClass, Condition, InUse) values ('2', 'E2', @be, 'C2', '值改变', '', 0)", p);
+            db.Sql("insert into Base_ColumnEvent (ID, ColumnEventID, BizEntityID, DataColumnID, EventClass, Condition, InUse) values ('1', 'E1', @p0, 'C1', '值改变', '[数量]>10', 1)", "BE01");
+            db.Sql("insert into Base_ColumnEvent (ID, ColumnEventID, BizEntityID, DataColumnID, EventClass, Condition, InUse) values ('2', 'E2', @p0, 'C2', '值改变', '', 0)", "BE01");
             DbAccess.Execute("insert into Base_ColumnEventDetail (ColumnEventID, AffectedColumn, IsShow, IsEdit) values ('E1', 'C3', 1, 0)");
 
             ColumnEvent e = columns.GetColumnEvent("BE01").Single();

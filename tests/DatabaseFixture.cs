@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -42,6 +43,58 @@ namespace Backend.Tests
             Context.LoginName = "admin";
             foreach (KeyValuePair<string, object> p in new SysParaManager().GetAll())
                 Context.SysPara[p.Key] = p.Value.ToString();
+        }
+
+        /// <summary>
+        /// Runs a statement with the values as parameters @p0, @p1, ...: the rows the platform's generic screens write.
+        /// </summary>
+        public void Sql(string sql, params object[] values)
+        {
+            ArrayList ps = new ArrayList();
+            for (int i = 0; i < values.Length; i++) ps.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
+            DbAccess.Execute(sql, ps);
+        }
+
+        public void AddOrg(string id, string orgID, string name)
+        {
+            Sql("insert into Base_Org (ID,OrgID,OrgName) values (@p0,@p1,@p2)", id, orgID, name);
+        }
+
+        public void AddRole(string id, string roleID, string name)
+        {
+            Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p1,@p2)", id, roleID, name);
+        }
+
+        public void AddUserRole(string userID, string roleID)
+        {
+            Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", userID, roleID);
+        }
+
+        public void AddBizEntity(string id, string name)
+        {
+            Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", id, name);
+        }
+
+        /// <summary>
+        /// A user added through the user screen (password "pw"); returns its ID.
+        /// </summary>
+        public string AddUser(string name, string org = "")
+        {
+            UserManager users = new UserManager();
+            users.SetContext(Context);
+            Assert.True(users.Insert(new User { Name = name, ORG = org, Password = "pw" }));
+            return users.GetByName(name).ID;
+        }
+
+        /// <summary>
+        /// The context a front end builds when the user logs in: its roles, the system parameters.
+        /// </summary>
+        public CurrentContext Login(string id, string name, string org = "", params string[] roles)
+        {
+            CurrentContext c = new CurrentContext { UserID = id, UserName = name, LoginName = name, ORGID = org, SysPara = Context.SysPara };
+            foreach (string r in roles)
+                c.RoleList.Add(new Role(r, r, r));
+            return c;
         }
 
         public void Dispose()

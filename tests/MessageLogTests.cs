@@ -1,9 +1,7 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Pelleren.DataAccess;
-using Pelleren.DatabaseProvider;
 using Pelleren.SqlServer;
 using Xunit;
 using DataRow = System.Data.DataRow;
@@ -55,20 +53,12 @@ namespace Backend.Tests
         // A user row as the user screens leave it, and the context a front end gives that user.
         CurrentContext AddUser(string name, string email, string mobile, string weixin)
         {
-            Sql("insert into Base_User (UserID, UserName, Email, Mobile, WeixinUserID, IsDirector, IsDisabled) values (@id, @n, @e, @m, @w, 0, 0)",
-                "id", "U-" + name, "n", name, "e", email, "m", mobile, "w", weixin);
+            db.Sql("insert into Base_User (UserID, UserName, Email, Mobile, WeixinUserID, IsDirector, IsDisabled) values (@p0, @p1, @p2, @p3, @p4, 0, 0)",
+                "U-" + name, name, email, mobile, weixin);
             return new CurrentContext
             {
                 UserID = "U-" + name, UserName = name, LoginName = name, SysPara = new Dictionary<string, string>(db.Context.SysPara)
             };
-        }
-
-        static void Sql(string sql, params object[] nameValues)
-        {
-            ArrayList ps = new ArrayList();
-            for (int i = 0; i < nameValues.Length; i += 2)
-                ps.Add(SqlCommon.CreateDataParameter((string)nameValues[i], nameValues[i + 1]));
-            DbAccess.Execute(sql, ps);
         }
 
         [Fact]
@@ -249,7 +239,7 @@ namespace Backend.Tests
             CurrentContext ctx = AddUser("j102", "j102@x.cn", "", "");
             CurrentContext other = AddUser("j102b", "j102b@x.cn", "", "");
             foreach (string u in new[] { ctx.UserID, other.UserID })
-                Sql("insert into Base_UserRole (UserID, RoleID) values (@u, @r)", "u", u, "r", "R102");
+                db.AddUserRole(u, "R102");
             WorkflowManager wm = new WorkflowManager();
             wm.SetContext(db.Context);
             string wfID = wm.Insert(new Workflow("", "WF102", "报销审批", true, "2026-01-01", "2030-12-31", "B102", "",
@@ -328,8 +318,8 @@ namespace Backend.Tests
         public void ChangeMarksAreListedAndPurged()
         {
             // J105: a mark as a record's deletion leaves it.
-            Sql("insert into Base_DataEntityMark (DataEntityID, KeyValue, MarkBy, MarkOn, MarkInfo, MarkType, BizKey) values (@d, @k, @b, @o, @i, @t, @z)",
-                "d", "DE105", "k", "K105", "b", "j105", "o", "2026-05-01 10:00:00", "i", "金额 100→200", "t", "Update", "z", "BX-105");
+            db.Sql("insert into Base_DataEntityMark (DataEntityID, KeyValue, MarkBy, MarkOn, MarkInfo, MarkType, BizKey) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                "DE105", "K105", "j105", "2026-05-01 10:00:00", "金额 100→200", "Update", "BX-105");
             LogManager log = Log();
 
             DataRow row = log.GetMark(new System.DateTime(2026, 5, 1), System.DateTime.MinValue, "j105").Rows.Cast<DataRow>().Single();
@@ -348,7 +338,7 @@ namespace Backend.Tests
         public void UsageStatisticsCountEntriesAndTheLastEntryDecidesOnline()
         {
             // J106
-            Sql("insert into Base_BizEntity (ID, BizEntityName, SystemEntity) values (@id, @n, 0)", "id", "BE106", "n", "j106 报销单");
+            db.Sql("insert into Base_BizEntity (ID, BizEntityName, SystemEntity) values (@p0, @p1, 0)", "BE106", "j106 报销单");
             LogManager log = Log();
             log.RegisterLog("j106", "2026-06-01 08:00:00", "系统", "进入", "", "");
             log.RegisterLog("j106", "2026-06-01 08:05:00", "j106 报销单", "进入", "", "");

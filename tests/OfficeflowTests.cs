@@ -30,16 +30,6 @@ namespace Backend.Tests
         static string Node(string name) => "\r\n\t<ns0:流程节点 x:Name=\"" + name + "\" />";
         static string Branch(string name, string body) => "<IfElseBranchActivity x:Name=\"" + name + "\">" + body + "</IfElseBranchActivity>";
 
-        string AddUser(string name)
-        {
-            UserManager users = new UserManager();
-            users.SetContext(db.Context);
-            Assert.True(users.Insert(new User { Name = name, ORG = "", Password = "pw" }));
-            return users.GetByName(name).ID;
-        }
-
-        CurrentContext As(string id, string name) => new CurrentContext { UserID = id, UserName = name, LoginName = name, SysPara = db.Context.SysPara };
-
         OfficeflowInstanceManager Run(CurrentContext c)
         {
             OfficeflowInstanceManager m = new OfficeflowInstanceManager();
@@ -69,7 +59,7 @@ namespace Backend.Tests
         [Fact] // J90
         public void FlowForTwoUsersHasAStepEachAndAnAddedSignerBecomesAStepAfterTheCurrentOne()
         {
-            string a = AddUser("甲90"), b = AddUser("乙90"), c = AddUser("丙90");
+            string a = db.AddUser("甲90"), b = db.AddUser("乙90"), c = db.AddUser("丙90");
             string id = NewFlow("合同会签", Xoml(Node("甲90") + Node("乙90")), a, b);
             Assert.NotEqual("", id);
             Assert.Equal(new[] { "甲90:" + a, "乙90:" + b }.OrderBy(s => s), steps.GetAll(id).Select(s => s.Name + ":" + string.Join(",", s.UserID)).OrderBy(s => s));
@@ -97,7 +87,7 @@ namespace Backend.Tests
         [Fact] // J91
         public void StepsAreAddedCheckedUpdatedAndDeletedByName()
         {
-            string a = AddUser("甲91"), b = AddUser("乙91");
+            string a = db.AddUser("甲91"), b = db.AddUser("乙91");
             OfficeflowAction s = new OfficeflowAction { Name = "审核", OfficeflowID = "F91", UserID = new List<string> { a }, ActionTimeLimit = 8, TimeLimitSendIM = true };
             Assert.Equal("", steps.CheckAdd(s));
             Assert.True(steps.Insert(s));
@@ -122,13 +112,13 @@ namespace Backend.Tests
         [Fact] // J92
         public void SerialFlowIsCommittedProcessedStepByStepAndCompletes()
         {
-            string a = AddUser("甲92"), b = AddUser("乙92");
+            string a = db.AddUser("甲92"), b = db.AddUser("乙92");
             string id = NewFlow("出差申请", Xoml(Node("甲92") + Node("乙92")), a, b);
             OfficeflowInstanceManager admin = Run(db.Context);
             Assert.True(admin.Commit(id));
             Assert.Equal(EnumOfficeflowState.处理中, admin.GetOfficeflowInstance(id).OfficeflowState);
 
-            OfficeflowInstanceManager ma = Run(As(a, "甲92"));
+            OfficeflowInstanceManager ma = Run(db.Login(a, "甲92"));
             ProcessingOfficeflow pw = ma.GetAllProcessingOfficeflow().Single();
             OfficeflowInstanceDetail d = ma.GetOfficeflowInstanceDetail(pw.OfficeflowInstanceDetailID);
             Assert.Equal(("甲92", a, EnumOfficeflowActionState.默认), (d.Name, d.OperatorID, d.OfficeflowActionState));
@@ -139,10 +129,10 @@ namespace Backend.Tests
             d.OfficeflowActionState = EnumOfficeflowActionState.正常;
             new UserMessageManager().SaveUserMessageSet(new UserMessageSet(b, MessageCode.待办消息, true, false, false, false));
             Assert.True(ma.ProcessAction(d, ""));
-            string next = Run(As(b, "乙92")).GetAllProcessingOfficeflow().Single().OfficeflowInstanceDetailID;
+            string next = Run(db.Login(b, "乙92")).GetAllProcessingOfficeflow().Single().OfficeflowInstanceDetailID;
             Assert.Equal(next, DbAccess.Query("select keyvalue from base_message where userid='" + b + "' and description='待处理协同：出差申请'").Tables[0].Rows[0][0]);
 
-            Assert.True(Process(As(b, "乙92"), id, EnumOfficeflowActionState.正常));
+            Assert.True(Process(db.Login(b, "乙92"), id, EnumOfficeflowActionState.正常));
             Officeflow f = admin.GetOfficeflowInstance(id);
             Assert.Equal(EnumOfficeflowState.完成, f.OfficeflowState);
             Assert.Equal(new[] { "甲92:草稿意见:同意:True", "乙92:同意::False" },
@@ -153,12 +143,12 @@ namespace Backend.Tests
         [Fact] // J93
         public void FlowSentToTwoUsersIsInTheFirstUsersListThenTheSecondsAfterProcessing()
         {
-            string a = AddUser("甲93"), b = AddUser("乙93");
+            string a = db.AddUser("甲93"), b = db.AddUser("乙93");
             string id = NewFlow("采购审批", Xoml(Node("甲93") + Node("乙93")), a, b);
             int total, real;
             Assert.Equal(1, Run(db.Context).GetUnCommited("", Run(db.Context).GetCondition("采购"), "", 10, 1, out total, out real).Tables[0].Rows.Count);
             Run(db.Context).Commit(id);
-            CurrentContext ca = As(a, "甲93"), cb = As(b, "乙93");
+            CurrentContext ca = db.Login(a, "甲93"), cb = db.Login(b, "乙93");
 
             Assert.Equal("采购审批", Run(ca).GetAllProcessingOfficeflow().Single().Title);
             Assert.False(Pending(Run(cb), id));
@@ -192,7 +182,7 @@ namespace Backend.Tests
         [Fact] // J95
         public void HurryInfoReachesThePendingUserAndOverdueTasksAreNoticedOnce()
         {
-            string a = AddUser("甲95");
+            string a = db.AddUser("甲95");
             string id = NewFlow("报销", Xoml(Node("甲95")), a);
             OfficeflowInstanceManager m = Run(db.Context);
             m.Commit(id);
@@ -206,17 +196,17 @@ namespace Backend.Tests
             m.CheckProcessingOfficeflow();
             m.CheckProcessingOfficeflow();
             Assert.Equal(1, DbAccess.Query("select count(*) from base_message where userid='" + a + "' and messagecode=3").Tables[0].Rows[0][0]);
-            Assert.True(Run(As(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
+            Assert.True(Run(db.Login(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
         }
 
         [Fact] // J92: parallel branches
         public void ConcurrentBranchesAreBothPendingAndTheNextStepWaitsForBoth()
         {
-            string a = AddUser("甲C"), b = AddUser("乙C"), c = AddUser("丙C");
+            string a = db.AddUser("甲C"), b = db.AddUser("乙C"), c = db.AddUser("丙C");
             string id = NewFlow("并行会签", Xoml("<IfElseActivity x:Name=\"并行\">" + Branch("分支1", Node("甲C")) + Branch("分支2", Node("乙C"))
                 + "</IfElseActivity>" + Node("丙C")), a, b, c);
             Run(db.Context).Commit(id);
-            CurrentContext ca = As(a, "甲C"), cb = As(b, "乙C"), cc = As(c, "丙C");
+            CurrentContext ca = db.Login(a, "甲C"), cb = db.Login(b, "乙C"), cc = db.Login(c, "丙C");
             Assert.True(Pending(Run(ca), id) && Pending(Run(cb), id));
 
             Process(ca, id, EnumOfficeflowActionState.正常);
@@ -230,10 +220,10 @@ namespace Backend.Tests
         [Fact] // J92: refusal
         public void RefusalNeedsAReasonAndReturnsTheTaskToTheNamedUser()
         {
-            string a = AddUser("甲R"), b = AddUser("乙R");
+            string a = db.AddUser("甲R"), b = db.AddUser("乙R");
             string id = NewFlow("用印", Xoml(Node("甲R") + Node("乙R")), a, b);
             Run(db.Context).Commit(id);
-            CurrentContext ca = As(a, "甲R"), cb = As(b, "乙R");
+            CurrentContext ca = db.Login(a, "甲R"), cb = db.Login(b, "乙R");
             Process(ca, id, EnumOfficeflowActionState.正常);
 
             Assert.Equal("必须填入回退原因", Assert.Throws<Exception>(() => Process(cb, id, EnumOfficeflowActionState.拒绝, "")).Message);

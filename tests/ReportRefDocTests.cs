@@ -27,13 +27,6 @@ namespace Backend.Tests
             rd.SetContext(db.Context);
         }
 
-        static void Sql(string sql, params object[] values)
-        {
-            ArrayList ps = new ArrayList();
-            for (int i = 0; i < values.Length; i++) ps.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
-            DbAccess.Execute(sql, ps);
-        }
-
         // A table made as the designer makes it (columns "code:name:type[:formula]"), its Base_BizData row in entity beid and a list column
         // (Base_BizColumn) for each column; a detail (master given) relates its column "mid" to the master's ID.
         BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
@@ -47,9 +40,9 @@ namespace Backend.Tests
                 Assert.True(dcm.Insert(new DataColumn { DataEntityID = deid, Code = c[0], Name = c[1], DataType = Enum.Parse<DataTypes>(c[2]),
                     MaxLength = 50, DecimalDigits = 2, IsCanSum = c[2] == "Number", Formula = c.Length > 3 ? c[3] : "" }));
             if (master == null)
-                Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", beid, name);
+                db.AddBizEntity(beid, name);
             string bdid = beid + code;
-            Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID,RowFilter) values (@p0,@p1,@p2,@p3,@p4,@p5,'')",
+            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID,RowFilter) values (@p0,@p1,@p2,@p3,@p4,@p5,'')",
                 bdid, beid, deid, master == null, master == null ? "" : dcm.GetByCode(deid, "mid").ID,
                 master == null ? "" : dcm.GetByCode(master.DataEntityID, "ID").ID);
             BizColumnManager bcm = new BizColumnManager();
@@ -233,7 +226,7 @@ namespace Backend.Tests
 
             // The entity's own filter, written with names, narrows every run.
             Assert.Equal("[Q44M].[Cust]<>'admin'", bq.GetColumnCodesByNames("Q44", "[订单Q44].[客户]<>'[登录人名称]'"));
-            Sql("update Base_BizEntity set Filter=@p0 where ID='Q44'", "[订单Q44].[客户]<>'Ann'");
+            db.Sql("update Base_BizEntity set Filter=@p0 where ID='Q44'", "[订单Q44].[客户]<>'Ann'");
             Assert.Equal(new[] { "Bob|5", "Cid|7", "合计|12" }, Lines(bq.GetQueryData("Q44", "", null)));
             Assert.Equal(new[] { "Bob|5", "合计|5" }, Lines(bq.GetQueryData("Q44", "", paras.Take(1).ToList())));
 
@@ -258,11 +251,11 @@ namespace Backend.Tests
             string a = Add(sm, ("客户", "Ann"), ("状态", "OK")), b = Add(sm, ("客户", "Bob"), ("状态", "NEW"));
             Add(sd, ("主单", a), ("品名", "nail"), ("数量", 3m), ("单价", 2.5m));
             Add(sd, ("主单", a), ("品名", "saw"), ("数量", 0m), ("单价", 9m));
-            Sql("insert into Base_RefDoc (RefDocID,FromBizEntityID,ToBizEntityID,Condition) values (@p0,@p1,@p2,@p3)", "RD" + p, "S" + p, "T" + p, "[订单" + p + "].[状态]='OK'");
+            db.Sql("insert into Base_RefDoc (RefDocID,FromBizEntityID,ToBizEntityID,Condition) values (@p0,@p1,@p2,@p3)", "RD" + p, "S" + p, "T" + p, "[订单" + p + "].[状态]='OK'");
             foreach (var (f, fc, t, tc, constant, key, trace) in new[] {
                 (sm, "Cust", tm, "Cust", "", 0, 0), (sm, "ID", tm, "SrcID", "", 0, 1), (null, "", tm, "SrcType", "订单" + p, 0, 1), (sm, "Cust", tm, "Note", "for value", 0, 0),
                 (sd, "Item", td, "Item", "", 0, 0), (sd, "Qty", td, "Qty", "", 1, 0), (sd, "Price", td, "Price", "", 0, 0) })
-                Sql("insert into Base_RefDocDetail (RefDocID,FromDataEntityID,FromDataColumnID,ToDataEntityID,ToDataColumnID,Constant,KeyCol,RefQuery) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7)",
+                db.Sql("insert into Base_RefDocDetail (RefDocID,FromDataEntityID,FromDataColumnID,ToDataEntityID,ToDataColumnID,Constant,KeyCol,RefQuery) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7)",
                     "RD" + p, f?.DataEntityID ?? "", f == null ? "" : Col(f, fc), t.DataEntityID, Col(t, tc), constant, key, trace);
             return ("S" + p, "T" + p, tm, a, b);
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using Pelleren.DataAccess;
@@ -20,16 +19,12 @@ namespace Backend.Tests
 
         public SharedPlumbingTests(DatabaseFixture db) { this.db = db; common.SetContext(db.Context); }
 
-        static void Insert(string table, string columns, params object[] values)
+        void Insert(string table, string columns, params object[] values)
         {
-            ArrayList ps = new ArrayList();
             string names = "";
             for (int i = 0; i < values.Length; i++)
-            {
-                ps.Add(SqlCommon.CreateDataParameter("@p" + i, values[i]));
                 names += (i > 0 ? "," : "") + "@p" + i;
-            }
-            DbAccess.Execute("INSERT INTO " + table + " (" + columns + ") VALUES (" + names + ")", ps);
+            db.Sql("INSERT INTO " + table + " (" + columns + ") VALUES (" + names + ")", values);
         }
 
         static string Scalar(string sql, string connection = null)
@@ -162,10 +157,10 @@ namespace Backend.Tests
         public void ManagedUsersAreThoseOfOwnAndFlowManagedOrgs()
         {
             // J04: boss sits in HQ (001, with SALES 001001 below), manages PLANT for flows and STORE only for data.
-            Insert("Base_Org", "ID,OrgID,OrgName", "001", "HQ", "总部");
-            Insert("Base_Org", "ID,OrgID,OrgName", "001001", "SALES", "销售部");
-            Insert("Base_Org", "ID,OrgID,OrgName", "002", "PLANT", "工厂");
-            Insert("Base_Org", "ID,OrgID,OrgName", "003", "STORE", "门店");
+            db.AddOrg("001", "HQ", "总部");
+            db.AddOrg("001001", "SALES", "销售部");
+            db.AddOrg("002", "PLANT", "工厂");
+            db.AddOrg("003", "STORE", "门店");
             foreach (string[] u in new[] { new[] { "boss", "HQ" }, new[] { "alice", "SALES" }, new[] { "carol", "PLANT" }, new[] { "dave", "STORE" } })
                 Insert("Base_User", "UserID,UserName,OrgID", u[0], u[0], u[1]);
             Insert("Base_UserManagingOrg", "UserID,OrgID,FlowOrgSecurity", "boss", "PLANT", 1);

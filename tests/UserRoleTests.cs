@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Data;
 using DataRow = System.Data.DataRow;
 using System.Linq;
@@ -24,24 +23,10 @@ namespace Backend.Tests
             rights.SetContext(db.Context);
         }
 
-        // Rows the platform's generic screens write: plain parameterized inserts (@p0, @p1, ...).
-        static void Sql(string sql, params object[] values)
-        {
-            ArrayList args = new ArrayList();
-            for (int i = 0; i < values.Length; i++) args.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
-            DbAccess.Execute(sql, args);
-        }
-
-        string AddUser(string name, string org = "")
-        {
-            Assert.True(users.Insert(new User { Name = name, ORG = org, Password = "pw" }));
-            return users.GetByName(name).ID;
-        }
-
         [Fact] // J10
         public void InsertedUserIsReadBackByIdNameEmailAndMobileThenDeleted()
         {
-            string id1 = AddUser("张三"), id2 = AddUser("李四");
+            string id1 = db.AddUser("张三"), id2 = db.AddUser("李四");
             Assert.NotEqual("", id1);
             Assert.NotEqual(id1, id2);
 
@@ -61,8 +46,8 @@ namespace Backend.Tests
         [Fact] // J10
         public void CheckAddAndCheckUpdateRejectEmptyAndDuplicateNames()
         {
-            string id = AddUser("王五");
-            AddUser("赵六");
+            string id = db.AddUser("王五");
+            db.AddUser("赵六");
             Assert.Equal("用户名不可为空！", users.CheckAdd(new User { Name = "" }));
             Assert.Equal("用户名称不能重复!", users.CheckAdd(new User { Name = "王五" }));
             Assert.Equal("", users.CheckAdd(new User { Name = "孙七" }));
@@ -74,11 +59,11 @@ namespace Backend.Tests
         [Fact] // J11
         public void UsersAreFoundByOrgRoleConditionAndManager()
         {
-            Sql("insert into Base_Org (ID,OrgID,OrgName) values (@p0,@p1,@p2)", "001", "D01", "销售部");
-            string a = AddUser("L11乙", "D01"), b = AddUser("L11甲", "D01"), gone = AddUser("L11丙", "D01");
-            Sql("update Base_User set IsDisabled=1 where UserID=@p0", gone);
-            Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", b, "R11");
-            Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", gone, "R11");
+            db.AddOrg("001", "D01", "销售部");
+            string a = db.AddUser("L11乙", "D01"), b = db.AddUser("L11甲", "D01"), gone = db.AddUser("L11丙", "D01");
+            db.Sql("update Base_User set IsDisabled=1 where UserID=@p0", gone);
+            db.AddUserRole(b, "R11");
+            db.AddUserRole(gone, "R11");
             User boss = users.Get(a); boss.IsDirector = true; users.Update(boss);
 
             Assert.Equal(new[] { a, b, gone }.OrderBy(x => x), users.GetAll("D01").Select(u => u.ID).OrderBy(x => x));
@@ -97,7 +82,7 @@ namespace Backend.Tests
         [Fact] // J12
         public void WrongPasswordCountReachesTheLimitAndLoginClearsIt()
         {
-            string id = AddUser("登录者");
+            string id = db.AddUser("登录者");
             int limit = int.Parse(db.Context.SysPara["TryPwdTimes"]);
             for (int i = 0; i < limit; i++) users.UpdatePwdCount(id);
             User u = users.GetByName("登录者");
@@ -115,7 +100,7 @@ namespace Backend.Tests
         [Fact] // J13
         public void PasswordChangeStampsTheDateAndResetClearsErrors()
         {
-            string id = AddUser("改密者");
+            string id = db.AddUser("改密者");
             Assert.True(users.UpdatePassword(id, "new1"));
             User u = users.Get(id);
             Assert.Equal(("new1", DateTime.Now.ToString("yyyy-MM-dd")), (u.Password, u.PwdUpdateOn));
@@ -129,7 +114,7 @@ namespace Backend.Tests
         [Fact] // J14, J15
         public void WeChatBindingAndNotebook()
         {
-            string id = AddUser("微信用户");
+            string id = db.AddUser("微信用户");
             users.BindWxUser(id, "openid-123");
             Assert.Equal(id, users.GetByWeixinUserID("openid-123").ID);
             users.UnBindWxUser(id);
@@ -143,10 +128,10 @@ namespace Backend.Tests
         public void CopyCustomReplacesTheTargetsCustomisations()
         {
             string insertCol = "insert into Base_BizColumnCustom (ID,BizDataID,DataColumnID,OrderNo,VisibleInList,UserID,BizEntityID) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6)";
-            Sql(insertCol, "c1", "BD1", "DC1", 1, true, "fromU", "BE1");
-            Sql(insertCol, "c2", "BD1", "DC2", 2, false, "fromU", "BE1");
-            Sql(insertCol, "c3", "BD1", "DC9", 9, true, "toU", "BE1");
-            Sql("insert into Base_BizEntityCustom (BizEntityID,UserID,PropertyName,PropertyValue) values (@p0,@p1,@p2,@p3)", "BE1", "fromU", "PageSize", "50");
+            db.Sql(insertCol, "c1", "BD1", "DC1", 1, true, "fromU", "BE1");
+            db.Sql(insertCol, "c2", "BD1", "DC2", 2, false, "fromU", "BE1");
+            db.Sql(insertCol, "c3", "BD1", "DC9", 9, true, "toU", "BE1");
+            db.Sql("insert into Base_BizEntityCustom (BizEntityID,UserID,PropertyName,PropertyValue) values (@p0,@p1,@p2,@p3)", "BE1", "fromU", "PageSize", "50");
 
             users.CopyCustom("fromU", "toU");
 
@@ -161,9 +146,9 @@ namespace Backend.Tests
         [Fact] // J17
         public void RolesAndTheUsersMembershipAreRead()
         {
-            Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p1,@p2)", "1", "R17a", "会计");
-            Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p1,@p2)", "2", "R17b", "出纳");
-            Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", "u17", "R17b");
+            db.AddRole("1", "R17a", "会计");
+            db.AddRole("2", "R17b", "出纳");
+            db.AddUserRole("u17", "R17b");
 
             Assert.Contains(rights.GetAllRole(), r => r.RoleID == "R17a" && r.Name == "会计");
             Assert.Equal("出纳", rights.GetRole("R17b").Name);
@@ -173,8 +158,8 @@ namespace Backend.Tests
         [Fact] // J18
         public void EntityRightSavedForARoleIsReturnedForThatRole()
         {
-            Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "100001", "订单");
-            Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "100002", "客户");
+            db.Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "100001", "订单");
+            db.Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "100002", "客户");
             Assert.True(rights.Insert(new RoleRight { RoleID = "R18", BizEntityID = "100001", AllowRead = true, AllowAdd = true }));
             Assert.True(rights.Insert(new RoleRight { RoleID = "R18", BizEntityID = "100002", AllowRead = true }));
             Assert.False(rights.Insert(new RoleRight { RoleID = "R18", BizEntityID = "100001" }));
@@ -199,8 +184,8 @@ namespace Backend.Tests
         [Fact] // J19
         public void FunctionRightSavedForARoleIsReturnedForThatRole()
         {
-            Sql("insert into Base_SysFunction (SysFunctionID,SysFunctionName) values (@p0,@p1)", "F1", "报表");
-            Sql("insert into Base_SysFunction (SysFunctionID,SysFunctionName) values (@p0,@p1)", "F2", "流程");
+            db.Sql("insert into Base_SysFunction (SysFunctionID,SysFunctionName) values (@p0,@p1)", "F1", "报表");
+            db.Sql("insert into Base_SysFunction (SysFunctionID,SysFunctionName) values (@p0,@p1)", "F2", "流程");
             Assert.True(rights.InsertSysRight(new RoleSysRight { RoleID = "R19", SysFunctionID = "F1", AllowRead = true }));
             Assert.True(rights.InsertSysRight(new RoleSysRight { RoleID = "R19", SysFunctionID = "F2", AllowWrite = true }));
 
@@ -217,13 +202,13 @@ namespace Backend.Tests
         [Fact] // J20
         public void ColumnRightSavedForARoleIsReturnedForThatRole()
         {
-            Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "200001", "合同");
-            Sql("insert into Base_DataEntity (ID,DataEntityCode,DataEntityName,EntityClass) values (@p0,@p1,@p2,0)", "DE20", "T_Contract", "合同表");
-            Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID) values (@p0,@p1,@p2)", "BD20", "200001", "DE20");
+            db.Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "200001", "合同");
+            db.Sql("insert into Base_DataEntity (ID,DataEntityCode,DataEntityName,EntityClass) values (@p0,@p1,@p2,0)", "DE20", "T_Contract", "合同表");
+            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID) values (@p0,@p1,@p2)", "BD20", "200001", "DE20");
             string col = "insert into Base_DataColumn (ID,DataEntityID,DataColumnCode,DataColumnName,DataType,MaxLength,DecimalDigits,MinValue,MaxValue,IncreaseRule,RsDisplayType,UseRight) values (@p0,'DE20',@p1,@p2,0,50,0,0,0,0,0,@p3)";
-            Sql(col, "DC20a", "Amount", "金额", true);
-            Sql(col, "DC20b", "Memo", "备注", false);
-            Sql("insert into Base_BizColumn (ID,BizDataID,DataColumnID,VisibleInList) values (@p0,'BD20',@p1,1)", "BC20a", "DC20a");
+            db.Sql(col, "DC20a", "Amount", "金额", true);
+            db.Sql(col, "DC20b", "Memo", "备注", false);
+            db.Sql("insert into Base_BizColumn (ID,BizDataID,DataColumnID,VisibleInList) values (@p0,'BD20',@p1,1)", "BC20a", "DC20a");
 
             Assert.True(rights.SaveDataRight(new RoleDataRight { RoleID = "R20", BizEntityID = "200001", DataEntityID = "DE20", ColumnID = "DC20a", AllowRead = true }));
             RoleDataRight r = rights.GetAllDataRight("R20").Single();
@@ -239,9 +224,9 @@ namespace Backend.Tests
         [Fact] // J21
         public void DelegationIsListedForTheUserItWasGivenTo()
         {
-            string from = AddUser("委托人"), to = AddUser("受托人"), other = AddUser("另一受托人");
-            Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p1,@p2)", "21", "R21", "经理");
-            Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", from, "R21");
+            string from = db.AddUser("委托人"), to = db.AddUser("受托人"), other = db.AddUser("另一受托人");
+            db.AddRole("21", "R21", "经理");
+            db.AddUserRole(from, "R21");
             string start = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss");
             Assert.True(rights.Insert(new RoleAccredit { FromUserID = from, ToUserID = to, StartDate = start }));
             Assert.True(rights.Insert(new RoleAccredit { FromUserID = from, ToUserID = other, StartDate = start }));

@@ -26,13 +26,6 @@ namespace Backend.Tests
             + "<IfElseBranchActivity x:Name=\"其他\"><ns0:审批节点 x:Name=\"备案\" /></IfElseBranchActivity>"
             + "</IfElseActivity></SequentialWorkflowActivity>";
 
-        static void Sql(string sql, params object[] values)
-        {
-            ArrayList ps = new ArrayList();
-            for (int i = 0; i < values.Length; i++) ps.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
-            DbAccess.Execute(sql, ps);
-        }
-
         class Flow
         {
             public string Be, De, Entity, Wf;
@@ -44,13 +37,12 @@ namespace Backend.Tests
         {
             UserManager um = new UserManager();
             um.SetContext(db.Context);
-            Assert.True(um.Insert(new User { Name = name, ORG = "D01", Password = "pw" }));
+            db.AddUser(name, "D01");
             User u = um.GetByName(name);
             u.Email = name + "@example.com";
             um.Update(u);
-            foreach (string r in roles) Sql("insert into Base_UserRole (UserID,RoleID) values (@p0,@p1)", u.ID, r);
-            return new CurrentContext { UserID = u.ID, UserName = name, LoginName = name, SysPara = db.Context.SysPara,
-                RoleList = roles.Select(r => new Role(r, r, r)).ToList() };
+            foreach (string r in roles) db.AddUserRole(u.ID, r);
+            return db.Login(u.ID, name, "", roles);
         }
 
         // An expense form 报销单<tag> (事由, 金额) as the designer makes it, a workflow on it with the markup above, its
@@ -59,8 +51,8 @@ namespace Backend.Tests
         Flow Setup(string tag, decimal timeLimit = 0)
         {
             Flow f = new Flow { Be = "BE" + tag, Entity = "报销单" + tag };
-            Sql("insert into Base_Org (ID,OrgID,OrgName) select @p0,@p1,@p2 where not exists (select * from Base_Org where ID=@p0)", "001", "D01", "财务部");
-            foreach (string r in new[] { tag + "1", tag + "2", tag + "3" }) Sql("insert into Base_Role (ID,RoleID,RoleName) values (@p0,@p0,@p0)", r);
+            db.Sql("insert into Base_Org (ID,OrgID,OrgName) select @p0,@p1,@p2 where not exists (select * from Base_Org where ID=@p0)", "001", "D01", "财务部");
+            foreach (string r in new[] { tag + "1", tag + "2", tag + "3" }) db.AddRole(r, r, r);
             f.Submitter = User("提交" + tag);
             f.A1 = User("审核" + tag, tag + "1");
             f.A2 = User("批准" + tag, tag + "2");
@@ -75,7 +67,7 @@ namespace Backend.Tests
             DataColumn amount = new DataColumn { DataEntityID = f.De, Code = "Amount", Name = "金额", DataType = DataTypes.Number, DecimalDigits = 2 };
             DataColumn handler = new DataColumn { DataEntityID = f.De, Code = "Handler", Name = "经办人", DataType = DataTypes.Text, MaxLength = 50 };
             Assert.True(dcm.Insert(reason) && dcm.Insert(amount) && dcm.Insert(handler));
-            Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", f.Be, f.Entity);
+            db.AddBizEntity(f.Be, f.Entity);
             BizData bd = new BizDataManager().Insert(new BizData(null, f.Be, f.De, true, false, "", "", f.Entity, false, "", false, 0, false, false, 20, "", false, false, false, "", false, false));
             foreach (DataColumn c in new[] { reason, amount, handler })
                 new BizColumnManager().Insert(new BizColumn { BizDataID = bd.ID, DataColumnID = c.ID, VisibleInList = true, VisibleInCard = true });
