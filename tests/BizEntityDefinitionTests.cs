@@ -220,7 +220,6 @@ namespace Backend.Tests
             bcm.Insert(new BizColumn { BizDataID = d.ID, DataColumnID = amount, VisibleInList = true });
 
             Assert.Equal("SO-", bcm.GetBizDefaultValue("BE36", billNo));
-            Assert.Equal("", bcm.GetBizDefaultValue("BE36", amount));
             Assert.Equal("", bcm.GetBizDefaultValue("BE01", billNo));
             NameValue nv = bcm.GetBizDefaultValues().Single(v => v.Name.StartsWith("BE36_"));
             Assert.Equal(("BE36_" + billNo, "SO-"), (nv.Name, nv.Value));

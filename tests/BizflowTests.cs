@@ -437,6 +437,7 @@ namespace Backend.Tests
         [Fact]
         public void BranchesRunInParallelAndJoinOrFollowTheirCondition()
         {
+            // J83
             Bizflow flow = Entity("BP");
             Head(flow);
             Step(flow, "会审", null, a => a.ParaBranch = true);
@@ -465,6 +466,7 @@ namespace Backend.Tests
         [Fact]
         public void CountersignStepWaitsForEveryMemberAndLeavesHandledOnesOut()
         {
+            // J83
             Standard("BS", a => a.ActionClassID = BizflowActionClass.Normal);
             Run r = Start("BS");
             Do("李四", "审批", r);
@@ -504,6 +506,7 @@ namespace Backend.Tests
         [Fact]
         public void ReturnedStepGoesBackToItsUserAndComesAgain()
         {
+            // J83
             Standard("BR");
             Run r = Start("BR");
             Do("李四", "审批", r);

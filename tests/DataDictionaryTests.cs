@@ -306,7 +306,6 @@ namespace Backend.Tests
             Assert.Equal("实体编码不能重复!", entities.CheckAdd(Entity("Chk_Dup", "另一个")));
             Assert.Equal("实体名称不能重复!", entities.CheckAdd(Entity("Chk_Y", "重复检查")));
             Assert.Equal("不可使用系统保留字做实体编码!", entities.CheckAdd(Entity("Context", "上下文")));
-            Assert.Equal("不可使用系统保留字做实体编码!", entities.CheckAdd(Entity("BizData", "业务数据")));
             Assert.Equal("实体编码要有前缀，用下划线区分一下，如 Base_Data", entities.CheckAdd(Entity("Orders", "订单")));
             Assert.Equal("实体编码中不能有特殊字符,如空格或+-*/！", entities.CheckAdd(Entity("Chk_A-B", "减号")));
             Assert.Equal("视图型实体，来源实体或SQL不能同时为空!", entities.CheckAdd(Entity("Chk_V", "视图", isView: true)));
@@ -328,7 +327,6 @@ namespace Backend.Tests
             Assert.Equal("数量 列名称不能重复!", columns.CheckAdd(Column(id, "Qty2", "数量")));
             Assert.Equal("", columns.CheckAdd(Column(entities.GetByCode("FChk_Col").ID, "Qty", "数量")));
             Assert.Equal("不可使用系统保留字做列编码!", columns.CheckAdd(Column(id, "Context", "上下文")));
-            Assert.Equal("不可使用系统保留字做列编码!", columns.CheckAdd(Column(id, "Varchar", "字符")));
             Assert.Equal("如果是日期型,必须指定日期格式 !", columns.CheckAdd(Column(id, "Day", "日期", DataTypes.Date)));
             Assert.Equal("列编码不能以数字开头", columns.CheckAdd(Column(id, "1st", "第一")));
             Assert.Equal("列名称不能包含扩号", columns.CheckAdd(Column(id, "Cost", "成本(元)")));

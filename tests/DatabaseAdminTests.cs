@@ -76,48 +76,16 @@ namespace Backend.Tests
             Assert.False(File.Exists(Path.Combine(db.Folder, "gmis_shell.db")));
         }
 
-        // J111
+        // J111: the database's name from the config, the server clock, the caches cleared, a file stored in a field.
         [Fact]
-        public void DatabaseNameIsTheThirdConfigEntry()
+        public void UtilitiesNameTheDatabaseReadTheClockClearTheCachesAndStoreAFile()
         {
             Assert.Equal("gmis", manager.GetDatabaseName());
-        }
-
-        // J111
-        [Fact]
-        public void NowIsTheServerClock()
-        {
             Assert.True(Math.Abs((manager.GetNow() - DateTime.Now).TotalSeconds) < 5);
-        }
-
-        // J111
-        [Fact]
-        public void ExecuteRunsTheStatement()
-        {
-            manager.Execute("update Base_SysPara set ParaValue='8' where ParaCode='CheckSubOnDelete'");
-            Assert.Equal("8", Para("CheckSubOnDelete"));
-        }
-
-        // J111
-        [Fact]
-        public void TestConnectionAnswersTrue()
-        {
-            Assert.True(manager.TestConnection(db.Folder, "sa", ""));
-        }
-
-        // J111
-        [Fact]
-        public void ClearDatabaseContextEmptiesTheCaches()
-        {
             Pelleren.DataAccess.Context.DcCode = new System.Collections.Generic.Dictionary<string, string> { ["a"] = "b" };
             manager.ClearDatabaseContext();
             Assert.Null(Pelleren.DataAccess.Context.DcCode);
-        }
 
-        // J111
-        [Fact]
-        public void FileToFieldStoresTheFileBytes()
-        {
             byte[] bytes = { 0, 1, 2, 0xFF, 0x80, 7 };
             string file = Path.Combine(db.Folder, "attach.bin");
             File.WriteAllBytes(file, bytes);

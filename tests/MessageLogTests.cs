@@ -132,12 +132,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void InAppMessageIsUnreadThenRead()
+        public void InAppMessageIsUnreadThenReadAndQueuedForTheImSenderOnlyWhenUseMessageIsOn()
         {
-            // J99
+            // J99, J97 (B3, B11): the message-centre copy is queued as an instant message for the user's name.
             CurrentContext ctx = AddUser("j99", "j99@x.cn", "", "");
             UserMessageManager inbox = Inbox(ctx);
             inbox.SendMessage(ctx.UserID, "请审核报销单 j99", "B99", "K99", ctx);
+            MessageSend im = Assert.Single(Queue().GetSystemMessage("", "", "j99"));
+            Assert.Equal(("消息中心通知", "请审核报销单 j99|B99|K99"), (im.Title, im.Content));
 
             UserMessageInstance unread = Assert.Single(inbox.GetUnReadMessage(ctx.UserID));
             Assert.False(unread.HaveRead);
@@ -151,6 +153,11 @@ namespace Backend.Tests
             DataSet page = inbox.GetUserMessage("", "", "消息日期", 10, 1, out total, out real);
             Assert.Equal(1, total);
             Assert.Equal("√", page.Tables[0].Rows[0]["已读"].ToString());
+
+            ctx.SysPara["UseMessage"] = "否";
+            inbox.SendMessage(ctx.UserID, "j99 第二条", "B99", "K99", ctx);
+            Assert.Single(Queue().GetSystemMessage("", "", "j99"));
+            Assert.Equal(2, inbox.GetMessageInstance(ctx.UserID).Count);
         }
 
         [Fact]
@@ -167,22 +174,6 @@ namespace Backend.Tests
             Assert.Equal("2026-01-20", Assert.Single(inbox.GetUserMessage("2026-01-01", "2026-12-31")).Description);
             Assert.True(inbox.ClearUserMessage(ctx.UserID));
             Assert.Empty(inbox.GetMessageInstance(ctx.UserID));
-        }
-
-        [Fact]
-        public void InAppMessageReachesTheImSenderUnderTheUserNameOnlyWhenUseMessageIsOn()
-        {
-            // J99, J97 (B3, B11): the message-centre copy is queued as an instant message for the user's name.
-            CurrentContext ctx = AddUser("j99im", "", "", "");
-            Inbox(ctx).SendMessage(ctx.UserID, "j99im 通知", "B9", "K9", ctx);
-            MessageSend im = Assert.Single(Queue().GetSystemMessage("", "", "j99im"));
-            Assert.Equal("消息中心通知", im.Title);
-            Assert.Equal("j99im 通知|B9|K9", im.Content);
-
-            ctx.SysPara["UseMessage"] = "否";
-            Inbox(ctx).SendMessage(ctx.UserID, "j99im 第二条", "B9", "K9", ctx);
-            Assert.Single(Queue().GetSystemMessage("", "", "j99im"));
-            Assert.Equal(2, Inbox(ctx).GetMessageInstance(ctx.UserID).Count);
         }
 
         [Fact]

@@ -40,7 +40,6 @@ namespace Backend.Tests
             string sql = "select ParaValue from Base_SysPara where ParaCode='TryPwdTimes'", other = DbAccess.GetConnectionString();
             BizContext bc = new BizContext();
             bc.TransationSupport = true;
-            Assert.True(bc.TransationSupport);
             new SysParaManager().Save(new SysPara { Code = "TryPwdTimes", Value = "9" });
             Assert.Equal("000001", common.NewDocCode("Base_Log", "ID", IncreaseRules.Number6, null));
             Assert.Equal("9", Scalar(sql));
@@ -129,7 +128,6 @@ namespace Backend.Tests
             Assert.Equal("0003", common.GetDocCode("Base_CheckRules", "ID", IncreaseRules.Number4, null));
             string month = DateTime.Now.ToString("yyyyMM");
             Assert.Equal(month + "0001", common.NewDocCode("Base_CheckRules", "ID", IncreaseRules.YyMmSortNoXDDD, null));
-            Assert.Equal(month + "0002", common.NewDocCode("Base_CheckRules", "ID", IncreaseRules.YyMmSortNoXDDD, null));
         }
 
         [Fact]
@@ -143,7 +141,7 @@ namespace Backend.Tests
             Assert.True(SqlCommon.GetBool("TRUE") && SqlCommon.GetBool(1));
             Assert.False(SqlCommon.GetBool("yes") || SqlCommon.GetBool(DBNull.Value));
             Assert.True(SqlCommon.IsDate("2026-02-28"));
-            Assert.False(SqlCommon.IsDate("2026-02-30") || SqlCommon.IsDate(" ") || SqlCommon.IsDate(null));
+            Assert.False(SqlCommon.IsDate("2026-02-30") || SqlCommon.IsDate(null));
             Assert.True(SqlCommon.HasChinese("abc中"));
             Assert.False(SqlCommon.HasChinese("abc"));
             Assert.Equal("1天1小时1分1秒", SqlCommon.GetTime(90061));

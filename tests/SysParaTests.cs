@@ -16,6 +16,7 @@ namespace Backend.Tests
         [Fact]
         public void SavedParameterIsReadBackAndUnknownCodeAddsNoRow()
         {
+            // J07
             manager.Save(new SysPara { Code = "TryPwdTimes", Value = "7" });
             manager.Save(new SysPara { Code = "NoSuchCode", Value = "x" });
 
@@ -30,6 +31,7 @@ namespace Backend.Tests
         [Fact]
         public void RegistrationRowRoundTrips()
         {
+            // J08
             manager.Register(new Register { RegisterNo = "R-2026-01", UserQty = 25, EffectDate = "2027-12-31" });
 
             Register reg = manager.GetRegister();
@@ -41,6 +43,7 @@ namespace Backend.Tests
         [Fact]
         public void SchemaUpdateStampIsEmptyUntilSet()
         {
+            // J09
             Assert.Equal("", manager.GetLastUpdateSqlDate());
             manager.SetLastUpdateSqlDate("2026-12-13 10:00:00");
             Assert.Equal("2026-12-13 10:00:00", manager.GetLastUpdateSqlDate());
