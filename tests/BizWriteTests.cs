@@ -27,59 +27,20 @@ namespace Backend.Tests
             tm.SetContext(db.Context);
         }
 
-        // A table made as the designer makes it (columns "code:name:type[:auto-code rule or formula]") and its
-        // Base_BizData row in entity beid; a detail (master given) relates its column "mid" to the master's ID.
-        BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
-        {
-            DataEntityManager dem = new DataEntityManager();
-            dem.SetContext(db.Context);
-            string deid = dem.Insert(new DataEntity(null, code, name, true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");
-            DataColumnManager dcm = new DataColumnManager();
-            dcm.SetContext(db.Context);
-            foreach (string[] c in cols.Select(c => c.Split(':', 4)))
-            {
-                IncreaseRules rule = 0;
-                bool auto = c.Length > 3 && Enum.TryParse(c[3], out rule);
-                Assert.True(dcm.Insert(new DataColumn { DataEntityID = deid, Code = c[0], Name = c[1], DataType = Enum.Parse<DataTypes>(c[2]),
-                    MaxLength = 50, DecimalDigits = 2, DateFormat = "yyyy-MM-dd", AutoIncrease = auto, IncreaseRule = auto ? rule : 0,
-                    Formula = c.Length > 3 && !auto ? c[3] : "" }));
-            }
-            if (master == null)
-                db.AddBizEntity(beid, name);
-            string bdid = beid + code;
-            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID) values (@p0,@p1,@p2,@p3,@p4,@p5)",
-                bdid, beid, deid, master == null, master == null ? "" : dcm.GetByCode(deid, "mid").ID,
-                master == null ? "" : dcm.GetByCode(master.DataEntityID, "ID").ID);
-            return new BizDataManager().Get(bdid);
-        }
-
-        // The entity's columns as a form hands them in, given values by name.
-        static List<DataColumn> Row(BizData bd, params (string Name, object Value)[] values)
-        {
-            List<DataColumn> list = new DataColumnManager().GetAll(bd.DataEntityID).ToList();
-            foreach (var v in values)
-            {
-                DataColumn dc = list.Single(c => c.Name == v.Name);
-                dc.Value = v.Value;
-                dc.Text = SqlCommon.GetString(v.Value);
-            }
-            return list;
-        }
-
         System.Data.DataRow Read(BizData bd, string key) => bi.GetDataAllColumnName(bd, key).Tables[0].Rows[0];
 
         [Fact]
         public void InsertedRecordReadsBackEveryColumnKind()
         {
             // J50, J57
-            BizData bd = Shown(Entity("BE50", "T50", "样品", null, "Name:名称:Text", "Qty:数量:Number", "Day:日期:Date", "Ok:合格:YesOrNo",
+            BizData bd = Shown(db.Entity("BE50", "T50", "样品", null, "Name:名称:Text", "Qty:数量:Number", "Day:日期:Date", "Ok:合格:YesOrNo",
                 "Pic:照片:Image", "Doc:文件:Binary"), false, 0);
             Bitmap bmp = new Bitmap(3, 2);
             bmp.SetPixel(1, 1, Color.Red);
             MemoryStream png = new MemoryStream();
             bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             string pic = Convert.ToBase64String(png.ToArray());
-            string key = bi.Insert(bd.DataEntityID, Row(bd, ("名称", "螺丝"), ("数量", "12.5"), ("日期", "2026-03-01"), ("合格", "√"),
+            string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "螺丝"), ("数量", "12.5"), ("日期", "2026-03-01"), ("合格", "√"),
                 ("照片", pic), ("文件", new byte[] { 1, 2, 3 })), "", new ArrayList(), new ArrayList());
 
             Assert.NotEqual("", key);
@@ -101,12 +62,12 @@ namespace Backend.Tests
         public void MasterWithTwoDetailsReadsBackWhole()
         {
             // J50
-            BizData m = Entity("BE51", "T51M", "订单", null, "Cust:客户:Text");
-            BizData d = Entity("BE51", "T51D", "明细", m, "mid:主单:Text", "Item:品名:Text", "Qty:数量:Number");
+            BizData m = db.Entity("BE51", "T51M", "订单", null, "Cust:客户:Text");
+            BizData d = db.Entity("BE51", "T51D", "明细", m, "mid:主单:Text", "Item:品名:Text", "Qty:数量:Number");
             List<List<List<DataColumn>>> details = new List<List<List<DataColumn>>> {
-                new List<List<DataColumn>> { Row(d, ("品名", "钉"), ("数量", 3)), Row(d, ("品名", "锤"), ("数量", 1)) } };
+                new List<List<DataColumn>> { db.Row(d, ("品名", "钉"), ("数量", 3)), db.Row(d, ("品名", "锤"), ("数量", 1)) } };
             List<List<Pelleren.DataAccess.DataRow>> subKeys;
-            string key = bi.InsertMultiTable("BE51", Row(m, ("客户", "甲厂")), details, "", new ArrayList(), new ArrayList(), out subKeys);
+            string key = bi.InsertMultiTable("BE51", db.Row(m, ("客户", "甲厂")), details, "", new ArrayList(), new ArrayList(), out subKeys);
 
             Assert.NotEqual("", key);
             Assert.Equal("甲厂", Read(m, key)["客户"]);
@@ -120,12 +81,12 @@ namespace Backend.Tests
         public void ImportFillsFormulasAndAutoCodes()
         {
             // J50
-            BizData bd = Entity("BE52", "T52", "物料", null, "No:编号:Text:Number4", "Name:名称:Text", "Amt:金额:Number",
+            BizData bd = db.Entity("BE52", "T52", "物料", null, "No:编号:Text:Number4", "Name:名称:Text", "Amt:金额:Number",
                 "PY:简拼:Text:GetChineseSpell({物料}.[名称])", "WB:五笔:Text:GetWBCode({物料}.[名称])",
                 "QP:全拼:Text:GetChineseFullSpell({物料}.[名称])", "Cap:大写:Text:GetChineseCapital({物料}.[金额])",
                 "Dbl:双倍:Number:{物料}.[金额]*2");
-            string k1 = bi.InsertForImport(bd.DataEntityID, Row(bd, ("名称", "中国"), ("金额", "12.5")), "", new ArrayList(), new ArrayList());
-            string k2 = bi.Insert(bd.DataEntityID, Row(bd, ("名称", "钢板")), "", new ArrayList(), new ArrayList());
+            string k1 = bi.InsertForImport(bd.DataEntityID, db.Row(bd, ("名称", "中国"), ("金额", "12.5")), "", new ArrayList(), new ArrayList());
+            string k2 = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "钢板")), "", new ArrayList(), new ArrayList());
 
             System.Data.DataRow r = Read(bd, k1);
             Assert.Equal("0001", r["编号"]);
@@ -141,17 +102,17 @@ namespace Backend.Tests
         public void UpdateChangesValuesAndVersion()
         {
             // J51
-            BizData bd = Entity("BE53", "T53", "库存", null, "Name:名称:Text", "Qty:数量:Number");
-            BizData copy = Entity("BE53C", "T53C", "库存副本", null, "Name:名称:Text", "Qty:数量:Number");
-            string key = bi.Insert(bd.DataEntityID, Row(bd, ("名称", "甲"), ("数量", 5)), "", new ArrayList(), new ArrayList());
-            string copyKey = bi.Insert(copy.DataEntityID, Row(copy, ("数量", 1)), "", new ArrayList(), new ArrayList());
+            BizData bd = db.Entity("BE53", "T53", "库存", null, "Name:名称:Text", "Qty:数量:Number");
+            BizData copy = db.Entity("BE53C", "T53C", "库存副本", null, "Name:名称:Text", "Qty:数量:Number");
+            string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "甲"), ("数量", 5)), "", new ArrayList(), new ArrayList());
+            string copyKey = bi.Insert(copy.DataEntityID, db.Row(copy, ("数量", 1)), "", new ArrayList(), new ArrayList());
 
-            Assert.True(bi.Update(bd, Row(bd, ("名称", "乙"), ("数量", 5)), key, new ArrayList(), new ArrayList()));
+            Assert.True(bi.Update(bd, db.Row(bd, ("名称", "乙"), ("数量", 5)), key, new ArrayList(), new ArrayList()));
             System.Data.DataRow r = Read(bd, key);
             Assert.Equal("乙", r["名称"]);
             Assert.Equal(1, r["修改版本"]);
-            Assert.True(bi.UpdateForAdding(bd, Row(bd, ("数量", 3)), key, new ArrayList(), new ArrayList()));
-            Assert.True(bi.UpdateForBatch(bd, Row(bd, ("名称", "丙")), key, new ArrayList(), new ArrayList()));
+            Assert.True(bi.UpdateForAdding(bd, db.Row(bd, ("数量", 3)), key, new ArrayList(), new ArrayList()));
+            Assert.True(bi.UpdateForBatch(bd, db.Row(bd, ("名称", "丙")), key, new ArrayList(), new ArrayList()));
             r = Read(bd, key);
             Assert.Equal(("丙", 8m, 3), ((string)r["名称"], (decimal)r["数量"], (int)r["修改版本"]));
             Assert.True(bi.BizEntityCopy("BE53", key, "BE53C", copyKey, new List<string> { "数量" }));
@@ -163,16 +124,16 @@ namespace Backend.Tests
         public void MasterDetailUpdateEditsDeletesAndAddsRows()
         {
             // J51
-            BizData m = Entity("BE58", "T58M", "采购单", null, "Cust:供应商:Text");
-            BizData d = Entity("BE58", "T58D", "采购明细", m, "mid:主单:Text", "Item:品名:Text");
-            var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { Row(d, ("品名", "钉")), Row(d, ("品名", "锤")) } };
+            BizData m = db.Entity("BE58", "T58M", "采购单", null, "Cust:供应商:Text");
+            BizData d = db.Entity("BE58", "T58D", "采购明细", m, "mid:主单:Text", "Item:品名:Text");
+            var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")), db.Row(d, ("品名", "锤")) } };
             List<List<Pelleren.DataAccess.DataRow>> keys;
-            string key = bi.InsertMultiTable("BE58", Row(m, ("供应商", "甲")), details, "", new ArrayList(), new ArrayList(), out keys);
+            string key = bi.InsertMultiTable("BE58", db.Row(m, ("供应商", "甲")), details, "", new ArrayList(), new ArrayList(), out keys);
             string k1 = keys[0][0].KeyValue, k2 = keys[0][1].KeyValue;
 
             details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> {
-                Row(d, ("系统主键", k1), ("主单", key), ("品名", "螺钉")), Row(d, ("品名", "锯")) } };
-            Assert.True(bi.UpdateMultiTable("BE58", Row(m, ("系统主键", key), ("供应商", "乙")), key, details,
+                db.Row(d, ("系统主键", k1), ("主单", key), ("品名", "螺钉")), db.Row(d, ("品名", "锯")) } };
+            Assert.True(bi.UpdateMultiTable("BE58", db.Row(m, ("系统主键", key), ("供应商", "乙")), key, details,
                 new List<Pelleren.DataAccess.DataRow> { keys[0][1] }, new ArrayList(), new ArrayList(), out keys));
             Assert.Equal("乙", Read(m, key)["供应商"]);
             Assert.Equal("螺钉", Read(d, k1)["品名"]);
@@ -185,22 +146,22 @@ namespace Backend.Tests
         public void ChecksRejectStaleVersionMissingRecordDuplicateOtherOwnerAndLinkedDetails()
         {
             // J52
-            BizData m = Entity("BE54", "T54M", "客户", null, "Name:名称:Text");
-            BizData d = Entity("BE54", "T54D", "联系人", m, "mid:客户:Text", "Who:姓名:Text");
-            var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { Row(d, ("姓名", "王")) } };
-            string key = bi.InsertMultiTable("BE54", Row(m, ("名称", "甲厂")), details, "", new ArrayList(), new ArrayList());
-            string single = bi.InsertMultiTable("BE54", Row(m, ("名称", "乙厂")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
+            BizData m = db.Entity("BE54", "T54M", "客户", null, "Name:名称:Text");
+            BizData d = db.Entity("BE54", "T54D", "联系人", m, "mid:客户:Text", "Who:姓名:Text");
+            var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("姓名", "王")) } };
+            string key = bi.InsertMultiTable("BE54", db.Row(m, ("名称", "甲厂")), details, "", new ArrayList(), new ArrayList());
+            string single = bi.InsertMultiTable("BE54", db.Row(m, ("名称", "乙厂")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
             db.Sql("insert into Base_BizRule (ID,BizEntityID,DataEntityID,RuleName) values ('R54','BE54',@p0,'客户名称不能重复')", m.DataEntityID);
             db.Sql("insert into Base_BizRuleDetail (RuleID,DataColumnID,DataEntityID) values ('R54',@p0,@p1)",
                 new DataColumnManager().GetByCode(m.DataEntityID, "Name").ID, m.DataEntityID);
-            bi.Update(m, Row(m, ("名称", "甲厂")), key, new ArrayList(), new ArrayList());
+            bi.Update(m, db.Row(m, ("名称", "甲厂")), key, new ArrayList(), new ArrayList());
 
             Assert.Equal("该主记录已经被修改过，本次修改无效！", bi.CheckUpdate("BE54", key, 0));
             Assert.Equal("", bi.CheckUpdate("BE54", key, 1));
             Assert.Equal("该主记录已经被删除！，本次修改无效！", bi.CheckUpdate("BE54", "nokey", -1));
-            Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, Row(m, ("名称", "甲厂")), EditModes.Append, ""));
-            Assert.Equal("", bi.CheckBizRule(m.ID, Row(m, ("名称", "丙厂")), EditModes.Append, ""));
-            List<DataColumn> edit = Row(m, ("名称", "乙厂"));
+            Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, db.Row(m, ("名称", "甲厂")), EditModes.Append, ""));
+            Assert.Equal("", bi.CheckBizRule(m.ID, db.Row(m, ("名称", "丙厂")), EditModes.Append, ""));
+            List<DataColumn> edit = db.Row(m, ("名称", "乙厂"));
             DataColumn name = edit.Single(c => c.Name == "名称");
             name.OldValue = "甲厂";
             Assert.Equal("", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
@@ -231,18 +192,18 @@ namespace Backend.Tests
         public void CopyNodeCopiesBranchWithItsDetailLines()
         {
             // J46 through J50: a branch copied under another node, once plain, once with detail lines.
-            BizData plain = Shown(Entity("BE46", "T46", "地区", null, "Name:名称:Text"), true, 0);
-            string root = bi.Insert(plain.DataEntityID, Row(plain, ("名称", "华东")), "", new ArrayList(), new ArrayList());
-            bi.Insert(plain.DataEntityID, Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
-            string to = bi.Insert(plain.DataEntityID, Row(plain, ("名称", "华南")), "", new ArrayList(), new ArrayList());
+            BizData plain = Shown(db.Entity("BE46", "T46", "地区", null, "Name:名称:Text"), true, 0);
+            string root = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华东")), "", new ArrayList(), new ArrayList());
+            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
+            string to = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华南")), "", new ArrayList(), new ArrayList());
             bi.CopyNode("BE46", root, to);
             Assert.Equal(new object[] { "华东", "上海" }, new[] { to + "001", to + "001001" }.Select(k => Read(plain, k)["名称"]));
 
-            BizData m = Shown(Entity("BE47", "T47M", "部门", null, "Name:名称:Text"), true, 1);
-            BizData d = Shown(Entity("BE47", "T47D", "岗位", m, "mid:部门:Text", "Post:岗位:Text"), false, 1);
-            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { Row(d, ("岗位", "经理")), Row(d, ("岗位", "文员")) } };
-            root = bi.InsertMultiTable("BE47", Row(m, ("名称", "财务")), lines, "", new ArrayList(), new ArrayList());
-            to = bi.InsertMultiTable("BE47", Row(m, ("名称", "总部")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
+            BizData m = Shown(db.Entity("BE47", "T47M", "部门", null, "Name:名称:Text"), true, 1);
+            BizData d = Shown(db.Entity("BE47", "T47D", "岗位", m, "mid:部门:Text", "Post:岗位:Text"), false, 1);
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("岗位", "经理")), db.Row(d, ("岗位", "文员")) } };
+            root = bi.InsertMultiTable("BE47", db.Row(m, ("名称", "财务")), lines, "", new ArrayList(), new ArrayList());
+            to = bi.InsertMultiTable("BE47", db.Row(m, ("名称", "总部")), new List<List<List<DataColumn>>>(), "", new ArrayList(), new ArrayList());
             bi.CopyNode("BE47", root, to);
             Assert.Equal("财务", Read(m, to + "001")["名称"]);
             var posts = bi.GetSubData("BE47", d, to + "001").Tables[0].Rows.Cast<System.Data.DataRow>();
@@ -253,8 +214,8 @@ namespace Backend.Tests
         public void ApprovalSetsApproverAndCancelClearsIt()
         {
             // J53
-            BizData bd = Entity("BE55", "T55", "报销", null, "Amt:金额:Number");
-            string key = bi.Insert(bd.DataEntityID, Row(bd, ("金额", 9)), "", new ArrayList(), new ArrayList());
+            BizData bd = db.Entity("BE55", "T55", "报销", null, "Amt:金额:Number");
+            string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("金额", 9)), "", new ArrayList(), new ArrayList());
 
             string on = bi.ApproveRecord("BE55", key);
             Assert.NotEqual("", on);
@@ -272,9 +233,9 @@ namespace Backend.Tests
         public void OwnerChangeMovesChosenOrAllOwnRecords()
         {
             // J56
-            BizData bd = Entity("BE56", "T56", "合同", null, "Name:名称:Text");
-            string k1 = bi.Insert(bd.DataEntityID, Row(bd, ("名称", "一")), "", new ArrayList(), new ArrayList());
-            string k2 = bi.Insert(bd.DataEntityID, Row(bd, ("名称", "二")), "", new ArrayList(), new ArrayList());
+            BizData bd = db.Entity("BE56", "T56", "合同", null, "Name:名称:Text");
+            string k1 = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "一")), "", new ArrayList(), new ArrayList());
+            string k2 = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "二")), "", new ArrayList(), new ArrayList());
 
             Assert.Equal("", bi.ChangeCreateBy("BE56", new List<string> { k1 }, "tom"));
             Assert.Equal("", bi.ChangeCreateBy("BE56", "jerry"));
@@ -298,13 +259,13 @@ namespace Backend.Tests
         public void ClearDocRuleMakesNumbersFollowTheTable()
         {
             // J58
-            BizData bd = Entity("BE57", "T57", "入库单", null, "No:单号:Text:Number4");
-            string key = bi.Insert(bd.DataEntityID, Row(bd), "", new ArrayList(), new ArrayList());
-            Assert.True(bi.Update(bd, Row(bd, ("单号", "0007")), key, new ArrayList(), new ArrayList()));
+            BizData bd = db.Entity("BE57", "T57", "入库单", null, "No:单号:Text:Number4");
+            string key = bi.Insert(bd.DataEntityID, db.Row(bd), "", new ArrayList(), new ArrayList());
+            Assert.True(bi.Update(bd, db.Row(bd, ("单号", "0007")), key, new ArrayList(), new ArrayList()));
 
             bi.ClearDocRule();
             Assert.Equal(0, DbAccess.Query("select count(*) from Base_DocCodeRule").Tables[0].Rows[0][0]);
-            key = bi.Insert(bd.DataEntityID, Row(bd), "", new ArrayList(), new ArrayList());
+            key = bi.Insert(bd.DataEntityID, db.Row(bd), "", new ArrayList(), new ArrayList());
             Assert.Equal("0008", Read(bd, key)["单号"]);
         }
 
@@ -337,23 +298,23 @@ namespace Backend.Tests
         public void SaveRulesRejectEmptyRequiredFieldAndBadValueWithTheirMessages()
         {
             // J60
-            BizData bd = Entity("BE60", "T60", "产品", null, "Name:名称:Text", "Qty:数量:Number");
+            BizData bd = db.Entity("BE60", "T60", "产品", null, "Name:名称:Text", "Qty:数量:Number");
             Trigger("T60a", "BE60", "BeforeSave", "", "[产品].[名称]<>''", "名称不能为空");
             Trigger("T60b", "BE60", "BeforeSave", "", "[产品].[数量]<=100", "数量不能超过100");
             var none = new List<List<List<DataColumn>>>();
 
-            Assert.Equal("名称不能为空，验证结果：''<>''", tm.BeforeSave("BE60", "", Row(bd, ("名称", ""), ("数量", 5)), none));
-            Assert.Equal("", tm.BeforeSave("BE60", "", Row(bd, ("名称", "钉"), ("数量", 5)), none));
-            Assert.Equal("数量不能超过100，验证结果：'150'<=100", tm.BeforeSave("BE60", "", Row(bd, ("名称", "钉"), ("数量", 150)), none));
-            Assert.Equal("名称不能为空，验证结果：''<>''", tm.BeforeImport("BE60", Row(bd, ("数量", 5))));
+            Assert.Equal("名称不能为空，验证结果：''<>''", tm.BeforeSave("BE60", "", db.Row(bd, ("名称", ""), ("数量", 5)), none));
+            Assert.Equal("", tm.BeforeSave("BE60", "", db.Row(bd, ("名称", "钉"), ("数量", 5)), none));
+            Assert.Equal("数量不能超过100，验证结果：'150'<=100", tm.BeforeSave("BE60", "", db.Row(bd, ("名称", "钉"), ("数量", 150)), none));
+            Assert.Equal("名称不能为空，验证结果：''<>''", tm.BeforeImport("BE60", db.Row(bd, ("数量", 5))));
         }
 
         [Fact]
         public void EventTriggerSqlRunsAfterSaveAndRuleStopsDelete()
         {
             // J61
-            BizData bd = Entity("BE61", "T61", "工单", null, "Qty:数量:Number");
-            string key = bi.Insert(bd.DataEntityID, Row(bd, ("数量", 1)), "", new ArrayList(), new ArrayList());
+            BizData bd = db.Entity("BE61", "T61", "工单", null, "Qty:数量:Number");
+            string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("数量", 1)), "", new ArrayList(), new ArrayList());
             Trigger("T61a", "BE61", "AfterSave", "update T61 set Qty=Qty+10 where id=@id", null, null);
             Trigger("T61b", "BE61", "BeforeDelete", "", "not exists (select 1 from T61 where id=@id and approveby<>'')", "已审核，不能删除");
 

@@ -2,11 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Pelleren.DataAccess;
 using Pelleren.DatabaseProvider;
 using Pelleren.SqlServer;
 using Xunit;
+using DataColumn = Pelleren.DataAccess.DataColumn;
 
 // DbAccess and the model's caches are process-wide, as in the front end: one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -73,6 +75,49 @@ namespace Backend.Tests
         public void AddBizEntity(string id, string name)
         {
             Sql("insert into Base_BizEntity (ID,BizEntityName,BizClass) values (@p0,@p1,0)", id, name);
+        }
+
+        /// <summary>
+        /// A table made as the designer makes it (columns "code:name:type[:auto-code rule or formula]") and its Base_BizData
+        /// row in entity beid; a detail (master given) relates its column "mid" to the master's ID.
+        /// </summary>
+        public BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
+        {
+            DataEntityManager dem = new DataEntityManager();
+            dem.SetContext(Context);
+            string deid = dem.Insert(new DataEntity(null, code, name, true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");
+            DataColumnManager dcm = new DataColumnManager();
+            dcm.SetContext(Context);
+            foreach (string[] c in cols.Select(c => c.Split(':', 4)))
+            {
+                IncreaseRules rule = 0;
+                bool auto = c.Length > 3 && Enum.TryParse(c[3], out rule);
+                Assert.True(dcm.Insert(new DataColumn { DataEntityID = deid, Code = c[0], Name = c[1], DataType = Enum.Parse<DataTypes>(c[2]),
+                    MaxLength = 50, DecimalDigits = 2, DateFormat = "yyyy-MM-dd", IsCanSum = c[2] == "Number", AutoIncrease = auto,
+                    IncreaseRule = auto ? rule : 0, Formula = c.Length > 3 && !auto ? c[3] : "" }));
+            }
+            if (master == null)
+                AddBizEntity(beid, name);
+            string bdid = beid + code;
+            Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID) values (@p0,@p1,@p2,@p3,@p4,@p5)",
+                bdid, beid, deid, master == null, master == null ? "" : dcm.GetByCode(deid, "mid").ID,
+                master == null ? "" : dcm.GetByCode(master.DataEntityID, "ID").ID);
+            return new BizDataManager().Get(bdid);
+        }
+
+        /// <summary>
+        /// The entity's columns as a form hands them in, given values by name.
+        /// </summary>
+        public List<DataColumn> Row(BizData bd, params (string Name, object Value)[] values)
+        {
+            List<DataColumn> list = new DataColumnManager().GetAll(bd.DataEntityID).ToList();
+            foreach (var v in values)
+            {
+                DataColumn dc = list.Single(c => c.Name == v.Name);
+                dc.Value = v.Value;
+                dc.Text = SqlCommon.GetString(v.Value);
+            }
+            return list;
         }
 
         /// <summary>

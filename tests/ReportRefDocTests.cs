@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
@@ -27,43 +26,22 @@ namespace Backend.Tests
             rd.SetContext(db.Context);
         }
 
-        // A table made as the designer makes it (columns "code:name:type[:formula]"), its Base_BizData row in entity beid and a list column
-        // (Base_BizColumn) for each column; a detail (master given) relates its column "mid" to the master's ID.
+        // db.Entity with a list column (Base_BizColumn) for each column.
         BizData Entity(string beid, string code, string name, BizData master, params string[] cols)
         {
-            DataEntityManager dem = new DataEntityManager();
-            dem.SetContext(db.Context);
-            string deid = dem.Insert(new DataEntity(null, code, name, true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");
-            DataColumnManager dcm = new DataColumnManager();
-            dcm.SetContext(db.Context);
-            foreach (string[] c in cols.Select(c => c.Split(':', 4)))
-                Assert.True(dcm.Insert(new DataColumn { DataEntityID = deid, Code = c[0], Name = c[1], DataType = Enum.Parse<DataTypes>(c[2]),
-                    MaxLength = 50, DecimalDigits = 2, IsCanSum = c[2] == "Number", Formula = c.Length > 3 ? c[3] : "" }));
-            if (master == null)
-                db.AddBizEntity(beid, name);
-            string bdid = beid + code;
-            db.Sql("insert into Base_BizData (ID,BizEntityID,DataEntityID,IsPrimary,RelatedColumnID,RelatedMainColumnID,RowFilter) values (@p0,@p1,@p2,@p3,@p4,@p5,'')",
-                bdid, beid, deid, master == null, master == null ? "" : dcm.GetByCode(deid, "mid").ID,
-                master == null ? "" : dcm.GetByCode(master.DataEntityID, "ID").ID);
+            BizData bd = db.Entity(beid, code, name, master, cols);
             BizColumnManager bcm = new BizColumnManager();
             bcm.SetContext(db.Context);
             foreach (string[] c in cols.Select(c => c.Split(':')))
-                Assert.NotEqual("", bcm.Insert(new BizColumn { BizDataID = bdid, DataColumnID = dcm.GetByCode(deid, c[0]).ID, VisibleInList = true }));
-            return new BizDataManager().Get(bdid);
+                Assert.NotEqual("", bcm.Insert(new BizColumn { BizDataID = bd.ID, DataColumnID = Col(bd, c[0]), VisibleInList = true }));
+            return bd;
         }
 
         // A record of bd, given values by column name (by the administrator, or through the BizInstance given).
         string Add(BizData bd, params (string Name, object Value)[] values) => Add(bi, bd, values);
-        static string Add(BizInstance by, BizData bd, params (string Name, object Value)[] values)
+        string Add(BizInstance by, BizData bd, params (string Name, object Value)[] values)
         {
-            List<DataColumn> list = new DataColumnManager().GetAll(bd.DataEntityID).ToList();
-            foreach (var v in values)
-            {
-                DataColumn dc = list.Single(c => c.Name == v.Name);
-                dc.Value = v.Value;
-                dc.Text = SqlCommon.GetString(v.Value);
-            }
-            string key = by.Insert(bd.DataEntityID, list, "", new ArrayList(), new ArrayList());
+            string key = by.Insert(bd.DataEntityID, db.Row(bd, values), "", new ArrayList(), new ArrayList());
             Assert.NotEqual("", key);
             return key;
         }
