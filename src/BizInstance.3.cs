@@ -446,13 +446,13 @@ namespace Pelleren.SqlServer {
                 if (!dc.SysColumn) continue;
                 string code = dc.Code.ToLower();
                 if (code == "updateby" || code == "updateon")
-                    setBuilder.Append(",[" + dc.Code + "]=" + GetColumnFormatValue(dc, sysColumn.GetValue(dc)));
+                    setBuilder.Append(",[" + dc.Code + "]=" + AddColumnParameter(paraTable, dc, sysColumn.GetValue(dc)));
                 else if (code == "updateversion")
                     setBuilder.Append(",[" + dc.Code + "]=" + dc.Code + "+1");
             }
             for (int i = 0; i < list.Count; i++) {
                 if (list[i].SysColumn || (!allColumns && SqlCommon.GetString(list[i].Value) == "")) continue;
-                string value = GetColumnFormatValue(list[i], list[i].Value);
+                string value = AddColumnParameter(paraTable, list[i], list[i].Value);
                 if (adding && list[i].DataType == DataTypes.Decimal)
                     value = "isnull([" + list[i].Code + "],0)+" + value;
                 setBuilder.Append(",[" + list[i].Code + "]=" + value);
@@ -474,17 +474,49 @@ namespace Pelleren.SqlServer {
             return "update " + GetDataEntityCode(dataEntityID) + " set " + setBuilder.ToString(1, setBuilder.Length - 1) + " where ID=@KeyValueOfSavedRow";
         }
 
+        // The value GetColumnFormatValue would write, as a parameter added to paraList; gives its name. Image and
+        // Binary values are the callers' own "@" + code parameters.
+        private string AddColumnParameter(ArrayList paraList, DataColumn dc, object value) {
+            if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.Binary) return "@" + dc.Code;
+            string text = value == null ? "" : value.ToString();
+            string name = "@u" + paraList.Count;
+            object v = text;
+            SqlDbType type = SqlDbType.NVarChar;
+            decimal number = 0;
+            if (dc.DataType == DataTypes.Boolean) {
+                v = GetColumnFormatValue(dc, value) == "1";
+                type = SqlDbType.Bit;
+            }
+            else if (dc.DataType == DataTypes.DateTime) {
+                if (dc.DateFormat == "yyyy-MM-dd HH:mm:ss.fff") v = DateTime.Now.ToString(dc.DateFormat);
+                type = SqlDbType.VarChar;
+            }
+            else if (dc.DataType == DataTypes.Decimal && (text == "" || decimal.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out number))) {
+                v = text == "" ? (object)DBNull.Value : number;
+                type = SqlDbType.Decimal;
+            }
+            paraList.Add(SqlCommon.CreateDataParameter(name, v, type));
+            return name;
+        }
+
+        // The parameter lists of the statements makeUpdateSQLForSubData gave last, one a statement.
+        private ArrayList subDataParaList;
+
         // A changed master column that sub tables relate to (Base_BizData.relatedmaincolumnid): their rows follow it.
         private ArrayList makeUpdateSQLForSubData(IList<DataColumn> list) {
             ArrayList sqlList = new ArrayList();
+            subDataParaList = new ArrayList();
             foreach (DataColumn dc in list) {
                 string oldValue = SqlCommon.GetString(dc.OldValue);
                 if (oldValue == "" || oldValue == SqlCommon.GetString(dc.Value)) continue;
                 string sql = "SELECT DISTINCT b.dataentitycode,c.datacolumncode FROM Base_BizData a left join Base_DataEntity b on a.dataentityid=b.id left join Base_DataColumn c on a.relatedcolumnid=c.id where a.relatedmaincolumnid=@id";
                 ArrayList ps = new ArrayList();
                 ps.Add(SqlCommon.CreateDataParameter("id", dc.ID));
-                foreach (System.Data.DataRow dr in DbAccess.Query(sql, ps).Tables[0].Rows)
-                    sqlList.Add("update " + dr[0] + " set [" + dr[1] + "]=" + GetColumnFormatValue(dc, dc.Value) + " where [" + dr[1] + "]=" + GetColumnFormatValue(dc, oldValue));
+                foreach (System.Data.DataRow dr in DbAccess.Query(sql, ps).Tables[0].Rows) {
+                    ArrayList values = new ArrayList();
+                    sqlList.Add("update " + dr[0] + " set [" + dr[1] + "]=" + AddColumnParameter(values, dc, dc.Value) + " where [" + dr[1] + "]=" + AddColumnParameter(values, dc, oldValue));
+                    subDataParaList.Add(values);
+                }
             }
             return sqlList;
         }
@@ -541,7 +573,7 @@ namespace Pelleren.SqlServer {
             ArrayList paraAllList = new ArrayList();
             ArrayList paraSubList = new ArrayList();
             for (int j = 0; j < sqlList.Count; j++) {
-                paraAllList.Add(paraSubList);
+                paraAllList.Add(subDataParaList[j]);
             }
             sqlList.Add(makeUpdateSQL(bizData.DataEntityID, list, keyValue, out paraSubList, true));
             paraAllList.Add(paraSubList);
@@ -564,7 +596,7 @@ namespace Pelleren.SqlServer {
             ArrayList paraAllList = new ArrayList();
             ArrayList paraSubList = new ArrayList();
             for (int j = 0; j < sqlList.Count; j++) {
-                paraAllList.Add(paraSubList);
+                paraAllList.Add(subDataParaList[j]);
             }
             sqlList.Add(makeUpdateSQL(bizData.DataEntityID, list, keyValue, out paraSubList, false));
             paraAllList.Add(paraSubList);
@@ -587,7 +619,7 @@ namespace Pelleren.SqlServer {
             ArrayList paraAllList = new ArrayList();
             ArrayList paraSubList = new ArrayList();
             for (int j = 0; j < sqlList.Count; j++) {
-                paraAllList.Add(paraSubList);
+                paraAllList.Add(subDataParaList[j]);
             }
             sqlList.Add(makeUpdateSQLForAdding(bizData.DataEntityID, list, keyValue, out paraSubList));
             paraAllList.Add(paraSubList);
@@ -625,7 +657,7 @@ namespace Pelleren.SqlServer {
             ArrayList paraAllList = new ArrayList();
             ArrayList paraSubList = new ArrayList();
             for (int j = 0; j < sqlList.Count; j++) {
-                paraAllList.Add(paraSubList);
+                paraAllList.Add(subDataParaList[j]);
             }
             sqlList.Add(makeUpdateSQL(bd.DataEntityID, list, keyValue, out paraSubList, true));
             paraAllList.Add(paraSubList);
