@@ -704,7 +704,8 @@ namespace Pelleren.SqlServer
         public DataSet GetSubDataAllColumn(string bizEntityID, BizData bd, string keyValue)
         {
             Dictionary<string, DataColumn> dcs;
-            return DbAccess.Query(makeSelectSQLForValue(bd, out dcs) + GetSubDataWhere(bizEntityID, bd, keyValue));
+            var ps = new ArrayList();
+            return DbAccess.Query(makeSelectSQLForValue(bd, out dcs) + GetSubDataWhere(bizEntityID, bd, keyValue, ps), ps);
         }
 
         /// <summary>
@@ -712,15 +713,17 @@ namespace Pelleren.SqlServer
         /// </summary>
         private DataSet GetSubDataForDisplay(string bizEntityID, BizData bd, string keyValue)
         {
-            return DbAccess.Query(makeSelectSQLAllColumn(bd) + GetSubDataWhere(bizEntityID, bd, keyValue));
+            var ps = new ArrayList();
+            return DbAccess.Query(makeSelectSQLAllColumn(bd) + GetSubDataWhere(bizEntityID, bd, keyValue, ps), ps);
         }
 
-        private string GetSubDataWhere(string bizEntityID, BizData bd, string keyValue)
+        private string GetSubDataWhere(string bizEntityID, BizData bd, string keyValue, ArrayList ps)
         {
             var manager = new BizDataManager();
             var bdPrimary = manager.GetPrimaryEntity(bizEntityID);
             var obj = GetRow(bdPrimary.DataEntityCode, GetDataColumnCode(bd.RelatedMainColumnID), "ID", keyValue);
-            var strWhere = GetBdFilter(bd, bd.Name + ".[" + GetDataColumnCode(bd.RelatedColumnID) + "]='" + SqlCommon.GetString(obj).Replace("'", "''") + "'");
+            ps.Add(SqlCommon.CreateDataParameter("@relatedValue", SqlCommon.GetString(obj), SqlDbType.NVarChar));
+            var strWhere = GetBdFilter(bd, bd.Name + ".[" + GetDataColumnCode(bd.RelatedColumnID) + "]=@relatedValue");
             var orderBy = manager.GetOrderByForSubData(bd);
             return " WHERE " + strWhere + " order by " + (string.IsNullOrEmpty(orderBy) ? "[" + bd.Name + "].ID" : orderBy);
         }
