@@ -67,7 +67,7 @@ namespace Backend.Tests
             Assert.True(entities.Delete(id));
             Assert.False(SqlCommon.TableExist("Sal_Orders"));
             Assert.Null(entities.Get(id));
-            Assert.Equal(0, Count("select * from Base_DataColumn where dataentityid='" + id + "'"));
+            Assert.Equal(0, DatabaseFixture.Query("select * from Base_DataColumn where dataentityid=@p0", id).Rows.Count);
         }
 
         [Fact] // J23

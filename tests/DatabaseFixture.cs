@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -52,9 +53,22 @@ namespace Backend.Tests
         /// </summary>
         public void Sql(string sql, params object[] values)
         {
+            DbAccess.Execute(sql, Parameters(values));
+        }
+
+        /// <summary>
+        /// Reads rows with the values as parameters @p0, @p1, ...
+        /// </summary>
+        public static DataTable Query(string sql, params object[] values)
+        {
+            return DbAccess.Query(sql, Parameters(values)).Tables[0];
+        }
+
+        static ArrayList Parameters(object[] values)
+        {
             ArrayList ps = new ArrayList();
             for (int i = 0; i < values.Length; i++) ps.Add(SqlCommon.CreateDataParameter("p" + i, values[i]));
-            DbAccess.Execute(sql, ps);
+            return ps;
         }
 
         public void AddOrg(string id, string orgID, string name)

@@ -130,7 +130,7 @@ namespace Backend.Tests
             new UserMessageManager().SaveUserMessageSet(new UserMessageSet(b, MessageCode.待办消息, true, false, false, false));
             Assert.True(ma.ProcessAction(d, ""));
             string next = Run(db.Login(b, "乙92")).GetAllProcessingOfficeflow().Single().OfficeflowInstanceDetailID;
-            Assert.Equal(next, DbAccess.Query("select keyvalue from base_message where userid='" + b + "' and description='待处理协同：出差申请'").Tables[0].Rows[0][0]);
+            Assert.Equal(next, DatabaseFixture.Query("select keyvalue from base_message where userid=@p0 and description='待处理协同：出差申请'", b).Rows[0][0]);
 
             Assert.True(Process(db.Login(b, "乙92"), id, EnumOfficeflowActionState.正常));
             Officeflow f = admin.GetOfficeflowInstance(id);
@@ -189,13 +189,13 @@ namespace Backend.Tests
             m.SendHurryInfo(new OfficeflowHurryInfo { OfficeflowID = id, SendBy = "admin", SendOn = "2024-05-06", IsIM = true, IsMail = true, HurryInfo = "请尽快" });
             OfficeflowHurryInfo h = m.GetHurryInfo(id).Single();
             Assert.Equal(("甲95", true, true, false, "请尽快"), (h.ReceiveBy, h.IsIM, h.IsMail, h.IsSMS, h.HurryInfo));
-            Assert.Equal(1, DbAccess.Query("select count(*) from base_message where userid='" + a + "' and description like '协同催办%请尽快'").Tables[0].Rows[0][0]);
+            Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and description like '协同催办%请尽快'", a).Rows[0][0]);
             Assert.Equal("0,2", string.Join(",", DbAccess.Query("select messagetype from MSG_MessageSend where title='协同催办报销' order by messagetype").Tables[0].Rows.Cast<DataRow>().Select(r => r[0])));
 
-            DbAccess.Execute("update wf_officeflowaction set actiontimelimit=1,alerttimelimit=2,TimeLimitSendIM=1 where officeflowid='" + id + "'");
+            db.Sql("update wf_officeflowaction set actiontimelimit=1,alerttimelimit=2,TimeLimitSendIM=1 where officeflowid=@p0", id);
             m.CheckProcessingOfficeflow();
             m.CheckProcessingOfficeflow();
-            Assert.Equal(1, DbAccess.Query("select count(*) from base_message where userid='" + a + "' and messagecode=3").Tables[0].Rows[0][0]);
+            Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and messagecode=3", a).Rows[0][0]);
             Assert.True(Run(db.Login(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
         }
 

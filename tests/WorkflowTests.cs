@@ -114,14 +114,14 @@ namespace Backend.Tests
         static void Approve(CurrentContext c, string key = null, string result = "同意") =>
             Assert.True(Wim(c).ProcessAction(ToDo(c).First(p => key == null || p.RowID == key), WorkflowActionState.Allow, result));
 
-        static string ApproveBy(Flow f, string key) => DbAccess.Query("select approveby from T" + f.Be.Substring(2) + " where id='" + key + "'").Tables[0].Rows[0][0].ToString();
+        static string ApproveBy(Flow f, string key) => DatabaseFixture.Query("select approveby from T" + f.Be.Substring(2) + " where id=@p0", key).Rows[0][0].ToString();
 
-        static int Count(string sql) => DbAccess.Query(sql).Tables[0].Rows.Count;
+        static int Count(string sql, params object[] values) => DatabaseFixture.Query(sql, values).Rows.Count;
 
         // A column of a returned table, sorted and joined.
         static string Col(DataSet ds, string col) => string.Join(",", ds.Tables[0].Rows.Cast<DataRow>().Select(r => r[col].ToString()).OrderBy(v => v));
 
-        static int Notices(CurrentContext c) => Count("select * from Base_Message where userid='" + c.UserID + "'");
+        static int Notices(CurrentContext c) => Count("select * from Base_Message where userid=@p0", c.UserID);
 
         static Workflow W(string code, string name, string be = "", EntityClasses ec = EntityClasses.Client) => new Workflow(null, code, name, true, "", "", be, "", ec, "", "");
 
@@ -230,7 +230,7 @@ namespace Backend.Tests
             Assert.True(rm.Insert(new WorkflowRight { WorkflowID = f.Wf, RoleID = "E1", Owner = true }));
             Assert.True(rm.Insert(new WorkflowRight { WorkflowID = f.Wf, RoleID = "E2", Owner = true }));
             Assert.True(rm.Insert(new WorkflowRight { WorkflowID = f.Wf, RoleID = "E2", Viewer = true }));
-            Assert.Equal(2, Count("select * from WF_WorkflowRight where workflowid='" + f.Wf + "'"));
+            Assert.Equal(2, Count("select * from WF_WorkflowRight where workflowid=@p0", f.Wf));
             Assert.Equal(new[] { ("E1", true, false), ("E2", false, true), ("E3", false, false) }, rm.GetAll(f.Wf).Where(r => r.RoleID.StartsWith("E")).Select(r => (r.RoleID, r.Owner, r.Viewer)).OrderBy(r => r));
             Assert.Contains(rm.GetAll(null), r => r.RoleID == "E1" && !r.Owner);
 
@@ -467,8 +467,8 @@ namespace Backend.Tests
             Commit(f, "夜班车", 2000);
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(2, Notices(f.A1));
-            string sent = "select * from MSG_MessageSendDetail where receiveby in ('" + f.A1.UserName + "','审核I@example.com')";
-            Assert.Equal(4, Count(sent));
+            string sent = "select * from MSG_MessageSendDetail where receiveby in (@p0,'审核I@example.com')";
+            Assert.Equal(4, Count(sent, f.A1.UserName));
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(2, Notices(f.A1));
 
@@ -476,7 +476,7 @@ namespace Backend.Tests
             string id = me.GetWorkflowInstance(f.Be, k1).ID;
             me.SendHurryInfo(new WorkflowHurryInfo { WorkFlowInstanceID = id, SendBy = f.Submitter.UserName, SendOn = "2026-01-05 09:00:00", IsIM = true, IsMail = true });
             Assert.Equal(3, Notices(f.A1));
-            Assert.Equal(6, Count(sent));
+            Assert.Equal(6, Count(sent, f.A1.UserName));
             WorkflowHurryInfo h = Assert.Single(me.GetHurryInfo(id));
             Assert.Equal((" I1", true, true, false), (h.ReceiveBy, h.IsIM, h.IsMail, h.IsSMS));
         }
