@@ -605,8 +605,11 @@ namespace Pelleren.SqlServer
 				PasteDataEntityID(fromID,toID,list,"Base_RefDocDetail","ToDataEntityID");
 			}
 			
+			list.Add("UPDATE Base_DataEntity SET Isbottom=0 WHERE id=@toID");
+			ArrayList param=new ArrayList();
+			param.Add(SqlCommon.CreateDataParameter("toID",toID));
 			string[] strSQL=SqlCommon.ToStringArray(list);
-			DbAccess.Execute(strSQL);
+			DbAccess.Execute(strSQL,param);
 			
 		}
 		

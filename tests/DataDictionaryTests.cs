@@ -102,6 +102,22 @@ namespace Backend.Tests
             Assert.Equal(8, columns.GetAllColumn(moved).Tables[0].Rows.Count);
         }
 
+        [Fact] // J24: a folder pasted under an empty folder makes that folder a parent
+        public void FolderPastedUnderAnEmptyFolderMakesItAParent()
+        {
+            string stock = entities.Insert(Entity("Paste_Stock", "粘贴库存", EntityClasses.DataEntity), "");
+            string archive = entities.Insert(Entity("Paste_Archive", "归档", EntityClasses.DataEntity), "");
+            string sub = entities.Insert(Entity("Paste_Sub", "库存子类", EntityClasses.DataEntity), stock);
+            entities.Insert(Entity("Pst_Batch", "批次"), sub);
+
+            entities.PasteNode(sub, archive);
+
+            string moved = archive + sub.Substring(sub.Length - 3);
+            Assert.Equal(new[] { moved }, entities.GetChild(archive).Select(e => e.ID));
+            Assert.Equal("Pst_Batch", entities.GetChild(moved).Single().Code);
+            Assert.False(entities.Get(archive).IsBottom);
+        }
+
         [Fact] // J25
         public void ExistingTableIsImportedWithItsColumnTypes()
         {
