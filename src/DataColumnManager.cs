@@ -490,7 +490,7 @@ namespace Pelleren.SqlServer
                 return dataColumn.Code + " 列编码不能重复!";
             else if (SqlCommon.RecordHasExist("(select * from Base_dataColumn where dataentityid='" + EscapeLiteral(dataColumn.DataEntityID) + "') c", "dataColumnname", dataColumn.Name))
                 return dataColumn.Name + " 列名称不能重复!";
-            else if (("Context,Table,Column,Field,Varchar,CreateBy,CreateOn,UpdateBy,UpdateOn,UpdateVersion").IndexOf(dataColumn.Code,StringComparison.OrdinalIgnoreCase) >= 0)
+            else if ((",Context,Table,Column,Field,Varchar,CreateBy,CreateOn,UpdateBy,UpdateOn,UpdateVersion,").IndexOf("," + dataColumn.Code + ",",StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return "不可使用系统保留字做列编码!";
             }

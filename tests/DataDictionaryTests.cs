@@ -358,5 +358,13 @@ namespace Backend.Tests
             Assert.Equal("系统列不可删除!", columns.CheckDelete(columns.GetByCode(id, "ID").ID));
             Assert.Equal("该数据实体下已经定义列信息,不可删除!", entities.CheckDelete(id));
         }
+
+        [Fact] // J27 checks: a code is reserved only when it is a whole reserved word
+        public void ColumnCodeInsideAReservedWordIsAccepted()
+        {
+            string folder = entities.Insert(Entity("FChk_Word", "保留字检查", EntityClasses.DataEntity), "");
+            Assert.Equal("", columns.CheckAdd(Column(folder, "Date", "日期")));
+            Assert.Equal("不可使用系统保留字做列编码!", columns.CheckAdd(Column(folder, "UpdateOn", "修改时间")));
+        }
     }
 }
