@@ -206,12 +206,11 @@ namespace Pelleren.SqlServer
         /// <param name="databaseName"></param>
         public bool CreateNewDatabase(string strServerName, string strUserID, string strPassword, string databaseName,string fileName)
         {
+            string sql = "create database " + QuoteName(databaseName);
+            string masterConnection = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
+            DbAccess.ExecuteNonTransaction(sql, masterConnection);
             try
             {
-                string sql = "create database " + QuoteName(databaseName);
-                string masterConnection = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
-                DbAccess.ExecuteNonTransaction(sql, masterConnection);
-
                 string  connect = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, databaseName);
                 
                 //创建数据库成功后，执行恢复操作
@@ -223,7 +222,7 @@ namespace Pelleren.SqlServer
             }
             catch
             {
-                string sql = "drop database " + QuoteName(databaseName);
+                sql = "drop database " + QuoteName(databaseName);
                 string connect = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
                 DbAccess.ExecuteNonTransaction(sql, connect);
                 throw;
@@ -236,14 +235,12 @@ namespace Pelleren.SqlServer
         /// <param name="databaseName"></param>
         public bool CreateNewDatabase(string strServerName, string strUserID, string strPassword, string databaseName, string fileName,string user,string password)
         {
+            //创建数据库
+            string sql = "create database " + QuoteName(databaseName);
+            string masterConnection = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
+            DbAccess.ExecuteNonTransaction(sql, masterConnection);
             try
             {
-                //创建数据库
-                string sql = "create database " + QuoteName(databaseName);
-                string masterConnection = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
-                DbAccess.ExecuteNonTransaction(sql, masterConnection);
-
-
                 string connect = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, databaseName);
                 sql = "EXEC sp_configure 'show advanced options', 1 RECONFIGURE EXEC sp_configure 'xp_cmdshell', 1 RECONFIGURE";
 
@@ -279,7 +276,7 @@ namespace Pelleren.SqlServer
             }
             catch
             {
-                string sql = "drop database " + QuoteName(databaseName);
+                sql = "drop database " + QuoteName(databaseName);
                 string connect = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, "master");
                 DbAccess.ExecuteNonTransaction(sql, connect);
                 throw;

@@ -61,6 +61,22 @@ namespace Backend.Tests
             Assert.False(File.Exists(Path.Combine(db.Folder, "gmis_none.db")));
         }
 
+        // J109: a new database under a name that is taken fails and leaves that database as it was.
+        [Fact]
+        public void NewDatabaseUnderATakenNameLeavesTheExistingOne()
+        {
+            string bak = Path.Combine(db.Folder, "taken.bak");
+            manager.Execute("update Base_SysPara set ParaValue='7' where ParaCode='TryPwdTimes'");
+            manager.BackupDatabase(bak);
+            Assert.True(manager.CreateNewDatabase(db.Folder, "sa", "", "gmis_taken", bak));
+            string taken = DbAccess.GetConnectionString(db.Folder, "sa", "", "gmis_taken");
+
+            Assert.Contains("already exists", Assert.ThrowsAny<Exception>(() => manager.CreateNewDatabase(db.Folder, "sa", "", "gmis_taken", bak)).Message);
+            Assert.Equal("7", Para("TryPwdTimes", taken));
+            Assert.Contains("already exists", Assert.ThrowsAny<Exception>(() => manager.CreateNewDatabase(db.Folder, "sa", "", "gmis_taken", bak, "sa", "")).Message);
+            Assert.Equal("7", Para("TryPwdTimes", taken));
+        }
+
         // J107-J110: the variants that go through xp_cmdshell, cmd.exe and c:\ fail as on a server without a shell.
         [Fact]
         public void ShellVariantsFailWithoutAShell()
