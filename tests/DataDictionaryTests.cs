@@ -102,6 +102,22 @@ namespace Backend.Tests
             Assert.Equal(8, columns.GetAllColumn(moved).Tables[0].Rows.Count);
         }
 
+        [Fact] // J24: a folder pasted under an empty folder makes that folder a parent
+        public void FolderPastedUnderAnEmptyFolderMakesItAParent()
+        {
+            string stock = entities.Insert(Entity("Paste_Stock", "粘贴库存", EntityClasses.DataEntity), "");
+            string archive = entities.Insert(Entity("Paste_Archive", "归档", EntityClasses.DataEntity), "");
+            string sub = entities.Insert(Entity("Paste_Sub", "库存子类", EntityClasses.DataEntity), stock);
+            entities.Insert(Entity("Pst_Batch", "批次"), sub);
+
+            entities.PasteNode(sub, archive);
+
+            string moved = archive + sub.Substring(sub.Length - 3);
+            Assert.Equal(new[] { moved }, entities.GetChild(archive).Select(e => e.ID));
+            Assert.Equal("Pst_Batch", entities.GetChild(moved).Single().Code);
+            Assert.False(entities.Get(archive).IsBottom);
+        }
+
         [Fact] // J25
         public void ExistingTableIsImportedWithItsColumnTypes()
         {
@@ -341,6 +357,14 @@ namespace Backend.Tests
             Assert.Equal("实体编码不能重复!", columns.CheckUpdate(edit, qty));
             Assert.Equal("系统列不可删除!", columns.CheckDelete(columns.GetByCode(id, "ID").ID));
             Assert.Equal("该数据实体下已经定义列信息,不可删除!", entities.CheckDelete(id));
+        }
+
+        [Fact] // J27 checks: a code is reserved only when it is a whole reserved word
+        public void ColumnCodeInsideAReservedWordIsAccepted()
+        {
+            string folder = entities.Insert(Entity("FChk_Word", "保留字检查", EntityClasses.DataEntity), "");
+            Assert.Equal("", columns.CheckAdd(Column(folder, "Date", "日期")));
+            Assert.Equal("不可使用系统保留字做列编码!", columns.CheckAdd(Column(folder, "UpdateOn", "修改时间")));
         }
     }
 }
