@@ -1057,9 +1057,8 @@ namespace Pelleren.SqlServer
                             }
                             mm.InsertMessage(message);
                             message = new List<MessageSend>();
+                            listSql.Add("update WF_BizflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.BizflowInstanceDetailID + "'");
                         }
-
-                        listSql.Add("update WF_BizflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.BizflowInstanceDetailID + "'");
                     }
                 }
             }

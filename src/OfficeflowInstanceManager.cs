@@ -1379,8 +1379,8 @@ namespace Pelleren.SqlServer
 
                             msm.InsertMessage(mess);
                             mess=new List<MessageSend>();
+                            alSql.Add("update WF_OfficeflowDetail set TimeLimitMessageSent=1 where id='" +pw.OfficeflowInstanceDetailID + "'");
                         }
-                        alSql.Add("update WF_OfficeflowDetail set TimeLimitMessageSent=1 where id='" +pw.OfficeflowInstanceDetailID + "'");
                     }
                 }
             }

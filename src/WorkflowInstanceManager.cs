@@ -671,8 +671,8 @@ namespace Pelleren.SqlServer
                             }
                             mManager.InsertMessage(messageSends);
                             messageSends = new List<MessageSend>();
+                            sqls.Add("update WF_WorkflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.WorkflowInstanceDetailID + "'");
                         }
-                        sqls.Add("update WF_WorkflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.WorkflowInstanceDetailID + "'");
                     }
                 }
             }

@@ -387,11 +387,13 @@ namespace Backend.Tests
             Standard("B87", a => { a.ActionTimeLimit = 8; a.AlertTimeLimit = 2; a.TimeLimitSendIM = true; a.TimeLimitSendMail = true; });
             Run r = Start("B87");
             Do("李四", "审批", r);
-            db.Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID=@p1 and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), r.Inst);
             int Queued(string title) => Query("select * from MSG_MessageSend where Title=@p0", title).Rows.Count;
             // 赵六 also stands in for 张三, so the reminders read delegated tasks too.
             db.Sql("insert into Base_RoleAccredit (ID,FromUserID,ToUserID,StartDate,IsActivity) values ('A87',@p0,@p1,'2000-01-01',1)", users["张三"], users["赵六"]);
+            Bim().CheckProcessingBizflow();
+            Assert.Equal(0, Queued("待处理任务将超期通知"));
 
+            db.Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID=@p1 and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), r.Inst);
             Bim().CheckProcessingBizflow();
             Bim().CheckProcessingBizflow();
             Assert.Equal(4, Queued("待处理任务将超期通知"));

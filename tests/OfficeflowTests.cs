@@ -192,10 +192,14 @@ namespace Backend.Tests
             Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and description like '协同催办%请尽快'", a).Rows[0][0]);
             Assert.Equal("0,2", string.Join(",", DbAccess.Query("select messagetype from MSG_MessageSend where title='协同催办报销' order by messagetype").Tables[0].Rows.Cast<DataRow>().Select(r => r[0])));
 
-            db.Sql("update wf_officeflowaction set actiontimelimit=1,alerttimelimit=2,TimeLimitSendIM=1 where officeflowid=@p0", id);
+            db.Sql("update wf_officeflowaction set TimeLimitSendIM=1 where officeflowid=@p0", id);
+            string overdue = "select count(*) from base_message where userid=@p0 and messagecode=3";
+            m.CheckProcessingOfficeflow();
+            Assert.Equal(0, DatabaseFixture.Query(overdue, a).Rows[0][0]);
+            db.Sql("update wf_officeflowdetail set StartDate=@p0 where officeflowid=@p1", DateTime.Now.AddHours(-23).ToString("yyyy-MM-dd HH:mm:ss"), id);
             m.CheckProcessingOfficeflow();
             m.CheckProcessingOfficeflow();
-            Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and messagecode=3", a).Rows[0][0]);
+            Assert.Equal(1, DatabaseFixture.Query(overdue, a).Rows[0][0]);
             Assert.True(Run(db.Login(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
         }
 

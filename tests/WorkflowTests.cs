@@ -47,8 +47,8 @@ namespace Backend.Tests
 
         // An expense form 报销单<tag> (事由, 金额) as the designer makes it, a workflow on it with the markup above, its
         // steps (审核 by role <tag>1, 批准 by <tag>2, 备案 by <tag>3; branch 大额 when 金额>1000), a submitter and
-        // an approver for each role.
-        Flow Setup(string tag, decimal timeLimit = 0)
+        // an approver for each role; each step has timeLimit hours, its reminder due alert hours (timeLimit unless given) before the limit.
+        Flow Setup(string tag, decimal timeLimit = 0, decimal? alert = null)
         {
             Flow f = new Flow { Be = "BE" + tag, Entity = "报销单" + tag };
             db.Sql("insert into Base_Org (ID,OrgID,OrgName) select @p0,@p1,@p2 where not exists (select * from Base_Org where ID=@p0)", "001", "D01", "财务部");
@@ -79,7 +79,7 @@ namespace Backend.Tests
             am.SetContext(db.Context);
             foreach (var (name, role, cond) in new[] { ("审核", tag + "1", ""), ("大额", null, "[" + f.Entity + "].[金额]>1000"), ("批准", tag + "2", ""), ("备案", tag + "3", "") })
                 Assert.True(am.Insert(new WorkflowAction { WorkflowID = f.Wf, Name = name, TransferCondition = cond, ActionTimeLimit = timeLimit,
-                    AlertTimeLimit = timeLimit, TimeLimitSendIM = timeLimit > 0, TimeLimitSendMail = timeLimit > 0,
+                    AlertTimeLimit = alert ?? timeLimit, TimeLimitSendIM = timeLimit > 0, TimeLimitSendMail = timeLimit > 0,
                     RoleID = role == null ? new List<string>() : new List<string> { role }, WorkflowOutput = new List<WorkflowOutput>() }));
             return f;
         }
@@ -462,9 +462,13 @@ namespace Backend.Tests
         [Fact] // J75
         public void OverdueTasksAreRemindedOnceAndHurryMessagesReachTheApprover()
         {
-            Flow f = Setup("I", 2);
+            Flow f = Setup("I", 8, 2);
             string k1 = Commit(f, "加班餐", 2000);
             Commit(f, "夜班车", 2000);
+            new WorkflowInstanceManager().CheckProcessingWorkflow();
+            Assert.Equal(0, Notices(f.A1));
+            db.Sql("update WF_WorkflowInstanceDetail set StartDate=@p0 where WorkflowInstanceID in (select ID from WF_WorkflowInstance where WorkflowID=@p1)",
+                DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), f.Wf);
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(2, Notices(f.A1));
             string sent = "select * from MSG_MessageSendDetail where receiveby in (@p0,'审核I@example.com')";
