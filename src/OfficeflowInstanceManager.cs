@@ -1005,6 +1005,8 @@ namespace Pelleren.SqlServer
                 +" left join base_user f on b.accredituser=f.userid " 
                 +" where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "') "
                 +" and officeflowactionstate<>" + (int)EnumOfficeflowActionState.默认;
+            if(!string.IsNullOrEmpty(condition))
+                fields=fields+ " and " + condition;
 
             string commandText;
             if(!string.IsNullOrEmpty(orderby))

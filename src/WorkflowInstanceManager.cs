@@ -1574,6 +1574,8 @@ namespace Pelleren.SqlServer
             string queryString = "select distinct b.id as [~ID~],workflowname as 审批流,WorkflowMessage as 摘要, b.StartDate as 开始时间,b.OperateDate as 处理时间,b.result as 处理结果  from wf_workflowinstance a inner join wf_workflowinstancedetail b on a.id=b.workflowinstanceid  inner join wf_workflow c on a.workflowid=c.id  left join base_user f on b.accredituser=f.userid  where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "')  and workflowactionstate<>" + (int)WorkflowActionState.Unprocessed + "";
             if (!string.IsNullOrEmpty(orderby))
                 orderby = orderby.Replace("'", "''");
+            if (!string.IsNullOrEmpty(condition))
+                queryString += " and " + condition;
                 
             if (!string.IsNullOrEmpty(orderby))
             {

@@ -165,6 +165,11 @@ namespace Backend.Tests
             Assert.Equal(0, Run(db.Context).GetUnCommited("", Run(db.Context).GetCondition("采购"), "", 10, 1, out total, out real).Tables[0].Rows.Count);
             Assert.Equal(1, Run(db.Context).GetCommited("", Run(db.Context).GetCondition("采购"), "", 10, 1, out total, out real).Tables[0].Rows.Count);
             Assert.Equal("并发", Run(db.Context).GetAll("", Run(db.Context).GetCondition(id), "", 10, 1, out total, out real).Tables[0].Rows[0]["发送方式"]);
+
+            string id2 = NewFlow("用车申请", Xoml(Node("甲93")), a);
+            Run(db.Context).Commit(id2);
+            Assert.True(Process(ca, id2, EnumOfficeflowActionState.正常));
+            Assert.Equal("用车申请", Run(ca).GetProccessing("", Run(ca).GetCondition("用车"), "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>().Single()["主题"]);
         }
 
         [Fact] // J94

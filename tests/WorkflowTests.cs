@@ -387,6 +387,7 @@ namespace Backend.Tests
             Assert.Equal("同意,拒绝", Col(a1.GetProccessed(f.Be, "", "", 10, 1, out total, out real), "结果"));
             Assert.Equal(2, total);
             Assert.Equal(2, a1.GetProccessing(f.Be, "", "", 10, 1, out total, out real).Tables[0].Rows.Count);
+            Assert.Equal("超预算", Col(a1.GetProccessing(f.Be, "a.rowid='" + k2 + "'", "", 10, 1, out total, out real), "处理结果"));
 
             DataSet running = me.GetProcessingDoc(f.Be, "", "", 10, 1, out total, out real), refused = me.GetRefusedDoc(f.Be, "", "", 10, 1, out total, out real);
             Assert.Equal(("会议", "批准"), (Col(running, "摘要"), Col(running, "当前节点")));
