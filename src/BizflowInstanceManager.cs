@@ -1629,6 +1629,7 @@ namespace Pelleren.SqlServer
                     if (result == "") throw new Exception("必须填入中止原因");
                     listSQL.Add("update wf_Bizflowinstance set Bizflowstate=" + (int)(BizflowState.Terminate) + " where id='" +
                     processingBizflow.BizflowInstanceID + "'");
+                    retValue = BizflowState.Terminate;
                     break;
                 case BizflowActionState.Successful:
                     if (CurrentActionComplete(processingBizflow))

@@ -374,7 +374,7 @@ namespace Backend.Tests
 
             Run r2 = Start("B86");
             Assert.Equal("必须填入中止原因", Assert.Throws<Exception>(() => Do("李四", "审批", r2, Terminated, "")).Message);
-            Do("李四", "审批", r2, Terminated, "不买了");
+            Assert.Equal(Terminate, Do("李四", "审批", r2, Terminated, "不买了"));
             Assert.Equal(Terminate, Bim().GetBizflowState(r2.Inst));
             Assert.True(Bim().DeleteBizflowInstance(r2.Inst));
             Assert.Empty(Query("select * from WF_BizflowInstanceDetail where BizflowInstanceID=@p0", r2.Inst).Rows);
