@@ -1057,9 +1057,8 @@ namespace Pelleren.SqlServer
                             }
                             mm.InsertMessage(message);
                             message = new List<MessageSend>();
+                            listSql.Add("update WF_BizflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.BizflowInstanceDetailID + "'");
                         }
-
-                        listSql.Add("update WF_BizflowInstanceDetail set TimeLimitMessageSent=1 where id='" + pw.BizflowInstanceDetailID + "'");
                     }
                 }
             }
@@ -1630,6 +1629,7 @@ namespace Pelleren.SqlServer
                     if (result == "") throw new Exception("必须填入中止原因");
                     listSQL.Add("update wf_Bizflowinstance set Bizflowstate=" + (int)(BizflowState.Terminate) + " where id='" +
                     processingBizflow.BizflowInstanceID + "'");
+                    retValue = BizflowState.Terminate;
                     break;
                 case BizflowActionState.Successful:
                     if (CurrentActionComplete(processingBizflow))

@@ -1005,6 +1005,8 @@ namespace Pelleren.SqlServer
                 +" left join base_user f on b.accredituser=f.userid " 
                 +" where (b.operatorid ='" + Context.UserID + "' or b.accredituser='" + Context.UserID + "') "
                 +" and officeflowactionstate<>" + (int)EnumOfficeflowActionState.默认;
+            if(!string.IsNullOrEmpty(condition))
+                fields=fields+ " and " + condition;
 
             string commandText;
             if(!string.IsNullOrEmpty(orderby))
@@ -1379,8 +1381,8 @@ namespace Pelleren.SqlServer
 
                             msm.InsertMessage(mess);
                             mess=new List<MessageSend>();
+                            alSql.Add("update WF_OfficeflowDetail set TimeLimitMessageSent=1 where id='" +pw.OfficeflowInstanceDetailID + "'");
                         }
-                        alSql.Add("update WF_OfficeflowDetail set TimeLimitMessageSent=1 where id='" +pw.OfficeflowInstanceDetailID + "'");
                     }
                 }
             }

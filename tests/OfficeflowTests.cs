@@ -165,6 +165,11 @@ namespace Backend.Tests
             Assert.Equal(0, Run(db.Context).GetUnCommited("", Run(db.Context).GetCondition("采购"), "", 10, 1, out total, out real).Tables[0].Rows.Count);
             Assert.Equal(1, Run(db.Context).GetCommited("", Run(db.Context).GetCondition("采购"), "", 10, 1, out total, out real).Tables[0].Rows.Count);
             Assert.Equal("并发", Run(db.Context).GetAll("", Run(db.Context).GetCondition(id), "", 10, 1, out total, out real).Tables[0].Rows[0]["发送方式"]);
+
+            string id2 = NewFlow("用车申请", Xoml(Node("甲93")), a);
+            Run(db.Context).Commit(id2);
+            Assert.True(Process(ca, id2, EnumOfficeflowActionState.正常));
+            Assert.Equal("用车申请", Run(ca).GetProccessing("", Run(ca).GetCondition("用车"), "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>().Single()["主题"]);
         }
 
         [Fact] // J94
@@ -192,10 +197,14 @@ namespace Backend.Tests
             Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and description like '协同催办%请尽快'", a).Rows[0][0]);
             Assert.Equal("0,2", string.Join(",", DbAccess.Query("select messagetype from MSG_MessageSend where title='协同催办报销' order by messagetype").Tables[0].Rows.Cast<DataRow>().Select(r => r[0])));
 
-            db.Sql("update wf_officeflowaction set actiontimelimit=1,alerttimelimit=2,TimeLimitSendIM=1 where officeflowid=@p0", id);
+            db.Sql("update wf_officeflowaction set TimeLimitSendIM=1 where officeflowid=@p0", id);
+            string overdue = "select count(*) from base_message where userid=@p0 and messagecode=3";
+            m.CheckProcessingOfficeflow();
+            Assert.Equal(0, DatabaseFixture.Query(overdue, a).Rows[0][0]);
+            db.Sql("update wf_officeflowdetail set StartDate=@p0 where officeflowid=@p1", DateTime.Now.AddHours(-23).ToString("yyyy-MM-dd HH:mm:ss"), id);
             m.CheckProcessingOfficeflow();
             m.CheckProcessingOfficeflow();
-            Assert.Equal(1, DatabaseFixture.Query("select count(*) from base_message where userid=@p0 and messagecode=3", a).Rows[0][0]);
+            Assert.Equal(1, DatabaseFixture.Query(overdue, a).Rows[0][0]);
             Assert.True(Run(db.Login(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
         }
 
