@@ -437,11 +437,13 @@ namespace Pelleren.SqlServer {
 
         // allColumns: every column of the list is written (Update); otherwise only those given a value (batch, adding).
         // adding: a number is added to the stored one. Of the system columns only updateby/updateon are set again, and
-        // updateversion goes up by one, which CheckUpdate compares.
+        // updateversion goes up by one, which CheckUpdate compares. A written column with UpdateMark whose value differs
+        // from its OldValue is noted in Base_DataEntityMark by the same statement, as AddMarkOnDeleting notes deletes.
         private string makeUpdateSQL(string dataEntityID, IList<DataColumn> list, string keyValue, out ArrayList paraList, bool allColumns, bool adding) {
             DataColumnManager dcManager = new DataColumnManager();
             StringBuilder setBuilder = new StringBuilder();
             ArrayList paraTable = new ArrayList();
+            string sInfo = "", sBizKey = "";
             foreach (DataColumn dc in dcManager.GetAll(dataEntityID)) {
                 if (!dc.SysColumn) continue;
                 string code = dc.Code.ToLower();
@@ -451,7 +453,11 @@ namespace Pelleren.SqlServer {
                     setBuilder.Append(",[" + dc.Code + "]=" + dc.Code + "+1");
             }
             for (int i = 0; i < list.Count; i++) {
+                if (list[i].BizKey)
+                    sBizKey = sBizKey == "" ? SqlCommon.GetString(list[i].Value) : sBizKey + " " + SqlCommon.GetString(list[i].Value);
                 if (list[i].SysColumn || (!allColumns && SqlCommon.GetString(list[i].Value) == "")) continue;
+                if (list[i].UpdateMark && SqlCommon.GetString(list[i].OldValue) != SqlCommon.GetString(list[i].Value))
+                    sInfo = sInfo + " " + list[i].Name + ":" + SqlCommon.GetString(list[i].OldValue) + "->" + SqlCommon.GetString(list[i].Value);
                 string value = AddColumnParameter(paraTable, list[i], list[i].Value);
                 if (adding && list[i].DataType == DataTypes.Decimal)
                     value = "isnull([" + list[i].Code + "],0)+" + value;
@@ -471,7 +477,14 @@ namespace Pelleren.SqlServer {
             }
             paraTable.Add(SqlCommon.CreateDataParameter("@KeyValueOfSavedRow", keyValue, SqlDbType.NVarChar));
             paraList = paraTable;
-            return "update " + GetDataEntityCode(dataEntityID) + " set " + setBuilder.ToString(1, setBuilder.Length - 1) + " where ID=@KeyValueOfSavedRow";
+            string sql = "update " + GetDataEntityCode(dataEntityID) + " set " + setBuilder.ToString(1, setBuilder.Length - 1) + " where ID=@KeyValueOfSavedRow";
+            if (sInfo == "") return sql;
+            paraTable.Add(SqlCommon.CreateDataParameter("@MarkDataEntityID", dataEntityID, SqlDbType.NVarChar));
+            paraTable.Add(SqlCommon.CreateDataParameter("@MarkBy", Context.UserName, SqlDbType.NVarChar));
+            paraTable.Add(SqlCommon.CreateDataParameter("@MarkOn", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), SqlDbType.NVarChar));
+            paraTable.Add(SqlCommon.CreateDataParameter("@MarkInfo", "更新记录 " + sInfo, SqlDbType.NVarChar));
+            paraTable.Add(SqlCommon.CreateDataParameter("@MarkBizKey", sBizKey, SqlDbType.NVarChar));
+            return sql + "; insert into Base_DataEntityMark(dataentityid,keyvalue,markby,markon,markinfo,marktype,bizkey) values (@MarkDataEntityID,@KeyValueOfSavedRow,@MarkBy,@MarkOn,@MarkInfo,'Update',@MarkBizKey)";
         }
 
         // The value GetColumnFormatValue would write, as a parameter added to paraList; gives its name. Image and

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
@@ -312,6 +313,24 @@ namespace Backend.Tests
             Assert.Single(b.GetUpdateMark(Order, orders[0], "螺丝").Tables[0].Rows);
             Assert.Empty(b.GetUpdateMark(Order, orders[0], "螺母").Tables[0].Rows);
             Assert.Empty(b.GetUpdateMark(Order, orders[1]).Tables[0].Rows);
+        }
+
+        [Fact] // J55: an update of a column marked for updates is noted with its old and new value, beside a delete mark
+        public void HistoryListsAnUpdateOfAMarkedColumnBesideADeleteMark()
+        {
+            BizData m = db.Entity("S55", "T55", "销售单", null, "No:单号:Text", "Note:备注:Text", "Org:组织:Text");
+            db.Sql("update Base_DataColumn set UpdateMark=1 where DataEntityID=@p0 and DataColumnCode='Note'", m.DataEntityID);
+            db.Sql("update Base_DataColumn set DeleteMark=1,BizKey=1 where DataEntityID=@p0 and DataColumnCode='No'", m.DataEntityID);
+            BizInstance b = Biz();
+            string key = b.Insert(m.DataEntityID, db.Row(m, ("单号", "S001"), ("备注", "普通"), ("组织", "S1")), "", new ArrayList(), new ArrayList());
+            List<DataColumn> edit = db.Row(m, ("单号", "S001"), ("备注", "加急"), ("组织", "S2"));
+            edit.Single(c => c.Name == "备注").OldValue = "普通";
+            edit.Single(c => c.Name == "组织").OldValue = "S1";
+            Assert.True(b.Update(m, edit, key, new ArrayList(), new ArrayList()));
+            b.AddMarkOnDeleting("T55", "ID", key, "", "");
+            Assert.Equal(new[] { "删除记录  单号:S001", "更新记录  备注:普通->加急" }, Column(b.GetUpdateMark("S55", key), "操作内容").OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Contains(new LogManager().GetMark(DateTime.MinValue, DateTime.MinValue, "admin").Rows.Cast<System.Data.DataRow>(),
+                r => (string)r["操作类型"] == "更新数据" && (string)r["业务主键"] == "S001");
         }
     }
 }
