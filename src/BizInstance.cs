@@ -381,9 +381,9 @@ namespace Pelleren.SqlServer
             condition = GetColumnCodesByNames(bizEntityID, condition);
             string tsql = "";
             if (!string.IsNullOrEmpty(condition))
-                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
+                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition) + " WHERE " + condition;
             else
-                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID); ;
+                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition); ;
 
             if (!string.IsNullOrEmpty(orderby))
             {

@@ -187,6 +187,16 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A003", "A005" }, Nos(Biz(li).GetData(Order)));
         }
 
+        [Fact] // J44: the whole-record list of 销售单 (master with detail lines) gives an order with two lines once
+        public void WholeRecordListGivesAnOrderWithTwoLinesOnce()
+        {
+            BizData m = db.Entity("S44", "T44M", "销售单", null, "No:单号:Text");
+            BizData d = db.Entity("S44", "T44D", "销售明细", m, "mid:主单:Text", "Item:产品:Text");
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("产品", "螺栓")), db.Row(d, ("产品", "垫圈")) } };
+            Assert.NotEqual("", Biz().InsertMultiTable("S44", db.Row(m, ("单号", "S004")), lines, "", new ArrayList(), new ArrayList()));
+            Assert.Equal(new[] { "S004" }, Nos(Biz().GetDataAllColumnByCondition("S44", "", "")));
+        }
+
         [Fact] // J45
         public void PagedGroupedAndFrequencyListsCountTheirRows()
         {
