@@ -857,9 +857,10 @@ namespace Pelleren.SqlServer
                     {
                         string dataModel = "";
                         int nIndex = fieldName.IndexOf("{{");
-                        dataModel = fieldName.Substring(nIndex + 1);
+                        if (nIndex < 0) break;
+                        dataModel = fieldName.Substring(nIndex + 2);
                         nIndex = dataModel.IndexOf("}}");
-                        dataModel = dataModel.Substring(0, nIndex + 1);
+                        dataModel = dataModel.Substring(0, Math.Max(nIndex, 0));
 
                         DataSet dsSub = GetSubDataForDisplay(bizEntityID, bdlowlevel, keyValue);
                         string dataDispay = "";
@@ -878,7 +879,7 @@ namespace Pelleren.SqlServer
                             dataDispay = dataDispay + dataModel1;
                         }
                         if (dataModel != "")
-                            fieldName = fieldName.Replace(dataModel, dataDispay);
+                            fieldName = fieldName.Replace("{{" + dataModel + "}}", dataDispay);
                     }
                 }
             }

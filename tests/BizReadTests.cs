@@ -260,6 +260,16 @@ namespace Backend.Tests
             Assert.Equal(0, b.GetRowUpdateVersion(deOrder, orders[1]));
         }
 
+        [Fact] // J47: a {{...}} line template is replaced, braces and all, by one text a detail line
+        public void FieldTemplateRepeatsItsLinePartForEachDetailLine()
+        {
+            BizData m = db.Entity("S47", "T47M", "销售单", null, "No:单号:Text", "Org:组织:Text");
+            BizData d = db.Entity("S47", "T47D", "销售明细", m, "mid:主单:Text", "Item:产品:Text", "Qty:数量:Number");
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("产品", "垫圈"), ("数量", 8)), db.Row(d, ("产品", "螺栓"), ("数量", 4)) } };
+            string key = Biz().InsertMultiTable("S47", db.Row(m, ("单号", "S001"), ("组织", "S1")), lines, "", new ArrayList(), new ArrayList());
+            Assert.Equal("S001:S1 垫圈*8.00;螺栓*4.00;", Biz().GetDataField("S47", key, "[销售单].[单号]:[销售单].[组织] {{[销售明细].[产品]*[销售明细].[数量];}}"));
+        }
+
         [Fact] // J48
         public void LookUpReturnsCodeAndNamePairs()
         {
