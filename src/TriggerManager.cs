@@ -678,6 +678,7 @@ namespace Pelleren.SqlServer
                     foreach (Pelleren.DataAccess.DataColumn dc in list)
                     {
                         dc.Value = ds.Tables[0].Rows[0][dc.ID];
+                        dc.Text = SqlCommon.GetString(dc.Value);
                     }
 
                     string rule = TranslateExpression(list, t.CheckRuleExpression, dicRowSource, primaryBizData);

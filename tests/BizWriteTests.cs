@@ -326,5 +326,19 @@ namespace Backend.Tests
             Trigger("T61c", "BE61", "AfterCommit", "update T61 set NoSuchColumn=1 where id=@id", null, null);
             Assert.NotEqual("", tm.AfterCommit("BE61", key));
         }
+        [Fact]
+        public void DeleteRuleOnTheMastersFieldRefusesRemovingItsDetailLine()
+        {
+            // J61
+            BizData m = db.Entity("BE62", "T62M", "订单", null, "Cust:客户:Text");
+            BizData d = db.Entity("BE62", "T62D", "订单明细", m, "mid:主单:Text", "Item:品名:Text");
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")) } };
+            List<List<Pelleren.DataAccess.DataRow>> subKeys;
+            string key = bi.InsertMultiTable("BE62", db.Row(m, ("客户", "丙厂")), lines, "", new ArrayList(), new ArrayList(), out subKeys);
+            Trigger("T62", "BE62", "BeforeDelete", "", "[订单].[客户]<>'丙厂'", "丙厂的订单不能删明细");
+            db.Sql("update Base_CheckRules set DataEntityID=@p0 where ID='CT62'", d.DataEntityID);
+
+            Assert.Equal("丙厂的订单不能删明细，验证结果：'丙厂'<>'丙厂'", tm.BeforeDelete("BE62", key, d.DataEntityID, subKeys[0][0].KeyValue));
+        }
     }
 }
