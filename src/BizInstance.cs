@@ -381,9 +381,9 @@ namespace Pelleren.SqlServer
             condition = GetColumnCodesByNames(bizEntityID, condition);
             string tsql = "";
             if (!string.IsNullOrEmpty(condition))
-                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
+                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition) + " WHERE " + condition;
             else
-                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID); ;
+                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition); ;
 
             if (!string.IsNullOrEmpty(orderby))
             {
@@ -857,9 +857,10 @@ namespace Pelleren.SqlServer
                     {
                         string dataModel = "";
                         int nIndex = fieldName.IndexOf("{{");
-                        dataModel = fieldName.Substring(nIndex + 1);
+                        if (nIndex < 0) break;
+                        dataModel = fieldName.Substring(nIndex + 2);
                         nIndex = dataModel.IndexOf("}}");
-                        dataModel = dataModel.Substring(0, nIndex + 1);
+                        dataModel = dataModel.Substring(0, Math.Max(nIndex, 0));
 
                         DataSet dsSub = GetSubDataForDisplay(bizEntityID, bdlowlevel, keyValue);
                         string dataDispay = "";
@@ -878,7 +879,7 @@ namespace Pelleren.SqlServer
                             dataDispay = dataDispay + dataModel1;
                         }
                         if (dataModel != "")
-                            fieldName = fieldName.Replace(dataModel, dataDispay);
+                            fieldName = fieldName.Replace("{{" + dataModel + "}}", dataDispay);
                     }
                 }
             }

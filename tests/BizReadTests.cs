@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
@@ -186,6 +187,16 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A003", "A005" }, Nos(Biz(li).GetData(Order)));
         }
 
+        [Fact] // J44: the whole-record list of 销售单 (master with detail lines) gives an order with two lines once
+        public void WholeRecordListGivesAnOrderWithTwoLinesOnce()
+        {
+            BizData m = db.Entity("S44", "T44M", "销售单", null, "No:单号:Text");
+            BizData d = db.Entity("S44", "T44D", "销售明细", m, "mid:主单:Text", "Item:产品:Text");
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("产品", "螺栓")), db.Row(d, ("产品", "垫圈")) } };
+            Assert.NotEqual("", Biz().InsertMultiTable("S44", db.Row(m, ("单号", "S004")), lines, "", new ArrayList(), new ArrayList()));
+            Assert.Equal(new[] { "S004" }, Nos(Biz().GetDataAllColumnByCondition("S44", "", "")));
+        }
+
         [Fact] // J45
         public void PagedGroupedAndFrequencyListsCountTheirRows()
         {
@@ -247,6 +258,16 @@ namespace Backend.Tests
             Assert.Equal(100m, b.GetData(Order, orders[0], "Amount"));
             Assert.Equal("张三", b.GetCreator(Order, orders[1]));
             Assert.Equal(0, b.GetRowUpdateVersion(deOrder, orders[1]));
+        }
+
+        [Fact] // J47: a {{...}} line template is replaced, braces and all, by one text a detail line
+        public void FieldTemplateRepeatsItsLinePartForEachDetailLine()
+        {
+            BizData m = db.Entity("S47", "T47M", "销售单", null, "No:单号:Text", "Org:组织:Text");
+            BizData d = db.Entity("S47", "T47D", "销售明细", m, "mid:主单:Text", "Item:产品:Text", "Qty:数量:Number");
+            var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("产品", "垫圈"), ("数量", 8)), db.Row(d, ("产品", "螺栓"), ("数量", 4)) } };
+            string key = Biz().InsertMultiTable("S47", db.Row(m, ("单号", "S001"), ("组织", "S1")), lines, "", new ArrayList(), new ArrayList());
+            Assert.Equal("S001:S1 垫圈*8.00;螺栓*4.00;", Biz().GetDataField("S47", key, "[销售单].[单号]:[销售单].[组织] {{[销售明细].[产品]*[销售明细].[数量];}}"));
         }
 
         [Fact] // J48
@@ -312,6 +333,24 @@ namespace Backend.Tests
             Assert.Single(b.GetUpdateMark(Order, orders[0], "螺丝").Tables[0].Rows);
             Assert.Empty(b.GetUpdateMark(Order, orders[0], "螺母").Tables[0].Rows);
             Assert.Empty(b.GetUpdateMark(Order, orders[1]).Tables[0].Rows);
+        }
+
+        [Fact] // J55: an update of a column marked for updates is noted with its old and new value, beside a delete mark
+        public void HistoryListsAnUpdateOfAMarkedColumnBesideADeleteMark()
+        {
+            BizData m = db.Entity("S55", "T55", "销售单", null, "No:单号:Text", "Note:备注:Text", "Org:组织:Text");
+            db.Sql("update Base_DataColumn set UpdateMark=1 where DataEntityID=@p0 and DataColumnCode='Note'", m.DataEntityID);
+            db.Sql("update Base_DataColumn set DeleteMark=1,BizKey=1 where DataEntityID=@p0 and DataColumnCode='No'", m.DataEntityID);
+            BizInstance b = Biz();
+            string key = b.Insert(m.DataEntityID, db.Row(m, ("单号", "S001"), ("备注", "普通"), ("组织", "S1")), "", new ArrayList(), new ArrayList());
+            List<DataColumn> edit = db.Row(m, ("单号", "S001"), ("备注", "加急"), ("组织", "S2"));
+            edit.Single(c => c.Name == "备注").OldValue = "普通";
+            edit.Single(c => c.Name == "组织").OldValue = "S1";
+            Assert.True(b.Update(m, edit, key, new ArrayList(), new ArrayList()));
+            b.AddMarkOnDeleting("T55", "ID", key, "", "");
+            Assert.Equal(new[] { "删除记录  单号:S001", "更新记录  备注:普通->加急" }, Column(b.GetUpdateMark("S55", key), "操作内容").OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Contains(new LogManager().GetMark(DateTime.MinValue, DateTime.MinValue, "admin").Rows.Cast<System.Data.DataRow>(),
+                r => (string)r["操作类型"] == "更新数据" && (string)r["业务主键"] == "S001");
         }
     }
 }
