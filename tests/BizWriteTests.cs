@@ -326,6 +326,7 @@ namespace Backend.Tests
             Trigger("T61c", "BE61", "AfterCommit", "update T61 set NoSuchColumn=1 where id=@id", null, null);
             Assert.NotEqual("", tm.AfterCommit("BE61", key));
         }
+
         [Fact]
         public void DeleteRuleOnTheMastersFieldRefusesRemovingItsDetailLine()
         {
