@@ -231,7 +231,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A001" }, Nos(master));
             Assert.Equal("甲公司", master.Tables[0].Rows[0]["客户"]);
             DataSet lines = b.GetSubData(Order, lineBizData, orders[0]);
-            Assert.Equal(new[] { "螺丝:10", "螺母:20" }, lines.Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r["品名"] + ":" + (int)(decimal)r["数量"]));
+            Assert.Equal(new[] { "螺母:20", "螺丝:10" }, lines.Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r["品名"] + ":" + (int)(decimal)r["数量"]));
             Assert.Equal(new[] { "A001", "A001" }, Column(lines, "单号"));
             Assert.Empty(b.GetSubData(Order, lineBizData, orders[1]).Tables[0].Rows);
             Assert.Equal(2, b.GetSubDataForExport(Order, lineBizData, orders[0]).Tables[0].Rows.Count);
@@ -307,10 +307,10 @@ namespace Backend.Tests
             string line = b.GetSubData(Order, lineBizData, orders[0]).Tables[0].Rows[0]["~ID~"].ToString();
             b.AddMarkOnDeleting("T_OrderLine", "ID", line, "", "");
             DataSet marks = b.GetUpdateMark(Order, orders[0]);
-            Assert.Equal("删除记录  品名:螺丝", Assert.Single(Column(marks, "操作内容")));
+            Assert.Equal("删除记录  品名:螺母", Assert.Single(Column(marks, "操作内容")));
             Assert.Equal("admin", marks.Tables[0].Rows[0]["操作人"]);
-            Assert.Single(b.GetUpdateMark(Order, orders[0], "螺丝").Tables[0].Rows);
-            Assert.Empty(b.GetUpdateMark(Order, orders[0], "螺母").Tables[0].Rows);
+            Assert.Single(b.GetUpdateMark(Order, orders[0], "螺母").Tables[0].Rows);
+            Assert.Empty(b.GetUpdateMark(Order, orders[0], "螺丝").Tables[0].Rows);
             Assert.Empty(b.GetUpdateMark(Order, orders[1]).Tables[0].Rows);
         }
     }

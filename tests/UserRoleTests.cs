@@ -79,6 +79,13 @@ namespace Backend.Tests
             Assert.Contains(users.GetAllOrderName(), u => u.ID == b && u.ORGName == "销售部");
         }
 
+        [Fact] // J11
+        public void UsersOrderedByNameComeInPinyinOrder()
+        {
+            string[] ids = { db.AddUser("张伟"), db.AddUser("李娜"), db.AddUser("赵敏"), db.AddUser("孙丽") };
+            Assert.Equal(new[] { "李娜", "孙丽", "张伟", "赵敏" }, users.GetAllOrderName().Where(u => ids.Contains(u.ID)).Select(u => u.Name));
+        }
+
         [Fact] // J12
         public void WrongPasswordCountReachesTheLimitAndLoginClearsIt()
         {

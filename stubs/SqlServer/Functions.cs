@@ -16,6 +16,7 @@ namespace Stubs.SqlServer
     internal static class Functions
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        static readonly CompareInfo Chinese = CultureInfo.GetCultureInfo("zh-CN").CompareInfo;
         static readonly ConcurrentDictionary<string, Regex> Likes = new ConcurrentDictionary<string, Regex>();
 
         // SQL Server type: system_type_id, max_length (negative: bytes a character, times the declared length), precision, scale.
@@ -32,7 +33,7 @@ namespace Stubs.SqlServer
         internal static void Register(SqlServerConnection c)
         {
             var s = c.Sqlite;
-            s.CreateCollation("TSQL", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
+            s.CreateCollation("TSQL", (a, b) => Chinese.Compare(a.TrimEnd(' '), b.TrimEnd(' '), CompareOptions.IgnoreCase));
             s.CreateFunction("tsql_add", (object a, object b) => Add(a, b), true);
             s.CreateFunction("tsql_dec", (object a, long scale) => a is long || a is double
                 ? Math.Round(Convert.ToDecimal(a, Inv), (int)scale, MidpointRounding.AwayFromZero).ToString("F" + scale, Inv) : N(a) ? null : Str(a), true);
