@@ -190,6 +190,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void CommonCharactersGetTheirMainlandReading()
+        {
+            // J05
+            Assert.Equal(new[] { "JIAGE", "CHANGJIA", "YE", "SHENTI", "GUITAI" },
+                Array.ConvertAll(new[] { "价格", "厂家", "叶", "身体", "柜台" }, SqlCommon.GetPinyin));
+        }
+
+        [Fact]
         public void SystemColumnsGetTheirDefaults()
         {
             // J06

@@ -1,8 +1,8 @@
 // Stands in for ChineseChar of the Visual Studio International Pack (ChnCharInfo.dll): a character's pinyin readings
 // ("ZHONG1"; neutral tone 5), read from Debian's rime-data-terra-pinyin. That table is for traditional script and lists
 // most readings unweighted, so readings are ordered by the syllable weights of rime-data-pinyin-simp (toneless, for
-// simplified script; a dependency of rime-data-wubi), then by terra's weights. A character only pinyin-simp knows gets
-// its readings there with the neutral tone.
+// simplified script; a dependency of rime-data-wubi), then by terra's weights. A reading only pinyin-simp gives a
+// character comes with the neutral tone.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -34,8 +34,8 @@ namespace ChnCharInfo
         {
             var simp = Rows("pinyin_simp").Where(f => f.Length > 2).ToDictionary(f => f[0] + f[1], f => double.Parse(f[2], CultureInfo.InvariantCulture));
             var rows = Rows("terra_pinyin").Select(f => (c: f[0][0], py: f[1], w: f.Length > 2 ? double.Parse(f[2].TrimEnd('%'), CultureInfo.InvariantCulture) : 100)).ToList();
-            var known = new HashSet<char>(rows.Select(r => r.c));
-            rows.AddRange(simp.Keys.Where(k => !known.Contains(k[0])).Select(k => (c: k[0], py: k.Substring(1), w: 100.0)));
+            var known = new HashSet<string>(rows.Select(r => r.c + r.py.TrimEnd('1', '2', '3', '4', '5')));
+            rows.AddRange(simp.Keys.Where(k => !known.Contains(k)).Select(k => (c: k[0], py: k.Substring(1), w: 100.0)));
             return rows.GroupBy(r => r.c).ToDictionary(g => g.Key, g => g
                 .OrderByDescending(r => simp.TryGetValue(r.c + r.py.TrimEnd('1', '2', '3', '4', '5'), out double s) ? s : 0)
                 .ThenByDescending(r => r.w)
