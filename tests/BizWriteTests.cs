@@ -59,6 +59,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TextThatIsNotANumberIsRefusedByANumberColumn()
+        {
+            // J50
+            BizData bd = db.Entity("BE50N", "T50N", "报价", null, "Name:名称:Text", "Amt:金额:Number");
+            Assert.NotEqual("", bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "甲"), ("金额", "12")), "", new ArrayList(), new ArrayList()));
+            Assert.Equal("", bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "乙"), ("金额", "abc")), "", new ArrayList(), new ArrayList()));
+            System.Data.DataRow r = Assert.Single(DatabaseFixture.Query("select * from T50N").Rows.Cast<System.Data.DataRow>());
+            Assert.Equal(("甲", 12m), ((string)r["Name"], (decimal)r["Amt"]));
+        }
+
+        [Fact]
         public void MasterWithTwoDetailsReadsBackWhole()
         {
             // J50

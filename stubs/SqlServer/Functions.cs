@@ -37,6 +37,7 @@ namespace Stubs.SqlServer
             s.CreateFunction("tsql_add", (object a, object b) => Add(a, b), true);
             s.CreateFunction("tsql_dec", (object a, long scale) => a is long || a is double
                 ? Math.Round(Convert.ToDecimal(a, Inv), (int)scale, MidpointRounding.AwayFromZero).ToString("F" + scale, Inv) : N(a) ? null : Str(a), true);
+            s.CreateFunction("tsql_num", (object v, string type) => Number(v, type), true);
             s.CreateFunction("len", (object a) => N(a) ? null : (object)(long)Str(a).TrimEnd(' ').Length, true);
             s.CreateFunction("isnumeric", (object a) => a is long || a is double
                 || a is string t && double.TryParse(t.Replace("$", ""), NumberStyles.Any, Inv, out _) ? 1L : 0L, true);
@@ -90,6 +91,22 @@ CREATE TEMP VIEW master_sysprocesses AS SELECT value->>0 AS spid, value->>1 AS d
         static object Num(object v) => v is string t
             ? long.TryParse(t.Trim(), NumberStyles.Integer, Inv, out long l) ? l : double.Parse(t, NumberStyles.Float, Inv)
             : v;
+
+        // The CHECK a column of a number type gets (else ""): a text that SQLite's affinity left as text is not a number
+        // and is refused as SQL Server refuses it, bar an empty one, which SQL Server reads as 0 (decimal/numeric refuse it).
+        internal static string NumberCheck(string column, string decl)
+        {
+            string n = decl.Trim('"').Split('(', ' ')[0].ToLowerInvariant();
+            return new[] { "int", "bigint", "smallint", "tinyint", "decimal", "numeric", "money", "smallmoney", "float", "real" }.Contains(n)
+                ? " CHECK (tsql_num(" + column + ", '" + n + "'))" : "";
+        }
+
+        static long Number(object v, string type)
+        {
+            if (!(v is string t) || t.Trim() == "" && type != "decimal" && type != "numeric") return 1;
+            throw SqlServerConnection.Fail(type.EndsWith("int") ? "Conversion failed when converting the nvarchar value '" + t + "' to data type " + type + "."
+                : "Error converting data type nvarchar to " + (type == "decimal" ? "numeric" : type) + ".");
+        }
 
         static char Initial(char ch)
         {

@@ -79,7 +79,7 @@ namespace Stubs.SqlServer
                 bool target = column.Equals((string)r[0], StringComparison.OrdinalIgnoreCase);
                 string d = (string)r[1], t = target ? type : d.Contains("(max)") ? Procedures.Quote(d) : d, name = d.Split('(', ' ')[0].ToLowerInvariant();
                 return Procedures.Quote((string)r[0]) + " " + t + (!target && new[] { "char", "varchar", "nchar", "nvarchar", "text", "ntext" }.Contains(name) ? " COLLATE TSQL" : "")
-                    + (!target && (int)r[2] == 1 ? " NOT NULL" : "") + (r[3] is DBNull ? "" : " DEFAULT " + r[3]);
+                    + Functions.NumberCheck(Procedures.Quote((string)r[0]), t) + (!target && (int)r[2] == 1 ? " NOT NULL" : "") + (r[3] is DBNull ? "" : " DEFAULT " + r[3]);
             }).ToList();
             var pk = cols.Where(r => (int)r[4] > 0).OrderBy(r => (int)r[4]).Select(r => Procedures.Quote((string)r[0])).ToList();
             if (pk.Count > 0) defs.Add("PRIMARY KEY(" + string.Join(", ", pk) + ")");

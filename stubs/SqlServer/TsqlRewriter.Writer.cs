@@ -388,7 +388,7 @@ namespace Stubs.SqlServer
                 : r is JoinTableReference j ? Tables(j.FirstTableReference).Concat(Tables(j.SecondTableReference))
                 : r is JoinParenthesisTableReference p ? Tables(p.Join) : Enumerable.Empty<NamedTableReference>();
 
-            // A column definition; text columns get COLLATE TSQL, an int IDENTITY primary key becomes INTEGER ... AUTOINCREMENT.
+            // A column definition; text columns get COLLATE TSQL, number columns their CHECK, an int IDENTITY primary key becomes INTEGER ... AUTOINCREMENT.
             // 'plain' leaves out NOT NULL and DEFAULT (ADD COLUMN with a default filled in afterwards).
             string Column(ColumnDefinition c, bool plain)
             {
@@ -396,6 +396,7 @@ namespace Stubs.SqlServer
                 bool auto = c.IdentityOptions != null && c.Constraints.Any(k => k is UniqueConstraintDefinition u && u.IsPrimaryKey);
                 var sb = new StringBuilder(R(c.ColumnIdentifier)).Append(' ').Append(auto ? "INTEGER" : Type(c.DataType));
                 if (IsText(c.DataType)) sb.Append(" COLLATE TSQL");
+                sb.Append(Functions.NumberCheck(R(c.ColumnIdentifier), Type(c.DataType)));
                 foreach (ConstraintDefinition k in c.Constraints)
                 {
                     if (k is NullableConstraintDefinition n) { if (!plain || n.Nullable) sb.Append(n.Nullable ? " NULL" : " NOT NULL"); }
