@@ -45,6 +45,16 @@ namespace Backend.Tests
             Assert.Equal("是", Para("UseMessage"));
         }
 
+        // J108: a file that is not a backup is refused and the database stays as it was.
+        [Fact]
+        public void RestoreFromAFileThatIsNotABackupIsRefused()
+        {
+            string txt = Path.Combine(db.Folder, "notes.txt");
+            File.WriteAllText(txt, "not a backup");
+            Assert.Contains("is incorrectly formed", Assert.ThrowsAny<Exception>(() => manager.RestoreDatabase(txt)).Message);
+            Assert.Equal("是", Para("UseMessage"));
+        }
+
         // J109: a new database from a backup; a backup that is not there leaves no new database behind.
         [Fact]
         public void NewDatabaseFromBackupHoldsTheBackedUpRows()

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace Stubs.SqlServer
@@ -17,6 +18,14 @@ namespace Stubs.SqlServer
             return s;
         }
 
+        // The first 16 bytes of a file: a database file of the stand-in (a backup) starts with SQLite's header.
+        static string Head(string file)
+        {
+            var head = new byte[16];
+            using (var f = File.OpenRead(file)) f.ReadAtLeast(head, 16, false);
+            return Encoding.ASCII.GetString(head);
+        }
+
         internal static void Run(SqlServerConnection c, string cmd, Dictionary<string, object> a, List<Result> results)
         {
             string S(string key) => a.TryGetValue(key, out object v) && v != null ? Convert.ToString(v) : "";
@@ -25,6 +34,8 @@ namespace Stubs.SqlServer
                 throw SqlServerConnection.Fail("Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
             if (cmd.StartsWith("$restore") && !File.Exists(disk))
                 throw SqlServerConnection.Fail("Cannot open backup device '" + disk + "'. Operating system error 2(The system cannot find the file specified.).");
+            if (cmd.StartsWith("$restore") && Head(disk) != "SQLite format 3\0")
+                throw SqlServerConnection.Fail("The media family on device '" + disk + "' is incorrectly formed. SQL Server cannot process this media family.");
             if (cmd == "$restore" || cmd == "$drop_database")
                 lock (SqlServerConnection.Live)
                     if (SqlServerConnection.Live.Any(x => x.Folder == c.Folder && db.Equals(x.Database, StringComparison.OrdinalIgnoreCase)))
