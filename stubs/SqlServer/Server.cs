@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace Stubs.SqlServer
@@ -17,6 +18,14 @@ namespace Stubs.SqlServer
             return s;
         }
 
+        // The first 16 bytes of a file: a database file of the stand-in (a backup) starts with SQLite's header.
+        static string Head(string file)
+        {
+            var head = new byte[16];
+            using (var f = File.OpenRead(file)) f.ReadAtLeast(head, 16, false);
+            return Encoding.ASCII.GetString(head);
+        }
+
         internal static void Run(SqlServerConnection c, string cmd, Dictionary<string, object> a, List<Result> results)
         {
             string S(string key) => a.TryGetValue(key, out object v) && v != null ? Convert.ToString(v) : "";
@@ -25,6 +34,8 @@ namespace Stubs.SqlServer
                 throw SqlServerConnection.Fail("Database '" + db + "' does not exist. Make sure that the name is entered correctly.");
             if (cmd.StartsWith("$restore") && !File.Exists(disk))
                 throw SqlServerConnection.Fail("Cannot open backup device '" + disk + "'. Operating system error 2(The system cannot find the file specified.).");
+            if (cmd.StartsWith("$restore") && Head(disk) != "SQLite format 3\0")
+                throw SqlServerConnection.Fail("The media family on device '" + disk + "' is incorrectly formed. SQL Server cannot process this media family.");
             if (cmd == "$restore" || cmd == "$drop_database")
                 lock (SqlServerConnection.Live)
                     if (SqlServerConnection.Live.Any(x => x.Folder == c.Folder && db.Equals(x.Database, StringComparison.OrdinalIgnoreCase)))
@@ -79,7 +90,7 @@ namespace Stubs.SqlServer
                 bool target = column.Equals((string)r[0], StringComparison.OrdinalIgnoreCase);
                 string d = (string)r[1], t = target ? type : d.Contains("(max)") ? Procedures.Quote(d) : d, name = d.Split('(', ' ')[0].ToLowerInvariant();
                 return Procedures.Quote((string)r[0]) + " " + t + (!target && new[] { "char", "varchar", "nchar", "nvarchar", "text", "ntext" }.Contains(name) ? " COLLATE TSQL" : "")
-                    + (!target && (int)r[2] == 1 ? " NOT NULL" : "") + (r[3] is DBNull ? "" : " DEFAULT " + r[3]);
+                    + Functions.NumberCheck(Procedures.Quote((string)r[0]), t) + (!target && (int)r[2] == 1 ? " NOT NULL" : "") + (r[3] is DBNull ? "" : " DEFAULT " + r[3]);
             }).ToList();
             var pk = cols.Where(r => (int)r[4] > 0).OrderBy(r => (int)r[4]).Select(r => Procedures.Quote((string)r[0])).ToList();
             if (pk.Count > 0) defs.Add("PRIMARY KEY(" + string.Join(", ", pk) + ")");
