@@ -224,12 +224,12 @@ namespace Pelleren.SqlServer
 
         #region ???????
         /// <summary>
-        /// Loads one settings row by its Base_BizColumn id. Rows[0] throws when nothing matches. If
-        /// the entity has several bizdata rows, the first joined row decides bizdataid.
+        /// Loads one settings row by its Base_BizColumn id. Rows[0] throws when nothing matches.
+        /// bizdataid is the form that owns the settings row.
         /// </summary>
         public BizColumn Get(string id)
         {
-            string queryString = "SELECT a.*,b.dataentitycode,b.dataentityname,c.datacolumncode as rscolumncode,d.datacolumncode as rsdisplaycolumncode,e.id,  e.readonly,visibleInList,visibleInCard,orderColumn,height,width,e.orderno,orderNumber,listWidth,orderoption,pagegroup,sumtocolumn,navigatecolumn,f.id as bizdataid,e.ordernoinlist,e.bizdefaultvalue,scancodeinput  FROM Base_DataColumn a left join base_dataentity b on a.rsentity=b.id left join base_datacolumn c on a.rscolumn=c.id left join base_datacolumn d on a.rsdisplaycolumn=d.id left join Base_BizColumn e on a.id=e.datacolumnid   left join base_bizdata f on a.dataentityid=f.dataentityid where e.id=@id order by e.orderno,a.DisplayNo,a.id";
+            string queryString = "SELECT a.*,b.dataentitycode,b.dataentityname,c.datacolumncode as rscolumncode,d.datacolumncode as rsdisplaycolumncode,e.id,  e.readonly,visibleInList,visibleInCard,orderColumn,height,width,e.orderno,orderNumber,listWidth,orderoption,pagegroup,sumtocolumn,navigatecolumn,f.id as bizdataid,e.ordernoinlist,e.bizdefaultvalue,scancodeinput  FROM Base_DataColumn a left join base_dataentity b on a.rsentity=b.id left join base_datacolumn c on a.rscolumn=c.id left join base_datacolumn d on a.rsdisplaycolumn=d.id left join Base_BizColumn e on a.id=e.datacolumnid   left join base_bizdata f on e.bizdataid=f.id where e.id=@id order by e.orderno,a.DisplayNo,a.id";
             ArrayList parameterList = new ArrayList();
             SqlParameter parameter;
 
@@ -570,8 +570,8 @@ namespace Pelleren.SqlServer
 
         /// <summary>
         /// On first call this loads all non-empty defaults into the shared Context, keyed as
-        /// "BizEntityID_DataColumnID". Later changes are not seen. A duplicate key throws from Add
-        /// and leaves the dictionary partly filled.
+        /// "BizEntityID_DataColumnID". Later changes are not seen. For a duplicate key the last
+        /// row read wins.
         /// </summary>
         public string GetBizDefaultValue(string beid,string dcid)
         {
@@ -581,7 +581,7 @@ namespace Pelleren.SqlServer
             string queryString = "select BizEntityID +  '_'+ DataColumnID , bizdefaultvalue  from Base_BizColumn a left join Base_BizData b on a.BizDataID=b.ID  where bizdefaultvalue<>''";
 
             DataSet dataSet = DbAccess.Query(queryString);
-            foreach (DataRow row in dataSet.Tables[0].Rows)  Pelleren.DataAccess.Context.BizDefaultValue.Add(SqlCommon.GetString(row[0]), SqlCommon.GetString(row[1]));
+            foreach (DataRow row in dataSet.Tables[0].Rows)  Pelleren.DataAccess.Context.BizDefaultValue[SqlCommon.GetString(row[0])] = SqlCommon.GetString(row[1]);
             }
             // An unknown key gives "".
             if (Pelleren.DataAccess.Context.BizDefaultValue.ContainsKey(beid + "_" + dcid)) return Pelleren.DataAccess.Context.BizDefaultValue[beid + "_" + dcid];
