@@ -34,7 +34,7 @@ namespace Pelleren.SqlServer
 
             var orderBy = bizDataManager.GetOrderByForSubData(bd);
             if (!string.IsNullOrEmpty(orderBy)) orderBy = @" order by " + orderBy;
-            else orderBy = "order by " + bd.Name + ".id";
+            else orderBy = " order by " + bd.Name + ".id";
             var sql = MakeSelectSQL(bd) + " where " + wheresql + " len(" + bd.Name + ".id)=3 ";
             if(!string.IsNullOrEmpty(condition))sql=sql+" and "+condition;
             sql = sql + orderBy;
@@ -677,7 +677,8 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.Int)
             {
-                var obj = GetRow(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue).ToString();
+                var row = GetRow(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue);
+                var obj = row == null ? "null" : row.ToString();
                 strWhere = GetDataColumnCode(bd.RelatedColumnID) + "=" + obj;
             }
             strWhere = GetBdFilter(bd, strWhere);
@@ -794,7 +795,8 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.Int)
             {
-                var obj = GetRow(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue).ToString();
+                var row = GetRow(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue);
+                var obj = row == null ? "null" : row.ToString();
                 strWhere = GetDataColumnCode(bd.RelatedColumnID) + "=" + obj;
             }
             strWhere = GetBdFilter(bd, strWhere);
