@@ -237,7 +237,7 @@ namespace Pelleren.SqlServer
                         if ((dcDetail.OldValue == null && dcDetail.Value != null) || (dcDetail.OldValue != null && !dcDetail.OldValue.ToString().Equals(Convert.ToString(dcDetail.Value), StringComparison.OrdinalIgnoreCase)))
                             bChang = true;
                         object vl = dcDetail.Value;
-                        if (vl != null)
+                        if (dcDetail != null)
                         {
                             if (vl == null || vl.ToString() == "")
                             {
