@@ -61,7 +61,7 @@ namespace Pelleren.SqlServer
                 if (col.RsEntity != "" && !col.RsMultiSelect)
                     //编码的中文转换
                 {
-                    if (cl[i].VisibleInList || cl[i].VisibleInCard || cl[i].OrderColumn)
+                    if ((cl[i].VisibleInList || cl[i].VisibleInCard || cl[i].OrderColumn) && ColumnHasRight(cl[i].ID, cl[i].DataColumnID))
                     {
                         string n_sql = "[" + cl[i].Name + "_" + col.RsEntityName + "]." + col.RsDisplayColumnCode + " AS [" + cl[i].Name + "]";
                         // 一一加入 view
