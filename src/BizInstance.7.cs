@@ -403,11 +403,11 @@ namespace Pelleren.SqlServer
                             {
                                 if (strwhere == "")
                                 {
-                                    strwhere = " " + dataEntityCode2 + "." + dc.Code + "=" + dctr[i];
+                                    strwhere = " " + dataEntityCode2 + "." + dc.Code + "='" + dctr[i].Trim() + "'";
                                 }
                                 else
                                 {
-                                    strwhere = strwhere + " or " + dataEntityCode2 + "." + dc.Code + "=" + dctr[i];
+                                    strwhere = strwhere + " or " + dataEntityCode2 + "." + dc.Code + "='" + dctr[i].Trim() + "'";
                                 }
                             }
 
@@ -415,18 +415,23 @@ namespace Pelleren.SqlServer
                         }
                         else
                         {
-                            string[] dctr = dc.Value.ToString().Split('-');
+                            string rangeValue = dc.Value.ToString();
+                            int sep = rangeValue.IndexOf('-', 1);
+                            string[] dctr = sep < 0 ? new string[] { rangeValue, rangeValue } : new string[] { rangeValue.Substring(0, sep), rangeValue.Substring(sep + 1) };
                             string strwhere = "";
 
                             for (int i = 0; i <= 1; i++)
                             {
-                                if (i == 0)
+                                if (dctr[i].Trim() == "")
+                                    continue;
+
+                                if (strwhere == "")
                                 {
-                                    strwhere = " " + dataEntityCode2 + "." + dc.Code + ">=" + dctr[i];
+                                    strwhere = " " + dataEntityCode2 + "." + dc.Code + (i == 0 ? ">=" : "<=") + "'" + dctr[i].Trim() + "'";
                                 }
                                 else
                                 {
-                                    strwhere = strwhere + " and " + dataEntityCode2 + "." + dc.Code + "<=" + dctr[i];
+                                    strwhere = strwhere + " and " + dataEntityCode2 + "." + dc.Code + "<='" + dctr[i].Trim() + "'";
                                 }
                             }
 
