@@ -86,12 +86,14 @@ namespace Pelleren.SqlServer
 			string parentID = toID;
 			string toParentID = ds.Tables[0].Rows[0][0].ToString();
 			string newToid = "";
+			Stack<KeyValuePair<string, string>> copiedNodes = new Stack<KeyValuePair<string, string>>();
 			foreach (DataRow dr in ds.Tables[0].Rows)
 			{
 				newID = dr[0].ToString();
 				//前台是拖到节点上的
-				if (toParentID.Length != dr[0].ToString().Length)
-					parentID = newToid;
+				while (copiedNodes.Count > 0 && !newID.StartsWith(copiedNodes.Peek().Key, StringComparison.Ordinal))
+					copiedNodes.Pop();
+				parentID = copiedNodes.Count > 0 ? copiedNodes.Peek().Value : toID;
 				toParentID = dr[0].ToString();
 
 				//基本型要复制主表数据
@@ -185,6 +187,7 @@ namespace Pelleren.SqlServer
 					}
 					newToid = this.InsertMultiTable(bizEntityID, dataColumns, dataColumnss, parentID, new ArrayList(), new ArrayList());
 				}
+				copiedNodes.Push(new KeyValuePair<string, string>(newID, newToid));
 
 
 				i++;
