@@ -310,6 +310,8 @@ namespace Pelleren.SqlServer
                 }
                 if (orgUsers != "")
                     orgUsers = "(" + orgUsers + ")";
+                else
+                    orgUsers = "(1=0)";
                 if (!string.IsNullOrEmpty(filter))
                     filter = filter + " and " + orgUsers;
                 else
@@ -543,6 +545,8 @@ namespace Pelleren.SqlServer
                 tsql = Select + From + " WHERE " + condition;
             else
                 tsql = tsql = Select + From;
+            if (!string.IsNullOrEmpty(orderby))
+                tsql = tsql + " order by " + orderby;
 
             try
             {
@@ -945,7 +949,7 @@ namespace Pelleren.SqlServer
             DataSet ds = DbAccess.Query(select);
             if (ds.Tables[0].Rows.Count > 0)
             {
-                if (ds.Tables[0].Columns[0].DataType.ToString().Contains("System.Byte"))
+                if (ds.Tables[0].Rows[0][0] is byte[])
                 {
                     return System.Text.Encoding.UTF8.GetString((byte[])ds.Tables[0].Rows[0][0]);
                 }
