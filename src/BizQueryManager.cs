@@ -885,7 +885,7 @@ namespace Pelleren.SqlServer
                     for (int k = 0; k < tempDS.Tables[0].Rows.Count; k++)
                     {
                         DataRow dr = tempDS.Tables[0].Rows[k];
-                        SqlCommon.AddRow(ds.Tables[0], dr);
+                        SqlCommon.AddRow(ds.Tables["Table"], dr);
                     }
                     DataView tempDV = ds.Tables["Table"].DefaultView;
                     tempDV.Sort = summary[i].ToString();
