@@ -231,9 +231,9 @@ namespace Pelleren.SqlServer
                 }
             }
             //动作允许返回列
+            arrSqlCommands.Add("delete from wf_BizflowActionAllowReturn where Bizflowactionid=@ID");
             if (bizflowAction.AllowReturns.Count > 0)
             {
-                arrSqlCommands.Add("delete from wf_BizflowActionAllowReturn where Bizflowactionid=@ID");
                 for (int i = 0; i < bizflowAction.AllowReturns.Count; i++)
                 {
                     AddPara(arrPara, "AllowReturn" + i, bizflowAction.AllowReturns[i]);
@@ -652,7 +652,7 @@ namespace Pelleren.SqlServer
             // Child rows are deleted before the main row because the subqueries find the action
             // through wf_Bizflowaction. Deleting the main row first would leave these deletes with
             // nothing to match. The order of the array is the order of execution.
-            string[] arrSqlCommands = new string[5];
+            string[] arrSqlCommands = new string[7];
             // Each child delete selects by flow and name rather than by ID, so every action with
             // that name in the flow is removed.
             arrSqlCommands[0] = "delete from wf_Bizflowactionrole where Bizflowactionid in (select id from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName)";
@@ -660,9 +660,11 @@ namespace Pelleren.SqlServer
             arrSqlCommands[2] = "delete from wf_Bizflowoutput where Bizflowactionid in (select id from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName)";
             arrSqlCommands[3] = "delete from WF_BizflowActionAllowReturn where Bizflowactionid in (select id from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName)";
 
-            // Input and operator rows (wf_BizflowActionInput and wf_BizflowActionOperator) are not
-            // in this list and stay after the main row is removed.
-            arrSqlCommands[4] = "delete from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName";
+            // Input and operator rows (wf_BizflowActionInput and wf_BizflowActionOperator) are
+            // removed here as well, before the main row.
+            arrSqlCommands[4] = "delete from wf_BizflowActionInput where Bizflowactionid in (select id from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName)";
+            arrSqlCommands[5] = "delete from wf_BizflowActionOperator where Bizflowactionid in (select id from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName)";
+            arrSqlCommands[6] = "delete from wf_Bizflowaction where Bizflowid=@BizflowID and actionname=@actionName";
 
             try
             {
