@@ -181,16 +181,16 @@ namespace Pelleren.SqlServer
 		  	DbAccess.Execute(strSQL);
 		  	
 		  	string userName=(Context.UserName ?? "").Replace("'","''");
-		  	string updateSql="update "+code+" set createby='"+userName+"',updateby='"+userName+"',"+
-		  		" createon='"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"',updateon='"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"',updateversion=0 ";
+		  	string updateSql="update "+code+" set createby=isnull(createby,'"+userName+"'),updateby=isnull(updateby,'"+userName+"'),"+
+		  		" createon=isnull(createon,'"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"'),updateon=isnull(updateon,'"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"'),updateversion=isnull(updateversion,0) ";
 		  	DbAccess.Execute(updateSql);
 		}
 		
 		public bool Update(DataEntity dataEntity, DataEntity originalData)
 		{
 			ArrayList arrayList=new ArrayList();
-			arrayList.Add("UPDATE Base_DataEntity SET id='"+dataEntity.ID+"', DataEntityCode = '"+dataEntity.Code.Replace("'","''")+"',DataEntityName ='"+dataEntity.Name.Replace("'","''")+"',  entityclass="+(int)dataEntity.EntityClass+",istree="+(dataEntity.IsTree?1:0)+
-			              ",  viewfromdataentityid='"+dataEntity.ViewFromDataEntityID+"', viewcondition='"+dataEntity.ViewCondition.Replace("'","''")+"'  WHERE ID='"+originalData.ID+"'");
+			arrayList.Add("UPDATE Base_DataEntity SET id='"+dataEntity.ID.Replace("'","''")+"', DataEntityCode = '"+dataEntity.Code.Replace("'","''")+"',DataEntityName ='"+dataEntity.Name.Replace("'","''")+"',  entityclass="+(int)dataEntity.EntityClass+",istree="+(dataEntity.IsTree?1:0)+
+			              ",  viewfromdataentityid='"+dataEntity.ViewFromDataEntityID+"', viewcondition='"+(dataEntity.ViewCondition ?? "").Replace("'","''")+"'  WHERE ID='"+originalData.ID.Replace("'","''")+"'");
 			if (dataEntity.IsView && !string.IsNullOrEmpty(dataEntity.ViewFromDataEntityID))
 			{
 				arrayList.Add("if (exists(select id from sys.sysobjects where xtype='v' and name='"+dataEntity.Code+"')) drop view "+dataEntity.Code);
@@ -208,7 +208,7 @@ namespace Pelleren.SqlServer
 			}
 			
 			if (!dataEntity.IsBottom)
-				arrayList.Add("update Base_DataEntity set id='"+dataEntity.ID+"'+ substring(id,len('"+dataEntity.ID+"')+1,len(id)-len('"+dataEntity.ID+"'))  where id like '"+originalData.ID+"%' and len(id)>len('"+originalData.ID+"')");
+				arrayList.Add("update Base_DataEntity set id='"+dataEntity.ID.Replace("'","''")+"'+ substring(id,len('"+dataEntity.ID.Replace("'","''")+"')+1,len(id)-len('"+dataEntity.ID.Replace("'","''")+"'))  where id like '"+originalData.ID+"%' and len(id)>len('"+originalData.ID+"')");
 
 			if (dataEntity.ID!=originalData.ID)
 			{
@@ -615,15 +615,15 @@ namespace Pelleren.SqlServer
 		
 		private void UpdateDataEntityID(DataEntity dataEntity,ArrayList listSQL,string tableName,DataEntity originalData)
 		{
-			listSQL.Add("update "+tableName+" set Dataentityid='"+dataEntity.ID+"' where Dataentityid='"+originalData.ID+"'");
+			listSQL.Add("update "+tableName+" set Dataentityid='"+dataEntity.ID.Replace("'","''")+"' where Dataentityid='"+originalData.ID+"'");
 			if (!dataEntity.IsBottom)
-				listSQL.Add("update "+tableName+" set Dataentityid='"+dataEntity.ID+"'+ substring(Dataentityid,len('"+dataEntity.ID+"')+1,len(Dataentityid)-len('"+dataEntity.ID+"'))  where Dataentityid like '"+originalData.ID+"%' and len(Dataentityid)>len('"+originalData.ID+"')");
+				listSQL.Add("update "+tableName+" set Dataentityid='"+dataEntity.ID.Replace("'","''")+"'+ substring(Dataentityid,len('"+dataEntity.ID.Replace("'","''")+"')+1,len(Dataentityid)-len('"+dataEntity.ID.Replace("'","''")+"'))  where Dataentityid like '"+originalData.ID+"%' and len(Dataentityid)>len('"+originalData.ID+"')");
 		}
 		private void UpdateDataEntityID(DataEntity dataEntity,ArrayList listSQL,string tableName,string fieldName,DataEntity originalData)
 		{
-			listSQL.Add("update "+tableName+" set "+fieldName+"='"+dataEntity.ID+"' where "+fieldName+"='"+originalData.ID+"'");
+			listSQL.Add("update "+tableName+" set "+fieldName+"='"+dataEntity.ID.Replace("'","''")+"' where "+fieldName+"='"+originalData.ID+"'");
 			if (!dataEntity.IsBottom)
-				listSQL.Add("update "+tableName+" set "+fieldName+"='"+dataEntity.ID+"'+ substring("+fieldName+",len('"+dataEntity.ID+"')+1,len("+fieldName+")-len('"+dataEntity.ID+"'))  where "+fieldName+" like '"+originalData.ID+"%' and len("+fieldName+")>len('"+originalData.ID+"')");
+				listSQL.Add("update "+tableName+" set "+fieldName+"='"+dataEntity.ID.Replace("'","''")+"'+ substring("+fieldName+",len('"+dataEntity.ID.Replace("'","''")+"')+1,len("+fieldName+")-len('"+dataEntity.ID.Replace("'","''")+"'))  where "+fieldName+" like '"+originalData.ID+"%' and len("+fieldName+")>len('"+originalData.ID+"')");
 		}
 		
 		private void PasteDataEntityID(string fromID,string toID, List<string> listSQL, string tableName)
