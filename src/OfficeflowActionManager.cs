@@ -48,9 +48,8 @@ namespace Pelleren.SqlServer
             list0.Add("insert into wf_officeflowaction (id,actionname,actionclassid,officeflowid,description,transferCondition,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,parabranch,allowabort)  values (@id,@actionName," + (int)officeflowAction.ActionClassID + ",@officeflowID,@description,@transferCondition," + officeflowAction.ActionTimeLimit + "," + officeflowAction.AlertTimeLimit + "," + (officeflowAction.TimeLimitSendMail ? 1 : 0) + "," + (officeflowAction.TimeLimitSendSMS ? 1 : 0) + "," + (officeflowAction.TimeLimitSendIM ? 1 : 0) + "," + (officeflowAction.TimeLimitSendWeixin ? 1 : 0) + "," + (officeflowAction.ParaBranch ? 1 : 0) + "," + (officeflowAction.AllowAbort ? 1 : 0) + ")");
             
 
-            // This clears user links keyed by the step ID carried on the incoming object, not by
-            // the new key. When that ID is null it is bound as an empty string.
-            list0.Add("delete from wf_officeflowactionUser where officeflowActionid=@officeflowActionID ");
+            // This clears any user links keyed by the newly generated step ID.
+            list0.Add("delete from wf_officeflowactionUser where officeflowActionid=@id ");
 
             ArrayList arrParameter = new ArrayList();
             arrParameter.Add(SqlCommon.CreateDataParameter("id", newActionId));
@@ -58,7 +57,6 @@ namespace Pelleren.SqlServer
             arrParameter.Add(SqlCommon.CreateDataParameter("officeflowID", officeflowAction.OfficeflowID ?? ""));
             arrParameter.Add(SqlCommon.CreateDataParameter("description", officeflowAction.Description ?? ""));
             arrParameter.Add(SqlCommon.CreateDataParameter("transferCondition", officeflowAction.TransferCondition ?? ""));
-            arrParameter.Add(SqlCommon.CreateDataParameter("officeflowActionID", officeflowAction.ID ?? ""));
 
             if (officeflowAction.UserID != null)
             {
