@@ -186,7 +186,7 @@ namespace Pelleren.SqlServer
                 }
                 if (!string.IsNullOrEmpty(t.SQLExpression))
                 {
-                    this.ExecuteSql(t.SQLExpression);
+                    this.ExecuteSql(ProcessSql(id, t.SQLExpression));
                 }
             }
             return err;
@@ -244,6 +244,8 @@ namespace Pelleren.SqlServer
                 {
                     string s = ProcessSql(id, t.SQLExpression);
                     err = ExecuteWithException(s);
+                    if (!string.IsNullOrEmpty(err))
+                        return err;
                 }
             }
             return err;
@@ -720,7 +722,9 @@ namespace Pelleren.SqlServer
                 }
                 if (!string.IsNullOrEmpty(t.SQLExpression))
                 {
-                    this.ExecuteSql(t.SQLExpression);
+                    err = this.ExecuteWithException(ProcessSql(id, t.SQLExpression));
+                    if (!string.IsNullOrEmpty(err))
+                        return err;
                 }
             }
             return err;
