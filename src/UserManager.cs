@@ -25,7 +25,7 @@ namespace Pelleren.SqlServer
         public bool Insert(User user)
         {
             string newID = NewID();
-            string sql = "INSERT INTO base_user (userid,username,orgid,isdirector,password) values (@userid,@username,@orgid,@isdirector,@password)";
+            string sql = "INSERT INTO base_user (userid,username,orgid,isdirector,password,email,mobile,WeixinUserID) values (@userid,@username,@orgid,@isdirector,@password,@email,@mobile,@weixinUserID)";
             try
             {
                 ArrayList arrParams = new ArrayList();
@@ -34,6 +34,9 @@ namespace Pelleren.SqlServer
                 arrParams.Add(SqlCommon.CreateDataParameter("orgid", user.ORG ?? ""));
                 arrParams.Add(SqlCommon.CreateDataParameter("isdirector", user.IsDirector ? 1 : 0));
                 arrParams.Add(SqlCommon.CreateDataParameter("password", user.Password ?? ""));
+                arrParams.Add(SqlCommon.CreateDataParameter("email", user.Email ?? ""));
+                arrParams.Add(SqlCommon.CreateDataParameter("mobile", user.Mobile ?? ""));
+                arrParams.Add(SqlCommon.CreateDataParameter("weixinUserID", user.WeixinUserID ?? ""));
                 DbAccess.Execute(sql, arrParams);
                 return true;
             }
@@ -117,7 +120,7 @@ namespace Pelleren.SqlServer
         }
         public IList<User> GetAllByRole(string roleID)
         {
-            string sql = "SELECT * FROM  base_user a left join base_userrole b on a.userid=b.userid left join base_org c on a.orgid=c.orgid  where isdisabled=0 and roleid=@roleID order by username";
+            string sql = "SELECT * FROM  base_user a left join base_userrole b on a.userid=b.userid left join base_org c on a.orgid=c.orgid  where (isdisabled=0 or isdisabled is null) and roleid=@roleID order by username";
             IList<User> ret = new List<User>();
             ArrayList arrParams = new ArrayList();
             arrParams.Add(SqlCommon.CreateDataParameter("roleID", roleID));
