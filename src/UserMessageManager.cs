@@ -60,7 +60,7 @@ namespace Pelleren.SqlServer
                 userMessageInstance.ID = ds.Tables[0].Rows[i]["messageid"].ToString();
                 userMessageInstance.MessageDate = ds.Tables[0].Rows[i]["MessageDate"].ToString();
                 userMessageInstance.MessageCode = (MessageCode)ds.Tables[0].Rows[i]["MessageCode"];
-                userMessageInstance.HaveRead = (bool)ds.Tables[0].Rows[i]["HaveRead"];
+                userMessageInstance.HaveRead = ds.Tables[0].Rows[i]["HaveRead"] != DBNull.Value && (bool)ds.Tables[0].Rows[i]["HaveRead"];
                 
                 iList.Add(userMessageInstance);
             }
@@ -119,6 +119,7 @@ namespace Pelleren.SqlServer
             }
             catch
             {
+                return false;
             }
             if (this.Context.SysPara["UseMessage"].ToString() == "是")
             {
@@ -264,7 +265,7 @@ namespace Pelleren.SqlServer
             userMessageInstance.ID = r["messageid"].ToString();
             userMessageInstance.MessageDate = r["MessageDate"].ToString();
             userMessageInstance.MessageCode = (MessageCode)r["MessageCode"];
-            userMessageInstance.HaveRead = (bool)r["HaveRead"];
+            userMessageInstance.HaveRead = r["HaveRead"] != DBNull.Value && (bool)r["HaveRead"];
             return userMessageInstance;
         }
 
