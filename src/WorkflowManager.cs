@@ -391,7 +391,7 @@ namespace Pelleren.SqlServer
 			}
 			if(oldWorkflow.BizEntityID!=workflow.BizEntityID)
 			{
-				if(SqlCommon.RecordHasExist("WF_Workflow","bizentityid",workflow.BizEntityID))
+				if(workflow.BizEntityID!=""&&SqlCommon.RecordHasExist("WF_Workflow","bizentityid",workflow.BizEntityID))
 					return "该业务实体下已定义审批流!";
 			}
 			return "";
