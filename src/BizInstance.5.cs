@@ -381,7 +381,7 @@ namespace Pelleren.SqlServer
                 if (dc.DataType == DataTypes.Image || dc.DataType == DataTypes.LongString) continue;
                 if (dc.RsEntity != "" && !dc.RsMultiSelect)
                 {
-                    if (bcs[i].VisibleInList || bcs[i].OrderColumn)
+                    if ((bcs[i].VisibleInList || bcs[i].OrderColumn) && ColumnHasRight(bcs[i].ID, bcs[i].DataColumnID))
                     {
                         string showItem = "[" + bcs[i].Name + "_" + dc.RsEntityName + "]." + dc.RsDisplayColumnCode + " AS [" + bcs[i].Name + "]";
                         DataRow dtRow = dtMain.NewRow();
@@ -395,9 +395,8 @@ namespace Pelleren.SqlServer
                 }
                 else if (bcs[i].VisibleInList || bcs[i].OrderColumn || (rsDC != null && (bcs[i].DataColumnID == rsDC.RsColumn || bcs[i].DataColumnID == rsDC.RsDisplayColumn)))
                 {
-                    // Columns the current user has no right to are left out of the select list. In
-                    // this branch the check only applies to plain columns; lookup columns above
-                    // are added without it.
+                    // Columns the current user has no right to are left out of the select list, as
+                    // lookup columns are above.
                     if (!ColumnHasRight(bcs[i].ID, bcs[i].DataColumnID)) continue;
                     if (dc.DataType == DataTypes.Bool)
                     {
