@@ -332,12 +332,13 @@ namespace Pelleren.SqlServer
         /// </summary>
         public bool Delete(string workflowID,string actionName)
         {
-            string[] cmds = new string[3];
+            string[] cmds = new string[4];
             // Child rows are deleted first because their subqueries find ids through the
             // wf_workflowaction rows. Once the parent rows are gone these would match nothing.
             cmds[0] = "delete from wf_workflowactionrole where workflowactionid in (select id from wf_workflowaction  where workflowid=@workflowID and actionname=@actionName)";
             cmds[1] = "delete from wf_workflowoutput where workflowactionid in (select id from wf_workflowaction  where workflowid=@workflowID and actionname=@actionName)";
-            cmds[2] = "delete from wf_workflowaction  where workflowid=@workflowID and actionname=@actionName";
+            cmds[2] = "delete from wf_workflowactionnotice where workflowactionid in (select id from wf_workflowaction  where workflowid=@workflowID and actionname=@actionName)";
+            cmds[3] = "delete from wf_workflowaction  where workflowid=@workflowID and actionname=@actionName";
             try
             {
                 ArrayList parameter = new ArrayList();
