@@ -417,7 +417,7 @@ namespace Pelleren.SqlServer
             }
             if (old.BizEntityID != Bizflow.BizEntityID)
             {
-                if (SqlCommon.RecordHasExist("WF_Bizflow", "bizentityid", Bizflow.BizEntityID))
+                if (Bizflow.BizEntityID != "" && SqlCommon.RecordHasExist("WF_Bizflow", "bizentityid", Bizflow.BizEntityID))
                     return "该业务实体下已定义业务流!";
             }
             return "";
