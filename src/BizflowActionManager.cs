@@ -29,12 +29,11 @@ namespace Pelleren.SqlServer
         public bool Insert(BizflowAction bizflowAction)
         {
             // The stored ID is always a newly generated one from the "Max" rule on
-            // wf_Bizflowaction.ID, never the caller's ID. The caller's ID is bound separately as
-            // @OriginalID, and every child row below is keyed on the new @ID.
+            // wf_Bizflowaction.ID, never the caller's ID, and every child row below is keyed on
+            // the new @ID.
             string id = sqlCommon.NewIDByRule("wf_Bizflowaction", "ID", IncreaseRules.Max, null);
             ArrayList arrPara = new ArrayList();
             AddPara(arrPara, "ID", id);
-            AddPara(arrPara, "OriginalID", bizflowAction.ID);
             AddPara(arrPara, "ActionName", bizflowAction.Name);
             AddPara(arrPara, "BizflowID", bizflowAction.BizflowID);
             AddPara(arrPara, "Description", bizflowAction.Description);
@@ -53,10 +52,9 @@ namespace Pelleren.SqlServer
             arrSqlCommands.Add("insert into wf_Bizflowaction (id,actionname,actionclassid,Bizflowid,description,transferCondition,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,bizentityid,dataentityid,processtype,bizfilter,autocomplete,completecondition,parabranch,allowabort,allowreturn,canstart,rolefrombizentity,rolefromcolumn,rolefromcondition,roleFormIsUser)  values (@ID,@ActionName," + (int)bizflowAction.ActionClassID + ",@BizflowID,@Description,@TransferCondition," + bizflowAction.ActionTimeLimit + "," + bizflowAction.AlertTimeLimit + "," + (bizflowAction.TimeLimitSendMail ? 1 : 0) + "," + (bizflowAction.TimeLimitSendSMS ? 1 : 0) + "," + (bizflowAction.TimeLimitSendIM ? 1 : 0) +"," + (bizflowAction.TimeLimitSendWeixin  ? 1 : 0)   +",@BizEntityID,@DataEntityID," + (int)(bizflowAction.ProcessType) + ",@BizFilter," + (bizflowAction.AutoComplete ? 1 : 0) + ",@CompleteCondition," + (bizflowAction.ParaBranch ? 1 : 0) + "," + (bizflowAction.AllowAbort ? 1 : 0) + "," + (bizflowAction.AllowReturn ? 1 : 0) + "," + (bizflowAction.CanStart ? 1 : 0) + ",@RoleFromBizEntity,@RoleFromColumn,@RoleFromCondition," + (bizflowAction.RoleFormIsUser ? 1 : 0) + ")");
 
 
-            // Deletes output rows keyed on the caller-supplied ID (@OriginalID) within this flow
-            // before outputs are inserted under the new @ID. Outputs saved earlier under the
-            // caller's ID are therefore replaced, not added to.
-            arrSqlCommands.Add("delete from wf_Bizflowoutput where Bizflowid=@BizflowID and Bizflowactionid=@OriginalID");//策略一样，先删后插
+            // Deletes output rows keyed on the new @ID within this flow before outputs are
+            // inserted under it, not those of a step whose ID the incoming object carries.
+            arrSqlCommands.Add("delete from wf_Bizflowoutput where Bizflowid=@BizflowID and Bizflowactionid=@ID");//策略一样，先删后插
             for (int i = 0; i < bizflowAction.RoleID.Count; i++)
             {
                 // Parameter names get the loop index as a suffix (RoleID0, RoleID1, ...), so each

@@ -28,24 +28,22 @@ namespace Pelleren.SqlServer
         {
             ArrayList cmds = new ArrayList();
             ArrayList parameter = new ArrayList();
-            // Insert always stores the step under a freshly generated id, so any ID on the
-            // incoming object is kept only as @originalID.
+            // Insert always stores the step under a freshly generated id; any ID on the incoming
+            // object is not used.
             string id = SqlCommon.NewID("wf_workflowaction");
             // Every command in the batch shares this one parameter list. Per-row parameters
             // therefore carry the loop index in their name (roleID0, roleID1, ...) so rows don't
             // collide.
             parameter.Add(SqlCommon.CreateDataParameter("id", id));
-            parameter.Add(SqlCommon.CreateDataParameter("originalID", workflowAction.ID ?? ""));
             parameter.Add(SqlCommon.CreateDataParameter("actionName", workflowAction.Name ?? ""));
             parameter.Add(SqlCommon.CreateDataParameter("workflowID", workflowAction.WorkflowID ?? ""));
             parameter.Add(SqlCommon.CreateDataParameter("description", workflowAction.Description ?? ""));
             parameter.Add(SqlCommon.CreateDataParameter("transferCondition", workflowAction.TransferCondition ?? ""));
             parameter.Add(SqlCommon.CreateDataParameter("operatorVar", workflowAction.OperatorVar ?? ""));
             cmds.Add("insert into wf_workflowaction (id,actionname,actionclassid,workflowid,description,transferCondition,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,orgsecurity,OperatorVar,requestOfficeflow,noticeSendMail,noticeSendSMS,noticeSendIM,noticeSendWeixin)  values (@id,@actionName,"+(int)workflowAction.ActionClassID+",@workflowID,@description,@transferCondition,"+workflowAction.ActionTimeLimit+","+workflowAction.AlertTimeLimit+","+(workflowAction.TimeLimitSendMail?1:0)+","+(workflowAction.TimeLimitSendSMS?1:0)+","+(workflowAction.TimeLimitSendIM?1:0)+","+(workflowAction.TimeLimitSendWeixin?1:0)+","+(workflowAction.OrgSecurity?1:0)+",@operatorVar,"+(workflowAction.RequestOfficeflow?1:0)+","+(workflowAction.NoticeSendMail?1:0)+","+(workflowAction.NoticeSendSMS?1:0)+","+(workflowAction.NoticeSendIM?1:0)+","+(workflowAction.NoticeSendWeixin?1:0)+")");
-            // Clears output rows saved under the caller's ID (@originalID) for this workflow. The
-            // outputs below are written under the new @id, so this keeps that old key from holding
-            // a second set of outputs.
-            cmds.Add("delete from wf_workflowoutput where workflowid=@workflowID and workflowactionid=@originalID");
+            // Clears any output rows keyed by the newly generated step ID in this workflow, not
+            // those of a step whose ID the incoming object carries.
+            cmds.Add("delete from wf_workflowoutput where workflowid=@workflowID and workflowactionid=@id");
 
             // RoleID and WorkflowOutput must be non-null here, as must WorkflowActionNotice in
             // Update. These loops run before the try block, so a null list throws to the caller
