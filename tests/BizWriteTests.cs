@@ -205,10 +205,14 @@ namespace Backend.Tests
             // J46 through J50: a branch copied under another node, once plain, once with detail lines.
             BizData plain = Shown(db.Entity("BE46", "T46", "地区", null, "Name:名称:Text"), true, 0);
             string root = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华东")), "", new ArrayList(), new ArrayList());
-            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
+            string city = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
+            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "浦东")), city, new ArrayList(), new ArrayList());
+            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "江苏")), root, new ArrayList(), new ArrayList());
             string to = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华南")), "", new ArrayList(), new ArrayList());
             bi.CopyNode("BE46", root, to);
-            Assert.Equal(new object[] { "华东", "上海" }, new[] { to + "001", to + "001001" }.Select(k => Read(plain, k)["名称"]));
+            // 江苏 follows 上海's child 浦东 and still goes under the copy of 华东
+            Assert.Equal(new object[] { "华东", "上海", "浦东", "江苏" },
+                new[] { to + "001", to + "001001", to + "001001001", to + "001002" }.Select(k => Read(plain, k)["名称"]));
 
             BizData m = Shown(db.Entity("BE47", "T47M", "部门", null, "Name:名称:Text"), true, 1);
             BizData d = Shown(db.Entity("BE47", "T47D", "岗位", m, "mid:部门:Text", "Post:岗位:Text"), false, 1);
