@@ -143,6 +143,12 @@ namespace Backend.Tests
             found[1].DataEntityID = id;
             Assert.True(columns.Insert(found[1]));
             Assert.Equal(DataTypes.Number, columns.GetByCode(id, "price").DataType);
+
+            // a table that already has an audit column keeps its values; only the empty ones are filled
+            DbAccess.Execute("create table Ext_Log (note nvarchar(20), createby nvarchar(50))");
+            DbAccess.Execute("insert into Ext_Log (note, createby) values ('a', 'clerk'), ('b', null)");
+            Assert.NotEqual("", Table("Ext_Log", "外部日志"));
+            Assert.Equal(new object[] { "clerk", "admin" }, DbAccess.Query("select createby from Ext_Log order by note").Tables[0].Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
         [Fact] // J26
