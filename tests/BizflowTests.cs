@@ -222,9 +222,10 @@ namespace Backend.Tests
 
             got.Description = "经理审批";
             got.RoleID.Add("R3");
+            got.AllowReturns.Clear();
             Assert.Equal("", am.CheckUpdate(got, "审批"));
             Assert.True(am.Update(got));
-            Assert.Equal(("经理审批", 2), (am.Get(got.ID).Description, am.Get(got.ID).RoleID.Count));
+            Assert.Equal(("经理审批", 2, 0), (am.Get(got.ID).Description, am.Get(got.ID).RoleID.Count, am.Get(got.ID).AllowReturns.Count));
 
             Draw(flow, Node("审批"));
             string key = Record("B80", "买纸", 20);
@@ -235,6 +236,11 @@ namespace Backend.Tests
             Assert.True(am.Delete(flow.ID, "审批"));
             Assert.Null(am.Get(got.ID));
             Assert.Empty(Query("select * from WF_BizflowActionRole where BizflowActionID=@p0", got.ID).Rows);
+            // the next step takes the freed id and none of the deleted step's operators
+            Step(flow, "复核", "R2");
+            BizflowAction next = am.GetAll(flow.ID).Single();
+            Assert.Equal(got.ID, next.ID);
+            Assert.Null(next.OperatorIDFroms);
         }
 
         [Fact]
