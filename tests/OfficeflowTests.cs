@@ -100,6 +100,11 @@ namespace Backend.Tests
             Assert.Equal("", steps.CheckUpdate(back));
             Assert.True(steps.Update(back));
             Assert.Equal(2, steps.Get(back.ID).UserID.Count);
+            // a copy of the step (it carries the step's ID) into another flow leaves the step its users
+            OfficeflowAction copy = steps.Get(back.ID);
+            copy.OfficeflowID = "F91C";
+            Assert.True(steps.Insert(copy));
+            Assert.Equal((2, 2), (steps.Get(back.ID).UserID.Count, steps.Get("F91C", "复核").UserID.Count));
             Assert.True(steps.Insert(new OfficeflowAction { Name = "审核", OfficeflowID = "F91" }));
             back = steps.Get(back.ID);
             back.Name = "审核";
