@@ -339,6 +339,7 @@ namespace Backend.Tests
             bi.ApproveRecord("BE61", key);
             Assert.Equal("已审核，不能删除", tm.BeforeDelete("BE61", key));
             Trigger("T61c", "BE61", "AfterCommit", "update T61 set NoSuchColumn=1 where id=@id", null, null);
+            Trigger("T61d", "BE61", "AfterCommit", "update T61 set Qty=Qty+1 where id=@id", null, null);
             Assert.NotEqual("", tm.AfterCommit("BE61", key));
         }
 
@@ -352,9 +353,15 @@ namespace Backend.Tests
             List<List<Pelleren.DataAccess.DataRow>> subKeys;
             string key = bi.InsertMultiTable("BE62", db.Row(m, ("客户", "丙厂")), lines, "", new ArrayList(), new ArrayList(), out subKeys);
             Trigger("T62", "BE62", "BeforeDelete", "", "[订单].[客户]<>'丙厂'", "丙厂的订单不能删明细");
-            db.Sql("update Base_CheckRules set DataEntityID=@p0 where ID='CT62'", d.DataEntityID);
+            Trigger("T62b", "BE62", "BeforeDelete", "update T62M set Cust=Cust+'*' where id=@id", "1=1", "");
+            db.Sql("update Base_CheckRules set DataEntityID=@p0 where ID in ('CT62','CT62b')", d.DataEntityID);
 
             Assert.Equal("丙厂的订单不能删明细，验证结果：'丙厂'<>'丙厂'", tm.BeforeDelete("BE62", key, d.DataEntityID, subKeys[0][0].KeyValue));
+            // another order's line passes the rule, and the trigger's SQL runs on its order (@id)
+            lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")) } };
+            key = bi.InsertMultiTable("BE62", db.Row(m, ("客户", "丁厂")), lines, "", new ArrayList(), new ArrayList(), out subKeys);
+            Assert.Equal("", tm.BeforeDelete("BE62", key, d.DataEntityID, subKeys[0][0].KeyValue));
+            Assert.Equal("丁厂*", Read(m, key)["客户"]);
         }
     }
 }
