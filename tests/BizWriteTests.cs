@@ -179,6 +179,8 @@ namespace Backend.Tests
             name.Value = "甲厂";
             name.OldValue = "乙厂";
             Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
+            name.Value = null;
+            Assert.Equal("", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
             db.Sql("update Base_BizEntity set OnlyOwnerChange=1,OnlyOwnerDelete=1 where ID='BE54'");
             BizInstance clerk = new BizInstance();
             clerk.SetContext(new CurrentContext { UserID = "u2", LoginName = "u2" });
