@@ -159,6 +159,10 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A002", "A004" }, Nos(b.GetDataByCondition(Order, "[订单_客户].[名称] = '乙公司'", "[订单].[单号]")));
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight())).GetDataByCondition(Order, "[订单].[组织] = [组织机构]", "")));
             Assert.Equal(new[] { "A001", "A003", "A005" }, Nos(b.GetDataByCondition(Order, "[订单].createby = [登录人名称]", "")));
+            // a search form's number range left open at one end
+            DataColumn amount = new DataColumnManager().Get(col["订单.金额"]);
+            amount.Value = amount.Text = "300-";
+            Assert.Equal(new[] { "A003", "A004", "A005" }, Nos(b.GetDataByCondition(Order, b.GetCondition(Order, new List<DataColumn> { amount }), "")));
             try
             {
                 db.Sql("update Base_BizEntity set Filter=@p1 where ID=@p0", Order, "[订单].[金额] < 400");
