@@ -179,6 +179,9 @@ namespace Backend.Tests
         public void RecordsOutsideTheCallersRightsAreNotReturned()
         {
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight { OrgSecurity = true, UserSecurity = true })).GetData(Order)));
+            var outside = User(new RoleRight { OrgSecurity = true });
+            outside.ORGID = "X";
+            Assert.Empty(Biz(outside).GetData(Order).Tables[0].Rows);
             Assert.Equal(new[] { "A001", "A003", "A005" }, Nos(Biz(User(new RoleRight { RoleSecurity = true }, "R2")).GetData(Order)));
             Assert.Equal(5, Biz(User(new RoleRight())).GetData(Order).Tables[0].Rows.Count);
             var other = User(new RoleRight { UserSecurity = true });
