@@ -38,6 +38,8 @@ namespace Backend.Tests
             Assert.Equal(id1, users.GetByEmail("zs@example.com").ID);
             Assert.Equal(id1, users.GetByMobile("13800000001").ID);
             Assert.Equal(id1, users.GetByName("张三").ID);
+            Assert.True(users.Insert(new User { Name = "王二", Password = "pw", Email = "we@example.com", Mobile = "13800000002" }));
+            Assert.Equal(("王二", "13800000002"), (users.GetByEmail("we@example.com").Name, users.GetByName("王二").Mobile));
 
             Assert.True(users.Delete(id2));
             Assert.Null(users.Get(id2));
