@@ -78,6 +78,16 @@ namespace Backend.Tests
             DataTable t = bq.GetQueryData("Q43", "", null).Tables["Table"];
             Assert.Equal(new[] { "East|Ann|30|71.43%", "East|Bob|5|11.90%", "East 小计||35|", "North|Cid|7|16.67%", "North 小计||7|", "合计||42|100.00%" },
                 t.Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1] + "|" + SqlCommon.GetDecimal(r[2]).ToString("0.#") + "|" + r[3]));
+
+            // shown as a tree of region and customer: both levels' rows are in the report's table
+            (m, d, _) = Orders("Q43T");
+            bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q43T", BizColumnID = BizCol(m, "Region"), Name = "地区", OrderOption = "升序", OrderNo = 1, TreeDisplay = true });
+            bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q43T", BizColumnID = BizCol(m, "Cust"), Name = "客户", OrderOption = "升序", OrderNo = 2, TreeDisplay = true });
+            bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q43T", BizColumnID = BizCol(d, "Amt"), Name = "金额", Func = "求和", OrderNo = 3 });
+            DataSet tree = bq.GetQueryData("Q43T", "", null);
+            Assert.Equal(new[] { "East||35", "East| Ann|30", "East| Bob|5", "North||7", "North| Cid|7", "合计||42" },
+                tree.Tables["Table"].Rows.Cast<System.Data.DataRow>().Select(r => r[0] + "|" + r[1] + "|" + SqlCommon.GetDecimal(r[2]).ToString("0.#")));
+            Assert.Equal(3, tree.Tables["detail"].Rows.Count);
         }
 
         [Fact]
