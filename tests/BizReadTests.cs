@@ -310,6 +310,20 @@ namespace Backend.Tests
             DataSet page = limited.GetDataForListDrill(Order, "select id from T_Order", "", 10, 1, out total, out real);
             Assert.False(page.Tables[0].Columns.Contains("金额"));
             Assert.Equal(5, page.Tables[0].Rows.Count);
+
+            // a reference column the role may not see is left out as a plain one is, in the list and with detail lines
+            clerk.RoleDataRight.Add(new RoleDataRight { RoleID = "R1", BizEntityID = Order, BizColumnID = b.GetPrimaryDataColumnInList(Order).Single(c => c.Name == "客户").ID });
+            Assert.False(limited.GetDataByCondition(Order, "", "", new List<string>()).Tables[0].Columns.Contains("客户"));
+            try
+            {
+                db.Sql("update Base_BizEntity set ListWithSubData=1 where ID=@p0", Order);
+                page = limited.GetDataForListDrill(Order, "select id from T_Order", "", 10, 1, out total, out real);
+                Assert.Equal((true, false), (page.Tables[0].Columns.Contains("单号"), page.Tables[0].Columns.Contains("客户")));
+            }
+            finally
+            {
+                db.Sql("update Base_BizEntity set ListWithSubData=0 where ID=@p0", Order);
+            }
         }
 
         [Fact] // J54
