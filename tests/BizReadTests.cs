@@ -159,6 +159,10 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A002", "A004" }, Nos(b.GetDataByCondition(Order, "[订单_客户].[名称] = '乙公司'", "[订单].[单号]")));
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight())).GetDataByCondition(Order, "[订单].[组织] = [组织机构]", "")));
             Assert.Equal(new[] { "A001", "A003", "A005" }, Nos(b.GetDataByCondition(Order, "[订单].createby = [登录人名称]", "")));
+            // a search form's number range left open at one end
+            DataColumn amount = new DataColumnManager().Get(col["订单.金额"]);
+            amount.Value = amount.Text = "300-";
+            Assert.Equal(new[] { "A003", "A004", "A005" }, Nos(b.GetDataByCondition(Order, b.GetCondition(Order, new List<DataColumn> { amount }), "")));
             try
             {
                 db.Sql("update Base_BizEntity set Filter=@p1 where ID=@p0", Order, "[订单].[金额] < 400");
@@ -175,6 +179,9 @@ namespace Backend.Tests
         public void RecordsOutsideTheCallersRightsAreNotReturned()
         {
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight { OrgSecurity = true, UserSecurity = true })).GetData(Order)));
+            var outside = User(new RoleRight { OrgSecurity = true });
+            outside.ORGID = "X";
+            Assert.Empty(Biz(outside).GetData(Order).Tables[0].Rows);
             Assert.Equal(new[] { "A001", "A003", "A005" }, Nos(Biz(User(new RoleRight { RoleSecurity = true }, "R2")).GetData(Order)));
             Assert.Equal(5, Biz(User(new RoleRight())).GetData(Order).Tables[0].Rows.Count);
             var other = User(new RoleRight { UserSecurity = true });
@@ -303,6 +310,20 @@ namespace Backend.Tests
             DataSet page = limited.GetDataForListDrill(Order, "select id from T_Order", "", 10, 1, out total, out real);
             Assert.False(page.Tables[0].Columns.Contains("金额"));
             Assert.Equal(5, page.Tables[0].Rows.Count);
+
+            // a reference column the role may not see is left out as a plain one is, in the list and with detail lines
+            clerk.RoleDataRight.Add(new RoleDataRight { RoleID = "R1", BizEntityID = Order, BizColumnID = b.GetPrimaryDataColumnInList(Order).Single(c => c.Name == "客户").ID });
+            Assert.False(limited.GetDataByCondition(Order, "", "", new List<string>()).Tables[0].Columns.Contains("客户"));
+            try
+            {
+                db.Sql("update Base_BizEntity set ListWithSubData=1 where ID=@p0", Order);
+                page = limited.GetDataForListDrill(Order, "select id from T_Order", "", 10, 1, out total, out real);
+                Assert.Equal((true, false), (page.Tables[0].Columns.Contains("单号"), page.Tables[0].Columns.Contains("客户")));
+            }
+            finally
+            {
+                db.Sql("update Base_BizEntity set ListWithSubData=0 where ID=@p0", Order);
+            }
         }
 
         [Fact] // J54

@@ -179,6 +179,8 @@ namespace Backend.Tests
             name.Value = "甲厂";
             name.OldValue = "乙厂";
             Assert.Equal("不符合规则：客户名称不能重复 ", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
+            name.Value = null;
+            Assert.Equal("", bi.CheckBizRule(m.ID, edit, EditModes.Edit, single));
             db.Sql("update Base_BizEntity set OnlyOwnerChange=1,OnlyOwnerDelete=1 where ID='BE54'");
             BizInstance clerk = new BizInstance();
             clerk.SetContext(new CurrentContext { UserID = "u2", LoginName = "u2" });
@@ -205,10 +207,14 @@ namespace Backend.Tests
             // J46 through J50: a branch copied under another node, once plain, once with detail lines.
             BizData plain = Shown(db.Entity("BE46", "T46", "地区", null, "Name:名称:Text"), true, 0);
             string root = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华东")), "", new ArrayList(), new ArrayList());
-            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
+            string city = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
+            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "浦东")), city, new ArrayList(), new ArrayList());
+            bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "江苏")), root, new ArrayList(), new ArrayList());
             string to = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华南")), "", new ArrayList(), new ArrayList());
             bi.CopyNode("BE46", root, to);
-            Assert.Equal(new object[] { "华东", "上海" }, new[] { to + "001", to + "001001" }.Select(k => Read(plain, k)["名称"]));
+            // 江苏 follows 上海's child 浦东 and still goes under the copy of 华东
+            Assert.Equal(new object[] { "华东", "上海", "浦东", "江苏" },
+                new[] { to + "001", to + "001001", to + "001001001", to + "001002" }.Select(k => Read(plain, k)["名称"]));
 
             BizData m = Shown(db.Entity("BE47", "T47M", "部门", null, "Name:名称:Text"), true, 1);
             BizData d = Shown(db.Entity("BE47", "T47D", "岗位", m, "mid:部门:Text", "Post:岗位:Text"), false, 1);
@@ -335,6 +341,7 @@ namespace Backend.Tests
             bi.ApproveRecord("BE61", key);
             Assert.Equal("已审核，不能删除", tm.BeforeDelete("BE61", key));
             Trigger("T61c", "BE61", "AfterCommit", "update T61 set NoSuchColumn=1 where id=@id", null, null);
+            Trigger("T61d", "BE61", "AfterCommit", "update T61 set Qty=Qty+1 where id=@id", null, null);
             Assert.NotEqual("", tm.AfterCommit("BE61", key));
         }
 
@@ -348,9 +355,15 @@ namespace Backend.Tests
             List<List<Pelleren.DataAccess.DataRow>> subKeys;
             string key = bi.InsertMultiTable("BE62", db.Row(m, ("客户", "丙厂")), lines, "", new ArrayList(), new ArrayList(), out subKeys);
             Trigger("T62", "BE62", "BeforeDelete", "", "[订单].[客户]<>'丙厂'", "丙厂的订单不能删明细");
-            db.Sql("update Base_CheckRules set DataEntityID=@p0 where ID='CT62'", d.DataEntityID);
+            Trigger("T62b", "BE62", "BeforeDelete", "update T62M set Cust=Cust+'*' where id=@id", "1=1", "");
+            db.Sql("update Base_CheckRules set DataEntityID=@p0 where ID in ('CT62','CT62b')", d.DataEntityID);
 
             Assert.Equal("丙厂的订单不能删明细，验证结果：'丙厂'<>'丙厂'", tm.BeforeDelete("BE62", key, d.DataEntityID, subKeys[0][0].KeyValue));
+            // another order's line passes the rule, and the trigger's SQL runs on its order (@id)
+            lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")) } };
+            key = bi.InsertMultiTable("BE62", db.Row(m, ("客户", "丁厂")), lines, "", new ArrayList(), new ArrayList(), out subKeys);
+            Assert.Equal("", tm.BeforeDelete("BE62", key, d.DataEntityID, subKeys[0][0].KeyValue));
+            Assert.Equal("丁厂*", Read(m, key)["客户"]);
         }
     }
 }
