@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // J32-J39: a business entity made of a sales order (master) and its lines (detail), as the designer defines it.
+    // A business entity made of a sales order (master) and its lines (detail), as the designer defines it.
     public class BizEntityDefinitionTests : IClassFixture<DatabaseFixture>
     {
         readonly CurrentContext ctx;
@@ -73,7 +73,6 @@ namespace Backend.Tests
         BizDataManager Bdm() { BizDataManager m = new BizDataManager(); m.SetContext(ctx); return m; }
         BizColumnManager Bcm() { BizColumnManager m = new BizColumnManager(); m.SetContext(ctx); return m; }
 
-        // J32
         [Fact]
         public void BusinessEntityOfMasterAndDetailIsReadBackWithBoth()
         {
@@ -105,7 +104,6 @@ namespace Backend.Tests
             Assert.Equal(new[] { h.ID }, bdm.GetAll("BE32").Select(d => d.ID));
         }
 
-        // J32
         [Fact]
         public void CompositionChecksRejectEmptyDuplicateAndSecondPrimary()
         {
@@ -124,7 +122,6 @@ namespace Backend.Tests
             Assert.Equal("", bdm.CheckUpdate(head));
         }
 
-        // J33
         [Fact]
         public void OrderByListsFollowTheSortColumns()
         {
@@ -145,7 +142,6 @@ namespace Backend.Tests
             Assert.Equal("[订单ID_销售订单].[BillNo] ASC", bdm.GetOrderByForSub(line));
         }
 
-        // J34
         [Fact]
         public void FieldSettingsRoundTripAndReplaceTheFieldsRow()
         {
@@ -181,7 +177,6 @@ namespace Backend.Tests
             Assert.Equal("", bcm.GetAll(line.ID).Single(c => c.DataColumnID == qty).ID);
         }
 
-        // J35
         [Fact]
         public void UsersListLayoutRoundTrips()
         {
@@ -210,7 +205,6 @@ namespace Backend.Tests
             Assert.False(bcm.HasCustomColumn("BE35", "u35"));
         }
 
-        // J36
         [Fact]
         public void FieldDefaultIsFoundByEntityAndField()
         {
@@ -225,7 +219,7 @@ namespace Backend.Tests
             Assert.Equal(("BE36_" + billNo, "SO-"), (nv.Name, nv.Value));
         }
 
-        // J37 (and J32: a data saved as primary hands its controls to the shared layout)
+        // A data saved as primary hands its controls to the shared layout
         [Fact]
         public void FormLayoutControlsRoundTrip()
         {
@@ -262,7 +256,6 @@ namespace Backend.Tests
             Assert.False(ui.HasCustom("BE37", d.ID));
         }
 
-        // J38
         [Fact]
         public void ExtensionComponentIsOnePerEntity()
         {
@@ -281,7 +274,6 @@ namespace Backend.Tests
             Assert.Null(ecm.Get("BE38").ID);
         }
 
-        // J39
         [Fact]
         public void DefaultSavedFilterIsReturnedAsDefault()
         {
@@ -313,7 +305,6 @@ namespace Backend.Tests
             Assert.Null(qsm.GetDefaultSolution("BE39"));
         }
 
-        // J39
         [Fact]
         public void AnotherUsersPrivateDefaultIsNotReturned()
         {

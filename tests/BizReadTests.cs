@@ -11,7 +11,7 @@ using DataColumn = Pelleren.DataAccess.DataColumn;
 
 namespace Backend.Tests
 {
-    // J44-J49, J54, J55: reading business records: lists under data security, paging, trees, one record with its
+    // Reading business records: lists under data security, paging, trees, one record with its
     // detail rows, look-ups, field sets, the watch list and the change history.
     public class BizReadTests : IClassFixture<DatabaseFixture>
     {
@@ -137,7 +137,7 @@ namespace Backend.Tests
 
         static List<string> Nos(DataSet ds) => Column(ds, "单号");
 
-        [Fact] // J44
+        [Fact]
         public void ListReadsRecordsByConditionAndOrderUnderCallersDataSecurity()
         {
             BizInstance admin = Biz();
@@ -151,7 +151,7 @@ namespace Backend.Tests
             Assert.Equal("张三", own.GetDataAllColumnByCondition(Order, "", "").Tables[0].Rows[0]["创建者"]);
         }
 
-        [Fact] // J44: conditions and filters are written with table and column names, references and context tokens
+        [Fact] // conditions and filters are written with table and column names, references and context tokens
         public void ConditionsNamingTablesColumnsReferencesAndTokensSelectTheRightRows()
         {
             BizInstance b = Biz();
@@ -175,7 +175,7 @@ namespace Backend.Tests
             }
         }
 
-        [Fact] // J44 (J18 rights): the organisation's records (over own ones), the role's, a personal filter; no right, no limit
+        [Fact] // the organisation's records (over own ones), the role's, a personal filter; no right, no limit
         public void RecordsOutsideTheCallersRightsAreNotReturned()
         {
             Assert.Equal(new[] { "A001", "A002", "A004" }, Nos(Biz(User(new RoleRight { OrgSecurity = true, UserSecurity = true })).GetData(Order)));
@@ -194,7 +194,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "A003", "A005" }, Nos(Biz(li).GetData(Order)));
         }
 
-        [Fact] // J44: the whole-record list of 销售单 (master with detail lines) gives an order with two lines once
+        [Fact] // the whole-record list of 销售单 (master with detail lines) gives an order with two lines once
         public void WholeRecordListGivesAnOrderWithTwoLinesOnce()
         {
             BizData m = db.Entity("S44", "T44M", "销售单", null, "No:单号:Text");
@@ -204,7 +204,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "S004" }, Nos(Biz().GetDataAllColumnByCondition("S44", "", "")));
         }
 
-        [Fact] // J45
+        [Fact]
         public void PagedGroupedAndFrequencyListsCountTheirRows()
         {
             BizInstance b = Biz();
@@ -225,7 +225,7 @@ namespace Backend.Tests
             Assert.Equal(2, total);
         }
 
-        [Fact] // J46
+        [Fact]
         public void TreeChildNodesAreFoundUnderTheirParent()
         {
             BizInstance b = Biz();
@@ -241,7 +241,7 @@ namespace Backend.Tests
             Assert.False(b.TreeHasChild("T_Dept", Column(children, "~ID~")[0]));
         }
 
-        [Fact] // J47
+        [Fact]
         public void OneRecordComesWithItsDetailRowsAndPrintViews()
         {
             BizInstance b = Biz();
@@ -267,7 +267,7 @@ namespace Backend.Tests
             Assert.Equal(0, b.GetRowUpdateVersion(deOrder, orders[1]));
         }
 
-        [Fact] // J47: a {{...}} line template is replaced, braces and all, by one text a detail line
+        [Fact] // a {{...}} line template is replaced, braces and all, by one text a detail line
         public void FieldTemplateRepeatsItsLinePartForEachDetailLine()
         {
             BizData m = db.Entity("S47", "T47M", "销售单", null, "No:单号:Text", "Org:组织:Text");
@@ -277,7 +277,7 @@ namespace Backend.Tests
             Assert.Equal("S001:S1 垫圈*8.00;螺栓*4.00;", Biz().GetDataField("S47", key, "[销售单].[单号]:[销售单].[组织] {{[销售明细].[产品]*[销售明细].[数量];}}"));
         }
 
-        [Fact] // J48
+        [Fact]
         public void LookUpReturnsCodeAndNamePairs()
         {
             BizInstance b = Biz();
@@ -292,7 +292,7 @@ namespace Backend.Tests
             Assert.Equal(2, b.GetRowSourceForMobi(customer, "").Rows.Count);
         }
 
-        [Fact] // J49
+        [Fact]
         public void FieldSetsLeaveOutColumnsTheRoleMayNotSee()
         {
             BizInstance b = Biz();
@@ -326,7 +326,7 @@ namespace Backend.Tests
             }
         }
 
-        [Fact] // J54
+        [Fact]
         public void WatchListHoldsTheRecordsTheUserFollows()
         {
             BizInstance b = Biz();
@@ -342,7 +342,7 @@ namespace Backend.Tests
             Assert.Equal(0, b.GetFocusUserQty(Order, orders[0]));
         }
 
-        [Fact] // J55
+        [Fact]
         public void HistoryShowsTheMarkOfADeletedDetailRowUnderItsMaster()
         {
             BizInstance b = Biz();
@@ -356,7 +356,7 @@ namespace Backend.Tests
             Assert.Empty(b.GetUpdateMark(Order, orders[1]).Tables[0].Rows);
         }
 
-        [Fact] // J55: an update of a column marked for updates is noted with its old and new value, beside a delete mark
+        [Fact] // an update of a column marked for updates is noted with its old and new value, beside a delete mark
         public void HistoryListsAnUpdateOfAMarkedColumnBesideADeleteMark()
         {
             BizData m = db.Entity("S55", "T55", "销售单", null, "No:单号:Text", "Note:备注:Text", "Org:组织:Text");

@@ -13,7 +13,7 @@ using DataColumn = Pelleren.DataAccess.DataColumn;
 
 namespace Backend.Tests
 {
-    // J50-J53, J56-J61: writing business records, checks, approval, owner, images, triggers.
+    // Writing business records, checks, approval, owner, images, triggers.
     public class BizWriteTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -32,7 +32,6 @@ namespace Backend.Tests
         [Fact]
         public void InsertedRecordReadsBackEveryColumnKind()
         {
-            // J50, J57
             BizData bd = Shown(db.Entity("BE50", "T50", "样品", null, "Name:名称:Text", "Qty:数量:Number", "Day:日期:Date", "Ok:合格:YesOrNo",
                 "Pic:照片:Image", "Doc:文件:Binary"), false, 0);
             Bitmap bmp = new Bitmap(3, 2);
@@ -61,7 +60,6 @@ namespace Backend.Tests
         [Fact]
         public void TextThatIsNotANumberIsRefusedByANumberColumn()
         {
-            // J50
             BizData bd = db.Entity("BE50N", "T50N", "报价", null, "Name:名称:Text", "Amt:金额:Number");
             Assert.NotEqual("", bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "甲"), ("金额", "12")), "", new ArrayList(), new ArrayList()));
             Assert.Equal("", bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "乙"), ("金额", "abc")), "", new ArrayList(), new ArrayList()));
@@ -72,7 +70,6 @@ namespace Backend.Tests
         [Fact]
         public void MasterWithTwoDetailsReadsBackWhole()
         {
-            // J50
             BizData m = db.Entity("BE51", "T51M", "订单", null, "Cust:客户:Text");
             BizData d = db.Entity("BE51", "T51D", "明细", m, "mid:主单:Text", "Item:品名:Text", "Qty:数量:Number");
             List<List<List<DataColumn>>> details = new List<List<List<DataColumn>>> {
@@ -91,7 +88,6 @@ namespace Backend.Tests
         [Fact]
         public void ImportFillsFormulasAndAutoCodes()
         {
-            // J50
             BizData bd = db.Entity("BE52", "T52", "物料", null, "No:编号:Text:Number4", "Name:名称:Text", "Amt:金额:Number",
                 "PY:简拼:Text:GetChineseSpell({物料}.[名称])", "WB:五笔:Text:GetWBCode({物料}.[名称])",
                 "QP:全拼:Text:GetChineseFullSpell({物料}.[名称])", "Cap:大写:Text:GetChineseCapital({物料}.[金额])",
@@ -112,7 +108,6 @@ namespace Backend.Tests
         [Fact]
         public void UpdateChangesValuesAndVersion()
         {
-            // J51
             BizData bd = db.Entity("BE53", "T53", "库存", null, "Name:名称:Text", "Qty:数量:Number");
             BizData copy = db.Entity("BE53C", "T53C", "库存副本", null, "Name:名称:Text", "Qty:数量:Number");
             string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "甲"), ("数量", 5)), "", new ArrayList(), new ArrayList());
@@ -134,7 +129,6 @@ namespace Backend.Tests
         [Fact]
         public void MasterDetailUpdateEditsDeletesAndAddsRows()
         {
-            // J51
             BizData m = db.Entity("BE58", "T58M", "采购单", null, "Cust:供应商:Text");
             BizData d = db.Entity("BE58", "T58D", "采购明细", m, "mid:主单:Text", "Item:品名:Text");
             var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")), db.Row(d, ("品名", "锤")) } };
@@ -156,7 +150,6 @@ namespace Backend.Tests
         [Fact]
         public void ChecksRejectStaleVersionMissingRecordDuplicateOtherOwnerAndLinkedDetails()
         {
-            // J52
             BizData m = db.Entity("BE54", "T54M", "客户", null, "Name:名称:Text");
             BizData d = db.Entity("BE54", "T54D", "联系人", m, "mid:客户:Text", "Who:姓名:Text");
             var details = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("姓名", "王")) } };
@@ -204,7 +197,7 @@ namespace Backend.Tests
         [Fact]
         public void CopyNodeCopiesBranchWithItsDetailLines()
         {
-            // J46 through J50: a branch copied under another node, once plain, once with detail lines.
+            // A branch copied under another node, once plain, once with detail lines.
             BizData plain = Shown(db.Entity("BE46", "T46", "地区", null, "Name:名称:Text"), true, 0);
             string root = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "华东")), "", new ArrayList(), new ArrayList());
             string city = bi.Insert(plain.DataEntityID, db.Row(plain, ("名称", "上海")), root, new ArrayList(), new ArrayList());
@@ -230,7 +223,6 @@ namespace Backend.Tests
         [Fact]
         public void ApprovalSetsApproverAndCancelClearsIt()
         {
-            // J53
             BizData bd = db.Entity("BE55", "T55", "报销", null, "Amt:金额:Number");
             string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("金额", 9)), "", new ArrayList(), new ArrayList());
 
@@ -249,7 +241,6 @@ namespace Backend.Tests
         [Fact]
         public void OwnerChangeMovesChosenOrAllOwnRecords()
         {
-            // J56
             BizData bd = db.Entity("BE56", "T56", "合同", null, "Name:名称:Text");
             string k1 = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "一")), "", new ArrayList(), new ArrayList());
             string k2 = bi.Insert(bd.DataEntityID, db.Row(bd, ("名称", "二")), "", new ArrayList(), new ArrayList());
@@ -263,7 +254,6 @@ namespace Backend.Tests
         [Fact]
         public void AttachmentIsExportedIntoTheFolder()
         {
-            // J57
             db.Sql("insert into Base_BizAttach (ID,FileName,AttachFile) values ('A57','合同.txt',@p0)", new byte[] { 7, 8, 9 });
             string path = bi.OutputAttachFile("A57", db.Folder);
 
@@ -275,7 +265,6 @@ namespace Backend.Tests
         [Fact]
         public void ClearDocRuleMakesNumbersFollowTheTable()
         {
-            // J58
             BizData bd = db.Entity("BE57", "T57", "入库单", null, "No:单号:Text:Number4");
             string key = bi.Insert(bd.DataEntityID, db.Row(bd), "", new ArrayList(), new ArrayList());
             Assert.True(bi.Update(bd, db.Row(bd, ("单号", "0007")), key, new ArrayList(), new ArrayList()));
@@ -296,7 +285,6 @@ namespace Backend.Tests
         [Fact]
         public void TriggersAreListedInUseAndButtonsByRole()
         {
-            // J59
             Trigger("T59a", "BE59", "BeforeSave", "", "1=1", "总是通过");
             Trigger("T59b", "BE59", "AfterSave", "select 1", null, null, false);
             Trigger("T59c", "BE59", "ButtonOnCard", "select 1", null, null);
@@ -314,7 +302,6 @@ namespace Backend.Tests
         [Fact]
         public void SaveRulesRejectEmptyRequiredFieldAndBadValueWithTheirMessages()
         {
-            // J60
             BizData bd = db.Entity("BE60", "T60", "产品", null, "Name:名称:Text", "Qty:数量:Number");
             Trigger("T60a", "BE60", "BeforeSave", "", "[产品].[名称]<>''", "名称不能为空");
             Trigger("T60b", "BE60", "BeforeSave", "", "[产品].[数量]<=100", "数量不能超过100");
@@ -329,7 +316,6 @@ namespace Backend.Tests
         [Fact]
         public void EventTriggerSqlRunsAfterSaveAndRuleStopsDelete()
         {
-            // J61
             BizData bd = db.Entity("BE61", "T61", "工单", null, "Qty:数量:Number");
             string key = bi.Insert(bd.DataEntityID, db.Row(bd, ("数量", 1)), "", new ArrayList(), new ArrayList());
             Trigger("T61a", "BE61", "AfterSave", "update T61 set Qty=Qty+10 where id=@id", null, null);
@@ -348,7 +334,6 @@ namespace Backend.Tests
         [Fact]
         public void DeleteRuleOnTheMastersFieldRefusesRemovingItsDetailLine()
         {
-            // J61
             BizData m = db.Entity("BE62", "T62M", "订单", null, "Cust:客户:Text");
             BizData d = db.Entity("BE62", "T62D", "订单明细", m, "mid:主单:Text", "Item:品名:Text");
             var lines = new List<List<List<DataColumn>>> { new List<List<DataColumn>> { db.Row(d, ("品名", "钉")) } };

@@ -14,7 +14,7 @@ using static Pelleren.DataAccess.BizflowState;
 
 namespace Backend.Tests
 {
-    // J78-J89: business processes: definitions, steps, rights, running a process over records, task lists, reminders.
+    // Business processes: definitions, steps, rights, running a process over records, task lists, reminders.
     public class BizflowTests : IClassFixture<DatabaseFixture>
     {
         static DatabaseFixture built;
@@ -136,7 +136,6 @@ namespace Backend.Tests
         [Fact]
         public void ProcessDefinitionIsCheckedSavedCopiedAndDeleted()
         {
-            // J78
             var bm = new BizflowManager();
             Bizflow New(string code, string name) => new Bizflow(null, code, name, true, "2026-01-01", "2026-12-31", "", "", EntityClasses.BizflowModel, "", "");
             string folder = bm.Insert(New("G78", "采购类"), "");
@@ -175,7 +174,6 @@ namespace Backend.Tests
         [Fact]
         public void DefinitionsAreFoundByEntityAndTreeAndTheMarkupGivesFirstAndLastStep()
         {
-            // J79
             Bizflow flow = Standard("B79");
             var bm = new BizflowManager();
             string child = bm.Insert(new Bizflow(null, "F79C", "子流程", true, "", "", "", "", EntityClasses.BizflowModel, "", ""), flow.ID);
@@ -198,7 +196,6 @@ namespace Backend.Tests
         [Fact]
         public void StepKeepsRolesOutputsInputsRightsOperatorsAndReturns()
         {
-            // J80
             Bizflow flow = Entity("B80");
             var am = new BizflowActionManager();
             Assert.Equal("至少选择一个参与者！", am.CheckAdd(new BizflowAction { BizflowID = flow.ID, Name = "审批", ActionClassID = BizflowActionClass.Normal }));
@@ -246,7 +243,7 @@ namespace Backend.Tests
         [Fact]
         public void OwnerAndViewerRightsFollowTheUsersRoles()
         {
-            // J81, J85 (BizIsUseBizflow)
+            // BizIsUseBizflow
             Bizflow flow = Entity("B81");
             Step(flow, "审批", "R2");
             var rm = new BizflowRightManager();
@@ -266,7 +263,6 @@ namespace Backend.Tests
         [Fact]
         public void SavedRecordStartsTheProcessAtTheNextStepOfItsRole()
         {
-            // J82
             Bizflow flow = Standard("B82");
             Notify("李四", MessageCode.待办消息);
             Run r = Start("B82");
@@ -289,7 +285,6 @@ namespace Backend.Tests
         [Fact]
         public void CompletedStepsWriteTheirOutputUndoAndEndTheProcess()
         {
-            // J83
             Standard("B83");
             Notify("张三", MessageCode.流程消息);
             Run r = Start("B83");
@@ -314,7 +309,6 @@ namespace Backend.Tests
         [Fact]
         public void TaskListsShowPendingDeliveredAndHandledSteps()
         {
-            // J84
             Standard("B84");
             Run r = Start("B84"), r2 = Start("B84", "买键盘");
             Assert.Equal(2, Bim("李四").GetAllProcessingBizflow(10).Count(t => t.BizEntityID == "B84"));
@@ -339,7 +333,6 @@ namespace Backend.Tests
         [Fact]
         public void StateAndHistoryFollowTheInstance()
         {
-            // J85
             Bizflow flow = Standard("B85");
             Run r = Start("B85");
             var bim = Bim();
@@ -364,7 +357,6 @@ namespace Backend.Tests
         [Fact]
         public void SuspendResumeTerminateAbortAndDeleteInstances()
         {
-            // J86
             Standard("B86");
             Run r = Start("B86");
             Assert.True(Bim().SuspendBizflow(r.Inst));
@@ -389,7 +381,6 @@ namespace Backend.Tests
         [Fact]
         public void OverdueStepQueuesOneReminderEachAndHurryReachesItsRole()
         {
-            // J87
             Standard("B87", a => { a.ActionTimeLimit = 8; a.AlertTimeLimit = 2; a.TimeLimitSendIM = true; a.TimeLimitSendMail = true; });
             Run r = Start("B87");
             Do("李四", "审批", r);
@@ -415,7 +406,6 @@ namespace Backend.Tests
         [Fact]
         public void CommentsAreAddedListedAndDeleted()
         {
-            // J88
             Standard("B88");
             string inst = Start("B88").Inst;
             var bim = Bim("李四");
@@ -430,7 +420,6 @@ namespace Backend.Tests
         [Fact]
         public void StatisticsCoverCompletedInstances()
         {
-            // J89
             Standard("B89");
             Run r = Start("B89");
             Do("李四", "审批", r);
@@ -445,7 +434,6 @@ namespace Backend.Tests
         [Fact]
         public void BranchesRunInParallelAndJoinOrFollowTheirCondition()
         {
-            // J83
             Bizflow flow = Entity("BP");
             Head(flow);
             Step(flow, "会审", null, a => a.ParaBranch = true);
@@ -474,7 +462,6 @@ namespace Backend.Tests
         [Fact]
         public void CountersignStepWaitsForEveryMemberAndLeavesHandledOnesOut()
         {
-            // J83
             Standard("BS", a => a.ActionClassID = BizflowActionClass.Normal);
             Run r = Start("BS");
             Do("李四", "审批", r);
@@ -487,7 +474,7 @@ namespace Backend.Tests
         [Fact]
         public void ApprovalCompletesAStepOnceItsCompleteConditionHolds()
         {
-            // J82 (advance after approval), J83 (CheckCompleteCondition)
+            // Advance after approval, CheckCompleteCondition
             Bizflow flow = Entity("BA");
             Head(flow);
             Step(flow, "审批", "R2", a => { a.AutoComplete = true; a.CompleteCondition = "[请购单BA].[审核者]<>''"; });
@@ -514,7 +501,6 @@ namespace Backend.Tests
         [Fact]
         public void ReturnedStepGoesBackToItsUserAndComesAgain()
         {
-            // J83
             Standard("BR");
             Run r = Start("BR");
             Do("李四", "审批", r);

@@ -11,7 +11,7 @@ using DataRow = System.Data.DataRow;
 
 namespace Backend.Tests
 {
-    // J22-J31: data entities (tables and views) and their columns, as the dictionary designer defines them.
+    // Data entities (tables and views) and their columns, as the dictionary designer defines them.
     public class DataDictionaryTests : IClassFixture<DatabaseFixture>
     {
         readonly DataEntityManager entities = new DataEntityManager();
@@ -39,7 +39,7 @@ namespace Backend.Tests
 
         static int Count(string sql) => DbAccess.Query(sql).Tables[0].Rows.Count;
 
-        [Fact] // J22
+        [Fact]
         public void DefinedEntityIsATableThatIsRenamedAndDropped()
         {
             string folder = entities.Insert(Entity("Sales", "销售", EntityClasses.DataEntity), "");
@@ -70,7 +70,7 @@ namespace Backend.Tests
             Assert.Equal(0, DatabaseFixture.Query("select * from Base_DataColumn where dataentityid=@p0", id).Rows.Count);
         }
 
-        [Fact] // J23
+        [Fact]
         public void EntityTreeIsBrowsedByParentCodeAndName()
         {
             string root = entities.Insert(Entity("Stock", "库存", EntityClasses.DataEntity), "");
@@ -87,7 +87,7 @@ namespace Backend.Tests
             Assert.Contains(entities.GetUnUse(), e => e.ID == moves);
         }
 
-        [Fact] // J24
+        [Fact]
         public void PastedSubtreeMovesUnderTheNewParentWithItsColumns()
         {
             string a = entities.Insert(Entity("Paste_A", "粘贴甲", EntityClasses.DataEntity), "");
@@ -102,7 +102,7 @@ namespace Backend.Tests
             Assert.Equal(8, columns.GetAllColumn(moved).Tables[0].Rows.Count);
         }
 
-        [Fact] // J24: a folder pasted under an empty folder makes that folder a parent
+        [Fact] // a folder pasted under an empty folder makes that folder a parent
         public void FolderPastedUnderAnEmptyFolderMakesItAParent()
         {
             string stock = entities.Insert(Entity("Paste_Stock", "粘贴库存", EntityClasses.DataEntity), "");
@@ -118,7 +118,7 @@ namespace Backend.Tests
             Assert.False(entities.Get(archive).IsBottom);
         }
 
-        [Fact] // J25
+        [Fact]
         public void ExistingTableIsImportedWithItsColumnTypes()
         {
             DbAccess.Execute("create table Ext_Goods (code nvarchar(20) not null, price decimal(18,2), active bit, made datetime, qty int)");
@@ -151,7 +151,7 @@ namespace Backend.Tests
             Assert.Equal(new object[] { "clerk", "admin" }, DbAccess.Query("select createby from Ext_Log order by note").Tables[0].Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
-        [Fact] // J26
+        [Fact]
         public void ViewEntityColumnsAreRefreshedFromTheView()
         {
             string baseID = Table("Vw_Base", "视图源");
@@ -180,7 +180,7 @@ namespace Backend.Tests
             Assert.Equal(0, Count("select * from sysobjects where name='Vw_All'"));
         }
 
-        [Fact] // J27
+        [Fact]
         public void ColumnIsAddedRenamedMadeUniqueAndDroppedInTheTable()
         {
             string id = Table("Col_Item", "列测试");
@@ -208,7 +208,7 @@ namespace Backend.Tests
             Assert.Null(columns.GetByCode(id, "Amount"));
         }
 
-        [Fact] // J27: a unique column's index, a new length (ALTER COLUMN), the index dropped with uniqueness
+        [Fact] // a unique column's index, a new length (ALTER COLUMN), the index dropped with uniqueness
         public void UniqueColumnGetsItsIndexAndAlteredLength()
         {
             string id = Table("Uq_Card", "卡片");
@@ -227,7 +227,7 @@ namespace Backend.Tests
             Assert.Equal(80, columns.GetAllForImport("Uq_Card").Single(c => c.Code == "CardNo").MaxLength / 2);
         }
 
-        [Fact] // J28
+        [Fact]
         public void ColumnsAreLookedUpByEntityNameAndCode()
         {
             string id = Table("Lk_Cust", "客户");
@@ -249,7 +249,7 @@ namespace Backend.Tests
             Assert.StartsWith("列编码：Region\n\r列名称：地区", columns.GetColumnInfo(region.ID));
         }
 
-        [Fact] // J29
+        [Fact]
         public void CodeRulesAreStoredWithTheColumnReadBackAndDeleted()
         {
             string id = Table("Cr_Bill", "单据");
@@ -272,7 +272,7 @@ namespace Backend.Tests
             Assert.Equal("X", columns.GetCodeRule(no.ID).Single().SegValue);
         }
 
-        [Fact] // J30
+        [Fact]
         public void ColumnDependenciesAreFoundThroughFormulasFiltersAndJoins()
         {
             string id = Table("Dp_Line", "明细");
@@ -302,7 +302,7 @@ namespace Backend.Tests
             Assert.Equal(link.ID, columns.GetForMainSubJoin(mainID, id).ID);
         }
 
-        [Fact] // J31
+        [Fact]
         public void ColumnEventsOfABizEntityInUseOnly()
         {
             db.Sql("insert into Base_ColumnEvent (ID, ColumnEventID, BizEntityID, DataColumnID, EventClass, Condition, InUse) values ('1', 'E1', @p0, 'C1', '值改变', '[数量]>10', 1)", "BE01");
@@ -319,7 +319,7 @@ namespace Backend.Tests
             Assert.Empty(columns.GetColumnEvent("BE02"));
         }
 
-        [Fact] // J22 checks
+        [Fact]
         public void EntityChecksRejectEmptyDuplicateAndReservedCodes()
         {
             Table("Chk_Dup", "重复检查");
@@ -337,7 +337,7 @@ namespace Backend.Tests
             Assert.Equal("实体编码不能重复!", entities.CheckUpdate(dup, entities.GetByCode("Chk_Dup")));
         }
 
-        [Fact] // J27 checks
+        [Fact]
         public void ColumnChecksRejectEmptyDuplicateAndReservedCodes()
         {
             string id = Table("Chk_Col", "列检查");
@@ -365,7 +365,7 @@ namespace Backend.Tests
             Assert.Equal("该数据实体下已经定义列信息,不可删除!", entities.CheckDelete(id));
         }
 
-        [Fact] // J27 checks: a code is reserved only when it is a whole reserved word
+        [Fact] // a code is reserved only when it is a whole reserved word
         public void ColumnCodeInsideAReservedWordIsAccepted()
         {
             string folder = entities.Insert(Entity("FChk_Word", "保留字检查", EntityClasses.DataEntity), "");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // J107-J111: back up, restore, create a database from a backup; the database utilities.
+    // Back up, restore, create a database from a backup; the database utilities.
     public class DatabaseAdminTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -23,7 +23,7 @@ namespace Backend.Tests
             return t.Rows.Count == 0 ? null : t.Rows[0][0].ToString();
         }
 
-        // J107, J108: the restore ends the sessions on the database (a front end's open transaction).
+        // The restore ends the sessions on the database (a front end's open transaction).
         [Fact]
         public void RestoreBringsBackTheRowsOfTheBackup()
         {
@@ -45,7 +45,7 @@ namespace Backend.Tests
             Assert.Equal("是", Para("UseMessage"));
         }
 
-        // J108: a file that is not a backup is refused and the database stays as it was.
+        // A file that is not a backup is refused and the database stays as it was.
         [Fact]
         public void RestoreFromAFileThatIsNotABackupIsRefused()
         {
@@ -55,7 +55,7 @@ namespace Backend.Tests
             Assert.Equal("是", Para("UseMessage"));
         }
 
-        // J109: a new database from a backup; a backup that is not there leaves no new database behind.
+        // A new database from a backup; a backup that is not there leaves no new database behind.
         [Fact]
         public void NewDatabaseFromBackupHoldsTheBackedUpRows()
         {
@@ -71,7 +71,7 @@ namespace Backend.Tests
             Assert.False(File.Exists(Path.Combine(db.Folder, "gmis_none.db")));
         }
 
-        // J109: a new database under a name that is taken fails and leaves that database as it was.
+        // A new database under a name that is taken fails and leaves that database as it was.
         [Fact]
         public void NewDatabaseUnderATakenNameLeavesTheExistingOne()
         {
@@ -87,7 +87,7 @@ namespace Backend.Tests
             Assert.Equal("7", Para("TryPwdTimes", taken));
         }
 
-        // J107-J110: the variants that go through xp_cmdshell, cmd.exe and c:\ fail as on a server without a shell.
+        // The variants that go through xp_cmdshell, cmd.exe and c:\ fail as on a server without a shell.
         [Fact]
         public void ShellVariantsFailWithoutAShell()
         {
@@ -102,7 +102,7 @@ namespace Backend.Tests
             Assert.False(File.Exists(Path.Combine(db.Folder, "gmis_shell.db")));
         }
 
-        // J111: the database's name from the config, the server clock, the caches cleared, a file stored in a field.
+        // The database's name from the config, the server clock, the caches cleared, a file stored in a field.
         [Fact]
         public void UtilitiesNameTheDatabaseReadTheClockClearTheCachesAndStoreAFile()
         {

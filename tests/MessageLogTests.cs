@@ -8,7 +8,7 @@ using DataRow = System.Data.DataRow;
 
 namespace Backend.Tests
 {
-    // J96-J106: the outgoing queue and its archive, the inbox, notification settings and notices, the operation log.
+    // The outgoing queue and its archive, the inbox, notification settings and notices, the operation log.
     public class MessageLogTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -64,7 +64,6 @@ namespace Backend.Tests
         [Fact]
         public void QueuedMessagesAreListedByTypeWithTheirRecipients()
         {
-            // J96
             MessageSendManager m = Queue();
             Assert.True(m.InsertMessage(new List<MessageSend> {
                 Message(MessageType.邮件, "j96 mail", "2026-03-01 09:00:00", "a@x.cn", "b@x.cn"),
@@ -83,7 +82,6 @@ namespace Backend.Tests
         [Fact]
         public void PendingMailHandedToSenderIsArchivedAfterSendComplete()
         {
-            // J97
             MessageSendManager m = Queue();
             m.InsertMessage(Message(MessageType.邮件, "j97 ok", "2026-02-01 08:00:00", "ok@x.cn"));
             m.InsertMessage(Message(MessageType.邮件, "j97 bad", "2026-02-02 08:00:00", "bad@x.cn"));
@@ -106,7 +104,6 @@ namespace Backend.Tests
         [Fact]
         public void ArchiveIsPagedWithTypeNamesResentAndPurged()
         {
-            // J98
             MessageSendManager m = Queue();
             m.InsertMessage(Message(MessageType.邮件, "j98 mail", "2026-01-05 10:00:00", "m@x.cn"));
             m.InsertMessage(Message(MessageType.微信, "j98 weixin", "2026-01-05 10:00:00", "wx-98"));
@@ -134,7 +131,7 @@ namespace Backend.Tests
         [Fact]
         public void InAppMessageIsUnreadThenReadAndQueuedForTheImSenderOnlyWhenUseMessageIsOn()
         {
-            // J99, J97 (B3, B11): the message-centre copy is queued as an instant message for the user's name.
+            // The message-centre copy is queued as an instant message for the user's name.
             CurrentContext ctx = AddUser("j99", "j99@x.cn", "", "");
             UserMessageManager inbox = Inbox(ctx);
             inbox.SendMessage(ctx.UserID, "请审核报销单 j99", "B99", "K99", ctx);
@@ -163,7 +160,7 @@ namespace Backend.Tests
         [Fact]
         public void InboxIsPurgedByDateRangeAndCleared()
         {
-            // J99: DeleteUserMessage keeps messages outside the range; ClearUserMessage empties the inbox.
+            // DeleteUserMessage keeps messages outside the range; ClearUserMessage empties the inbox.
             CurrentContext ctx = AddUser("j99d", "", "", "");
             UserMessageManager inbox = Inbox(ctx);
             foreach (string day in new[] { "2026-01-10", "2026-01-20" })
@@ -179,7 +176,6 @@ namespace Backend.Tests
         [Fact]
         public void NotificationPreferenceIsSavedReplacedAndAbsentPerCode()
         {
-            // J100
             UserMessageManager m = Inbox(db.Context);
             Assert.True(m.SaveUserMessageSet(new UserMessageSet("u100", MessageCode.待办消息, true, false, false, true)));
             Assert.True(m.SaveUserMessageSet(new UserMessageSet("u100", MessageCode.待办消息, false, true, false, false)));
@@ -194,7 +190,6 @@ namespace Backend.Tests
         [Fact]
         public void MailSmsAndWeixinAreQueuedToTheUsersAddresses()
         {
-            // J101
             CurrentContext ctx = AddUser("j101", "j101@x.cn", "13700000101", "wx-101");
             UserMessageManager m = Inbox(ctx);
             m.SendMail(ctx.UserID, "j101 合同\r\n已到期");
@@ -211,7 +206,7 @@ namespace Backend.Tests
         [Fact]
         public void NothingIsQueuedForAMissingUserOrAddress()
         {
-            // J101: no user, no mobile, no WeChat id: nothing to queue.
+            // No user, no mobile, no WeChat id: nothing to queue.
             CurrentContext ctx = AddUser("j101n", "", "", "");
             UserMessageManager m = Inbox(ctx);
             m.SendMail("no-such-user", "j101n mail");
@@ -226,7 +221,7 @@ namespace Backend.Tests
         [Fact]
         public void ToDoPreferenceDecidesWhetherAWorkflowToDoNoticeIsQueued()
         {
-            // J102 (B5): the step's role holders get the to-do notice as their 待办消息 preference says.
+            // The step's role holders get the to-do notice as their 待办消息 preference says.
             CurrentContext ctx = AddUser("j102", "j102@x.cn", "", "");
             CurrentContext other = AddUser("j102b", "j102b@x.cn", "", "");
             foreach (string u in new[] { ctx.UserID, other.UserID })
@@ -255,7 +250,7 @@ namespace Backend.Tests
         [Fact]
         public void OfficeflowToDoNoticeNeedsTheToDoPreference()
         {
-            // J102: the collaboration to-do goes to the operator's inbox only with an IM preference.
+            // The collaboration to-do goes to the operator's inbox only with an IM preference.
             UserMessageManager m = Inbox(db.Context);
             CurrentContext ctx = AddUser("j102o", "", "", "");
             ProcessingOfficeflow pw = new ProcessingOfficeflow { OperatorID = ctx.UserID, Title = "j102o 会议纪要", OfficeflowInstanceDetailID = "D1" };
@@ -272,7 +267,6 @@ namespace Backend.Tests
         [Fact]
         public void MessageServerSettingsReplaceThePreviousOnes()
         {
-            // J103
             UserMessageManager m = Inbox(db.Context);
             m.SaveMessageServicePara(new MessageServerPara { ServiceName = "smtp.old.cn", MessageRetryTimes = 1 });
             Assert.True(m.SaveMessageServicePara(new MessageServerPara { ServiceName = "smtp.x.cn", ServicePort = "25",
@@ -288,7 +282,6 @@ namespace Backend.Tests
         [Fact]
         public void LogEntryIsListedAndPurged()
         {
-            // J104
             LogManager log = Log();
             log.RegisterLog("j104", "2026-04-01 09:30:00", "报销单", "新增", "单号 BX-1", LogManager.getIPAddress());
             log.RegisterLog("", "2026-04-01 09:31:00", "报销单", "新增", "no user", "");
@@ -308,7 +301,7 @@ namespace Backend.Tests
         [Fact]
         public void ChangeMarksAreListedAndPurged()
         {
-            // J105: a mark as a record's deletion leaves it.
+            // A mark as a record's deletion leaves it.
             db.Sql("insert into Base_DataEntityMark (DataEntityID, KeyValue, MarkBy, MarkOn, MarkInfo, MarkType, BizKey) values (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
                 "DE105", "K105", "j105", "2026-05-01 10:00:00", "金额 100→200", "Update", "BX-105");
             LogManager log = Log();
@@ -328,7 +321,6 @@ namespace Backend.Tests
         [Fact]
         public void UsageStatisticsCountEntriesAndTheLastEntryDecidesOnline()
         {
-            // J106
             db.Sql("insert into Base_BizEntity (ID, BizEntityName, SystemEntity) values (@p0, @p1, 0)", "BE106", "j106 报销单");
             LogManager log = Log();
             log.RegisterLog("j106", "2026-06-01 08:00:00", "系统", "进入", "", "");

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // J90-J95: collaboration flows, a document routed to named users.
+    // Collaboration flows, a document routed to named users.
     public class OfficeflowTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -56,7 +56,7 @@ namespace Backend.Tests
 
         static bool Pending(OfficeflowInstanceManager m, string flowID) => m.GetAllProcessingOfficeflow().Any(p => p.OfficeflowID == flowID);
 
-        [Fact] // J90
+        [Fact]
         public void FlowForTwoUsersHasAStepEachAndAnAddedSignerBecomesAStepAfterTheCurrentOne()
         {
             string a = db.AddUser("甲90"), b = db.AddUser("乙90"), c = db.AddUser("丙90");
@@ -84,7 +84,7 @@ namespace Backend.Tests
             Assert.Empty(steps.GetAll(id));
         }
 
-        [Fact] // J91
+        [Fact]
         public void StepsAreAddedCheckedUpdatedAndDeletedByName()
         {
             string a = db.AddUser("甲91"), b = db.AddUser("乙91");
@@ -114,7 +114,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "审核" }, steps.GetAll("F91").Select(x => x.Name));
         }
 
-        [Fact] // J92
+        [Fact]
         public void SerialFlowIsCommittedProcessedStepByStepAndCompletes()
         {
             string a = db.AddUser("甲92"), b = db.AddUser("乙92");
@@ -145,7 +145,7 @@ namespace Backend.Tests
             Assert.All(f.InstanceDetail, x => Assert.Equal(EnumOfficeflowActionState.正常, x.OfficeflowActionState));
         }
 
-        [Fact] // J93
+        [Fact]
         public void FlowSentToTwoUsersIsInTheFirstUsersListThenTheSecondsAfterProcessing()
         {
             string a = db.AddUser("甲93"), b = db.AddUser("乙93");
@@ -177,7 +177,7 @@ namespace Backend.Tests
             Assert.Equal("用车申请", Run(ca).GetProccessing("", Run(ca).GetCondition("用车"), "", 10, 1, out total, out real).Tables[0].Rows.Cast<DataRow>().Single()["主题"]);
         }
 
-        [Fact] // J94
+        [Fact]
         public void AttachmentIsListedReadAndDeleted()
         {
             OfficeflowInstanceManager m = Run(db.Context);
@@ -189,7 +189,7 @@ namespace Backend.Tests
             Assert.Empty(m.GetAllAttach("F94"));
         }
 
-        [Fact] // J95
+        [Fact]
         public void HurryInfoReachesThePendingUserAndOverdueTasksAreNoticedOnce()
         {
             string a = db.AddUser("甲95");
@@ -213,7 +213,7 @@ namespace Backend.Tests
             Assert.True(Run(db.Login(a, "甲95")).GetAllProcessingOfficeflow().Single().TimeLimitMessageSent);
         }
 
-        [Fact] // J92: parallel branches
+        [Fact] // parallel branches
         public void ConcurrentBranchesAreBothPendingAndTheNextStepWaitsForBoth()
         {
             string a = db.AddUser("甲C"), b = db.AddUser("乙C"), c = db.AddUser("丙C");
@@ -231,7 +231,7 @@ namespace Backend.Tests
             Assert.Equal(EnumOfficeflowState.完成, Run(db.Context).GetOfficeflowInstance(id).OfficeflowState);
         }
 
-        [Fact] // J92: refusal
+        [Fact] // refusal
         public void RefusalNeedsAReasonAndReturnsTheTaskToTheNamedUser()
         {
             string a = db.AddUser("甲R"), b = db.AddUser("乙R");

@@ -10,7 +10,7 @@ using DataColumn = Pelleren.DataAccess.DataColumn;
 
 namespace Backend.Tests
 {
-    // J40-J43: report definitions and running reports; J62-J64: reference documents.
+    // Report definitions and running reports; reference documents.
     public class ReportRefDocTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -67,7 +67,7 @@ namespace Backend.Tests
         [Fact]
         public void ReportGroupsSubTotalsAndTotalsInsertedRecords()
         {
-            // J43: grouped by region and customer, sub-totals by region, a percent column, the total row last.
+            // Grouped by region and customer, sub-totals by region, a percent column, the total row last.
             var (m, d, _) = Orders("Q43");
             bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q43", BizColumnID = BizCol(m, "Region"), Name = "地区", OrderOption = "升序", OrderNo = 1, SubTotal = true });
             bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q43", BizColumnID = BizCol(m, "Cust"), Name = "客户", OrderOption = "升序", OrderNo = 2 });
@@ -93,7 +93,6 @@ namespace Backend.Tests
         [Fact]
         public void ReportColumnsAreDefinedReadUpdatedAndRemoved()
         {
-            // J40
             BizData m = Entity("Q40", "Q40M", "订单Q40", null, "Region:地区:Text", "Amt:金额:Number");
             string region = BizCol(m, "Region"), amt = BizCol(m, "Amt");
             string c1 = bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q40", BizColumnID = region, Name = "区域", OrderNo = 2, SubTotal = true });
@@ -124,7 +123,6 @@ namespace Backend.Tests
         [Fact]
         public void ReportJoinsAreCheckedForMissingSameAndRepeatedEntitiesAndColumns()
         {
-            // J41
             var (m, d, _) = Orders("Q41");
             BizQueryDataRelation r = bq.GetAllBizQueryDataRelation("Q41").Single();
             Assert.Equal(("订单Q41", "明细Q41", "inner"), (r.MainDataName, r.RelationDataName, r.JoinRelation));
@@ -157,7 +155,6 @@ namespace Backend.Tests
         [Fact]
         public void ReportParametersAreCheckedAndListedInTheirOrder()
         {
-            // J42
             BizData m = Entity("Q42", "Q42M", "订单Q42", null, "Region:地区:Text", "Amt:金额:Number");
             BizQueryPara P(string entity, string code, string cls, int no) =>
                 new BizQueryPara { BizEntityID = "Q42", DataEntityID = entity, DataColumnID = code == "" ? "" : Col(m, code), ParaClass = cls, ParaNo = no, ParaName = code };
@@ -199,7 +196,6 @@ namespace Backend.Tests
         [Fact]
         public void ReportParametersEntityFilterAndDrillDownNarrowTheRecords()
         {
-            // J43
             var (m, d, keys) = Orders("Q44");
             bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q44", BizColumnID = BizCol(m, "Cust"), Name = "客户", OrderOption = "升序", OrderNo = 1 });
             bq.InsertBizQueryColumn(new BizQueryColumn { BizEntityID = "Q44", BizColumnID = BizCol(d, "Amt"), Name = "金额", Func = "求和", OrderNo = 2 });
@@ -251,7 +247,6 @@ namespace Backend.Tests
         [Fact]
         public void MappingsListSourcesAndTargetsAndTargetsOnlyForRecordsMeetingTheCondition()
         {
-            // J62
             var (s, t, _, a, b) = Docs("62");
             RefDoc from = rd.GetRefDocFrom(t).Single();
             Assert.Equal(("RD62", s, "订单62", t, "发货62"), (from.RefDocID, from.FromBizEntityID, from.FromBizEntityName, from.ToBizEntityID, from.ToBizEntityName));
@@ -267,7 +262,6 @@ namespace Backend.Tests
         [Fact]
         public void TargetDocumentCarriesMappedValuesConstantsAndKeyedLinesWithFormulas()
         {
-            // J63
             var (s, t, tm, a, b) = Docs("63");
             RefDocData data = rd.ExecRefDocFrom(s, a, t);
             Dictionary<string, string> head = data.PrimaryCols.ToDictionary(c => c.Name, c => c.Value);
@@ -288,7 +282,6 @@ namespace Backend.Tests
         [Fact]
         public void LineageListsTheSourceOfADocumentAndTheDocumentsMadeFromIt()
         {
-            // J64
             var (s, t, tm, a, _) = Docs("64");
             string doc = Add(tm, ("客户", "Ann"), ("来源单号", a), ("来源类型", "订单64"));
 

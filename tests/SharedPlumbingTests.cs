@@ -9,7 +9,7 @@ using DataColumn = Pelleren.DataAccess.DataColumn;
 
 namespace Backend.Tests
 {
-    // J01-J06: keys and document numbers, helpers, org scope, Chinese input codes, system-column defaults.
+    // Keys and document numbers, helpers, org scope, Chinese input codes, system-column defaults.
     public class SharedPlumbingTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -36,7 +36,6 @@ namespace Backend.Tests
         [Fact]
         public void TransactionModeKeepsWorkUnseenUntilTheConnectionCloses()
         {
-            // J01
             string sql = "select ParaValue from Base_SysPara where ParaCode='TryPwdTimes'", other = DbAccess.GetConnectionString();
             BizContext bc = new BizContext();
             bc.TransationSupport = true;
@@ -53,7 +52,7 @@ namespace Backend.Tests
         [Fact]
         public void KeysCountUpPerTableAndTreeLevel()
         {
-            // J02: NewID, the tree NewID, NextID, GenGUID; a context without a user gets keys without a suffix.
+            // NewID, the tree NewID, NextID, GenGUID; a context without a user gets keys without a suffix.
             string first = common.NewID("Base_Role");
             Assert.Equal(yymm + "000001admin", first);
             Insert("Base_Role", "ID", first);
@@ -81,7 +80,7 @@ namespace Backend.Tests
         [Fact]
         public void EveryRuleTheCallersNameGivesDistinctNonEmptyKeys()
         {
-            // J02 (B1): each rule name a caller passes to NewIDByRule, two keys in a row.
+            // Each rule name a caller passes to NewIDByRule, two keys in a row.
             var cases = new (string table, string column, IncreaseRules rule)[] {
                 ("Base_BizColumn", "ID", IncreaseRules.TableNameSerial), ("Base_ExtendComponent", "ID", IncreaseRules.Increase),
                 ("WF_BizflowRight", "ID", IncreaseRules.Time17String), ("Base_QuerySolution", "QuerySolutionID", IncreaseRules.Day),
@@ -101,7 +100,7 @@ namespace Backend.Tests
         [Fact]
         public void DateKeysKeepTheirRulesWidthAndCountPastASuffixedKey()
         {
-            // J02 (slips): YyMmDDSortNo is the date and six digits wherever it is counted; genID's fallback reads
+            // YyMmDDSortNo is the date and six digits wherever it is counted; genID's fallback reads
             // the four digits before a one-character suffix.
             string key = common.NewIDByRule("Base_RoleAccredit", "ID", IncreaseRules.YyMmDDSortNo, null);
             Assert.Equal(day + "000001", key);
@@ -120,7 +119,7 @@ namespace Backend.Tests
         [Fact]
         public void DocumentNumberCountsUpAndAPreviewTakesNone()
         {
-            // J02: NewDocCode / GetDocCode through the procedures.
+            // NewDocCode / GetDocCode through the procedures.
             Assert.Equal("0001", common.GetDocCode("Base_CheckRules", "ID", IncreaseRules.Number4, null));
             Assert.Equal("0001", common.GetDocCode("Base_CheckRules", "ID", IncreaseRules.Number4, null));
             Assert.Equal("0001", common.NewDocCode("Base_CheckRules", "ID", IncreaseRules.Number4, null));
@@ -133,7 +132,6 @@ namespace Backend.Tests
         [Fact]
         public void ConversionHelpersApplyTheirRules()
         {
-            // J03
             Assert.Equal(42, SqlCommon.GetInt("42"));
             Assert.Equal(0, SqlCommon.GetInt("4x2"));
             Assert.Equal(0, SqlCommon.GetInt(null));
@@ -154,7 +152,7 @@ namespace Backend.Tests
         [Fact]
         public void ManagedUsersAreThoseOfOwnAndFlowManagedOrgs()
         {
-            // J04: boss sits in HQ (001, with SALES 001001 below), manages PLANT for flows and STORE only for data.
+            // Boss sits in HQ (001, with SALES 001001 below), manages PLANT for flows and STORE only for data.
             db.AddOrg("001", "HQ", "总部");
             db.AddOrg("001001", "SALES", "销售部");
             db.AddOrg("002", "PLANT", "工厂");
@@ -183,7 +181,6 @@ namespace Backend.Tests
         [Fact]
         public void ChineseInputCodes()
         {
-            // J05
             Assert.Equal("ZHONGGUOren2", SqlCommon.GetPinyin("中国ren2"));
             Assert.Equal("BEIJING", SqlCommon.GetPYCode("北京", 0));
             Assert.Equal("KL", SqlCommon.GetWBCode("中国", 0).ToUpper());
@@ -192,7 +189,6 @@ namespace Backend.Tests
         [Fact]
         public void CommonCharactersGetTheirMainlandReading()
         {
-            // J05
             Assert.Equal(new[] { "JIAGE", "CHANGJIA", "YE", "SHENTI", "GUITAI" },
                 Array.ConvertAll(new[] { "价格", "厂家", "叶", "身体", "柜台" }, SqlCommon.GetPinyin));
         }
@@ -200,7 +196,6 @@ namespace Backend.Tests
         [Fact]
         public void SystemColumnsGetTheirDefaults()
         {
-            // J06
             DataEntityManager dem = new DataEntityManager();
             dem.SetContext(db.Context);
             string plain = dem.Insert(new DataEntity("", "T_Order", "订单", true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");

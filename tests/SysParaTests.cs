@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // J07-J09: system parameters, the registration row, the schema-update stamp.
+    // System parameters, the registration row, the schema-update stamp.
     public class SysParaTests : IClassFixture<DatabaseFixture>
     {
         readonly SysParaManager manager = new SysParaManager();
@@ -16,7 +16,6 @@ namespace Backend.Tests
         [Fact]
         public void SavedParameterIsReadBackAndUnknownCodeAddsNoRow()
         {
-            // J07
             manager.Save(new SysPara { Code = "TryPwdTimes", Value = "7" });
             manager.Save(new SysPara { Code = "NoSuchCode", Value = "x" });
 
@@ -31,7 +30,6 @@ namespace Backend.Tests
         [Fact]
         public void RegistrationRowRoundTrips()
         {
-            // J08
             manager.Register(new Register { RegisterNo = "R-2026-01", UserQty = 25, EffectDate = "2027-12-31" });
 
             Register reg = manager.GetRegister();
@@ -43,7 +41,6 @@ namespace Backend.Tests
         [Fact]
         public void SchemaUpdateStampIsEmptyUntilSet()
         {
-            // J09
             Assert.Equal("", manager.GetLastUpdateSqlDate());
             manager.SetLastUpdateSqlDate("2026-12-13 10:00:00");
             Assert.Equal("2026-12-13 10:00:00", manager.GetLastUpdateSqlDate());

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // J10-J21: users, roles, rights, delegation.
+    // Users, roles, rights, delegation.
     public class UserRoleTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -23,7 +23,7 @@ namespace Backend.Tests
             rights.SetContext(db.Context);
         }
 
-        [Fact] // J10
+        [Fact]
         public void InsertedUserIsReadBackByIdNameEmailAndMobileThenDeleted()
         {
             string id1 = db.AddUser("张三"), id2 = db.AddUser("李四");
@@ -45,7 +45,7 @@ namespace Backend.Tests
             Assert.Null(users.Get(id2));
         }
 
-        [Fact] // J10
+        [Fact]
         public void CheckAddAndCheckUpdateRejectEmptyAndDuplicateNames()
         {
             string id = db.AddUser("王五");
@@ -58,7 +58,7 @@ namespace Backend.Tests
             Assert.Equal("", users.CheckUpdate(new User { ID = id, Name = "王五" }));
         }
 
-        [Fact] // J11
+        [Fact]
         public void UsersAreFoundByOrgRoleConditionAndManager()
         {
             db.AddOrg("001", "D01", "销售部");
@@ -81,14 +81,14 @@ namespace Backend.Tests
             Assert.Contains(users.GetAllOrderName(), u => u.ID == b && u.ORGName == "销售部");
         }
 
-        [Fact] // J11
+        [Fact]
         public void UsersOrderedByNameComeInPinyinOrder()
         {
             string[] ids = { db.AddUser("张伟"), db.AddUser("李娜"), db.AddUser("赵敏"), db.AddUser("孙丽") };
             Assert.Equal(new[] { "李娜", "孙丽", "张伟", "赵敏" }, users.GetAllOrderName().Where(u => ids.Contains(u.ID)).Select(u => u.Name));
         }
 
-        [Fact] // J12
+        [Fact]
         public void WrongPasswordCountReachesTheLimitAndLoginClearsIt()
         {
             string id = db.AddUser("登录者");
@@ -106,7 +106,7 @@ namespace Backend.Tests
             Assert.Equal("10.0.0.7", users.GetLastPCIP(id));
         }
 
-        [Fact] // J13
+        [Fact]
         public void PasswordChangeStampsTheDateAndResetClearsErrors()
         {
             string id = db.AddUser("改密者");
@@ -120,7 +120,7 @@ namespace Backend.Tests
             Assert.Equal(("init", "", 0), (u.Password, u.PwdUpdateOn, u.PwdErrorCount));
         }
 
-        [Fact] // J14, J15
+        [Fact]
         public void WeChatBindingAndNotebook()
         {
             string id = db.AddUser("微信用户");
@@ -133,7 +133,7 @@ namespace Backend.Tests
             Assert.Equal("周一开会", users.GetNoteBook(id));
         }
 
-        [Fact] // J16
+        [Fact]
         public void CopyCustomReplacesTheTargetsCustomisations()
         {
             string insertCol = "insert into Base_BizColumnCustom (ID,BizDataID,DataColumnID,OrderNo,VisibleInList,UserID,BizEntityID) values (@p0,@p1,@p2,@p3,@p4,@p5,@p6)";
@@ -152,7 +152,7 @@ namespace Backend.Tests
             Assert.Equal("PageSize=50", ents.Rows[0][0] + "=" + ents.Rows[0][1]);
         }
 
-        [Fact] // J17
+        [Fact]
         public void RolesAndTheUsersMembershipAreRead()
         {
             db.AddRole("1", "R17a", "会计");
@@ -164,7 +164,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "R17b" }, rights.GetUserRole("u17").Select(r => r.RoleID));
         }
 
-        [Fact] // J18
+        [Fact]
         public void EntityRightSavedForARoleIsReturnedForThatRole()
         {
             db.Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "100001", "订单");
@@ -190,7 +190,7 @@ namespace Backend.Tests
             Assert.DoesNotContain(rights.GetAll("R18"), r => r.AllowRead);
         }
 
-        [Fact] // J19
+        [Fact]
         public void FunctionRightSavedForARoleIsReturnedForThatRole()
         {
             db.Sql("insert into Base_SysFunction (SysFunctionID,SysFunctionName) values (@p0,@p1)", "F1", "报表");
@@ -208,7 +208,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "F1", "F2" }, rights.GetAllSysFunction().Select(f => f.ID).OrderBy(x => x));
         }
 
-        [Fact] // J20
+        [Fact]
         public void ColumnRightSavedForARoleIsReturnedForThatRole()
         {
             db.Sql("insert into Base_BizEntity (ID,BizEntityName) values (@p0,@p1)", "200001", "合同");
@@ -230,7 +230,7 @@ namespace Backend.Tests
             Assert.False(rights.GetAllDataRight("R20").Single().AllowRead);
         }
 
-        [Fact] // J21
+        [Fact]
         public void DelegationIsListedForTheUserItWasGivenTo()
         {
             string from = db.AddUser("委托人"), to = db.AddUser("受托人"), other = db.AddUser("另一受托人");

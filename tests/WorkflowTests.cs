@@ -12,7 +12,7 @@ using DataRow = System.Data.DataRow;
 
 namespace Backend.Tests
 {
-    // J65-J77: approval workflows: definitions, steps, rights, running approvals, task lists, reminders, comments, statistics.
+    // Approval workflows: definitions, steps, rights, running approvals, task lists, reminders, comments, statistics.
     public class WorkflowTests : IClassFixture<DatabaseFixture>
     {
         readonly DatabaseFixture db;
@@ -125,7 +125,7 @@ namespace Backend.Tests
 
         static Workflow W(string code, string name, string be = "", EntityClasses ec = EntityClasses.Client) => new Workflow(null, code, name, true, "", "", be, "", ec, "", "");
 
-        [Fact] // J65
+        [Fact]
         public void WorkflowIsDefinedCopiedAndDeletedWithItsSteps()
         {
             Flow f = Setup("C");
@@ -155,7 +155,7 @@ namespace Backend.Tests
             Assert.Equal((0, 3), (new WorkflowActionManager().GetAll(copy).Count, Count("select * from WF_WorkflowActionRole where roleid like 'C_'")));
         }
 
-        [Fact] // J66
+        [Fact]
         public void WorkflowTreeIsBrowsedByParentAndBusinessEntity()
         {
             WorkflowManager wm = Wm();
@@ -174,7 +174,7 @@ namespace Backend.Tests
             Assert.Contains(wm.GetAll(), w => w.ID == b);
         }
 
-        [Fact] // J67
+        [Fact]
         public void PhrasesBelongToTheUserWhoAddedThem()
         {
             WorkflowManager me = Wm(new CurrentContext { UserID = "u67" }), other = Wm(new CurrentContext { UserID = "v67" });
@@ -189,7 +189,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { "请补充发票" }, other.GetPhrse());
         }
 
-        [Fact] // J68
+        [Fact]
         public void StepsAreSavedWithRolesOutputsAndNotices()
         {
             Flow f = Setup("D");
@@ -221,7 +221,7 @@ namespace Backend.Tests
             Assert.Null(am.Get(f.Wf, "备案"));
         }
 
-        [Fact] // J69
+        [Fact]
         public void OwnerAndViewerRightsFollowTheUsersRoles()
         {
             Flow f = Setup("E");
@@ -240,7 +240,7 @@ namespace Backend.Tests
             Assert.Equal((false, false), (Rm(f.A3).IsOwner(f.Wf), Rm(f.A3).IsViewer(f.Wf)));
         }
 
-        [Fact] // J70
+        [Fact]
         public void CommittedRecordShowsUpInTheFirstApproversToDoList()
         {
             Flow f = Setup("A");
@@ -255,7 +255,7 @@ namespace Backend.Tests
             Assert.Equal("流程不存在", Wim(f.Submitter).CommitRow("BE-none", key, ""));
         }
 
-        [Fact] // J71
+        [Fact]
         public void ApprovingMovesTheRecordToTheSecondStepAndTheLastApprovalApprovesIt()
         {
             Flow f = Setup("B");
@@ -273,7 +273,7 @@ namespace Backend.Tests
             Assert.Equal("批准B", ApproveBy(f, key));
         }
 
-        [Fact] // J71
+        [Fact]
         public void RejectingEndsTheFlowAndLeavesTheRecordUnapproved()
         {
             Flow f = Setup("L");
@@ -287,7 +287,7 @@ namespace Backend.Tests
             Assert.False(Wim(f.Submitter).RowHasCommitted(f.Be, key));
         }
 
-        [Fact] // J71
+        [Fact]
         public void UndoGivesTheStepBackToItsApprover()
         {
             Flow f = Setup("M");
@@ -300,7 +300,7 @@ namespace Backend.Tests
             Assert.Equal("审核", Assert.Single(ToDo(f.A1)).WorkflowActionName);
         }
 
-        [Fact] // J71
+        [Fact]
         public void CountersignSendsTheStepToAnotherUserAndBack()
         {
             Flow f = Setup("N");
@@ -316,7 +316,7 @@ namespace Backend.Tests
             Assert.Equal("审核", Assert.Single(ToDo(f.A1)).WorkflowActionName);
         }
 
-        [Fact] // J70, J71
+        [Fact]
         public void BranchIsChosenByItsCondition()
         {
             Flow f = Setup("S");
@@ -328,7 +328,7 @@ namespace Backend.Tests
             Assert.Equal((small, "备案"), (pw.RowID, pw.WorkflowActionName));
         }
 
-        [Fact] // J70
+        [Fact]
         public void SubmitterWithTheFirstStepsRolePassesItAtOnce()
         {
             Flow f = Setup("P");
@@ -338,7 +338,7 @@ namespace Backend.Tests
             Assert.Equal(key, Assert.Single(ToDo(f.A2)).RowID);
         }
 
-        [Fact] // J70, J75
+        [Fact]
         public void StepAssignedByTheRecordsFieldGoesToThatUserOnly()
         {
             Flow f = Setup("T", 2);
@@ -355,7 +355,7 @@ namespace Backend.Tests
             Assert.Equal((0, 1), (Notices(f.A1), Notices(f.A3)));
         }
 
-        [Fact] // J72
+        [Fact]
         public void UserWithoutTheStepsRoleSeesNoTaskUnlessItIsDelegatedToHim()
         {
             Flow f = Setup("Q");
@@ -367,7 +367,7 @@ namespace Backend.Tests
             Assert.Equal((f.A1.UserID, "审核Q"), (pw.AccreditUser, pw.AccreditUserName));
         }
 
-        [Fact] // J72
+        [Fact]
         public void TaskListsShowToDoDoneSubmittedAndRefused()
         {
             Flow f = Setup("F");
@@ -397,7 +397,7 @@ namespace Backend.Tests
             Assert.Equal(("会议", "批准F", "同意"), (Col(completed, "摘要"), Col(completed, "审批人"), Col(completed, "审批意见")));
         }
 
-        [Fact] // J73
+        [Fact]
         public void RecordsApprovalStateAndHistoryAreRead()
         {
             Flow f = Setup("G");
@@ -431,7 +431,7 @@ namespace Backend.Tests
             Assert.Equal(f.Submitter.UserID, me.GetWorkflowInitiator(pw));
         }
 
-        [Fact] // J74
+        [Fact]
         public void WithdrawAbortPullBackSuspendAndResume()
         {
             Flow f = Setup("H");
@@ -460,7 +460,7 @@ namespace Backend.Tests
             Assert.Empty(ToDo(f.A1));
         }
 
-        [Fact] // J75
+        [Fact]
         public void OverdueTasksAreRemindedOnceAndHurryMessagesReachTheApprover()
         {
             Flow f = Setup("I", 8, 2);
@@ -486,7 +486,7 @@ namespace Backend.Tests
             Assert.Equal((" I1", true, true, false), (h.ReceiveBy, h.IsIM, h.IsMail, h.IsSMS));
         }
 
-        [Fact] // J76
+        [Fact]
         public void CommentsAreListedForTheRecordAcrossItsInstances()
         {
             Flow f = Setup("J");
@@ -505,7 +505,7 @@ namespace Backend.Tests
             Assert.Empty(me.GetWorkflowMessage(second).Tables[0].Rows);
         }
 
-        [Fact] // J77
+        [Fact]
         public void StatisticsCountTheCompletedInstances()
         {
             Flow f = Setup("K");
