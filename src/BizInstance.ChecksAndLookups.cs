@@ -31,7 +31,7 @@ namespace Pelleren.SqlServer
 
                 try
                 {
-                    version = (int)GetRow(GetDataEntityCodeByBizDataID(GetPrimaryBizDataID(bizEntityID)), "updateversion", "ID", keyValue);
+                    version = (int)GetCellValue(GetDataEntityCodeByBizDataID(GetPrimaryBizDataID(bizEntityID)), "updateversion", "ID", keyValue);
                 }
                 catch { }
 
@@ -68,7 +68,7 @@ namespace Pelleren.SqlServer
 
                 try
                 {
-                    version = (int)GetRow(GetDataEntityCodeByBizDataID(GetPrimaryBizDataID(bizEntityID)), "updateversion", "ID", keyValue);
+                    version = (int)GetCellValue(GetDataEntityCodeByBizDataID(GetPrimaryBizDataID(bizEntityID)), "updateversion", "ID", keyValue);
                 }
                 catch { }
 
@@ -119,12 +119,11 @@ namespace Pelleren.SqlServer
                         {
                             DataColumnManager dcm = new DataColumnManager();
 
-                            string tableName = bd.DataEntityID;
+                            string dataEntityID = bd.DataEntityID;
                             string relatedColumnID = list[i].RelatedMainColumnID;
                             string idColumnID = GetIDColumn(bd.DataEntityID).ID;
                             string idColumnValue = keyValue ?? "";
-                            idColumnValue = idColumnValue ?? "";
-                            string relatedColumnvalue = GetColumnValue(tableName, relatedColumnID, idColumnID, idColumnValue).ToString();
+                            string relatedColumnvalue = GetColumnValue(dataEntityID, relatedColumnID, idColumnID, idColumnValue).ToString();
 
                             if (RecordHasExist(list[i].ID, GetDataColumnCode(list[i].RelatedColumnID), relatedColumnvalue))
                             {
@@ -344,7 +343,7 @@ namespace Pelleren.SqlServer
             }
             return value;
         }
-        private object GetRow(string table, string valuefield, string keyfield, string value)
+        private object GetCellValue(string table, string valuefield, string keyfield, string value)
         {
             if (value == null || value.Length == 0)
                 return null;
@@ -365,7 +364,7 @@ namespace Pelleren.SqlServer
         /// </summary>
         public object GetColumnValue(string dataEntityID, string valueColumnID, string keyColumnID, string keyValue)
         {
-            return GetRow(GetDataEntityCode(dataEntityID), GetDataColumnCode(valueColumnID), GetDataColumnCode(keyColumnID), keyValue) ?? "";
+            return GetCellValue(GetDataEntityCode(dataEntityID), GetDataColumnCode(valueColumnID), GetDataColumnCode(keyColumnID), keyValue) ?? "";
         }
 
         /// <summary>
@@ -373,7 +372,7 @@ namespace Pelleren.SqlServer
         /// </summary>
         public object GetColumnValueByCode(string dataEntityCode, string valueColumnCode, string keyColumnCode, string keyValue)
         {
-            return GetRow(dataEntityCode, valueColumnCode, keyColumnCode, keyValue);
+            return GetCellValue(dataEntityCode, valueColumnCode, keyColumnCode, keyValue);
         }
 
         private bool RecordHasExist(string bizDataID, string columnCode, string value)

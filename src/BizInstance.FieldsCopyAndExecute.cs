@@ -82,16 +82,16 @@ namespace Pelleren.SqlServer
 			string sql = "select id from " + dataEntity.Code + " where id like '" + (fromID ?? "").Replace("'", "''") + "%' order by id";
 			DataSet ds = Query(sql);
 			int i = 0;
-			string newID = "";
+			string sourceID = "";
 			string parentID = toID;
 			string toParentID = ds.Tables[0].Rows[0][0].ToString();
-			string newToid = "";
+			string newID = "";
 			Stack<KeyValuePair<string, string>> copiedNodes = new Stack<KeyValuePair<string, string>>();
 			foreach (DataRow dr in ds.Tables[0].Rows)
 			{
-				newID = dr[0].ToString();
+				sourceID = dr[0].ToString();
 				//前台是拖到节点上的
-				while (copiedNodes.Count > 0 && !newID.StartsWith(copiedNodes.Peek().Key, StringComparison.Ordinal))
+				while (copiedNodes.Count > 0 && !sourceID.StartsWith(copiedNodes.Peek().Key, StringComparison.Ordinal))
 					copiedNodes.Pop();
 				parentID = copiedNodes.Count > 0 ? copiedNodes.Peek().Value : toID;
 				toParentID = dr[0].ToString();
@@ -101,7 +101,7 @@ namespace Pelleren.SqlServer
 				{
 					IList<DataColumn> dataColumns = dataColumnManager.GetAll(BD.DataEntityID);
 					//复制主表数据
-					ds = GetDataAllColumn(BD, newID);
+					ds = GetDataAllColumn(BD, sourceID);
 					foreach (DataColumn dc in dataColumns)
 					{
 						foreach (System.Data.DataColumn ddc in ds.Tables[0].Columns)
@@ -126,13 +126,13 @@ namespace Pelleren.SqlServer
 								dc.Value = ds.Tables[0].Rows[0][refColumn.ID].ToString();
 						}
 					}
-					newToid = this.Insert(BD.DataEntityID, dataColumns, parentID, new ArrayList(), new ArrayList());
+					newID = this.Insert(BD.DataEntityID, dataColumns, parentID, new ArrayList(), new ArrayList());
 				}
 				else
 				{
 					IList<DataColumn> dataColumns = dataColumnManager.GetAll(BD.DataEntityID);
 					//复制主表数据
-					ds = GetDataAllColumn(BD, newID);
+					ds = GetDataAllColumn(BD, sourceID);
 					foreach (DataColumn dc in dataColumns)
 					{
 						foreach (System.Data.DataColumn ddc in ds.Tables[0].Columns)
@@ -168,7 +168,7 @@ namespace Pelleren.SqlServer
 						List<List<DataColumn>> dd = new List<List<DataColumn>>();
 
 						IList<DataColumn> subDataColumn = dataColumnManager.GetAll(subBDdata.DataEntityID);
-						DataSet subds = GetSubData(bizEntityID, subBDdata, newID);
+						DataSet subds = GetSubData(bizEntityID, subBDdata, sourceID);
 						foreach (DataRow dr1 in subds.Tables[0].Rows)
 						{
 							DataSet subds2 = GetDataAllColumn(subBDdata, dr1[0].ToString());
@@ -185,9 +185,9 @@ namespace Pelleren.SqlServer
 						}
 						dataColumnss.Add(dd);
 					}
-					newToid = this.InsertMultiTable(bizEntityID, dataColumns, dataColumnss, parentID, new ArrayList(), new ArrayList());
+					newID = this.InsertMultiTable(bizEntityID, dataColumns, dataColumnss, parentID, new ArrayList(), new ArrayList());
 				}
-				copiedNodes.Push(new KeyValuePair<string, string>(newID, newToid));
+				copiedNodes.Push(new KeyValuePair<string, string>(sourceID, newID));
 
 
 				i++;
@@ -227,25 +227,25 @@ namespace Pelleren.SqlServer
 					foreach (DataRow dr in ds.Tables[0].Rows)
 					{
 						string refParentID = "";
-						string newID = dr[0].ToString();
+						string rowID = dr[0].ToString();
 						if (dr[0].ToString().Length <= 3)
 							refParentID = "";
 						else
 						{
-							sql = "select " + dc.Code + " from " + dataEntity.Code + "  WITH(NOLOCK)  where id ='" + newID.Substring(0, newID.Length - 3).Replace("'", "''") + "'";
+							sql = "select " + dc.Code + " from " + dataEntity.Code + "  WITH(NOLOCK)  where id ='" + rowID.Substring(0, rowID.Length - 3).Replace("'", "''") + "'";
 							ds = Query(sql);
 							refParentID = ds.Tables[0].Rows[0][0].ToString();
 						}
 						string refValue = "";
 						string newValue = "";
-						sql = "select " + refColumn.Code + " from " + dataEntity.Code + "  WITH(NOLOCK) where id ='" + newID.Replace("'", "''") + "'";
+						sql = "select " + refColumn.Code + " from " + dataEntity.Code + "  WITH(NOLOCK) where id ='" + rowID.Replace("'", "''") + "'";
 						ds = Query(sql);
 						refValue = ds.Tables[0].Rows[0][0].ToString();
 						if (refParentID == "")
 							newValue = refValue;
 						else
 							newValue = refParentID + "-" + refValue;
-						sql = "update " + dataEntity.Code + " set " + dc.Code + "='" + newValue.Replace("'", "''") + "' where id='" + newID.Replace("'", "''") + "' ";
+						sql = "update " + dataEntity.Code + " set " + dc.Code + "='" + newValue.Replace("'", "''") + "' where id='" + rowID.Replace("'", "''") + "' ";
 						Execute(sql);
 					}
 

@@ -145,7 +145,7 @@ namespace Pelleren.SqlServer
 
             filter = GetColumnCodesByNames(bizEntityID, filter);
             string returnSt = "";
-            string returnSt2="";
+            string onlyIDSelect="";
             string tableStr = GetTableConnection(bizEntityID, filter);
 
             if (filter != "")
@@ -153,18 +153,18 @@ namespace Pelleren.SqlServer
                 //过滤条件进入where条件
                 if (be.ListWithSubData & listWithSubData)
                 {
-                    returnSt = makeSelectSQL(bizEntityID, bd, out returnSt2, null) + tableStr + " WHERE " + filter;
+                    returnSt = makeSelectSQL(bizEntityID, bd, out onlyIDSelect, null) + tableStr + " WHERE " + filter;
                 }
                 else
                 {
-                    returnSt = makeSelectSQL(bd, out returnSt2) + tableStr + " WHERE " + filter;
+                    returnSt = makeSelectSQL(bd, out onlyIDSelect) + tableStr + " WHERE " + filter;
                     
                 }
 
                 returnSt = "select a.* from (" + returnSt + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
 
-                returnSt2 = returnSt2 + tableStr + " WHERE " + filter;
-                returnSt2 = "select a.* from (" + returnSt2 + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
+                onlyIDSelect = onlyIDSelect + tableStr + " WHERE " + filter;
+                onlyIDSelect = "select a.* from (" + onlyIDSelect + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
             }
             else
             {
@@ -172,18 +172,18 @@ namespace Pelleren.SqlServer
 
                 if (be.ListWithSubData & listWithSubData)
                 {
-                    returnSt = makeSelectSQL(bizEntityID, bd, out returnSt2, null) + tableStr;
+                    returnSt = makeSelectSQL(bizEntityID, bd, out onlyIDSelect, null) + tableStr;
 
                 }
                 else
                 {
-                    returnSt = makeSelectSQL(bd, out returnSt2) + tableStr;
+                    returnSt = makeSelectSQL(bd, out onlyIDSelect) + tableStr;
 
                 }
 
                 returnSt = "select a.* from (" + returnSt + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
-                returnSt2 = returnSt2 + GetTableConnection(bizEntityID);
-                returnSt2 = "select a.* from (" + returnSt2 + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
+                onlyIDSelect = onlyIDSelect + GetTableConnection(bizEntityID);
+                onlyIDSelect = "select a.* from (" + onlyIDSelect + ") a ,(" + condition + ") b  where a.[~ID~]=b.id ";
             }
      
             string orderByStr = bdManager.GetOrderByUseColumnName(bd);
@@ -202,7 +202,7 @@ namespace Pelleren.SqlServer
 
             try
             {
-                DataSet ds = DbAccess.Query("select count(*) from ( " + returnSt2 + " ) as CurrentCount");
+                DataSet ds = DbAccess.Query("select count(*) from ( " + onlyIDSelect + " ) as CurrentCount");
                 totalRecord = int.Parse(ds.Tables[0].Rows[0][0].ToString());
 
                 //总记录数>20万,并且是TABLE,2000条以内可以快速定位
@@ -668,14 +668,14 @@ namespace Pelleren.SqlServer
 
             totalRecord = 0;
             realRecord = 0;
-            string distinctSql;
+            string pagedSql;
             if (!string.IsNullOrEmpty(orderby))
             {
-                distinctSql = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = '" + orderby.Replace("'", "''") + "'";
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = '" + orderby.Replace("'", "''") + "'";
             }
             else
             {
-                distinctSql = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = ''";
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = ''";
                 
             }
             
@@ -683,7 +683,7 @@ namespace Pelleren.SqlServer
             {
                 DataSet ds = DbAccess.Query("select count(*) from ( " + sql + " ) as CurrentCount");
                 totalRecord = int.Parse(ds.Tables[0].Rows[0][0].ToString());
-                DataSet dsReturn = DbAccess.Query(distinctSql);
+                DataSet dsReturn = DbAccess.Query(pagedSql);
 
                 if (dsReturn.Tables[0].Columns[0].Caption.Length > 2 && dsReturn.Tables[0].Columns[0].Caption.Substring(0, 3) == "ID_")
                     dsReturn.Tables[0].Columns.RemoveAt(0);

@@ -86,10 +86,10 @@ namespace Pelleren.SqlServer {
                     if (currentValue.Length == 0)
                         currentValue = sqlCommon.NewID(bizData.DataEntityCode);
                     keysList.Add(new DataRow(bizData.DataEntityID, currentValue));
-                    object RelatedColumnID = FindDataColumnFromList(list, bizData.RelatedMainColumnID).Value;
-                    listMultiTable[j][i] = (List<DataColumn>)SetColumnDataToList(listMultiTable[j][i], bizData.RelatedColumnID, RelatedColumnID);
-                    if (RelatedColumnID != null)
-                        UpdateColumnByFormula(list, listMultiTable[j][i], bizData.RelatedColumnID, bizData.RelatedMainColumnID, RelatedColumnID.ToString(), bizData.Name);
+                    object relatedValue = FindDataColumnFromList(list, bizData.RelatedMainColumnID).Value;
+                    listMultiTable[j][i] = (List<DataColumn>)SetColumnDataToList(listMultiTable[j][i], bizData.RelatedColumnID, relatedValue);
+                    if (relatedValue != null)
+                        UpdateColumnByFormula(list, listMultiTable[j][i], bizData.RelatedColumnID, bizData.RelatedMainColumnID, relatedValue.ToString(), bizData.Name);
                     if (i > 0) {
                         for (int k = 0; k < listMultiTable[j][i].Count; k++) {
                             if (listMultiTable[j][i][k].AutoIncrease && (listMultiTable[j][i][k].IncreaseRule != DataAccess.IncreaseRules.业务事件规则)) {
@@ -243,9 +243,9 @@ namespace Pelleren.SqlServer {
             DataEntityManager deManager = new DataEntityManager();
             DataColumnManager dcManager = new DataColumnManager();
             DataAccess.DataEntity de = deManager.Get(dataEntityID);
-            string dataEntityName = de.Code;
+            string dataEntityCode = de.Code;
             StringBuilder fieldNameBuilder = new StringBuilder();
-            StringBuilder paramNameBuilder = new StringBuilder();
+            StringBuilder valuesBuilder = new StringBuilder();
             IList<DataColumn> sysColumnList = dcManager.GetAll(dataEntityID);
             for (int i = 0; i < sysColumnList.Count; i++) {
                 if (sysColumnList[i].SysColumn) {
@@ -265,13 +265,13 @@ namespace Pelleren.SqlServer {
                 }
                 if (sysColumnList[i].AutoIncrease && (sysColumnList[i].IncreaseRule != DataAccess.IncreaseRules.业务事件规则) || forImport) {
                     if (forImport == false && !notRecal) {
-                        sysColumnList[i].Value = sqlCommon.NewDocCode(dataEntityName, sysColumnList[i].Code, sysColumnList[i].IncreaseRule, list);
+                        sysColumnList[i].Value = sqlCommon.NewDocCode(dataEntityCode, sysColumnList[i].Code, sysColumnList[i].IncreaseRule, list);
                         list = SetColumnDataToList(list, sysColumnList[i].ID, sysColumnList[i].Value); 
                     }
                     else
                         if (!notRecal&&sysColumnList[i].AutoIncrease && (sysColumnList[i].IncreaseRule != DataAccess.IncreaseRules.业务事件规则))
                         {
-                            sysColumnList[i].Value = sqlCommon.NewDocCode(dataEntityName, sysColumnList[i].Code, sysColumnList[i].IncreaseRule, list);
+                            sysColumnList[i].Value = sqlCommon.NewDocCode(dataEntityCode, sysColumnList[i].Code, sysColumnList[i].IncreaseRule, list);
                             list = SetColumnDataToListForImport(list, sysColumnList[i].ID, sysColumnList[i].Value);
                         }
                     AddToList(sysColumnList, list);
@@ -396,9 +396,9 @@ namespace Pelleren.SqlServer {
                 if (fieldNameBuilder.Length == 0)
                     fieldNameBuilder.Append("([" + list[i].Code + "]");
                 else fieldNameBuilder.Append(",[" + list[i].Code + "]");
-                if (paramNameBuilder.Length == 0)
-                    paramNameBuilder.Append("(" + GetColumnFormatValue(list[i], list[i].Value));
-                else paramNameBuilder.Append("," + GetColumnFormatValue(list[i], list[i].Value));
+                if (valuesBuilder.Length == 0)
+                    valuesBuilder.Append("(" + GetColumnFormatValue(list[i], list[i].Value));
+                else valuesBuilder.Append("," + GetColumnFormatValue(list[i], list[i].Value));
                 if (list[i].DataType == DataTypes.Image) {
                     byte[] bt = null;
                     if (SqlCommon.GetString(list[i].Value) != "") {
@@ -421,10 +421,10 @@ namespace Pelleren.SqlServer {
                 }
             }
             fieldNameBuilder.Append(")");
-            paramNameBuilder.Append(")");
+            valuesBuilder.Append(")");
             keyValue = keyFieldValue;
             paraList = paraTable;
-            return "insert into " + dataEntityName + fieldNameBuilder.ToString() + " values " + paramNameBuilder.ToString();
+            return "insert into " + dataEntityCode + fieldNameBuilder.ToString() + " values " + valuesBuilder.ToString();
         }
 
         private string makeUpdateSQL(string dataEntityID, IList<DataColumn> list, string keyValue, out ArrayList paraList, bool allColumns) {
@@ -698,10 +698,10 @@ namespace Pelleren.SqlServer {
                         currentValue = sqlCommon.NewID(bizData.DataEntityCode);
                     keysList.Add(new DataRow(bizData.DataEntityID, currentValue));
                     DataColumn mainColumn = FindDataColumnFromList(list, bizData.RelatedMainColumnID);
-                    object RelatedColumnID = mainColumn != null ? mainColumn.Value : GetColumnValue(bd.DataEntityID, bizData.RelatedMainColumnID, "ID", keyValue);
-                    listMultiTable[j][i] = (List<DataColumn>)SetColumnDataToList(listMultiTable[j][i], bizData.RelatedColumnID, RelatedColumnID);
-                    if (RelatedColumnID != null)
-                        UpdateColumnByFormula(list, listMultiTable[j][i], bizData.RelatedColumnID, bizData.RelatedMainColumnID, RelatedColumnID.ToString(), bizData.Name);
+                    object relatedValue = mainColumn != null ? mainColumn.Value : GetColumnValue(bd.DataEntityID, bizData.RelatedMainColumnID, "ID", keyValue);
+                    listMultiTable[j][i] = (List<DataColumn>)SetColumnDataToList(listMultiTable[j][i], bizData.RelatedColumnID, relatedValue);
+                    if (relatedValue != null)
+                        UpdateColumnByFormula(list, listMultiTable[j][i], bizData.RelatedColumnID, bizData.RelatedMainColumnID, relatedValue.ToString(), bizData.Name);
                     if (lastAdded != null) {
                         for (int k = 0; k < listMultiTable[j][i].Count; k++) {
                             if (listMultiTable[j][i][k].AutoIncrease && (listMultiTable[j][i][k].IncreaseRule != DataAccess.IncreaseRules.业务事件规则)) {

@@ -548,9 +548,9 @@ namespace Pelleren.SqlServer
             if (bizEntityID == "" || keyValue == "")
                 return false;
 
-            string primaryDataEnityCode = GetPrimaryDataEntityID(bizEntityID);
+            string primaryDataEntityID = GetPrimaryDataEntityID(bizEntityID);
 
-            string sql = "SELECT approveby FROM " + GetDataEntityCode(primaryDataEnityCode) + "  WITH(NOLOCK) where id='" + (keyValue ?? "").Replace("'", "''") + "'";
+            string sql = "SELECT approveby FROM " + GetDataEntityCode(primaryDataEntityID) + "  WITH(NOLOCK) where id='" + (keyValue ?? "").Replace("'", "''") + "'";
             try
             {
                 DataSet dsR = DbAccess.Query(sql);
@@ -571,13 +571,13 @@ namespace Pelleren.SqlServer
             if (bizEntityID == "" || keyValues == "")
                 return null;
 
-            string primaryDataEnityCode = GetPrimaryDataEntityID(bizEntityID);
+            string primaryDataEntityID = GetPrimaryDataEntityID(bizEntityID);
 
             string idList = quoteKeyList(keyValues);
             if (idList == "")
                 return null;
 
-            string sql = "SELECT id,approveby FROM " + GetDataEntityCode(primaryDataEnityCode) + "  WITH(NOLOCK) where id in (" + idList + ")";
+            string sql = "SELECT id,approveby FROM " + GetDataEntityCode(primaryDataEntityID) + "  WITH(NOLOCK) where id in (" + idList + ")";
 
             return DbAccess.Query(sql);
         }
@@ -599,9 +599,9 @@ namespace Pelleren.SqlServer
 
         public string ApproveRecord(string bizEntityID, string keyValue)
         {
-            string primaryDataEnityCode = GetPrimaryDataEntityID(bizEntityID);
+            string primaryDataEntityID = GetPrimaryDataEntityID(bizEntityID);
             String approveOn = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string sql = "UPDATE " + GetDataEntityCode(primaryDataEnityCode) + " set approveby='" + (Context.LoginName ?? "").Replace("'", "''") + "',approveon='" + approveOn + "',updateversion=updateversion+1 where id='" + (keyValue ?? "").Replace("'", "''") + "'";
+            string sql = "UPDATE " + GetDataEntityCode(primaryDataEntityID) + " set approveby='" + (Context.LoginName ?? "").Replace("'", "''") + "',approveon='" + approveOn + "',updateversion=updateversion+1 where id='" + (keyValue ?? "").Replace("'", "''") + "'";
             try
             {
                 DbAccess.Execute(sql);
@@ -621,8 +621,8 @@ namespace Pelleren.SqlServer
 
         public bool CancelApproveRecord(string bizEntityID, string keyValue)
         {
-            string primaryDataEnityCode = GetPrimaryDataEntityID(bizEntityID);
-            string sql = "UPDATE " + GetDataEntityCode(primaryDataEnityCode) + " set approveby='',approveon='',updateversion=updateversion+1 where id='" + (keyValue ?? "").Replace("'", "''") + "'";
+            string primaryDataEntityID = GetPrimaryDataEntityID(bizEntityID);
+            string sql = "UPDATE " + GetDataEntityCode(primaryDataEntityID) + " set approveby='',approveon='',updateversion=updateversion+1 where id='" + (keyValue ?? "").Replace("'", "''") + "'";
             try
             {
                 DbAccess.Execute(sql);

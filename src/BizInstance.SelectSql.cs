@@ -466,8 +466,8 @@ namespace Pelleren.SqlServer
             // Every display item, from the main table and from the non-primary tables, is sorted
             // here by its order number so the per-user layout decides column order. For example,
             // items with order 3, 1 and 2 are appended as 1, 2, 3.
-            DataRow[] allDateRow = dtMain.Select("", "order asc");
-            foreach (DataRow dtRow1 in allDateRow)
+            DataRow[] sortedRows = dtMain.Select("", "order asc");
+            foreach (DataRow dtRow1 in sortedRows)
                 selectString.Append("" + "," + dtRow1[1] + "");
 
             onlyIDSelect = onlyIDSelect + " FROM " + GetDataEntityCode(deID) + " " + tabname + " WITH(NOLOCK) " + others;

@@ -596,14 +596,14 @@ namespace Pelleren.SqlServer
                 strSelectColumn = strSelectColumn + " " + sql2;
 
             }
-            var ParaTemp = "";
+            var pagedSql = "";
             if (strSelectColumn == "")
-                ParaTemp = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") +
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + sql.Replace("'", "''") +
                 " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage +
                 ", @FdShow = '',@FdOrder = '" + orderBy + "'";
 
             else
-                ParaTemp = "EXEC dbo.p_shownew @QueryStr = N' " + sql.Replace("'", "''") +
+                pagedSql = "EXEC dbo.p_shownew @QueryStr = N' " + sql.Replace("'", "''") +
                  " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage +
                  ", @FdShow = '',@FdOrder = '" + orderBy + "',@OnlyID='" + strSelectColumn.Replace("'", "''") + "'";
 
@@ -616,7 +616,7 @@ namespace Pelleren.SqlServer
                 totalRecord = int.Parse(dataSetCurrentCount.Tables[0].Rows[0][0].ToString());
 
 
-                var ds = DbAccess.Query(ParaTemp);
+                var ds = DbAccess.Query(pagedSql);
                 if (ds.Tables[0].Columns[0].Caption.StartsWith("ID_", StringComparison.Ordinal))
                     ds.Tables[0].Columns.RemoveAt(0);
                 return ds.Tables[0];
@@ -665,7 +665,7 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.String || dcMainCol.DataType == DataTypes.Text)
             {
-                var obj = GetRow(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue);
+                var obj = GetCellValue(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue);
                 var value = "";
                 if (obj != null)
                 {
@@ -677,8 +677,8 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.Int)
             {
-                var row = GetRow(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue);
-                var obj = row == null ? "null" : row.ToString();
+                var relatedValue = GetCellValue(bdPrimary.DataEntityCode, dcMainCol.Code, "ID", keyValue);
+                var obj = relatedValue == null ? "null" : relatedValue.ToString();
                 strWhere = GetDataColumnCode(bd.RelatedColumnID) + "=" + obj;
             }
             strWhere = GetBdFilter(bd, strWhere);
@@ -722,7 +722,7 @@ namespace Pelleren.SqlServer
         {
             var manager = new BizDataManager();
             var bdPrimary = manager.GetPrimaryEntity(bizEntityID);
-            var obj = GetRow(bdPrimary.DataEntityCode, GetDataColumnCode(bd.RelatedMainColumnID), "ID", keyValue);
+            var obj = GetCellValue(bdPrimary.DataEntityCode, GetDataColumnCode(bd.RelatedMainColumnID), "ID", keyValue);
             ps.Add(SqlCommon.CreateDataParameter("@relatedValue", SqlCommon.GetString(obj), SqlDbType.NVarChar));
             var strWhere = GetBdFilter(bd, bd.Name + ".[" + GetDataColumnCode(bd.RelatedColumnID) + "]=@relatedValue");
             var orderBy = manager.GetOrderByForSubData(bd);
@@ -783,7 +783,7 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.String)
             {
-                var obj = GetRow(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue);
+                var obj = GetCellValue(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue);
                 var value = "";
                 if (obj != null)
                 {
@@ -795,8 +795,8 @@ namespace Pelleren.SqlServer
 
             if (dcMainCol.DataType == DataTypes.Int)
             {
-                var row = GetRow(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue);
-                var obj = row == null ? "null" : row.ToString();
+                var relatedValue = GetCellValue(GetDataEntityCode(bdPrimary.DataEntityID), dcMainCol.Code, "ID", keyValue);
+                var obj = relatedValue == null ? "null" : relatedValue.ToString();
                 strWhere = GetDataColumnCode(bd.RelatedColumnID) + "=" + obj;
             }
             strWhere = GetBdFilter(bd, strWhere);

@@ -348,7 +348,7 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(condition))
                 tsql = MakeSelectSQL(bd) + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
             else
-                tsql = MakeSelectSQL(bd) + this.GetTableConnection(bizEntityID); ;
+                tsql = MakeSelectSQL(bd) + this.GetTableConnection(bizEntityID);
 
             if (!string.IsNullOrEmpty(orderby))
             {
@@ -385,7 +385,7 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(condition))
                 tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition) + " WHERE " + condition;
             else
-                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition); ;
+                tsql = makeSelectSQLAllColumn(bd) + this.GetTableConnection(bizEntityID, condition);
 
             if (!string.IsNullOrEmpty(orderby))
             {
@@ -460,7 +460,7 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(condition))
                 tsql = select + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
             else
-                tsql = select + this.GetTableConnection(bizEntityID); ;
+                tsql = select + this.GetTableConnection(bizEntityID);
 
             if (!string.IsNullOrEmpty(orderby))
             {
@@ -489,7 +489,7 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(condition))
                 tsql = select + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
             else
-                tsql = select + this.GetTableConnection(bizEntityID); ;
+                tsql = select + this.GetTableConnection(bizEntityID);
 
             if (!string.IsNullOrEmpty(orderby))
             {
@@ -544,7 +544,7 @@ namespace Pelleren.SqlServer
             if (!string.IsNullOrEmpty(condition))
                 tsql = Select + From + " WHERE " + condition;
             else
-                tsql = tsql = Select + From;
+                tsql = Select + From;
             if (!string.IsNullOrEmpty(orderby))
                 tsql = tsql + " order by " + orderby;
 
@@ -609,12 +609,12 @@ namespace Pelleren.SqlServer
 
             condition = GetColumnCodesByNames(bizEntityID, condition);
             string tsql = "";
-            string sumsql = "";
-            this.makeSelectSQL(bd,out sumsql);
+            string onlyIDSelect = "";
+            this.makeSelectSQL(bd,out onlyIDSelect);
             if (!string.IsNullOrEmpty(condition))
-                tsql = sumsql + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
+                tsql = onlyIDSelect + this.GetTableConnection(bizEntityID) + " WHERE " + condition;
             else
-                tsql = sumsql + this.GetTableConnection(bizEntityID); ;
+                tsql = onlyIDSelect + this.GetTableConnection(bizEntityID);
 
             try
             {
@@ -867,23 +867,23 @@ namespace Pelleren.SqlServer
                         dataModel = dataModel.Substring(0, Math.Max(nIndex, 0));
 
                         DataSet dsSub = GetSubDataForDisplay(bizEntityID, bdlowlevel, keyValue);
-                        string dataDispay = "";
+                        string dataDisplay = "";
                         for (int n = 0; n < dsSub.Tables[0].Rows.Count; n++)
                         {
                             string dataModel1 = dataModel;
                             for (int k = 0; k < dsSub.Tables[0].Columns.Count; k++)
                             {
-                                string dataDispaySub = dsSub.Tables[0].Rows[n][k].ToString();
-                                if (dataDispaySub.ToLower() == "true")
-                                    dataDispaySub = "是";
-                                if (dataDispaySub.ToLower() == "false")
-                                    dataDispaySub = "否";
-                                dataModel1 = dataModel1.Replace("[" + bdlowlevel.Name + "].[" + dsSub.Tables[0].Columns[k].Caption + "]", dataDispaySub);
+                                string dataDisplaySub = dsSub.Tables[0].Rows[n][k].ToString();
+                                if (dataDisplaySub.ToLower() == "true")
+                                    dataDisplaySub = "是";
+                                if (dataDisplaySub.ToLower() == "false")
+                                    dataDisplaySub = "否";
+                                dataModel1 = dataModel1.Replace("[" + bdlowlevel.Name + "].[" + dsSub.Tables[0].Columns[k].Caption + "]", dataDisplaySub);
                             }
-                            dataDispay = dataDispay + dataModel1;
+                            dataDisplay = dataDisplay + dataModel1;
                         }
                         if (dataModel != "")
-                            fieldName = fieldName.Replace("{{" + dataModel + "}}", dataDispay);
+                            fieldName = fieldName.Replace("{{" + dataModel + "}}", dataDisplay);
                     }
                 }
             }
@@ -944,7 +944,7 @@ namespace Pelleren.SqlServer
             BizData bizData = BizDataManager.Get(GetPrimaryBizDataID(bizEntityID));
             if (bizData == null) return null;
             string dataEntityID = bizData.DataEntityID;
-            string select = "SELECT " + columnCode ?? "";
+            string select = "SELECT " + columnCode;
             select = select + " FROM " + GetDataEntityCode(dataEntityID) + "  WITH(NOLOCK) WHERE ID='" + EscapeSqlValue(keyValue) + "'";
             DataSet ds = DbAccess.Query(select);
             if (ds.Tables[0].Rows.Count > 0)
