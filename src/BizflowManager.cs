@@ -213,7 +213,7 @@ namespace Pelleren.SqlServer
             {
                 DataRow dr = ds.Tables[0].Rows[i];
                 bizflows.Add(
-                    CrateBizflow(dr));
+                    CreateBizflow(dr));
             }
             return bizflows;
         }
@@ -237,7 +237,7 @@ namespace Pelleren.SqlServer
             if (ds.Tables[0].Rows.Count > 0)
             {
                 DataRow dr = ds.Tables[0].Rows[0];
-                return CrateBizflow(dr);   
+                return CreateBizflow(dr);   
             }
             return null;
             
@@ -254,7 +254,7 @@ namespace Pelleren.SqlServer
             if (ds.Tables[0].Rows.Count > 0)
             {
                 DataRow dr = ds.Tables[0].Rows[0];
-                return CrateBizflow(dr);
+                return CreateBizflow(dr);
 
             }
             return null;
@@ -263,7 +263,7 @@ namespace Pelleren.SqlServer
         public List<Bizflow> GetBizflowsFromBizEntity(string bizEntityID)
         {
             // The column list leaves out Xoml, so DISTINCT can collapse duplicate flows;
-            // CrateBizflow then leaves Xoml unset.
+            // CreateBizflow then leaves Xoml unset.
             string sql = "SELECT distinct a.ID,\tBizflowCode,\tIsBottom,\tBizFlowName,\ta.[Description],\tBeginDate,\tEndDate,\ta.BizEntityID,\ta.DataEntityID,\tEntityClass,\tMessageDesc FROM wf_Bizflow a left join wf_bizflowaction b on a.id=b.bizflowid "
                                   + " WHERE b.bizentityid=@bizEntityID";
             ArrayList parameters = new ArrayList();
@@ -275,7 +275,7 @@ namespace Pelleren.SqlServer
             {
                 DataRow dr = ds.Tables[0].Rows[i];
                 bizflows.Add(
-                    CrateBizflow(dr));
+                    CreateBizflow(dr));
             }
             return bizflows;
         }
@@ -294,7 +294,7 @@ namespace Pelleren.SqlServer
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
                 DataRow dr = ds.Tables[0].Rows[i];
-                Bizflow bizflow = CrateBizflow(dr);
+                Bizflow bizflow = CreateBizflow(dr);
                 bizflows.Add(bizflow);
             }
             return bizflows;
@@ -314,12 +314,12 @@ namespace Pelleren.SqlServer
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 DataRow dr = dt.Rows[i];
-                Bizflow bizflow = CrateBizflow(dr);
+                Bizflow bizflow = CreateBizflow(dr);
                 bizflows.Add(bizflow);
             }
             return bizflows;
         }
-        private static Bizflow CrateBizflow(DataRow dr)
+        private static Bizflow CreateBizflow(DataRow dr)
         {
             // The bit column is read through its string form, so only a value that prints as
             // "True" counts as true; DBNull reads as false.

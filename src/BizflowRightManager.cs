@@ -90,11 +90,11 @@ namespace Pelleren.SqlServer
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
                 DataRow dr = ds.Tables[0].Rows[i];
-                lr.Add(CrateBizflowRight(dr));
+                lr.Add(CreateBizflowRight(dr));
             }
             return lr;
         }
-        private static BizflowRight CrateBizflowRight( DataRow dr)
+        private static BizflowRight CreateBizflowRight( DataRow dr)
         {
             // Nulls from the outer join read as false, because only a string of "True" counts.
             bool owner = dr["owner"].ToString() == "True" ? true : false;

@@ -343,12 +343,12 @@ namespace Pelleren.SqlServer
 		{
 			bool isBottom=(dr["IsBottom"].ToString()=="True"?true:false);
 			bool isTree=(dr["IsTree"].ToString()=="True"?true:false);
-			bool systemEntiry=(dr["SystemEntity"].ToString()=="True"?true:false);
+			bool systemEntity=(dr["SystemEntity"].ToString()=="True"?true:false);
 			bool isView=(dr["isView"].ToString()=="True"?true:false);
 
 			DataEntity dataEntity=new DataEntity(dr["ID"].ToString(),dr["DataEntityCode"].ToString(),
 			                                     dr["DataEntityName"].ToString(),isBottom,
-			                                     (EntityClasses)dr["EntityClass"],isTree,null,systemEntiry,isView,dr["viewcondition"].ToString(),dr["viewfromdataentityid"].ToString());
+			                                     (EntityClasses)dr["EntityClass"],isTree,null,systemEntity,isView,dr["viewcondition"].ToString(),dr["viewfromdataentityid"].ToString());
 			return dataEntity;
 		}
 		

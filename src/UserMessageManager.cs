@@ -141,8 +141,8 @@ namespace Pelleren.SqlServer
                 }
                 message.MessageSendDetail = new List<MessageSendDetail>();
                 MessageSendDetail d = new MessageSendDetail();
-                UserManager useManager = new UserManager();
-                User user = useManager.Get(userMessageInstance.UserID);
+                UserManager userManager = new UserManager();
+                User user = userManager.Get(userMessageInstance.UserID);
                 if (user != null)
                 {
 
@@ -521,8 +521,8 @@ namespace Pelleren.SqlServer
             message.SystemMessage = false;
             message.MessageSendDetail = new List<MessageSendDetail>();
             MessageSendDetail d = new MessageSendDetail();
-            UserManager useManager = new UserManager();
-            User user = useManager.Get(userID);
+            UserManager userManager = new UserManager();
+            User user = userManager.Get(userID);
             if (user == null) return;
 
 
@@ -552,8 +552,8 @@ namespace Pelleren.SqlServer
             message.SystemMessage = false;
             message.MessageSendDetail = new List<MessageSendDetail>();
             MessageSendDetail d = new MessageSendDetail();
-            UserManager useManager = new UserManager();
-            User user = useManager.Get(userID);
+            UserManager userManager = new UserManager();
+            User user = userManager.Get(userID);
             if (user == null || string.IsNullOrEmpty(user.WeixinUserID)) return;
 
 
@@ -594,8 +594,8 @@ namespace Pelleren.SqlServer
             messageEntry.SystemMessage = false;
             messageEntry.MessageSendDetail = new List<MessageSendDetail>();
             MessageSendDetail d = new MessageSendDetail();
-            UserManager useManager = new UserManager();
-            User user = useManager.Get(userid);
+            UserManager userManager = new UserManager();
+            User user = userManager.Get(userid);
             if (user == null) return;
 
             d.ReceiveBy = user.Mobile;
@@ -672,12 +672,12 @@ namespace Pelleren.SqlServer
             BizInstance BizInstanceManager = new BizInstance();
             BizInstanceManager.SetContext(Context);
 
-            BizflowActionManager wm = new BizflowActionManager();
-            BizflowAction workflowAction = wm.GetSimple(pw.BizflowActionID);
+            BizflowActionManager actionManager = new BizflowActionManager();
+            BizflowAction bizflowAction = actionManager.GetSimple(pw.BizflowActionID);
             String s = "";
-            for (int i = 0; i < workflowAction.RoleID.Count; i++)
+            for (int i = 0; i < bizflowAction.RoleID.Count; i++)
             {
-                if (s == "") s = "'" + SqlText(workflowAction.RoleID[i]) + "'"; else s = s + ",'" + SqlText(workflowAction.RoleID[i]) + "'";
+                if (s == "") s = "'" + SqlText(bizflowAction.RoleID[i]) + "'"; else s = s + ",'" + SqlText(bizflowAction.RoleID[i]) + "'";
             }
 
             //找出相关角色的所有用户
@@ -710,7 +710,7 @@ namespace Pelleren.SqlServer
                     uii.MessageCode = MessageCode.工作任务;
                     uii.BizEntityID = pw.BizEntityID;
                     uii.KeyValue = pw.RowID;
-                    if (workflowAction.ActionClassID == BizflowActionClass.会签)
+                    if (bizflowAction.ActionClassID == BizflowActionClass.会签)
                         uii.Description = "会签任务：" + pw.MessageDesc;
                     else
                         uii.Description = pw.MessageDesc;
@@ -724,7 +724,7 @@ namespace Pelleren.SqlServer
                     uii.MessageCode = MessageCode.工作任务;
                     uii.BizEntityID = pw.BizEntityID;
                     uii.KeyValue = pw.RowID;
-                    if (workflowAction.ActionClassID == BizflowActionClass.会签)
+                    if (bizflowAction.ActionClassID == BizflowActionClass.会签)
                         uii.Description = "会签任务待处理：" + pw.MessageDesc;
                     else
                         uii.Description = "任务待处理：" + pw.MessageDesc;
@@ -739,7 +739,7 @@ namespace Pelleren.SqlServer
                     uii.MessageCode = MessageCode.工作任务;
                     uii.BizEntityID = pw.BizEntityID;
                     uii.KeyValue = pw.RowID;
-                    if (workflowAction.ActionClassID == BizflowActionClass.会签)
+                    if (bizflowAction.ActionClassID == BizflowActionClass.会签)
                         uii.Description = "会签任务待处理：" + pw.MessageDesc;
                     else
                         uii.Description = "任务待处理：" + pw.MessageDesc;

@@ -116,8 +116,8 @@ namespace Pelleren.SqlServer
 			Workflow distWf=Get(distID);
 			this.SaveXoml(originalWf.Xoml,distID);
 			WorkflowActionManager wfActionManager= new WorkflowActionManager();
-			IList<WorkflowAction> oldAcitons=wfActionManager.GetAll(distID);
-			foreach(WorkflowAction action in oldAcitons)
+			IList<WorkflowAction> oldActions=wfActionManager.GetAll(distID);
+			foreach(WorkflowAction action in oldActions)
 			{
 				wfActionManager.Delete(action.WorkflowID,action.Name);
 			}
@@ -205,7 +205,7 @@ namespace Pelleren.SqlServer
 			for(int i=0;i<ds.Tables[0].Rows.Count;i++)
 			{
 				DataRow dr=ds.Tables[0].Rows[i];
-				list.Add(CrateWorkflow(dr));
+				list.Add(CreateWorkflow(dr));
 			}
 			return list;
 
@@ -228,7 +228,7 @@ namespace Pelleren.SqlServer
 			if(ds.Tables[0].Rows.Count>0)
 			{
 				DataRow dr=ds.Tables[0].Rows[0];
-				return CrateWorkflow(dr);
+				return CreateWorkflow(dr);
 			}
 			else
 				return null;
@@ -243,7 +243,7 @@ namespace Pelleren.SqlServer
 			if(ds.Tables[0].Rows.Count>0)
 			{
 				DataRow dr=ds.Tables[0].Rows[0];
-				return CrateWorkflow(dr);
+				return CreateWorkflow(dr);
 			}
 			else
 				return null;
@@ -268,7 +268,7 @@ namespace Pelleren.SqlServer
 			for(int i=0;i<ds.Tables[0].Rows.Count;i++)
 			{
 				DataRow dr=ds.Tables[0].Rows[i];
-				Workflow workflow =CrateWorkflow(dr);
+				Workflow workflow =CreateWorkflow(dr);
 				list.Add(workflow);
 			}
 			return list;
@@ -290,7 +290,7 @@ namespace Pelleren.SqlServer
 			for(int i=0;i<dt.Rows.Count;i++)
 			{
 				DataRow dr=dt.Rows[i];
-				Workflow workflow =CrateWorkflow(dr);
+				Workflow workflow =CreateWorkflow(dr);
 				list.Add(workflow);
 			}
 			return list;
@@ -299,7 +299,7 @@ namespace Pelleren.SqlServer
 		/// Maps one wf_Workflow row. A bit column prints as "True" or "False", so a null IsBottom
 		/// reads as false. The entityclass cast needs a non-null integer value.
 		/// </summary>
-		private static Workflow CrateWorkflow(DataRow dr)
+		private static Workflow CreateWorkflow(DataRow dr)
 		{
 			bool isBottom=dr["IsBottom"].ToString()=="True"? true:false;
 			Workflow workflow = new Workflow(dr["id"].ToString(),dr["WorkflowCode"].ToString(),dr["WorkflowName"].ToString(),isBottom,dr["BeginDate"].ToString(),dr["EndDate"].ToString(),dr["bizentityid"].ToString(),dr["dataentityid"].ToString(),(EntityClasses)dr["entityclass"],dr["description"].ToString(),dr["messagedesc"].ToString());

@@ -87,7 +87,7 @@ namespace Pelleren.SqlServer
 			for(int i=0;i<ds.Tables[0].Rows.Count;i++)
 			{
 				DataRow dr=ds.Tables[0].Rows[i];
-				list.Add(CrateWorkflowRight(dr));
+				list.Add(CreateWorkflowRight(dr));
 			}
 			return list;
 		}
@@ -96,7 +96,7 @@ namespace Pelleren.SqlServer
 		/// Flags are true only when the column prints as "True", so null or 0 gives false. The
 		/// row's "id" column becomes WorkflowID, not a rights row ID.
 		/// </summary>
-		private static WorkflowRight CrateWorkflowRight(DataRow dr)
+		private static WorkflowRight CreateWorkflowRight(DataRow dr)
 		{
 			bool owner=dr["owner"].ToString()=="True"? true:false;
 			bool viewer=dr["viewer"].ToString()=="True"? true:false;
