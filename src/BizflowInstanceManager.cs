@@ -1873,13 +1873,13 @@ namespace Pelleren.SqlServer
             return retValue;
         }
 
-        bool RoleInAction(IList<Role> roles, List<string> nextRow)
+        bool RoleInAction(IList<Role> roles, List<string> actionRoleIDs)
         {
-            for (int i = 0; i < nextRow.Count; i++)
+            for (int i = 0; i < actionRoleIDs.Count; i++)
             {
                 for (int j = 0; j < roles.Count; j++)
                 {
-                    if (roles[j].RoleID == nextRow[i])
+                    if (roles[j].RoleID == actionRoleIDs[i])
                         return true;
                 }
             }
@@ -1976,28 +1976,28 @@ namespace Pelleren.SqlServer
                 }
             }
         }
-        Activity FindNextAction(ProcessingBizflow pw, SequentialWorkflowActivity Bizflow, string bizEntityID, string rowID)
+        Activity FindNextAction(ProcessingBizflow pw, SequentialWorkflowActivity bizflowActivity, string bizEntityID, string rowID)
         {
-            Activity ca = GetAction(Bizflow, pw.BizflowActionName);
+            Activity ca = GetAction(bizflowActivity, pw.BizflowActionName);
             Activity pa = GetParentAction(ca);
             if (pa != null)
                 return GetProcessableAction(pa, pw.BizflowID, bizEntityID, rowID);
             else return null;
         }
-        List<Activity> FindNextActions(ProcessingBizflow pw, SequentialWorkflowActivity Bizflow, string bizEntityID, string rowID)
+        List<Activity> FindNextActions(ProcessingBizflow pw, SequentialWorkflowActivity bizflowActivity, string bizEntityID, string rowID)
         {
-            List<Activity> activitys = new List<Activity>();
-            Activity ca = GetAction(Bizflow, pw.BizflowActionName);
+            List<Activity> activities = new List<Activity>();
+            Activity ca = GetAction(bizflowActivity, pw.BizflowActionName);
             Activity pa = GetParentAction(ca);
             if (pa != null)
-                return GetProcessableActions(pa, pw.BizflowID, bizEntityID, rowID, activitys);
+                return GetProcessableActions(pa, pw.BizflowID, bizEntityID, rowID, activities);
             else return null;
         }
-        Activity GetAction(SequentialWorkflowActivity Bizflow, string actionName)
+        Activity GetAction(SequentialWorkflowActivity bizflowActivity, string actionName)
         {
-            for (int i = 0; i < Bizflow.Activities.Count; i++)
+            for (int i = 0; i < bizflowActivity.Activities.Count; i++)
             {
-                Activity ca = FindAction(Bizflow.Activities[i], actionName);
+                Activity ca = FindAction(bizflowActivity.Activities[i], actionName);
                 if (ca != null) return ca;
             }
             return null;
@@ -2066,13 +2066,13 @@ namespace Pelleren.SqlServer
             }
         }
 
-        List<Activity> GetProcessableActions(Activity activity, string BizflowID, string bizEntityID, string keyValue, List<Activity> activitys)
+        List<Activity> GetProcessableActions(Activity activity, string BizflowID, string bizEntityID, string keyValue, List<Activity> activities)
         {
             BizflowActionManager bwam = new BizflowActionManager();
             if (activity.GetType().Name == "流程节点")
             {
-                activitys.Add(activity);
-                return activitys;
+                activities.Add(activity);
+                return activities;
             }
             else
             {
@@ -2086,7 +2086,7 @@ namespace Pelleren.SqlServer
                             BizflowAction wa = bwam.GetSimple(BizflowID, branchActivity.Name);
                             if (wa == null || wa.TransferCondition == "")
                             {
-                                activitys = GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activitys);
+                                activities = GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activities);
                             }
                             else
                             {
@@ -2095,16 +2095,16 @@ namespace Pelleren.SqlServer
                                 string dataEntityName = dem.Get(bi.GetPrimaryDataEntityID(bizEntityID)).Name;
                                 DataSet ds = bi.GetDataByConditionIgnoreFilter(bizEntityID, "(" + bi.GetColumnCodesByNames(wa.BizEntityID, wa.TransferCondition) + " ) and [" + dataEntityName + "].id='" + keyValue + "'", "");
                                 if (ds.Tables[0].Rows.Count > 0 && branchActivity.Activities.Count > 0)
-                                    activitys = GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activitys);
+                                    activities = GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activities);
                             }
                         }
-                        if (activitys.Count == 0)
+                        if (activities.Count == 0)
                         {
                             Activity pa = GetParentAction(activity);
                             if (pa != null)
-                                return GetProcessableActions(pa, BizflowID, bizEntityID, keyValue, activitys);
+                                return GetProcessableActions(pa, BizflowID, bizEntityID, keyValue, activities);
                         }
-                        else return activitys;
+                        else return activities;
                     }
                     else//条件分支
                     {
@@ -2112,7 +2112,7 @@ namespace Pelleren.SqlServer
                         {
                             BizflowAction wa = bwam.GetSimple(BizflowID, branchActivity.Name);
                             if (wa == null || wa.TransferCondition == "")
-                                return GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activitys);
+                                return GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activities);
                             else
                             {
                                 BizInstance bi = new BizInstance();
@@ -2120,12 +2120,12 @@ namespace Pelleren.SqlServer
                                 string dataEntityName = dem.Get(bi.GetPrimaryDataEntityID(bizEntityID)).Name;
                                 DataSet ds = bi.GetDataByConditionIgnoreFilter(bizEntityID, "( " + bi.GetColumnCodesByNames(wa.BizEntityID, wa.TransferCondition) + " ) and [" + dataEntityName + "].id='" + keyValue + "'", "");
                                 if (ds.Tables[0].Rows.Count > 0 && branchActivity.Activities.Count > 0)
-                                    return GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activitys);
+                                    return GetProcessableActions(branchActivity.Activities[0], BizflowID, bizEntityID, keyValue, activities);
                             }
                         }
                         Activity pa = GetParentAction(activity);
                         if (pa != null)
-                            return GetProcessableActions(pa, BizflowID, bizEntityID, keyValue, activitys);
+                            return GetProcessableActions(pa, BizflowID, bizEntityID, keyValue, activities);
                     }
                 }
                 return null;

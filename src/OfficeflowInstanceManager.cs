@@ -44,24 +44,24 @@ namespace Pelleren.SqlServer
             alParams.Add(SqlCommon.CreateDataParameter("id",id));
             DataTable dt=DbAccess.Query(commandText,alParams).Tables[0];
             if(dt.Rows.Count==0) return null;
-            Officeflow bi = new Officeflow();
-            bi.ID=dt.Rows[0]["id"].ToString();
-            bi.Title=dt.Rows[0]["Title"].ToString();
-            bi.Content=dt.Rows[0]["Content"].ToString();
-            bi.ContentFile=dt.Rows[0]["ContentFile"] as byte[];
-            bi.CreateBy=dt.Rows[0]["CreateBy"].ToString();
-            bi.CreateOn=dt.Rows[0]["CreateOn"].ToString();
-            bi.Grade=dt.Rows[0]["Grade"].ToString();
-            bi.Xoml=dt.Rows[0]["Xoml"].ToString();
-            bi.OfficeflowState=(EnumOfficeflowState)dt.Rows[0]["OfficeflowState"];
+            Officeflow officeflow = new Officeflow();
+            officeflow.ID=dt.Rows[0]["id"].ToString();
+            officeflow.Title=dt.Rows[0]["Title"].ToString();
+            officeflow.Content=dt.Rows[0]["Content"].ToString();
+            officeflow.ContentFile=dt.Rows[0]["ContentFile"] as byte[];
+            officeflow.CreateBy=dt.Rows[0]["CreateBy"].ToString();
+            officeflow.CreateOn=dt.Rows[0]["CreateOn"].ToString();
+            officeflow.Grade=dt.Rows[0]["Grade"].ToString();
+            officeflow.Xoml=dt.Rows[0]["Xoml"].ToString();
+            officeflow.OfficeflowState=(EnumOfficeflowState)dt.Rows[0]["OfficeflowState"];
             if(dt.Rows[0]["OfficeflowType"]!=null && dt.Rows[0]["OfficeflowType"].ToString() != "" )
-               bi.OfficeflowType=(OfficeflowType)dt.Rows[0]["OfficeflowType"];
+               officeflow.OfficeflowType=(OfficeflowType)dt.Rows[0]["OfficeflowType"];
             else
-                bi.OfficeflowType=Pelleren.DataAccess.OfficeflowType.并发;
+                officeflow.OfficeflowType=Pelleren.DataAccess.OfficeflowType.并发;
 
             commandText="select *,c.username as operatorname,d.username as accreditusername from wf_officeflowdetail a left join wf_officeflowaction b on a.officeflowactionid=b.id "
                         +" left join base_user c on a.operatorid=c.userid left join base_user d on a.accredituser=d.userid "
-                        +" where a.officeflowid='" + EscapeSql(bi.ID) + "'  order by a.id " ;
+                        +" where a.officeflowid='" + EscapeSql(officeflow.ID) + "'  order by a.id " ;
             dt=DbAccess.Query(commandText).Tables[0];
             List<OfficeflowInstanceDetail> alInstanceDetail = new List<OfficeflowInstanceDetail>();
             for(int i=0;i<dt.Rows.Count;i++)
@@ -69,38 +69,38 @@ namespace Pelleren.SqlServer
                 OfficeflowInstanceDetail iid = CreateOfficeflowInstanceDetail(dt,i);
                 alInstanceDetail.Add(iid);
             }
-            bi.InstanceDetail = alInstanceDetail;  
+            officeflow.InstanceDetail = alInstanceDetail;  
 
             //查询相关人
             commandText="select a.userid,c.UserName  from wf_officeflowactionuser a left join wf_officeflowaction b on a.officeflowactionid=b.id "
                        +" left join Base_User c on a.userid = c.userid "
-                       +" where b.officeflowid='" + EscapeSql(bi.ID) + "'";
+                       +" where b.officeflowid='" + EscapeSql(officeflow.ID) + "'";
             dt=DbAccess.Query(commandText).Tables[0];
             List<string> alUser = new List<string>();
-            bi.UserNames="";
+            officeflow.UserNames="";
             for(int i=0;i<dt.Rows.Count;i++)
             {
-                if(bi.UserNames!="") bi.UserNames+="、";
-                bi.UserNames+=dt.Rows[i][1].ToString();
+                if(officeflow.UserNames!="") officeflow.UserNames+="、";
+                officeflow.UserNames+=dt.Rows[i][1].ToString();
                 alUser.Add(dt.Rows[i][0].ToString());
             }
-            bi.Users=alUser;
+            officeflow.Users=alUser;
           
             commandText="select a.*,b.BizEntityName from WF_OfficeflowBizInfo a left join Base_BizEntity b on a.bizentityid=b.ID  where officeflowid=@id";
             alParams=new ArrayList();
             alParams.Add(SqlCommon.CreateDataParameter("id",id));
             dt=DbAccess.Query(commandText,alParams).Tables[0];
-            bi.BizInfo = new List<BizInfo>();
+            officeflow.BizInfo = new List<BizInfo>();
             for(int i=0;i<dt.Rows.Count;i++)
             {
                 BizInfo info = new BizInfo();
                 info.BizEntityID=dt.Rows[i]["bizentityid"].ToString();
                 info.KeyValue=dt.Rows[i]["keyvalue"].ToString();
                 info.BizEntityName=dt.Rows[i]["BizEntityName"].ToString();
-                bi.BizInfo.Add(info);
+                officeflow.BizInfo.Add(info);
             }
 
-            return bi;
+            return officeflow;
         }
 
         public Dictionary<string,string> GetOfficeflow(string bizEntityID,string keyValue)
@@ -388,19 +388,19 @@ namespace Pelleren.SqlServer
             bool isExistProcessableAction = false;
             Officeflow officeflow=GetOfficeflowInstance(officeflowID);
             if (officeflow == null || officeflow.Xoml == null) return false; 
-            SequentialWorkflowActivity Bizflow=CreateWorkflow(officeflow.Xoml);
+            SequentialWorkflowActivity officeflowActivity=CreateWorkflow(officeflow.Xoml);
             
             List<string> pwIds = new List<string>();
             
             ArrayList alSql=new ArrayList();
             alSql.Add("update wf_officeflow set officeflowstate=" +((int)EnumOfficeflowState.处理中) + " where id='" + EscapeSql(officeflowID) + "'");
-            if( Bizflow.Activities.Count>0)
+            if( officeflowActivity.Activities.Count>0)
             {
                 BizInstance bi = new BizInstance();
                 //流程第一个节点实例化为待处理
                 List<Activity> bfas= new List<Activity> ();
                 
-                bfas = GetProcessableActions(Bizflow.Activities[0],officeflow.ID,bfas);
+                bfas = GetProcessableActions(officeflowActivity.Activities[0],officeflow.ID,bfas);
                 string officeflowdetailID=this.SqlCommon.NewID("wf_officeflowdetail");
                 foreach (Activity activity in bfas)
                 {
@@ -508,13 +508,13 @@ namespace Pelleren.SqlServer
             }
         }
 
-        private Activity FindNextAction(ProcessingOfficeflow pw,SequentialWorkflowActivity Bizflow)
+        private Activity FindNextAction(ProcessingOfficeflow pw,SequentialWorkflowActivity officeflowActivity)
         {
             //一.1.1如果在父活动中找得到下级节点则返回
-            Activity activity=GetAction(Bizflow,pw.OfficeflowActionName);
-            Activity parenrtActivity=GetParentAction(activity);
-            if(parenrtActivity==null) return null;
-            return GetProcessableAction(parenrtActivity,pw.OfficeflowID);
+            Activity activity=GetAction(officeflowActivity,pw.OfficeflowActionName);
+            Activity parentActivity=GetParentAction(activity);
+            if(parentActivity==null) return null;
+            return GetProcessableAction(parentActivity,pw.OfficeflowID);
         }
 
         /// <summary>
@@ -528,16 +528,16 @@ namespace Pelleren.SqlServer
             List<Activity> nextActivityNames=new List<Activity>();
             //一.1.1如果在父活动中找得到下级节点则返回
             Activity activity=GetAction(officeflow,detail.OfficeflowAction.Name);
-            Activity parenrtActivity=GetParentAction(activity);
-            if(parenrtActivity==null) return null;
-            return GetProcessableActions(parenrtActivity,detail.OfficeflowID,nextActivityNames);
+            Activity parentActivity=GetParentAction(activity);
+            if(parentActivity==null) return null;
+            return GetProcessableActions(parentActivity,detail.OfficeflowID,nextActivityNames);
         }
 
-        private Activity GetAction(SequentialWorkflowActivity Bizflow,string actionName)
+        private Activity GetAction(SequentialWorkflowActivity officeflowActivity,string actionName)
         {
-            for (int i = 0; i < Bizflow.Activities.Count; i++)
+            for (int i = 0; i < officeflowActivity.Activities.Count; i++)
             {
-                Activity activity=FindAction(Bizflow.Activities[i],actionName);//顺序判断
+                Activity activity=FindAction(officeflowActivity.Activities[i],actionName);//顺序判断
                 if (activity!=null) return activity;
             }
             return null;
@@ -591,13 +591,13 @@ namespace Pelleren.SqlServer
             return null;
         }
 
-        private List<Activity> GetProcessableActions(Activity activity, string officeflowID,List<Activity> activitys)
+        private List<Activity> GetProcessableActions(Activity activity, string officeflowID,List<Activity> activities)
         {
             BizflowActionManager am = new BizflowActionManager();
             if (activity.GetType().Name == "流程节点")
             {
-                activitys.Add(activity);
-                return activitys;
+                activities.Add(activity);
+                return activities;
             }
             IfElseActivity ifa = activity as IfElseActivity;
             if(ifa != null )
@@ -605,9 +605,9 @@ namespace Pelleren.SqlServer
                 BizflowAction bfa = am.Get(officeflowID,activity.Name);
                 foreach (IfElseBranchActivity subact in ifa.Activities)
                 {
-                    activitys=GetProcessableActions(subact.Activities[0],officeflowID,activitys);
+                    activities=GetProcessableActions(subact.Activities[0],officeflowID,activities);
                 }   
-                return activitys;
+                return activities;
             }
             return null;
         }
@@ -640,7 +640,7 @@ namespace Pelleren.SqlServer
             bool isExistProcessableAction = false;
             string returnToOfficeflowinstancedetailID="";
             Officeflow officeflow=GetOfficeflowInstance(detail.OfficeflowID);
-            SequentialWorkflowActivity Bizflow=CreateWorkflow(officeflow.Xoml);
+            SequentialWorkflowActivity officeflowActivity=CreateWorkflow(officeflow.Xoml);
             BizInstance bi = new BizInstance();
             ArrayList alSql = new ArrayList();
             alSql.Add("update wf_officeflowdetail set  result='" + EscapeSql(detail.Result) + "',operatedate='" 
@@ -700,7 +700,7 @@ namespace Pelleren.SqlServer
                         if(CurrentActionComplete(detail) )//如果全部计算节点都完成，则处理
                         {
                             bool waitOtherActionComplete=false;
-                            Activity currentActivity=GetAction(Bizflow,detail.OfficeflowAction.Name);
+                            Activity currentActivity=GetAction(officeflowActivity,detail.OfficeflowAction.Name);
                             //判读是否为分支的结尾
                             if(currentActivity.Parent!=null)
                             {
@@ -743,7 +743,7 @@ namespace Pelleren.SqlServer
                             {}
                             else
                             {
-                                List<Activity> nextActivities=FindNextActions(detail,Bizflow);
+                                List<Activity> nextActivities=FindNextActions(detail,officeflowActivity);
                                 if (nextActivities!=null)
                                 {
                                     returnToOfficeflowinstancedetailID=this.SqlCommon.NewID("wf_officeflowdetail");
@@ -798,14 +798,14 @@ namespace Pelleren.SqlServer
                 }
             }
             DbAccess.Execute(SqlCommon.GetArray(alSql));
-            UserMessageManager mamanger=new UserMessageManager();
-            mamanger.SetContext(Context);
-            mamanger.ProcessedTaskMessage(detail,detail.Result);
+            UserMessageManager messageManager=new UserMessageManager();
+            messageManager.SetContext(Context);
+            messageManager.ProcessedTaskMessage(detail,detail.Result);
             if (isExistProcessableAction)
             {
                 foreach (string id in pwIds)
                 {
-                    mamanger.ProcessingTaskMessage(GetProcessingOfficeflow(id));
+                    messageManager.ProcessingTaskMessage(GetProcessingOfficeflow(id));
                 }
             }
             return true;

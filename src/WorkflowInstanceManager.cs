@@ -262,13 +262,13 @@ namespace Pelleren.SqlServer
                     wi.WorkflowState = (WorkflowState)dt.Rows[j]["WorkflowState"];
                     //加入审批过程
                     sSQL = "select *,c.username as operatorname,d.username as accreditusername from wf_workflowinstancedetail a left join wf_workflowaction b on a.workflowactionid=b.id  left join base_user c on a.operatorid=c.userid left join base_user d on a.accredituser=d.userid  where workflowinstanceid='" + wi.ID + "' order by a.id ";
-                    DataTable i = DbAccess.Query(sSQL).Tables[0];
+                    DataTable detailTable = DbAccess.Query(sSQL).Tables[0];
                     List<WorkflowInstanceDetail> details = new List<WorkflowInstanceDetail>();
 
-                    for (int k = 0; k < i.Rows.Count; k++)
+                    for (int k = 0; k < detailTable.Rows.Count; k++)
                     {
 
-                        WorkflowInstanceDetail wid = CreateWorkflowInstanceDetail(i, k);
+                        WorkflowInstanceDetail wid = CreateWorkflowInstanceDetail(detailTable, k);
                         details.Add(wid);
                     }
                     wi.WorkflowInstanceDetail = details;
@@ -968,7 +968,7 @@ namespace Pelleren.SqlServer
         {
             bool accredited = false;
             string toUser = "";
-            List<string> nextRow = new List<string>();
+            List<string> actionRoleIDs = new List<string>();
             WorkflowManager wManager = new WorkflowManager();
             Workflow workflow = wManager.GetWorkflowFromBizEntity(bizEntityID);
             if (workflow == null || workflow.Xoml == null)
@@ -999,14 +999,14 @@ namespace Pelleren.SqlServer
                     sqlList[1] = "insert into wf_workflowinstancedetail ( id,workflowinstanceid,workflowactionid,workflowactionstate,startdate ,operatorid) values ('" + workflowInstanceDetailID + "','" + workflowInstanceID + "','" + action.ID + "'," + (int)WorkflowActionState.Unprocessed + ",'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + operatorID + "')";
                     accredited = true;
                     toUser = operatorID;
-                    nextRow = action.RoleID;
+                    actionRoleIDs = action.RoleID;
                 }
             }
             DbAccess.Execute(sqlList);
             if (accredited)
             {
                 //第一个节点由提交人处理时自动通过
-                if (Context.UserID == toUser || (toUser == "" && RoleInAction(Context.RoleList, nextRow)))
+                if (Context.UserID == toUser || (toUser == "" && RoleInAction(Context.RoleList, actionRoleIDs)))
                     ProcessAction(GetProcessingWorkflow(workflowInstanceDetailID), WorkflowActionState.Allow, "同意");
                 else
                 {
@@ -1121,7 +1121,7 @@ namespace Pelleren.SqlServer
             bool accredited = false;
             string nextWorkflowInstanceDetailID = "";
             string toUser = "";
-            List<string> nextRow = new List<string>();
+            List<string> actionRoleIDs = new List<string>();
             WorkflowManager wManager = new WorkflowManager();
             WorkflowActionManager aManager = new WorkflowActionManager();
             Workflow workflow = wManager.GetWorkflowFromBizEntity(processingWorkflow.BizEntityID);
@@ -1192,7 +1192,7 @@ namespace Pelleren.SqlServer
                                     sqlList.Add("insert into wf_workflowinstancedetail ( id,workflowinstanceid,workflowactionid,workflowactionstate,StartDate,operatorid ) values ('" + nextWorkflowInstanceDetailID + "','" + processingWorkflow.WorkflowInstanceID + "','" + targetWA.ID + "'," + (int)WorkflowActionState.Unprocessed + ",'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + operatorID + "')");
                                     accredited = true;
                                     toUser = operatorID;
-                                    nextRow = targetWA.RoleID;
+                                    actionRoleIDs = targetWA.RoleID;
                                 }
                             }
                             else if (workflowActionState == WorkflowActionState.Allow)
@@ -1262,14 +1262,14 @@ namespace Pelleren.SqlServer
                 RoleRightManager manager = new RoleRightManager();
                 IList<Role> roles1 = manager.GetUserRole(u.ID);
                 if (Context.UserID == toUser || toUser == u.ID ||
-                    (toUser == "" && RoleInAction(Context.RoleList, nextRow))
-                || (toUser == "" && RoleInAction(roles1, nextRow))
+                    (toUser == "" && RoleInAction(Context.RoleList, actionRoleIDs))
+                || (toUser == "" && RoleInAction(roles1, actionRoleIDs))
                     ||
                     UserHasApproved(processingWorkflow.WorkflowInstanceID, toUser)
                     )
                 {
                     //自己提交，处理完最后一个节点自动跳转到下一个节点
-                    if (toUser == u.ID || RoleInAction(roles1, nextRow))
+                    if (toUser == u.ID || RoleInAction(roles1, actionRoleIDs))
                         ProcessAction(GetProcessingWorkflow(nextWorkflowInstanceDetailID), workflowActionState, "自己提交的单据，系统自动跳转");
                     else
                         ProcessAction(GetProcessingWorkflow(nextWorkflowInstanceDetailID), workflowActionState, "同一人审批，系统自动跳转");
@@ -1358,13 +1358,13 @@ namespace Pelleren.SqlServer
         /// <summary>
         /// 角色列表中是否有节点的处理角色
         /// </summary>
-        private bool RoleInAction(IList<Role> roles, List<string> nextRow)
+        private bool RoleInAction(IList<Role> roles, List<string> actionRoleIDs)
         {
-            for (int i = 0; i < nextRow.Count; i++)
+            for (int i = 0; i < actionRoleIDs.Count; i++)
             {
                 for (int j = 0; j < roles.Count; j++)
                 {
-                    if (roles[j].RoleID == nextRow[i])
+                    if (roles[j].RoleID == actionRoleIDs[i])
                         return true;
                 }
             }
@@ -1408,9 +1408,9 @@ namespace Pelleren.SqlServer
         {
             Activity nextAction = new Activity();
             Activity a = GetAction(workflow, pw.WorkflowActionName);
-            Activity supperAction = GetParentAction(a);
-            if (supperAction != null)
-                return GetProcessableAction(supperAction, pw.WorkflowID, pw.BizEntityID, pw.RowID);
+            Activity parentAction = GetParentAction(a);
+            if (parentAction != null)
+                return GetProcessableAction(parentAction, pw.WorkflowID, pw.BizEntityID, pw.RowID);
             else
                 return null;
         }
@@ -1423,20 +1423,20 @@ namespace Pelleren.SqlServer
             }
             return null;
         }
-        private Activity GetParentAction(Activity actitity)
+        private Activity GetParentAction(Activity activity)
         {
-            if (actitity == null) return null;
-            CompositeActivity supperActivity = actitity.Parent;
-            IfElseActivity ifactitity = supperActivity as IfElseActivity;
-            if (supperActivity != null && supperActivity.Activities.Count > 1 && ifactitity == null)
+            if (activity == null) return null;
+            CompositeActivity parentActivity = activity.Parent;
+            IfElseActivity ifElseActivity = parentActivity as IfElseActivity;
+            if (parentActivity != null && parentActivity.Activities.Count > 1 && ifElseActivity == null)
             {
-                for (int i = 0; i < supperActivity.Activities.Count; i++)
+                for (int i = 0; i < parentActivity.Activities.Count; i++)
                 {
-                    if (supperActivity.Activities[i].Name == actitity.Name)
+                    if (parentActivity.Activities[i].Name == activity.Name)
                     {
-                        if (i != supperActivity.Activities.Count - 1)
+                        if (i != parentActivity.Activities.Count - 1)
                         {
-                            Activity a = supperActivity.Activities[i + 1];
+                            Activity a = parentActivity.Activities[i + 1];
                             return a;
                         }
 
@@ -1444,16 +1444,16 @@ namespace Pelleren.SqlServer
                 }
             }
             else
-                return GetParentAction(supperActivity);
-            return GetParentAction(supperActivity);
+                return GetParentAction(parentActivity);
+            return GetParentAction(parentActivity);
             
         }
-        private Activity GetProcessableAction(Activity actitity, string workflowID,string bizEntityID,string keyValue)
+        private Activity GetProcessableAction(Activity activity, string workflowID,string bizEntityID,string keyValue)
         {
-            if (actitity.GetType().Name == "流程节点" || actitity.GetType().Name == "审批节点") return actitity;
+            if (activity.GetType().Name == "流程节点" || activity.GetType().Name == "审批节点") return activity;
             else
             {
-                IfElseActivity si = actitity as IfElseActivity;
+                IfElseActivity si = activity as IfElseActivity;
                 if (si != null)
                 {
                     foreach (IfElseBranchActivity iea in si.Activities)
@@ -1489,20 +1489,20 @@ namespace Pelleren.SqlServer
                 return null;
             }
         }
-        private Activity FindAction(Activity actitity, string actionName)
+        private Activity FindAction(Activity activity, string actionName)
         {
-            if (actitity.Name == actionName) return actitity;
+            if (activity.Name == actionName) return activity;
             else
             {
                 Activity a;
-                IfElseActivity si = actitity as IfElseActivity;
+                IfElseActivity si = activity as IfElseActivity;
                 if (si != null)
                 {
                     foreach (IfElseBranchActivity iea in si.Activities)
                     {
-                        foreach (Activity actitity1 in iea.Activities)
+                        foreach (Activity childActivity in iea.Activities)
                         {
-                            a = FindAction(actitity1, actionName);
+                            a = FindAction(childActivity, actionName);
                             if (a != null) return a;
                         }
                     }
@@ -1744,8 +1744,8 @@ namespace Pelleren.SqlServer
         {
             BizInstance bizInstance = new BizInstance();
             bizInstance.SetContext(Context);
-            string creater = bizInstance.GetData(pw.BizEntityID, pw.RowID, "createby").ToString();
-            string sSQL = "select userid from base_user where username='" + creater + "'";
+            string creator = bizInstance.GetData(pw.BizEntityID, pw.RowID, "createby").ToString();
+            string sSQL = "select userid from base_user where username='" + creator + "'";
             DataSet ds = DbAccess.Query(sSQL);
             if (ds.Tables[0].Rows.Count > 0)
                 return ds.Tables[0].Rows[0][0].ToString();
@@ -1772,7 +1772,7 @@ namespace Pelleren.SqlServer
                 List<MessageSendDetail> details = new List<MessageSendDetail>();
                 List<MessageSendDetail> emails = new List<MessageSendDetail>();
                 List<MessageSendDetail> mobiles = new List<MessageSendDetail>();
-                List<MessageSendDetail> mobiles2 = new List<MessageSendDetail>();
+                List<MessageSendDetail> weixinReceivers = new List<MessageSendDetail>();
                 string content = GetWorkflowMessageDesc(workflowHurryInfo.WorkFlowInstanceID);
                 content = "催办信息：由【" + Context.LoginName+ "】发送 "+content;
                 string bizentityid = ds.Tables[0].Rows[0]["bizentityid"].ToString();
@@ -1852,7 +1852,7 @@ namespace Pelleren.SqlServer
                     mobiles.Add(detail2);
                     MessageSendDetail detail3 = new MessageSendDetail();
                     detail3.ReceiveBy = ds.Tables[0].Rows[0]["WeixinUserID"].ToString();
-                    mobiles2.Add(detail3);
+                    weixinReceivers.Add(detail3);
                 }
                 else//为指定操作人的
                 {
@@ -1877,7 +1877,7 @@ namespace Pelleren.SqlServer
                             mobiles.Add(detail2);
                             MessageSendDetail detail3 = new MessageSendDetail();
                             detail3.ReceiveBy = ds2.Tables[0].Rows[j]["WeixinUserID"].ToString();
-                            mobiles2.Add(detail3);
+                            weixinReceivers.Add(detail3);
                         }
                     }
 
@@ -1904,7 +1904,7 @@ namespace Pelleren.SqlServer
                     if (messageSends[i].MessageType == MessageType.SMS)
                         messageSends[i].MessageSendDetail = mobiles;
                     if (messageSends[i].MessageType == MessageType.Weixin)
-                        messageSends[i].MessageSendDetail = mobiles2;
+                        messageSends[i].MessageSendDetail = weixinReceivers;
                 }
                 msgManager.InsertMessage(messageSends);
             }
@@ -1915,7 +1915,7 @@ namespace Pelleren.SqlServer
         /// <param name="WorkFlowInstanceID"></param>
         public List<WorkflowHurryInfo> GetHurryInfo(string WorkFlowInstanceID)
         {
-            List<WorkflowHurryInfo> stringList = new List<WorkflowHurryInfo>();
+            List<WorkflowHurryInfo> hurryInfos = new List<WorkflowHurryInfo>();
 
             string sSQL = "select * from WF_WorkFlowInstanceHurryInfo  where WorkFlowInstanceID=@WorkFlowInstanceID";
 
@@ -1934,10 +1934,10 @@ namespace Pelleren.SqlServer
                 workflowHurryInfo.IsMail = (row["IsMail"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) == 1;
                 workflowHurryInfo.IsSMS = (row["IsSMS"].ToString().Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) == 1;
                 workflowHurryInfo.IsWeixin = SqlCommon.GetBool(row["IsWeixin"]); 
-                stringList.Add(workflowHurryInfo);
+                hurryInfos.Add(workflowHurryInfo);
 
             }
-            return stringList;
+            return hurryInfos;
         }
         private string GetWorkflowMessageDesc(string workflowInstanceID)
         {
