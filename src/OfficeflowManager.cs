@@ -56,20 +56,20 @@ namespace Pelleren.SqlServer
             {
                 // Only the first step ID comes from NewID. Later IDs come from NextID, so a run of
                 // N users uses N consecutive IDs starting from one allocation.
-                string ID = SqlCommon.NewID("WF_OfficeflowAction");
+                string actionID = SqlCommon.NewID("WF_OfficeflowAction");
                 for (int i = 0; i < users.Count; i++)
                 {
                     // Each user gets a separate step named after that user, so steps run in list
                     // order. usermanager.Get is called for every user, and a missing user makes
                     // .Name throw before anything is executed.
                     sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
-                    + ID + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + id + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
+                    + actionID + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + id + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
                     + "," + (officeflow.TimeLimitSendSMS ? 1 : 0) + "," + (officeflow.TimeLimitSendIM ? 1 : 0) + "," + (officeflow.TimeLimitSendWeixin ? 1 : 0) + "," + (officeflow.AllowAbort ? 1 : 0) + ")");
 
-                    sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + ID + "','" + EscapeLiteral(users[i]) + "')");
+                    sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + actionID + "','" + EscapeLiteral(users[i]) + "')");
                     // Advance the ID only after both the step row and the step-user row have used
                     // it, so each pair shares one ID.
-                    ID = SqlCommon.NextID(ID);
+                    actionID = SqlCommon.NextID(actionID);
                 }
             }
 
@@ -135,22 +135,22 @@ namespace Pelleren.SqlServer
                 // Serial and Mix both give one step per user, just as Insert does.
                 if (officeflow.Serial || officeflow.Mix)
                 {
-                    string ID = SqlCommon.NewID("WF_OfficeflowAction");
+                    string actionID = SqlCommon.NewID("WF_OfficeflowAction");
                     for (int i = 0; i < users.Count; i++)
                     {
                         sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
-                            + ID + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
+                            + actionID + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
                             + "," + (officeflow.TimeLimitSendSMS ? 1 : 0) + "," + (officeflow.TimeLimitSendIM ? 1 : 0) + "," + (officeflow.TimeLimitSendWeixin ? 1 : 0) + "," + (officeflow.AllowAbort ? 1 : 0) + ")");
 
-                        sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + ID + "','" + EscapeLiteral(users[i]) + "')");
-                        ID = SqlCommon.NextID(ID);
+                        sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + actionID + "','" + EscapeLiteral(users[i]) + "')");
+                        actionID = SqlCommon.NextID(actionID);
                     }
                 }
                 else
                 {
                     // Otherwise all users share one step. Its name is the first user's name plus a
                     // count when there is more than one, e.g. 3 users gives "<name>等...(3)人".
-                    string ID = SqlCommon.NewID("WF_OfficeflowAction");
+                    string actionID = SqlCommon.NewID("WF_OfficeflowAction");
                     // users[0] is safe here because the outer check ensures Count > 0.
                     string actionName = usermanager.Get(users[0]).Name;
                     if (users.Count > 1)
@@ -158,11 +158,11 @@ namespace Pelleren.SqlServer
                         actionName = usermanager.Get(users[0]).Name + "等...(" + users.Count + ")人";
                     }
                     sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
-                        + ID + "','" + EscapeLiteral(actionName) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0) + ","
+                        + actionID + "','" + EscapeLiteral(actionName) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0) + ","
                         + (officeflow.TimeLimitSendSMS ? 1 : 0) + "," + (officeflow.TimeLimitSendIM ? 1 : 0) + "," + (officeflow.TimeLimitSendWeixin ? 1 : 0) + "," + (officeflow.AllowAbort ? 1 : 0) + ")");
                     for (int i = 0; i < users.Count; i++)
                     {
-                        sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + ID + "','" + EscapeLiteral(users[i]) + "')");
+                        sqlList.Add("insert into WF_OfficeflowActionUser (OfficeflowActionID,userid) values ('" + actionID + "','" + EscapeLiteral(users[i]) + "')");
                     }
                 }
             }
@@ -249,7 +249,7 @@ namespace Pelleren.SqlServer
         /// <returns></returns>
         public bool AddSign(string currentAction, Officeflow officeflow, List<string> users, bool serial)
         {
-            string bpelCode = "";
+            string xomlNodes = "";
             UserManager usermanager = new UserManager();
             string id = SqlCommon.NewID("WF_OfficeflowAction");
             ArrayList sqlList = new ArrayList();
@@ -265,7 +265,7 @@ namespace Pelleren.SqlServer
                     // Each node name is the raw user name, and the same text becomes the step
                     // name. The Xoml node and the step row must carry identical names for the two
                     // to line up.
-                    bpelCode += "\n\r <ns0:流程节点 x:Name=\"" + user.Name + "\" />";
+                    xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + user.Name + "\" />";
 
                     sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
                         + id + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + ","
@@ -283,7 +283,7 @@ namespace Pelleren.SqlServer
                 if (users.Count > 1)
                     actionName += "等...(" + users.Count + ")人";
 
-                bpelCode += "\n\r <ns0:流程节点 x:Name=\"" + actionName + "\" />";
+                xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + actionName + "\" />";
 
                 sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
                     + id + "','" + EscapeLiteral(actionName) + "',1,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
@@ -308,7 +308,7 @@ namespace Pelleren.SqlServer
             // Inserts the new nodes after an exact-text match of the current node. If nothing
             // matches, Xoml is saved unchanged while the step rows remain. SaveXoml's result is
             // ignored, so true only means the step rows were written.
-            officeflow.Xoml = officeflow.Xoml.Replace("<ns0:流程节点 x:Name=\"" + currentAction + "\" />", "<ns0:流程节点 x:Name=\"" + currentAction + "\" />" + bpelCode);
+            officeflow.Xoml = officeflow.Xoml.Replace("<ns0:流程节点 x:Name=\"" + currentAction + "\" />", "<ns0:流程节点 x:Name=\"" + currentAction + "\" />" + xomlNodes);
             SaveXoml(officeflow.ID, officeflow.Xoml);
             return true;
         }
