@@ -292,10 +292,7 @@ namespace Pelleren.SqlServer
 
             for (int i = 0; i < dtResult.Rows.Count; i++)
             {
-                BizflowAction bizflowAction = new BizflowAction();
-                // The object built on the line above is discarded; this assignment is the one that
-                // is used.
-                bizflowAction = CreateBizflowAction(dtResult.Rows[i]);
+                BizflowAction bizflowAction = CreateBizflowAction(dtResult.Rows[i]);
                 lst.Add(bizflowAction);
             }
 

@@ -135,14 +135,13 @@ namespace Pelleren.SqlServer
             ArrayList arrParameter = new ArrayList();
             arrParameter.Add(SqlCommon.CreateDataParameter("officeflowID", officeflowID));
             DataTable dt = DbAccess.Query(strSql,arrParameter).Tables[0];
-            List<OfficeflowAction> userList = new List<OfficeflowAction>();
+            List<OfficeflowAction> actions = new List<OfficeflowAction>();
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                OfficeflowAction OfficeflowAction = new OfficeflowAction();
-                OfficeflowAction = CreateOfficeflowAction(dt.Rows[i]);
-                userList.Add(OfficeflowAction);
+                OfficeflowAction OfficeflowAction = CreateOfficeflowAction(dt.Rows[i]);
+                actions.Add(OfficeflowAction);
             }
-            return userList;
+            return actions;
         }
 
         public OfficeflowAction Get(string id)

@@ -89,7 +89,7 @@ namespace Pelleren.SqlServer
             // VarBinary and a new flow never gets a NULL contentfile.
             if (cf == null)
                 cf = new byte[0];
-            param = SqlCommon.CreateDataParameter("@contentFile", (object)cf, SqlDbType.VarBinary);
+            param = SqlCommon.CreateDataParameter("@contentFile", cf, SqlDbType.VarBinary);
             paramList.Add(param);
             // The single parameter group holds only @contentFile. Only the flow statement
             // references it.
@@ -174,7 +174,7 @@ namespace Pelleren.SqlServer
             byte[] cf = officeflow.ContentFile;
             if (cf == null)
                 cf = new byte[0];
-            param = SqlCommon.CreateDataParameter("@contentFile", (object)cf, SqlDbType.VarBinary);
+            param = SqlCommon.CreateDataParameter("@contentFile", cf, SqlDbType.VarBinary);
             paramList.Add(param);
             sqlParamList.Add(paramList);
 
@@ -206,7 +206,7 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList list = new ArrayList();
-                list.Add(SqlCommon.CreateDataParameter("id", (object)id));
+                list.Add(SqlCommon.CreateDataParameter("id", id));
                 DbAccess.Execute(SqlCommon.GetArray(sqlList), list);
                 return true;
             }
@@ -228,8 +228,8 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList list = new ArrayList();
-                list.Add(SqlCommon.CreateDataParameter("id", (object)id));
-                list.Add(SqlCommon.CreateDataParameter("xoml", (object)xoml));
+                list.Add(SqlCommon.CreateDataParameter("id", id));
+                list.Add(SqlCommon.CreateDataParameter("xoml", xoml));
                 DbAccess.Execute(sql, list);
                 return true;
             }

@@ -34,15 +34,15 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList sqlParamList = new ArrayList();
-                sqlParamList.Add(SqlCommon.CreateDataParameter("id", (object)id));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("name", (object)(query.Name ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)(query.BizEntityID ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("isDefault", (object)(query.IsDefault ? 1 : 0)));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("isPrivate", (object)(query.IsPrivate ? 1 : 0)));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("condition", (object)(query.Condition ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("orderCondition", (object)(query.OrderCondition ?? "")));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("id", id));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("name", query.Name ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", query.BizEntityID ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("isDefault", query.IsDefault ? 1 : 0));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("isPrivate", query.IsPrivate ? 1 : 0));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("condition", query.Condition ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("orderCondition", query.OrderCondition ?? ""));
                 // The owner is always the context user. No user is taken from the query object.
-                sqlParamList.Add(SqlCommon.CreateDataParameter("userID", (object)(Context.UserID ?? "")));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("userID", Context.UserID ?? ""));
                 DbAccess.Execute(sql, sqlParamList);
                 // SetDefault runs as a separate call after the insert. If it fails, its false
                 // result is ignored and the new row stays with isdefault=1 next to any older
@@ -71,12 +71,12 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList sqlParamList = new ArrayList();
-                sqlParamList.Add(SqlCommon.CreateDataParameter("name", (object)(query.Name ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("isDefault", (object)(query.IsDefault ? 1 : 0)));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("isPrivate", (object)(query.IsPrivate ? 1 : 0)));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("condition", (object)(query.Condition ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("orderCondition", (object)(query.OrderCondition ?? "")));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("id", (object)(query.ID ?? "")));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("name", query.Name ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("isDefault", query.IsDefault ? 1 : 0));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("isPrivate", query.IsPrivate ? 1 : 0));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("condition", query.Condition ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("orderCondition", query.OrderCondition ?? ""));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("id", query.ID ?? ""));
                 DbAccess.Execute(sql, sqlParamList);
                 if (query.IsDefault)
                 {
@@ -98,7 +98,7 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList list = new ArrayList();
-                list.Add(SqlCommon.CreateDataParameter("id", (object)id));
+                list.Add(SqlCommon.CreateDataParameter("id", id));
                 DbAccess.Execute(sql, list);
                 return true;
             }
@@ -113,7 +113,7 @@ namespace Pelleren.SqlServer
             List<QuerySolution> list = new List<QuerySolution>();
             string sql = "SELECT * FROM Base_querysolution where bizentityid=@bizEntityID and isprivate=0 order by querysolutionid";
             ArrayList sqlParamList=new ArrayList();
-            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)bizEntityID));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
             DataSet ds = DbAccess.Query(sql,sqlParamList);
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
             {
@@ -140,8 +140,8 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM Base_querysolution  where bizentityid=@bizEntityID and isprivate=1 and userid=@userID";
             
             ArrayList sqlParamList=new ArrayList();
-            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)bizEntityID));
-            sqlParamList.Add(SqlCommon.CreateDataParameter("userID", (object)userID));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("userID", userID));
 
             DataSet ds = DbAccess.Query(sql, sqlParamList);
             for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
@@ -160,7 +160,7 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM Base_querysolution where QuerySolutionid=@id ";
 
             ArrayList sqlParamList = new ArrayList();
-            sqlParamList.Add(SqlCommon.CreateDataParameter("id", (object)id));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("id", id));
 
             DataSet ds = DbAccess.Query(sql, sqlParamList);
             // Throws if the ID has no row. Only a null or empty ID returns null.
@@ -188,8 +188,8 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList sqlParamList = new ArrayList();
-                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)bizEntityID));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("id", (object)id));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("id", id));
 
                 DbAccess.Execute(sql, sqlParamList);
                 return true;
@@ -213,8 +213,8 @@ namespace Pelleren.SqlServer
             try
             {
                 ArrayList sqlParamList = new ArrayList();
-                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)bizEntityID));
-                sqlParamList.Add(SqlCommon.CreateDataParameter("id", (object)id));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
+                sqlParamList.Add(SqlCommon.CreateDataParameter("id", id));
 
                 DbAccess.Execute(sql, sqlParamList);
                 return true;
@@ -231,8 +231,8 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM Base_querysolution where bizentityid=@bizEntityID and isdefault=1 and ((isprivate=1 and userid=@userID) or isprivate=0) order by isprivate desc";
 
             ArrayList sqlParamList = new ArrayList();
-            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", (object)bizEntityID));
-            sqlParamList.Add(SqlCommon.CreateDataParameter("userID", (object)(Context.UserID ?? "")));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
+            sqlParamList.Add(SqlCommon.CreateDataParameter("userID", Context.UserID ?? ""));
 
             DataSet ds = DbAccess.Query(sql, sqlParamList);
             if (ds.Tables[0].Rows.Count > 0)

@@ -32,7 +32,7 @@ namespace Pelleren.SqlServer
 
             try
             {
-                DatabaseProvider.DbAccess.Execute((String[])sqlstr);
+                DatabaseProvider.DbAccess.Execute(sqlstr);
                 return true;
             }
             catch
@@ -614,7 +614,7 @@ namespace Pelleren.SqlServer
             sqlstr[1] = "insert into Base_MessageServerPara (ServiceName ,ServicePort,MailAddress ,MailPassword ,IMServer ,IMPort,SMSUserName,SMSPassword,MessageRetryTimes,smsnumber,smsreceiveaddress,SMSUserName2,SMSPassword2,smsnumber2,smsreceiveaddress2,SMSSign ) values ('" + SqlText(para.ServiceName) + "','" + SqlText(para.ServicePort) + "','" + SqlText(para.MailAddress) + "','" + SqlText(para.MailPassword) + "','" + SqlText(para.ImServer) + "','" + SqlText(para.ImPort) + "','" + SqlText(para.SmsUserName) + "','" + SqlText(para.SmsPassword) + "'," + para.MessageRetryTimes + ",'" + SqlText(para.SmsNumber) + "','" + SqlText(para.SmsReceiveAddress) + "','" + SqlText(para.SmsUserName2) + "','" + SqlText(para.SmsPassword2) + "','" + SqlText(para.SmsNumber2) + "','" + SqlText(para.SmsReceiveAddress2) + "','"+ SqlText(para.SMSSign)+"')";
             try
             {
-                DatabaseProvider.DbAccess.Execute((String[])sqlstr);
+                DatabaseProvider.DbAccess.Execute(sqlstr);
 
                 return true;
             }

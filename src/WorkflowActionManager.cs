@@ -147,8 +147,7 @@ namespace Pelleren.SqlServer
             List<WorkflowAction> workflowActions = new List<WorkflowAction>();
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                WorkflowAction workflowAction = new WorkflowAction();
-                workflowAction = CreateWorkflowAction(dt.Rows[i]);
+                WorkflowAction workflowAction = CreateWorkflowAction(dt.Rows[i]);
                 workflowActions.Add(workflowAction);
             }
             return workflowActions;
