@@ -997,7 +997,7 @@ namespace Pelleren.SqlServer
                                 message.Add(m);
 
                                 sql = "insert into base_message(messageid,messagecode,description,messagedate,bizentityid,keyvalue,userid,haveread) values ( '" + SqlCommon.NewFieldID("base_message", "messageid") + "'" +
-                       ",3,@description" +
+                       "," + (int)EnumMessageCode.即将超期的消息 + ",@description" +
                        ", '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'" +
                           ",'" + pw.BizEntityID + "','" + pw.RowID + "','" + user.ID + "',0)";
                                 ArrayList messageParameters = new ArrayList();

@@ -632,7 +632,7 @@ namespace Pelleren.SqlServer
                                 messageSends.Add(messageSend);
 
                                 sql = "insert into base_message(messageid,messagecode,description,messagedate,bizentityid,keyvalue,userid,haveread) values ( '" +
-                            SqlCommon.NewFieldID("base_message", "messageid") + "',3,'审批任务将超期通知：" + pw.MessageDesc.Replace("'", "''") + "', '" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + pw.BizEntityID + "','" + pw.RowID + "','" + u.ID + "',0)";
+                            SqlCommon.NewFieldID("base_message", "messageid") + "'," + (int)EnumMessageCode.即将超期的消息 + ",'审批任务将超期通知：" + pw.MessageDesc.Replace("'", "''") + "', '" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + pw.BizEntityID + "','" + pw.RowID + "','" + u.ID + "',0)";
                                 DbAccess.Execute(sql);
                             }
                             if (wa.TimeLimitSendMail)
