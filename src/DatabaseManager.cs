@@ -179,13 +179,13 @@ namespace Pelleren.SqlServer
         {
             //文件信息对象
             FileInfo info = new FileInfo(fileName);
-            FileStream File = info.OpenRead();
-            byte[] buffer = new byte[File.Length];
-            File.Read(buffer, 0, Convert.ToInt32(File.Length));//将文件读进buffer数组
-            System.Data.SqlClient.SqlParameter FileParameter = SqlCommon.CreateDataParameter("@" + fieldPara, SqlDbType.VarBinary);
-            FileParameter.Value = buffer;
+            FileStream stream = info.OpenRead();
+            byte[] buffer = new byte[stream.Length];
+            stream.Read(buffer, 0, Convert.ToInt32(stream.Length));//将文件读进buffer数组
+            System.Data.SqlClient.SqlParameter fileParameter = SqlCommon.CreateDataParameter("@" + fieldPara, SqlDbType.VarBinary);
+            fileParameter.Value = buffer;
             System.Collections.ArrayList parameterlist = new System.Collections.ArrayList();
-            parameterlist.Add(FileParameter);
+            parameterlist.Add(fileParameter);
             //执行，将图片数据插入到数据库表中
             DbAccess.Execute(sql,parameterlist);
         }

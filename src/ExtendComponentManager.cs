@@ -125,10 +125,10 @@ namespace Pelleren.SqlServer
             string strSql = "DELETE FROM Base_ExtendComponent WHERE BizEntityID=@bizEntityID";
             try
             {
-                ArrayList harraysql = new ArrayList();
-                harraysql.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
+                ArrayList parameters = new ArrayList();
+                parameters.Add(SqlCommon.CreateDataParameter("bizEntityID", bizEntityID));
 
-                DbAccess.Execute(strSql, harraysql);
+                DbAccess.Execute(strSql, parameters);
                 return true;
             }
             catch

@@ -83,17 +83,17 @@ namespace Pelleren.SqlServer
         {
             totalRecord = 0;
             realRecord = 0;
-            string safSqlS;
+            string pagedSql;
             string safSql = "select id as [~ID~],username as 用户名称,logdate as 时间,operatetype as 操作类型,modulename as 模块名称,ipaddress as IP地址,remark as 备注 from base_log where " + condition + " ";
 
             if (!String.IsNullOrEmpty(orderby))
             {
-                safSqlS = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
                     + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = '" + orderby.Replace("'", "''") + "'";
             }
             else
             {
-                safSqlS = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
                     + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = ''";
             }
 
@@ -101,7 +101,7 @@ namespace Pelleren.SqlServer
             {
                 DataSet ds = DbAccess.Query("select count(*) from ( " + safSql + " ) as CurrentCount");
                 totalRecord = int.Parse(ds.Tables[0].Rows[0][0].ToString());
-                DataSet dsReturn= DbAccess.Query(safSqlS);
+                DataSet dsReturn= DbAccess.Query(pagedSql);
                 if (dsReturn.Tables[0].Columns[0].Caption.Substring(0, 3) == "ID_")
                     dsReturn.Tables[0].Columns.RemoveAt(0);
                 return dsReturn;
@@ -138,17 +138,17 @@ namespace Pelleren.SqlServer
         {
             totalRecord = 0;
             realRecord = 0;
-            string safSqlS;
+            string pagedSql;
             string safSql = "select a.dataentityid+'_'+keyvalue as [~ID~], markby as 操作人,markon as 操作时间,(case marktype when 'Delete' then '删除记录' else '更新数据' end )as 操作类型,dataentityname as 数据表,bizkey as 业务主键,markinfo as 操作内容 from base_dataentitymark a left join base_dataentity b on a.dataentityid=b.id where  " + condition+" ";
 
             if (!String.IsNullOrEmpty(orderby))
             {
-                safSqlS = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
                     + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = '" + orderby.Replace("'", "''") + "'";
             }
             else
             {
-                safSqlS = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
+                pagedSql = "EXEC dbo.p_show @QueryStr = N' " + safSql.Replace("'", "''")
                     + " ',@PageSize = " + pageSize + ", @PageCurrent = " + currentPage + ", @FdShow = '',@FdOrder = ''";
             }
 
@@ -156,7 +156,7 @@ namespace Pelleren.SqlServer
             {
                 DataSet ds = DbAccess.Query("select count(*) from ( " + safSql + " ) as CurrentCount");
                 totalRecord = int.Parse(ds.Tables[0].Rows[0][0].ToString());
-                DataSet dsReturn = DbAccess.Query(safSqlS);
+                DataSet dsReturn = DbAccess.Query(pagedSql);
                 if (dsReturn.Tables[0].Columns[0].Caption.Substring(0, 3) == "ID_")
                     dsReturn.Tables[0].Columns.RemoveAt(0);
                 return dsReturn;

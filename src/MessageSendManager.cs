@@ -221,10 +221,10 @@ namespace Pelleren.SqlServer
                 string sendmessagedetailid = sqlCommon.NewID("MSG_MessageSendErrordetail");
                 foreach (MessageSend ms in errorSendList)
                 {
-                    string realSendDate = ms.SendErrorDate;
+                    string sendErrorDate = ms.SendErrorDate;
                     queryString.Add("insert into MSG_MessageSendError (ID,MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,senderrordate,messagecode)  select '" + sendmessageid + "',MessageType,SendBy,Content,Attach,Title,FromAddress,PlanSendDate,@sendErrorDate,messagecode from MSG_MessageSend where id=@id");
                     ArrayList errorParameters = CreateIdParameters(ms.ID);
-                    errorParameters.Add(SqlCommon.CreateDataParameter("sendErrorDate", realSendDate ?? ""));
+                    errorParameters.Add(SqlCommon.CreateDataParameter("sendErrorDate", sendErrorDate ?? ""));
                     queryStringList.Add(errorParameters);
                     queryString.Add("insert into MSG_MessageSendErrordetail (ID,MessageSendErrorID,receiveby)  select top 1 '" + sendmessagedetailid + "','" + sendmessageid + "',receiveby from MSG_MessageSenddetail where messagesendid=@id");
                     queryStringList.Add(CreateIdParameters(ms.ID));

@@ -110,9 +110,9 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM  base_user a left join base_org b on a.orgid=b.orgid where isdisabled=0 or isdisabled is null order by a.orgid,a.username";
             IList<User> ret = new List<User>();
             DataSet set = DbAccess.Query(sql);
-            for (int col = 0; col < set.Tables[0].Rows.Count; col++)
+            for (int i = 0; i < set.Tables[0].Rows.Count; i++)
             {
-                DataRow dr = set.Tables[0].Rows[col];
+                DataRow dr = set.Tables[0].Rows[i];
                 User user = CreateUser(dr);
                 ret.Add(user);
             }
@@ -125,9 +125,9 @@ namespace Pelleren.SqlServer
             ArrayList arrParams = new ArrayList();
             arrParams.Add(SqlCommon.CreateDataParameter("roleID", roleID));
             DataSet set = DbAccess.Query(sql, arrParams);
-            for (int col = 0; col < set.Tables[0].Rows.Count; col++)
+            for (int i = 0; i < set.Tables[0].Rows.Count; i++)
             {
-                DataRow dr = set.Tables[0].Rows[col];
+                DataRow dr = set.Tables[0].Rows[i];
                 User user = CreateUser(dr);
                 ret.Add(user);
             }
@@ -142,9 +142,9 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM  base_user a left join base_org b on a.orgid=b.orgid where isdisabled=0 or isdisabled is null order by a.username";
             IList<User> ret = new List<User>();
             DataSet set = DbAccess.Query(sql);
-            for (int col = 0; col < set.Tables[0].Rows.Count; col++)
+            for (int i = 0; i < set.Tables[0].Rows.Count; i++)
             {
-                DataRow dr = set.Tables[0].Rows[col];
+                DataRow dr = set.Tables[0].Rows[i];
                 User user = CreateUser(dr);
                 ret.Add(user);
             }
@@ -158,9 +158,9 @@ namespace Pelleren.SqlServer
             ArrayList arrParams = new ArrayList();
             arrParams.Add(SqlCommon.CreateDataParameter("org", org));
             DataSet set = DbAccess.Query(sql, arrParams);
-            for (int col = 0; col < set.Tables[0].Rows.Count; col++)
+            for (int i = 0; i < set.Tables[0].Rows.Count; i++)
             {
-                DataRow dr = set.Tables[0].Rows[col];
+                DataRow dr = set.Tables[0].Rows[i];
                 User user = CreateUser(dr);
                 ret.Add(user);
             }
@@ -172,9 +172,9 @@ namespace Pelleren.SqlServer
             string sql = "SELECT * FROM  base_user [用户] left join base_org b on [用户].orgid=b.orgid  WHERE " + condition + " order by [用户].username";
             IList<User> ret = new List<User>();
             DataSet set = DbAccess.Query(sql);
-            for (int col = 0; col < set.Tables[0].Rows.Count; col++)
+            for (int i = 0; i < set.Tables[0].Rows.Count; i++)
             {
-                DataRow dr = set.Tables[0].Rows[col];
+                DataRow dr = set.Tables[0].Rows[i];
                 User user = CreateUser(dr);
                 ret.Add(user);
             }
@@ -202,8 +202,8 @@ namespace Pelleren.SqlServer
 
         private User CreateUser(DataRow dr)
         {
-            bool bD = dr["isDirector"].ToString() == "True" ? true : false;
-            bool bDis = dr["isDisabled"].ToString() == "True" ? true : false;
+            bool isDirector = dr["isDirector"].ToString() == "True" ? true : false;
+            bool isDisabled = dr["isDisabled"].ToString() == "True" ? true : false;
             string weixinUserID = "";
             if (dr.Table.Columns.Contains("WeixinUserID"))
                 weixinUserID = dr["WeixinUserID"].ToString();
@@ -213,7 +213,7 @@ namespace Pelleren.SqlServer
             int pwdErrorCount = 0;
             int.TryParse(SqlCommon.GetString(dr["PwdErrorCount"]),out pwdErrorCount );
             return new Pelleren.DataAccess.User(dr["userid"].ToString(), dr["username"].ToString(), dr["orgid"].ToString(),
-                  dr["password"].ToString(), bD, dr["email"].ToString(), dr["mobile"].ToString(), bDis, dr["orgname"].ToString(), 
+                  dr["password"].ToString(), isDirector, dr["email"].ToString(), dr["mobile"].ToString(), isDisabled, dr["orgname"].ToString(), 
                   pwdUpdateOn,weixinUserID,
                   pwdErrorCount,
                   SqlCommon.GetString(dr["PwdErrorTime"]));
@@ -306,8 +306,7 @@ namespace Pelleren.SqlServer
             arrParams.Add(SqlCommon.CreateDataParameter("userID", userID));
             DataSet set = DbAccess.Query(sql, arrParams);
             DataRow dr = set.Tables[0].Rows[0];
-            bool bD = dr["isDirector"].ToString() == "True" ? true : false;
-            return bD;
+            return dr["isDirector"].ToString() == "True" ? true : false;
 
         }
         public bool UpdatePassword(string id, string password)
