@@ -705,7 +705,7 @@ namespace Pelleren.SqlServer
             string sSQL = "";
             sSQL = "select a.id from base_org a left join base_user b on a.orgid=b.orgid where b.userid='" + userID + "'";
             DataSet ds = DbAccess.Query(sSQL);
-            string orgID = ds.Tables[0].Rows[0][0].ToString();
+            string orgID = ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0][0].ToString() : "";
             
 
 
@@ -2204,12 +2204,16 @@ namespace Pelleren.SqlServer
 
         public bool InsertWorkflowMessage(string workflowInstanceID,string content,string userid)
         {
-            if (content != "") content = content.Replace("'","''");
-            string strSQL = "insert into wf_workflowinstancemessage ( id,workflowinstanceid ,userid,createon,messagecontent) values ('" + SqlCommon.NewID("wf_workflowinstancemessage") 
-                + "','" + workflowInstanceID + "','" + userid + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + content + "') ";
+            string strSQL = "insert into wf_workflowinstancemessage ( id,workflowinstanceid ,userid,createon,messagecontent) values (@id,@workflowinstanceid,@userid,@createon,@messagecontent) ";
+            ArrayList arl = new ArrayList();
+            arl.Add(SqlCommon.CreateDataParameter("id", SqlCommon.NewID("wf_workflowinstancemessage")));
+            arl.Add(SqlCommon.CreateDataParameter("workflowinstanceid", workflowInstanceID));
+            arl.Add(SqlCommon.CreateDataParameter("userid", userid));
+            arl.Add(SqlCommon.CreateDataParameter("createon", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+            arl.Add(SqlCommon.CreateDataParameter("messagecontent", content));
             try
             {
-                DbAccess.Execute(strSQL);
+                DbAccess.Execute(strSQL, arl);
             }
             catch
             {

@@ -466,6 +466,8 @@ namespace Backend.Tests
             Flow f = Setup("I", 8, 2);
             string k1 = Commit(f, "加班餐", 2000);
             Commit(f, "夜班车", 2000);
+            // a holder of the step's role who belongs to no organisation does not stop the run
+            db.AddUserRole(db.AddUser("无部门I", "无此部门"), "I1");
             new WorkflowInstanceManager().CheckProcessingWorkflow();
             Assert.Equal(0, Notices(f.A1));
             db.Sql("update WF_WorkflowInstanceDetail set StartDate=@p0 where WorkflowInstanceID in (select ID from WF_WorkflowInstance where WorkflowID=@p1)",
@@ -503,6 +505,9 @@ namespace Backend.Tests
             Assert.EndsWith(" 审核J 留言：请补'发票'", me.GetMessage(f.Be, key));
             Assert.True(a1.DeleteWorkflowMessage(Col(c, "id")));
             Assert.Empty(me.GetWorkflowMessage(second).Tables[0].Rows);
+            // an instance or user ID with a quote is stored as given
+            Assert.True(a1.InsertWorkflowMessage("W'J", "看", "u'J"));
+            Assert.Equal(1, Count("select * from wf_workflowinstancemessage where workflowinstanceid=@p0 and userid=@p1", "W'J", "u'J"));
         }
 
         [Fact]
