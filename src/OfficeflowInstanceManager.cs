@@ -692,6 +692,7 @@ namespace Pelleren.SqlServer
                                    + EscapeSql(um.GetByName(returnToAction).ID) + "')");
                              pwIds.Add(returnToOfficeflowinstancedetailID);
                          }
+                        isExistProcessableAction=true;
                         break;
                     case EnumOfficeflowActionState.正常://将下个状态为种子（找出）
                         returnToOfficeflowinstancedetailID=this.SqlCommon.NewID("wf_officeflowdetail");

@@ -44,12 +44,11 @@ namespace Pelleren.SqlServer
             string id = SqlCommon.NewID("WF_Officeflow");
             ArrayList sqlList = new ArrayList();
             // Content is doubled for quotes here and then concatenated raw, so it must not also go
-            // through EscapeLiteral or the quotes would be doubled twice. This also changes the
-            // caller's object.
-            officeflow.Content = officeflow.Content.Replace("'", "''");
+            // through EscapeLiteral or the quotes would be doubled twice.
+            string content = officeflow.Content.Replace("'", "''");
             sqlList.Add("INSERT INTO WF_Officeflow (ID,xoml,title,grade,contentfile,createon,createby,OfficeFlowState,content,officeflowtype)"
                 + " VALUES ('" + id + "','" + EscapeLiteral(officeflow.Xoml) + "','" + EscapeLiteral(officeflow.Title) + "','" + EscapeLiteral(officeflow.Grade) + "',@contentFile,'" + EscapeLiteral(officeflow.CreateOn) + "','" + EscapeLiteral(officeflow.CreateBy) + "',0,'"
-                + officeflow.Content + "'," + (int)officeflow.OfficeflowType + ")");
+                + content + "'," + (int)officeflow.OfficeflowType + ")");
 
             // With a null or empty user list the flow is saved with no steps at all.
             if (users != null && users.Count > 0)
@@ -116,13 +115,13 @@ namespace Pelleren.SqlServer
             UserManager usermanager = new UserManager();
 
             // Same quote doubling as Insert. Content is concatenated without EscapeLiteral.
-            officeflow.Content = officeflow.Content.Replace("'", "''");
-            // An empty Xoml leaves the stored workflow definition as it is, so a caller cannot
-            // clear it through this method.
-            if (officeflow.Xoml == "")
-                sqlList.Add("update WF_Officeflow set title='" + EscapeLiteral(officeflow.Title) + "',content='" + officeflow.Content + "',grade='" + EscapeLiteral(officeflow.Grade) + "',contentfile=@contentfile,officeflowtype=" + (int)officeflow.OfficeflowType + "  where id='" + EscapeLiteral(officeflow.ID) + "'");
+            string content = officeflow.Content.Replace("'", "''");
+            // An empty or null Xoml leaves the stored workflow definition as it is, so a caller
+            // cannot clear it through this method.
+            if (string.IsNullOrEmpty(officeflow.Xoml))
+                sqlList.Add("update WF_Officeflow set title='" + EscapeLiteral(officeflow.Title) + "',content='" + content + "',grade='" + EscapeLiteral(officeflow.Grade) + "',contentfile=@contentfile,officeflowtype=" + (int)officeflow.OfficeflowType + "  where id='" + EscapeLiteral(officeflow.ID) + "'");
             else
-                sqlList.Add("update WF_Officeflow set title='" + EscapeLiteral(officeflow.Title) + "',content='" + officeflow.Content + "',grade='" + EscapeLiteral(officeflow.Grade) + "',contentfile=@contentfile,xoml='" + EscapeLiteral(officeflow.Xoml) + "',officeflowtype=" + (int)officeflow.OfficeflowType + "  where id='" + EscapeLiteral(officeflow.ID) + "'");
+                sqlList.Add("update WF_Officeflow set title='" + EscapeLiteral(officeflow.Title) + "',content='" + content + "',grade='" + EscapeLiteral(officeflow.Grade) + "',contentfile=@contentfile,xoml='" + EscapeLiteral(officeflow.Xoml) + "',officeflowtype=" + (int)officeflow.OfficeflowType + "  where id='" + EscapeLiteral(officeflow.ID) + "'");
 
 
             List<string> users = officeflow.Users;
@@ -262,10 +261,10 @@ namespace Pelleren.SqlServer
                 for (int i = 0; i < users.Count; i++)
                 {
                     User user = usermanager.Get(users[i]);
-                    // Each node name is the raw user name, and the same text becomes the step
-                    // name. The Xoml node and the step row must carry identical names for the two
-                    // to line up.
-                    xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + user.Name + "\" />";
+                    // Each node is named after the user, escaped for XML, and the same text becomes
+                    // the step name. The Xoml node and the step row must carry identical names for
+                    // the two to line up.
+                    xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + EscapeXml(user.Name) + "\" />";
 
                     sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
                         + id + "','" + EscapeLiteral(usermanager.Get(users[i]).Name) + "',0,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + ","
@@ -283,7 +282,7 @@ namespace Pelleren.SqlServer
                 if (users.Count > 1)
                     actionName += "等...(" + users.Count + ")人";
 
-                xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + actionName + "\" />";
+                xomlNodes += "\n\r <ns0:流程节点 x:Name=\"" + EscapeXml(actionName) + "\" />";
 
                 sqlList.Add("insert into WF_OfficeflowAction (id,actionname,actionclassid,officeflowid,actiontimelimit,alerttimelimit,TimeLimitSendMail,TimeLimitSendSMS,TimeLimitSendIM,TimeLimitSendWeixin,allowabort) values ('"
                     + id + "','" + EscapeLiteral(actionName) + "',1,'" + EscapeLiteral(officeflow.ID) + "'," + officeflow.ActionTimeLimit + "," + officeflow.AlertTimeLimit + "," + (officeflow.TimeLimitSendMail ? 1 : 0)
@@ -294,6 +293,9 @@ namespace Pelleren.SqlServer
                 }
             }
 
+            // Nothing is written when the current node is not in the markup.
+            if (!officeflow.Xoml.Contains("<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />"))
+                return false;
             try
             {
                 // If the inserts fail, return before touching Xoml, so the definition never gains
@@ -305,12 +307,10 @@ namespace Pelleren.SqlServer
                 return false;
             }
 
-            // Inserts the new nodes after an exact-text match of the current node. If nothing
-            // matches, Xoml is saved unchanged while the step rows remain. SaveXoml's result is
-            // ignored, so true only means the step rows were written.
-            officeflow.Xoml = officeflow.Xoml.Replace("<ns0:流程节点 x:Name=\"" + currentAction + "\" />", "<ns0:流程节点 x:Name=\"" + currentAction + "\" />" + xomlNodes);
-            SaveXoml(officeflow.ID, officeflow.Xoml);
-            return true;
+            // Inserts the new nodes after an exact-text match of the current node, and reports
+            // whether the markup was saved.
+            officeflow.Xoml = officeflow.Xoml.Replace("<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />", "<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />" + xomlNodes);
+            return SaveXoml(officeflow.ID, officeflow.Xoml);
         }
 
         #endregion
@@ -321,6 +321,14 @@ namespace Pelleren.SqlServer
         private static string EscapeLiteral(object value)
         {
             return value == null ? "" : value.ToString().Replace("'", "''");
+        }
+
+        /// <summary>
+        /// 转义XML属性值中的特殊字符
+        /// </summary>
+        private static string EscapeXml(string value)
+        {
+            return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
     }
 }

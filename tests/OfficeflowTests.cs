@@ -70,14 +70,25 @@ namespace Backend.Tests
             f = Run(db.Context).GetOfficeflowInstance(id);
             Assert.Equal(new[] { "甲90", "丙90", "乙90" }, Run(db.Context).CreateWorkflow(f.Xoml).Activities.Select(x => x.Name));
             Assert.Equal(new[] { c }, steps.Get(id, "丙90").UserID);
+            // names with XML's special characters, in serial and in parallel; a step not in the markup adds nothing
+            string d = db.AddUser("丁\"&<90"), e = db.AddUser("戊&90");
+            Assert.True(flows.AddSign("丙90", f, new List<string> { d }, true));
+            Assert.True(flows.AddSign("丁\"&<90", Run(db.Context).GetOfficeflowInstance(id), new List<string> { e }, false));
+            Assert.False(flows.AddSign("无此步", f = Run(db.Context).GetOfficeflowInstance(id), new List<string> { c }, true));
+            Assert.Equal(new[] { "甲90", "丙90", "丁\"&<90", "戊&90", "乙90" }, Run(db.Context).CreateWorkflow(f.Xoml).Activities.Select(x => x.Name));
+            Assert.Equal(5, steps.GetAll(id).Count);
 
             f.Users = new List<string> { a, b };
-            f.Xoml = "";
+            f.Xoml = null;
             f.ContentFile = new byte[] { 1, 2, 3 };
+            Assert.True(flows.Update(f));
             Assert.True(flows.Update(f));
             OfficeflowAction shared = steps.GetAll(id).Single();
             Assert.Equal(("甲90等...(2)人", 2), (shared.Name, shared.UserID.Count));
-            Assert.Equal(new byte[] { 1, 2, 3 }, Run(db.Context).GetOfficeflowInstance(id).ContentFile);
+            f = Run(db.Context).GetOfficeflowInstance(id);
+            Assert.Equal(new byte[] { 1, 2, 3 }, f.ContentFile);
+            Assert.Equal("请审阅'合同'", f.Content);
+            Assert.Equal(5, Run(db.Context).CreateWorkflow(f.Xoml).Activities.Count);
 
             Assert.True(flows.Delete(id));
             Assert.Null(Run(db.Context).GetOfficeflowInstance(id));
@@ -241,7 +252,9 @@ namespace Backend.Tests
             Process(ca, id, EnumOfficeflowActionState.正常);
 
             Assert.Equal("必须填入回退原因", Assert.Throws<Exception>(() => Process(cb, id, EnumOfficeflowActionState.拒绝, "")).Message);
+            new UserMessageManager().SaveUserMessageSet(new UserMessageSet(a, MessageCode.待办消息, true, false, false, false));
             Assert.True(Process(cb, id, EnumOfficeflowActionState.拒绝, "缺附件", "甲R"));
+            Assert.Single(DatabaseFixture.Query("select * from base_message where userid=@p0 and description='待处理协同：用印'", a).Rows);
             Assert.False(Pending(Run(cb), id));
             Assert.Equal("甲R", Run(ca).GetAllProcessingOfficeflow().Single().OfficeflowActionName);
             Assert.Equal(EnumOfficeflowActionState.拒绝, Run(db.Context).GetOfficeflowInstance(id).InstanceDetail.Single(x => x.OperatorID == b).OfficeflowActionState);
