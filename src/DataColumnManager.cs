@@ -184,13 +184,12 @@ namespace Pelleren.SqlServer
                     // so edits that only touch display fields never touch the table.
                     if (KeyInfoHasChanged(dc, dcOriginal))
                     {
-                        if (ColumnHasExist(de.Code, dc.Code))
+                        if (ColumnHasExist(de.Code, dcOriginal.Code))
                         {
                             string newDT = GetDataTypeForPersist(dc);
-                            // The ALTER runs inside the batch, before the rename below. That is
-                            // why CheckUpdate refuses to change the code and the data type
-                            // together.
-                            al.Add("alter table " + QuoteIdentifier(de.Code) + " alter column " + QuoteIdentifier(dc.Code) + " " + newDT + " ");
+                            // The ALTER runs inside the batch, before the rename below, so it
+                            // names the column by its original code.
+                            al.Add("alter table " + QuoteIdentifier(de.Code) + " alter column " + QuoteIdentifier(dcOriginal.Code) + " " + newDT + " ");
                         }
                     }
                 }
@@ -213,14 +212,15 @@ namespace Pelleren.SqlServer
 
                 try
                 {
-                    DbAccess.Execute(SqlCommon.GetArray(al));
-                    // The rename runs as its own statement, after the batch has been executed.
+                    // The rename runs last in the batch, so a rename the table refuses leaves the
+                    // column record as it was.
                     if (dc.Code != dcOriginal.Code)
                     {
                         // sp_rename takes 'table.column' as the old name and the bare new name.
                         // For example, 'Orders.Qty' becomes 'Quantity'.
-                        DbAccess.Execute("EXEC sp_rename '" + EscapeLiteral(de.Code + "." + dcOriginal.Code) + "', '" + EscapeLiteral(dc.Code) + "', 'COLUMN' "); //修改物理表列的附加动作，没发生为编码修改时则不需要执行
+                        al.Add("EXEC sp_rename '" + EscapeLiteral(de.Code + "." + dcOriginal.Code) + "', '" + EscapeLiteral(dc.Code) + "', 'COLUMN' "); //修改物理表列的附加动作，没发生为编码修改时则不需要执行
                     }
+                    DbAccess.Execute(SqlCommon.GetArray(al));
 
                     //是否修改索引
                     BizInstance b = new BizInstance();
@@ -292,9 +292,9 @@ namespace Pelleren.SqlServer
             DataSet indexInfo = DbAccess.Query("exec sp_helpindex '" + EscapeLiteral(de.Code) + "'");
             for (int i = 0; indexInfo.Tables.Count > 0 && i < indexInfo.Tables[0].Rows.Count; i++)
             {
-                // Matches by substring of the index keys. For example, code Amt also matches an
-                // index on TotalAmt, so that index is dropped too.
-                if (indexInfo.Tables[0].Rows[i]["index_keys"].ToString().Contains(dc.Code))
+                // Matches each key of the index by name, so code Amt does not match an index on
+                // TotalAmt. A descending key is listed with (-) after its name.
+                if (Array.Exists(indexInfo.Tables[0].Rows[i]["index_keys"].ToString().Split(','), key => key.Trim().Replace("(-)", "").Equals(dc.Code, StringComparison.OrdinalIgnoreCase)))
                 {
                     // The indexes are queued before DROP COLUMN because SQL Server will not drop a
                     // column that an index still uses.
@@ -654,9 +654,11 @@ namespace Pelleren.SqlServer
                 dc.AllowNull = (bool)dt.Rows[i]["is_nullable"];
                 dc.Code = dt.Rows[i]["columnname"].ToString();
                 dc.Name = dt.Rows[i]["columnname"].ToString();
-                // sys.columns reports max_length in bytes. For example, nvarchar(50) gives 100,
-                // and a (max) column gives -1.
+                // sys.columns reports max_length in bytes, and -1 for a (max) column, which holds
+                // up to 2^31-1 bytes. A unicode character takes two bytes, so nvarchar(50) gives 50.
                 dc.MaxLength = int.Parse(dt.Rows[i]["max_length"].ToString());
+                if (dc.MaxLength == -1) dc.MaxLength = int.MaxValue;
+                if (dt.Rows[i]["typename"].ToString() == "nvarchar" || dt.Rows[i]["typename"].ToString() == "nchar") dc.MaxLength = dc.MaxLength / 2;
                 dc.DecimalDigits = int.Parse(dt.Rows[i]["scale"].ToString());
                 dc.Value = dt.Rows[i]["typename"].ToString();
                 dc.DataType = GetDataType(dt.Rows[i]["typename"].ToString());

@@ -128,7 +128,9 @@ namespace Backend.Tests
             IList<DataColumn> found = columns.GetAllForImport("Ext_Goods");
             Assert.Equal(new[] { "code", "price", "active", "made", "qty" }, found.Select(c => c.Code));
             Assert.Equal(new[] { DataTypes.Text, DataTypes.Number, DataTypes.YesOrNo, DataTypes.Date, DataTypes.Number }, found.Select(c => c.DataType));
-            Assert.Equal(40, found[0].MaxLength);
+            Assert.Equal(20, found[0].MaxLength);
+            DbAccess.Execute("create table Ext_Memo (memo nvarchar(max))");
+            Assert.Equal(1073741823, columns.GetAllForImport("Ext_Memo").Single().MaxLength);
             Assert.False(found[0].AllowNull);
             Assert.True(found[1].AllowNull);
             Assert.Equal(2, found[1].DecimalDigits);
@@ -200,6 +202,14 @@ namespace Backend.Tests
             Assert.Equal(2.5m, DbAccess.Query("select amount from Col_Item").Tables[0].Rows[0][0]);
             Assert.Equal("Amount", columns.GetByCode(id, "Amount").Code);
             Assert.ThrowsAny<System.Exception>(() => DbAccess.Execute("insert into Col_Item (id, amount) values ('2', 2.5)"));
+            // a rename the table refuses (a column of that name is already there) leaves the dictionary as it was
+            DbAccess.Execute("alter table Col_Item add Extra nvarchar(10)");
+            new DatabaseManager().ClearDatabaseContext();
+            edit = columns.Get(qty.ID);
+            edit.Code = "Extra";
+            Assert.False(columns.Update(edit, columns.Get(qty.ID)));
+            new DatabaseManager().ClearDatabaseContext();
+            Assert.Equal("Amount", columns.Get(qty.ID).Code);
 
             new DatabaseManager().ClearDatabaseContext();
             Assert.Equal("", columns.CheckDelete(qty.ID));
@@ -216,6 +226,9 @@ namespace Backend.Tests
             no.IsUnique = true;
             Assert.True(columns.Insert(no));
             Assert.True(columns.Insert(Column(id, "Memo", "备注", DataTypes.Text, 5000)));
+            // dropping a column whose code is part of another's keeps the other's index
+            Assert.True(columns.Insert(Column(id, "No", "号", DataTypes.Text, 20)));
+            Assert.True(columns.Delete(columns.GetByCode(id, "No").ID));
             DbAccess.Execute("insert into Uq_Card (id, cardno) values ('1', 'A-1')");
             Assert.ThrowsAny<System.Exception>(() => DbAccess.Execute("insert into Uq_Card (id, cardno) values ('2', 'a-1')"));
 
@@ -224,7 +237,15 @@ namespace Backend.Tests
             edit.IsUnique = false;
             Assert.True(columns.Update(edit, original));
             DbAccess.Execute("insert into Uq_Card (id, cardno) values ('2', 'a-1')");
-            Assert.Equal(80, columns.GetAllForImport("Uq_Card").Single(c => c.Code == "CardNo").MaxLength / 2);
+            Assert.Equal(80, columns.GetAllForImport("Uq_Card").Single(c => c.Code == "CardNo").MaxLength);
+            // renamed and lengthened in one edit
+            new DatabaseManager().ClearDatabaseContext();
+            original = columns.Get(no.ID);
+            edit = columns.Get(no.ID);
+            edit.Code = "CardCode";
+            edit.MaxLength = 90;
+            Assert.True(columns.Update(edit, original));
+            Assert.Equal(90, columns.GetAllForImport("Uq_Card").Single(c => c.Code == "CardCode").MaxLength);
         }
 
         [Fact]
