@@ -921,7 +921,10 @@ namespace Pelleren.SqlServer
                     parameters9.Add(param9);
                     param9 = CreateDataParameter("@FixPre", allID);
                     parameters9.Add(param9);
-                    param9 = CreateDataParameter("@SerialLength", RuleLastNum.SegLength, SqlDbType.Int);
+                    if (RuleLastNum != null)
+                        param9 = CreateDataParameter("@SerialLength", RuleLastNum.SegLength, SqlDbType.Int);
+                    else
+                        param9 = CreateDataParameter("@SerialLength", 4, SqlDbType.Int);
                     parameters9.Add(param9);
 
                     DbAccess.ExecSP("GetDocCode", parameters9, ref plis9);

@@ -127,6 +127,16 @@ namespace Backend.Tests
             Assert.Equal("0003", common.GetDocCode("Base_CheckRules", "ID", IncreaseRules.Number4, null));
             string month = DateTime.Now.ToString("yyyyMM");
             Assert.Equal(month + "0001", common.NewDocCode("Base_CheckRules", "ID", IncreaseRules.YyMmSortNoXDDD, null));
+
+            // a manual rule of fixed parts only: four digits, in the preview as in the number taken
+            DataEntityManager dem = new DataEntityManager();
+            dem.SetContext(db.Context);
+            string de = dem.Insert(new DataEntity("", "T_Voucher", "凭证", true, EntityClasses.BizEntity, false, null, false, false, "", ""), "");
+            Assert.True(new DataColumnManager().Insert(new DataColumn { DataEntityID = de, Code = "No", Name = "编号", DataType = DataTypes.Text, MaxLength = 50, DateFormat = "",
+                IncreaseRule = IncreaseRules.ManualCode, CodeRules = new List<DataColumnCodeRule> { new DataColumnCodeRule { SegNo = 1, SegType = CodeSegType.FormValue,
+                SegValue = "PZ", SegLength = 2, FillChar = "", DateFormat = "", Separator = "-", SerialNoBy = true } } }));
+            Assert.Equal("PZ-0001", common.GetDocCode("T_Voucher", "No", IncreaseRules.ManualCode, null));
+            Assert.Equal("PZ-0001", common.NewDocCode("T_Voucher", "No", IncreaseRules.ManualCode, null));
         }
 
         [Fact]
