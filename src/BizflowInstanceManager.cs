@@ -1110,7 +1110,7 @@ namespace Pelleren.SqlServer
                     BizInstance bi = new BizInstance();
                     string dataEntityID = bi.GetPrimaryDataEntityID(pw.BizEntityID);
                     sql = "select id from " + bi.GetDataEntityCode(dataEntityID) + " where createby in (select username from base_user a inner join base_org b on a.orgid=b.orgid " +
-                        " where b.id like '" + orgParent + "%')";
+                        " where b.id like '" + orgParent + "%') and id='" + EscapeQuote(pw.RowID) + "'";
                     ds = DbAccess.Query(sql);
                     if (ds.Tables[0].Rows.Count > 0) pws.Add(pw);
                 }
@@ -1145,7 +1145,8 @@ namespace Pelleren.SqlServer
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     ProcessingBizflow pw = CreateProcessingBizflow(dt, i);
-                    if (!detailIDHasExist(pws, pw.BizflowInstanceDetailID))
+                    // A task under organisation security is taken only above, where its record's organisation is checked.
+                    if (!detailIDHasExist(pws, pw.BizflowInstanceDetailID) && !pw.OrgSecurity)
                     {
                         string accUser = GetAccreditUser(userID);
                         pw.AccreditUser = accUser;

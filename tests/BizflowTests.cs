@@ -396,6 +396,17 @@ namespace Backend.Tests
             Assert.Equal(4, Queued("待处理任务将超期通知"));
             Assert.Equal(2, Query("select * from Base_Message where BizEntityID='B87' and Description like '审批任务将超期通知%'").Rows.Count);
 
+            // under organisation security only a record created in the payer's organisation is reminded of
+            Standard("B87O", a => { a.ActionTimeLimit = 8; a.AlertTimeLimit = 2; a.TimeLimitSendIM = true; });
+            Run o = Start("B87O"), mine = Start("B87O", "打印机", 900);
+            Do("李四", "审批", o);
+            Do("李四", "审批", mine);
+            db.Sql("update T_B87O set CreateBy='外人' where ID=@p0", o.Key);
+            db.Sql("insert into Base_RoleRight (ID,RoleID,BizEntityID,OrgSecurity) values ('RR87','R3','B87O',1)");
+            db.Sql("update WF_BizflowInstanceDetail set StartDate=@p0 where BizflowInstanceID in (@p1,@p2) and BizflowActionState=0", DateTime.Now.AddHours(-7).ToString("yyyy-MM-dd HH:mm:ss"), o.Inst, mine.Inst);
+            Bim().CheckProcessingBizflow();
+            Assert.Equal(new[] { mine.Key, mine.Key }, Query("select KeyValue from Base_Message where BizEntityID='B87O' and Description like '审批任务将超期通知%'").Rows.Cast<DataRow>().Select(r => r[0]));
+
             var bim = Bim("李四");
             bim.SendHurryInfo(new BizflowHurryInfo { BizflowInstanceID = r.Inst, SendBy = "李四", SendOn = "2026-05-01", IsIM = true, IsSMS = true });
             bim.SendHurryInfo(new BizflowHurryInfo { BizflowInstanceID = r.Inst, SendBy = "李四", SendOn = "2026-05-02", IsMail = true }, new List<User> { new UserManager().GetByName("赵六") });
