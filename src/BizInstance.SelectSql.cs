@@ -594,8 +594,9 @@ namespace Pelleren.SqlServer
                     {
                         // Null and empty values are grouped together as '<未填>'; the group by still
                         // lists the raw column, so null and '' stay separate groups that both
-                        // carry this label.
-                        selectString.Append("case isnull(" + tabname + ".[" + dc.Code + "],'') when  '' then '<未填>' else " + tabname + ".[" + dc.Code + "] end AS [" + dc.Name + "],");
+                        // carry this label. The value is read as text, so a number or date column
+                        // takes the text label too.
+                        selectString.Append("case isnull(cast(" + tabname + ".[" + dc.Code + "] as nvarchar(max)),'') when  '' then '<未填>' else cast(" + tabname + ".[" + dc.Code + "] as nvarchar(max)) end AS [" + dc.Name + "],");
                     }
 
                     if (columnCodes == "")
