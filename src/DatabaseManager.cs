@@ -76,7 +76,7 @@ namespace Pelleren.SqlServer
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
 
-                p.StandardInput.WriteLine("mkdir c:\\red_backupdatabase");
+                Directory.CreateDirectory("c:\\red_backupdatabase");
                 File.Copy(fileName, "c:\\red_backupdatabase\\gmis.bak", true);
                 p.StandardInput.WriteLine("net share red_backupdatabase=c:\\red_backupdatabase");
                 p.Close();
@@ -244,7 +244,7 @@ namespace Pelleren.SqlServer
                 string connect = DbAccess.GetConnectionString(strServerName, strUserID, strPassword, databaseName);
                 sql = "EXEC sp_configure 'show advanced options', 1 RECONFIGURE EXEC sp_configure 'xp_cmdshell', 1 RECONFIGURE";
 
-                DbAccess.ExecuteNonTransaction(sql);
+                DbAccess.ExecuteNonTransaction(sql, masterConnection);
 
                 System.Diagnostics.Process p = new System.Diagnostics.Process();
                 p.StartInfo.FileName = "cmd.exe";
@@ -257,13 +257,13 @@ namespace Pelleren.SqlServer
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
 
-                p.StandardInput.WriteLine("mkdir c:\\red_backupdatabase");
+                Directory.CreateDirectory("c:\\red_backupdatabase");
                 File.Copy(fileName, "c:\\red_backupdatabase\\gmis.bak", true);
                 p.StandardInput.WriteLine("net share red_backupdatabase=c:\\red_backupdatabase");
                 p.Close();
 
                 sql = "EXEC xp_cmdshell 'net use \\\\" + Dns.GetHostName() + "\\red_backupdatabase " + QuoteArgument(password) + " /user:" + QuoteArgument(Dns.GetHostName() + @"\" + user) + "'";
-                DbAccess.ExecuteNonTransaction(sql);
+                DbAccess.ExecuteNonTransaction(sql, masterConnection);
 
                 string restoreSql = GetRestoreSql(databaseName, "\\\\" + Dns.GetHostName() + "\\red_backupdatabase\\gmis.bak", connect);
 
