@@ -3100,14 +3100,17 @@ namespace Pelleren.SqlServer
 
         public bool InsertBizflowMessage(string bizflowInstanceID, string content,string userid)
         {
-            if (content != "")
-                content = content.Replace("'", "''");
-            string sql ="insert into wf_bizflowinstancemessage ( id,bizflowinstanceid ,userid,createon,messagecontent) values ('"+ SqlCommon.NewID("wf_bizflowinstancemessage") + "','"+bizflowInstanceID+"'" +
-                ",'"+userid+"','"+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"','"+content+"') " ;
+            string sql ="insert into wf_bizflowinstancemessage ( id,bizflowinstanceid ,userid,createon,messagecontent) values (@id,@bizflowinstanceid,@userid,@createon,@messagecontent) " ;
+            ArrayList parameters = new ArrayList();
+            parameters.Add(SqlCommon.CreateDataParameter("id", SqlCommon.NewID("wf_bizflowinstancemessage")));
+            parameters.Add(SqlCommon.CreateDataParameter("bizflowinstanceid", bizflowInstanceID));
+            parameters.Add(SqlCommon.CreateDataParameter("userid", userid));
+            parameters.Add(SqlCommon.CreateDataParameter("createon", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
+            parameters.Add(SqlCommon.CreateDataParameter("messagecontent", content));
 
             try
             {
-                DbAccess.Execute(sql);
+                DbAccess.Execute(sql, parameters);
             }
             catch
             {

@@ -426,6 +426,9 @@ namespace Backend.Tests
             Assert.EndsWith("李四 留言：请补充报价单", bim.GetMessage(inst));
             Assert.True(bim.DeleteBizflowMessage(row["id"].ToString()));
             Assert.Equal("", bim.GetMessage(inst));
+            // an instance or user ID with a quote is stored as given
+            Assert.True(bim.InsertBizflowMessage("B'88", "看", "u'88"));
+            Assert.Single(Query("select * from wf_bizflowinstancemessage where bizflowinstanceid=@p0 and userid=@p1", "B'88", "u'88").Rows);
         }
 
         [Fact]
