@@ -79,6 +79,9 @@ namespace Pelleren.SqlServer
                 Directory.CreateDirectory("c:\\red_backupdatabase");
                 File.Copy(fileName, "c:\\red_backupdatabase\\gmis.bak", true);
                 p.StandardInput.WriteLine("net share red_backupdatabase=c:\\red_backupdatabase");
+                // cmd.exe runs what it was given once its input ends; the share must be there before net use maps it.
+                p.StandardInput.Close();
+                p.WaitForExit();
                 p.Close();
                 
                 //共享文件夹
@@ -260,6 +263,9 @@ namespace Pelleren.SqlServer
                 Directory.CreateDirectory("c:\\red_backupdatabase");
                 File.Copy(fileName, "c:\\red_backupdatabase\\gmis.bak", true);
                 p.StandardInput.WriteLine("net share red_backupdatabase=c:\\red_backupdatabase");
+                // cmd.exe runs what it was given once its input ends; the share must be there before net use maps it.
+                p.StandardInput.Close();
+                p.WaitForExit();
                 p.Close();
 
                 sql = "EXEC xp_cmdshell 'net use \\\\" + Dns.GetHostName() + "\\red_backupdatabase " + QuoteArgument(password) + " /user:" + QuoteArgument(Dns.GetHostName() + @"\" + user) + "'";
