@@ -294,7 +294,8 @@ namespace Pelleren.SqlServer
             }
 
             // Nothing is written when the current node is not in the markup.
-            if (!officeflow.Xoml.Contains("<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />"))
+            string currentNode = "<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />";
+            if (!officeflow.Xoml.Contains(currentNode))
                 return false;
             try
             {
@@ -309,7 +310,7 @@ namespace Pelleren.SqlServer
 
             // Inserts the new nodes after an exact-text match of the current node, and reports
             // whether the markup was saved.
-            officeflow.Xoml = officeflow.Xoml.Replace("<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />", "<ns0:流程节点 x:Name=\"" + EscapeXml(currentAction) + "\" />" + xomlNodes);
+            officeflow.Xoml = officeflow.Xoml.Replace(currentNode, currentNode + xomlNodes);
             return SaveXoml(officeflow.ID, officeflow.Xoml);
         }
 
