@@ -1667,6 +1667,7 @@ namespace Pelleren.SqlServer
                                     }
                                 }
                             }
+                            detailID = SqlCommon.NewID("wf_Bizflowinstancedetail");
                             foreach (Activity a in brotherActions)
                             {
                                 BizflowAction ba = bwam.GetSimple(processingBizflow.BizflowID, a.Name);

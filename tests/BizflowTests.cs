@@ -471,6 +471,12 @@ namespace Backend.Tests
             Assert.Equal("", Steps("张三", r));
             Do("李四", "经理审", r);
             Assert.Equal("归档", Steps("张三", r));
+
+            // 财务审 sent back to 填单 comes again to 王五 once 经理审 is done, numbered after the instance's other steps.
+            Run back = Start("BP", "买纸", 20);
+            Do("王五", "财务审", back, Unsuccessful, "报价不全", "填单");
+            Do("李四", "经理审", back);
+            Assert.Equal(Query("select max(id) from wf_Bizflowinstancedetail where bizflowinstanceid=@p0", back.Inst).Rows[0][0], Tasks("王五", back).Single().BizflowInstanceDetailID);
         }
 
         [Fact]
